@@ -1,0 +1,6 @@
+using Microsoft.Web.WebView2.Core;
+using System.Windows.Forms;
+
+namespace JalveVel.Controls
+{
+}

@@ -1,0 +1,5 @@
+using Serilog;
+
+namespace JalveVel.Core
+{
+}

@@ -1,0 +1,5 @@
+using System.ComponentModel.Design.Serialization;
+
+namespace JalveVel.Core
+{
+}

@@ -1,0 +1,6 @@
+using JalveVel.Edge.Scripting.DataProvider;
+using System.ComponentModel.Design;
+
+namespace JalveVel.Edge
+{
+}

@@ -1,0 +1,12 @@
+namespace JalveVel.Edge
+{
+    /// <summary>
+    /// CrossesFromAny covers a cross in either direction.
+    /// </summary>
+    public enum CrossCondition
+    {
+        CrossesFromAbove,
+        CrossesFromBelow,
+        CrossesFromAny
+    }
+}

@@ -1,0 +1,5 @@
+using JalveVel.Edge.Scripting.DataProvider;
+
+namespace JalveVel.Edge.TechnicalAnalysis
+{
+}

@@ -1,0 +1,6 @@
+using JalveVel.OptionsModel.Internal;
+
+
+namespace JalveVel.OptionsModel
+{
+}

@@ -1,0 +1,5 @@
+using JalveVel.OptionsModel.Internal;
+
+namespace JalveVel.OptionsModel.Internal
+{
+}

@@ -1,0 +1,6 @@
+using JalveVel.OptionsModel.Internal;
+using JalveVel.OptionsModel;
+
+namespace JalveVel.OptionsModel
+{
+}

@@ -1,0 +1,5 @@
+namespace JalveVel.UI;
+
+public sealed partial class ChartWorkspaceBridge
+{
+}
