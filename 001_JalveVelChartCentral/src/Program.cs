@@ -377,6 +377,8 @@ internal static class ShellPrefs {
         public string? LogLevel { get; set; }    // "Information" | "Debug" | "Verbose"
         public string? InstallId { get; set; }   // anonymous telemetry id, minted once
         public int EulaAcceptedVersion { get; set; } // 0 = not yet accepted
+        public bool? LiveBars { get; set; }      // the page's live-bar toggle
+        public List<string>? DismissedPrompts { get; set; }
     }
 
     private static Model? _model;
@@ -417,6 +419,19 @@ internal static class ShellPrefs {
         get => Load().EulaAcceptedVersion;
         set { Load().EulaAcceptedVersion = value; Save(); }
     }
+
+    public static bool? LiveBars {
+        get => Load().LiveBars;
+        set { Load().LiveBars = value; Save(); }
+    }
+
+    /// <summary>The prompt keys the user dismissed ("don't show again").</summary>
+    public static IReadOnlyList<string> DismissedPrompts => Load().DismissedPrompts ?? new List<string>();
+    public static void DismissPrompt(string key) {
+        var list = Load().DismissedPrompts ??= new List<string>();
+        if (!list.Contains(key)) { list.Add(key); Save(); }
+    }
+    public static void ResetPrompts() { Load().DismissedPrompts = null; Save(); }
 
     /// <summary>Anonymous install id for usage telemetry, created once.</summary>
     public static string InstallId {
