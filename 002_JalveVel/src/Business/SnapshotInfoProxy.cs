@@ -1,5 +1,5 @@
 using JalveVel.Core;
-using JalveVel.Core.FileDB;
+using FileDB;
 using JalveVel.Edge;
 using Newtonsoft.Json;
 using Serilog;

@@ -32,6 +32,8 @@ namespace JalveVel.Core
 
         private static string Resolve()
         {
+            string dev = Environment.GetEnvironmentVariable(DevServerEnvVar);
+            if (!string.IsNullOrWhiteSpace(dev)) return dev.Trim().TrimEnd('/') + "/";
             return ProductionAddress;
         }
     }

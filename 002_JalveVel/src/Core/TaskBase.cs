@@ -48,6 +48,10 @@ namespace JalveVel.Core
 
         protected abstract bool DoTask();
 
+        public void ReportProgress(int percentComplete, string currentText) => ReportProgress(percentComplete, currentText, 0);
+
+        public void ReportProgress(EdgeCommon.MessageType messageType, string currentText, double duration) => ReportProgress(0, currentText, duration);
+
         public void ReportProgress(int percentComplete, string currentText, double duration)
         {
             if (progress != null)

@@ -40,6 +40,8 @@ namespace JalveVel.Core
         
         protected abstract Task<bool> DoTask();
 
+        public void ReportProgress(int percentComplete, string currentText) => ReportProgress(percentComplete, currentText, 0);
+
         public void ReportProgress(int percentComplete, string currentText, double duration)
         {
             if (progress != null)

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 
 using JalveVel.Core;
-using JalveVel.Core.FileDB;
+using FileDB;
 using JalveVel.Edge.Scripting;
 using JalveVel.Edge.Scripting.DataProvider;
 

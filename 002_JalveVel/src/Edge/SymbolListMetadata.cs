@@ -109,7 +109,7 @@ namespace JalveVel.Edge
                 return;
 
             // Cleared first so a read-only file left on disk does not make the save fail.
-            FileHelpers.ClearReadOnly(_filename);
+            Business.DeploymentHelper.ClearReadOnly(_filename);
 
             XElement dataProviderConfiguration = new XElement("UsingGlobalConfig");
 

@@ -1,0 +1,8 @@
+namespace EdgeCommon
+{
+    public enum MessageType { Informational }
+}
+
+namespace EdgeGui.Journaling
+{
+}
