@@ -69,6 +69,8 @@ internal sealed class LicenseFreeAccount : ILicense
 
     public bool AllowFetchPremiumData => false;
 
+    public bool AllowChartCentralPremium => false;
+
     public bool AllowRunFormulaOnPkgAData => false;
 
     /// <summary>

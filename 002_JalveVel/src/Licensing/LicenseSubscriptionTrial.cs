@@ -81,6 +81,8 @@ internal class LicenseSubscriptionTrial : ILicense
 
     public bool AllowFetchPremiumData => this.TrialDaysRemaining > 0;
 
+    public bool AllowChartCentralPremium => this.TrialDaysRemaining > 0;
+
     public bool AllowRunFormulaOnPkgAData => this.TrialDaysRemaining > 0;
 
     public string ResubscribeLink => JalveVel.Core.BrowserLauncher.GetRedirUrl("upgrade-trial", "license");

@@ -165,6 +165,8 @@ internal static class Licenser
     {
         get
         {
+            try
+            {
             var localMachine = new DirectoryEntry(string.Format("WinNT://{0},Computer", Environment.MachineName));
             // Takes the SID of the first local account and keeps its domain part, which identifies
             // the machine; throws if the machine has no local accounts.
@@ -172,6 +174,13 @@ internal static class Licenser
             string machineSid = machineSidString.AccountDomainSid.ToString();
 
             return machineSid;
+            }
+            catch (Exception ex)
+            {
+                // No WinNT provider (Mono/Linux): no SID; callers fall back to "Unknown".
+                Log.Debug(ex, "Machine SID unavailable");
+                return null;
+            }
         }
     }
 
