@@ -53,7 +53,7 @@ namespace JalveVel.Edge
             }
         }
 
-        internal DataSeries(TimeSeries timeSeries, string name, double[] data, int numResultElems, int begIdx) :
+        internal DataSeries(TimeSeries timeSeries, string name, double[] data, int numResultElems, int begIdx = 0) :
             base(timeSeries, name, begIdx)
         {
             //  Save the data

@@ -9,6 +9,9 @@ namespace JalveVel.Edge
         RankSelector,
         SeriesFunction,
         CandleFunction,
-        ChartScript
+        ChartScript,
+        CustomIndicator,
+        OtherEntitySelector = SecuritySelector,
+        TriggerEventSelector = RankSelector
     }
 }

@@ -67,7 +67,7 @@ namespace JalveVel.Edge
 			eventDate.RemoveAll(ee => Double.IsNaN(ee.GetEventValue(dataName)));
 
 			if (eventDate.Count < before)
-				Serilog.Log.Debug("{Selector}: {Removed} of {Total} symbols have no {DataName} on {Date:yyyy-MM-dd} and cannot be ranked - excluded from selection", nameof(RankSelector), before - eventDate.Count, before, dataName, eventDate.Date);
+				Serilog.Log.Debug("{Selector}: {Removed} of {Total} symbols have no {DataName} on {Date:yyyy-MM-dd} and cannot be ranked - excluded from selection", nameof(DesignerCodeCategory.RankSelector), before - eventDate.Count, before, dataName, eventDate.Date);
 
 			return eventDate.Count;
 		}

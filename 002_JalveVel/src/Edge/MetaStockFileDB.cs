@@ -14,6 +14,15 @@ namespace JalveVel.Edge
 	{
 		public MetaStockFileDB () { }
 
+		/// <summary>Reads a 4-byte Microsoft Binary Format single, the number format of the files.</summary>
+		internal static double MbfToDouble ( byte[] b, int offset )
+		{
+			if ( b [ offset + 3 ] == 0 ) return 0;
+			double mantissa = 1 + ( ( b [ offset + 2 ] & 0x7F ) << 16 | b [ offset + 1 ] << 8 | b [ offset ] ) / 8388608.0;
+			double value = mantissa * Math.Pow ( 2, b [ offset + 3 ] - 129 );
+			return ( b [ offset + 2 ] & 0x80 ) != 0 ? -value : value;
+		}
+
 		[ StructLayout ( LayoutKind.Sequential )]
 		internal struct MasterHeader
 		{
@@ -79,20 +88,17 @@ namespace JalveVel.Edge
 			}
 
 			/// <summary>
-			/// Four bytes are read big-endian as one integer in YYMMDD-like digits: day last, then
-			/// month, then the rest as the year.
+			/// Four bytes are read as an MBF number in YYMMDD-like digits: day last, then
+			/// month, then the rest as the years since 1900.
 			/// </summary>
 			internal DateTime ConvertMetastockDateToDateTime ( byte[] msDate )
 			{
-				long val = msDate [ 0 ] << 24 |
-					msDate [ 1 ] << 16 |
-					msDate [ 2 ] << 8 |
-					msDate [ 3 ];
+				long val = ( long ) MbfToDouble ( msDate, 0 );
 
 				int day = ( int ) val % 100;
 				long temp = val / 100;
 				int month = ( int ) temp % 100;
-				int year = ( int ) ( temp / 100 );
+				int year = ( int ) ( temp / 100 ) + 1900;
 				// Throws when the digits do not form a valid calendar date.
 				return new DateTime ( year, month, day );
 			}

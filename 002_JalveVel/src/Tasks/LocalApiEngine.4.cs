@@ -13,7 +13,6 @@ using JalveVel.Reports;
 using JalveVel.Reports.TradingStrategyReport;
 using JalveVel.Tasks.Broker;
 using JalveVel.Tasks.Broker.Models;
-using JalveVel.Tasks.Providers;
 using JalveVel.Data;
 using Microsoft.Win32;
 using Microsoft.VisualBasic;

@@ -41,6 +41,8 @@ namespace JalveVel.Edge.DataProviders
             public string Summary { get; set; }
             // The file the layout was judged from, relative to the folder.
             public string SampleFile { get; set; }
+            /// <summary>The plain layout: comma-separated, no header, columns taken from each file.</summary>
+            public static CsvFolderLayout Normal => new CsvFolderLayout();
         }
 
         /// <summary>Reports what the page should show for one chosen price-file folder.</summary>

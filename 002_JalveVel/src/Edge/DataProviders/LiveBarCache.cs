@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using JalveVel.Core;
 using JalveVel.Tasks;
-using JalveVel.Tasks.LocalApiEngine;
+using static JalveVel.Tasks.LocalApiEngine;
 using Serilog;
 
 namespace JalveVel.Edge.DataProviders
