@@ -3,6 +3,7 @@ using TicTacTec.TA.Library;
 
 namespace JalveVel.Edge.TechnicalAnalysis
 {
+	using Core = TicTacTec.TA.Library.Core;
 	/// <summary>
 	/// Represents a technical analysis function.
 	/// </summary>

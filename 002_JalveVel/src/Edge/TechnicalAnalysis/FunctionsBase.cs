@@ -2,6 +2,7 @@ using TicTacTec.TA.Library;
 
 namespace JalveVel.Edge.TechnicalAnalysis
 {
+	using Core = TicTacTec.TA.Library.Core;
 	/// <summary>Base class for indicator functions.  Maps moving average types to the TA library and builds
 	/// hash keys for studies.</summary>
 	public class FunctionsBase
