@@ -148,6 +148,8 @@ public class FormulaPackage : CollectionBase
 		base.List.Remove(value);
 	}
 
+	public new System.Collections.Generic.IEnumerator<FormulaData> GetEnumerator() => System.Linq.Enumerable.Cast<FormulaData>(base.InnerList).GetEnumerator();
+
 	public void Remove(string Name)
 	{
 		// When no series matches, null is passed to the list's Remove.

@@ -22,7 +22,7 @@ namespace JalveVel.Edge.Scripting
 
     public enum FormulaType
     {
-        Const, Array
+        Const, Array, Single = Const, SingleValue = Const
     };
 
     /// <summary>
