@@ -201,7 +201,7 @@ public static class ChartScriptRebuildScanner
             return blob;
 
         // Example: if the SHA-1 hash ends in bytes b12..b19, the token is b19..b12.
-        byte[] token = SHA1.HashData(blob)[^8..];
+        byte[] token = SHA1.HashData(blob).Skip(12).ToArray();
         Array.Reverse(token);
         return token;
     }

@@ -89,7 +89,7 @@ namespace JalveVel.Business
                 }
                 try
                 {
-                    var program = ScriptTextParser.Parse(name, source, isCodeEditable: false);
+                    var program = ScriptTextParser.Parse(name, source, false);
                     if (string.IsNullOrWhiteSpace(program.Description))
                         program.Description = "Filed from a template's embedded scripts";
                     programs.Add(program);
