@@ -167,6 +167,8 @@ namespace JalveVel.Edge.DataProviders
 			Log.Information("Alpaca: credentials {State}", HasCredentials ? "set" : "cleared");
 		}
 
+		// APCA_HOST_URL (scheme and host, e.g. http://127.0.0.1:5000) replaces both Alpaca hosts.
+		private static string Host(string host) => Environment.GetEnvironmentVariable("APCA_HOST_URL") ?? host;
 		private static string ResolvedKeyId => _keyId ?? Environment.GetEnvironmentVariable("APCA_API_KEY_ID");
 		private static string ResolvedSecret => _secretKey ?? Environment.GetEnvironmentVariable("APCA_API_SECRET_KEY");
 
@@ -255,7 +257,7 @@ namespace JalveVel.Edge.DataProviders
 
 			for (int attempt = 0; attempt < 2; attempt++)
 			{
-				string url = "https://data.alpaca.markets/v2/stocks/snapshots?symbols=" + Uri.EscapeDataString(joined) + "&feed=" + feed;
+				string url = Host("https://data.alpaca.markets") + "/v2/stocks/snapshots?symbols=" + Uri.EscapeDataString(joined) + "&feed=" + feed;
 				int seq = Interlocked.Increment(ref _httpSeq);
 				Stopwatch sw = Stopwatch.StartNew();
 				try
@@ -439,7 +441,7 @@ namespace JalveVel.Edge.DataProviders
 			try
 			{
 				using HttpRequestMessage request = new(HttpMethod.Get,
-					"https://paper-api.alpaca.markets/v2/assets/" + HttpUtility.UrlEncode(alpacaSymbol));
+					Host("https://paper-api.alpaca.markets") + "/v2/assets/" + HttpUtility.UrlEncode(alpacaSymbol));
 				request.Headers.Add("APCA-API-KEY-ID", ResolvedKeyId);
 				request.Headers.Add("APCA-API-SECRET-KEY", ResolvedSecret);
 				using HttpResponseMessage response = _http.Send(request);
@@ -492,7 +494,7 @@ namespace JalveVel.Edge.DataProviders
 			int seq = Interlocked.Increment(ref _httpSeq);
 			try
 			{
-				using HttpRequestMessage request = new(HttpMethod.Get, "https://paper-api.alpaca.markets/v2/clock");
+				using HttpRequestMessage request = new(HttpMethod.Get, Host("https://paper-api.alpaca.markets") + "/v2/clock");
 				request.Headers.Add("APCA-API-KEY-ID", ResolvedKeyId);
 				request.Headers.Add("APCA-API-SECRET-KEY", ResolvedSecret);
 				using HttpResponseMessage response = _http.Send(request);
@@ -1232,7 +1234,7 @@ namespace JalveVel.Edge.DataProviders
 				return results;
 			}
 
-			string url = $"https://data.alpaca.markets/v2/stocks/{HttpUtility.UrlEncode(alpacaSymbol)}/bars" +
+			string url = Host("https://data.alpaca.markets") + $"/v2/stocks/{HttpUtility.UrlEncode(alpacaSymbol)}/bars" +
 						$"?timeframe={timeframe}&feed={feed}&adjustment={adjustment}&sort=asc&limit=10000" +
 						$"&start={Uri.EscapeDataString(fromUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"))}" +
 						$"&end={Uri.EscapeDataString(toUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"))}";

@@ -63,7 +63,7 @@ public sealed class QuandlPremiumPriceDataProvider : PriceDataProvider
         var history = new PriceDataCollection();
 
         var sbQuandlURL = new StringBuilder();
-        sbQuandlURL.Append("https://data.nasdaq.com/api/v3/datatables/QUOTEMEDIA/PRICES.csv");
+        sbQuandlURL.Append((Environment.GetEnvironmentVariable("NASDAQ_DATA_LINK_HOST_URL") ?? "https://data.nasdaq.com") + "/api/v3/datatables/QUOTEMEDIA/PRICES.csv");
 
         // The API key and ticker are appended unescaped, so characters special in URLs would alter
         // the query.

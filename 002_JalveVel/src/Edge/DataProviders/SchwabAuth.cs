@@ -22,8 +22,10 @@ namespace JalveVel.Edge.DataProviders;
 /// </summary>
 public static class SchwabAuth
 {
-    private const string TokenEndpoint = "https://api.schwabapi.com/v1/oauth/token";
-    private const string AuthorizeEndpoint = "https://api.schwabapi.com/v1/oauth/authorize";
+    // SCHWAB_HOST_URL (scheme and host) replaces https://api.schwabapi.com.
+    internal static string ApiHost => Environment.GetEnvironmentVariable("SCHWAB_HOST_URL") ?? "https://api.schwabapi.com";
+    private static string TokenEndpoint => ApiHost + "/v1/oauth/token";
+    private static string AuthorizeEndpoint => ApiHost + "/v1/oauth/authorize";
 
     /// <summary>Refresh access tokens this long before they expire rather than racing the clock.</summary>
     private static readonly TimeSpan AccessRefreshMargin = TimeSpan.FromMinutes(5);

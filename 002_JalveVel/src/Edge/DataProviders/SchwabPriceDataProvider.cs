@@ -214,7 +214,7 @@ namespace JalveVel.Edge.DataProviders
         private string FetchSecurityName(string schwabSymbol)
         {
             if (string.IsNullOrEmpty(schwabSymbol)) return null;
-            var url = "https://api.schwabapi.com/marketdata/v1/quotes?symbols="
+            var url = SchwabAuth.ApiHost + "/marketdata/v1/quotes?symbols="
                       + Uri.EscapeDataString(schwabSymbol) + "&fields=reference";
             // At most two attempts: the original request and one retry with a fresh token.
             for (var attempt = 0; attempt < 2; attempt++)
@@ -381,7 +381,7 @@ namespace JalveVel.Edge.DataProviders
             }
             if (schwabByName.Count == 0) return result;
 
-            var url = "https://api.schwabapi.com/marketdata/v1/quotes?symbols="
+            var url = SchwabAuth.ApiHost + "/marketdata/v1/quotes?symbols="
                       + Uri.EscapeDataString(string.Join(",", schwabByName.Values.Distinct(StringComparer.OrdinalIgnoreCase)))
                       + "&fields=quote,regular";
             // The current Eastern date is taken once, before the request, and every quote is
@@ -729,7 +729,7 @@ namespace JalveVel.Edge.DataProviders
             // Only the daily request adds periodType=year; minute requests rely on the explicit
             // start and end dates.
             var periodType = frequencyType == "daily" ? "&periodType=year" : "";
-            var url = "https://api.schwabapi.com/marketdata/v1/pricehistory?symbol=" + Uri.EscapeDataString(schwabSymbol)
+            var url = SchwabAuth.ApiHost + "/marketdata/v1/pricehistory?symbol=" + Uri.EscapeDataString(schwabSymbol)
                       + periodType
                       + $"&frequencyType={frequencyType}&frequency={frequency}"
                       + $"&startDate={ToEpochMs(fromUtc)}&endDate={ToEpochMs(toUtc)}"
