@@ -60,7 +60,7 @@ public static class Program
 
     static (int, string, string) Route(HttpListenerRequest req, string path, System.Collections.Specialized.NameValueCollection q, string json)
     {
-        string[] seg = path.Split('/');
+        string[] seg = Uri.UnescapeDataString(path).Split('/');
         string Nf(string sym) => new JObject { ["message"] = "symbol not found: " + sym }.ToString();
         // Alpaca: data host (/v2/stocks/...) and paper-api host (/v2/clock, /v2/assets), keys required.
         if (path.StartsWith("/v2/"))
