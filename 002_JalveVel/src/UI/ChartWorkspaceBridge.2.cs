@@ -440,13 +440,12 @@ public sealed partial class ChartWorkspaceBridge
         using var dialog = new FolderBrowserDialog
         {
             Description = "Choose the folder that holds your price files (.txt or .csv, one file per symbol)",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false,
         };
         // Jump to the current choice rather than reopening at the dialog's own last location.
         if (!string.IsNullOrWhiteSpace(currentFolder) && Directory.Exists(currentFolder))
         {
-            dialog.InitialDirectory = currentFolder;
+            dialog.SelectedPath = currentFolder; // net48's dialog opens at SelectedPath
         }
 
         if (dialog.ShowDialog() != DialogResult.OK)

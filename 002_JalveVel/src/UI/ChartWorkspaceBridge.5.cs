@@ -347,16 +347,16 @@ public sealed partial class ChartWorkspaceBridge
                 case "getBars":
                     // RunSafe wraps the core call. It is awaited, so a thrown error comes back
                     // here and is reported like any other failure.
-                    result = await RunSafe(() => GetBarsCore(symbol, from, to, limit, period, script, prePost));
+                    result = await RunSafe(() => GetBarsCore(symbol, from, to, limit, period, prePost, provider, adjustment, intradaySource));
                     break;
                 case "getScriptSources":
                     result = await RunSafe(() => GetScriptSourcesCore());
                     break;
                 case "getScriptCatalog":
-                    result = await RunSafe(() => GetScriptCatalogCore());
+                    result = await RunSafe(() => GetScriptCatalogCore(source));
                     break;
                 case "runScript":
-                    result = await RunSafe(() => RunScriptCore(symbol, script, from, to, limit, period, cycle, futureBars, prePost));
+                    result = await RunSafe(() => RunScriptCore(script, symbol, cycle, futureBars, prePost, provider, adjustment, to, intradaySource));
                     break;
                 case "host.info":
                 {
@@ -396,14 +396,9 @@ public sealed partial class ChartWorkspaceBridge
                     };
                     break;
                 }
-                // board.run is paywalled under "boards" and only the benchmark, rows and unmatched
-                // fields of the result are returned.
+                // board.run is paywalled under "boards".
                 case "board.run":
-                    result = await Paywalled("boards", async () =>
-                    {
-                        var board = await _host.RunBoardAsync(itemsJson, boardTemplate, boardAsOf, boardListKey);
-                        return new { benchmark = board.Benchmark, rows = board.Rows, unmatched = board.Unmatched };
-                    });
+                    result = await Paywalled("boards", () => RunSafe(() => BoardRunCore(boardTemplate, symbols, boardListKey, provider, adjustment, boardAsOf)));
                     break;
                 case "watchlists.get":
                     result = await RunSafe(() => LoadWatchlists());
@@ -412,13 +407,13 @@ public sealed partial class ChartWorkspaceBridge
                     result = await RunSafe(() => SaveWatchlists(dataJson));
                     break;
                 case "symbols.names":
-                    result = await RunSafe(() => new { data = _host.SymbolNames(symbols) });
+                    result = await RunSafe(() => new { data = SymbolNamesCore(symbols) });
                     break;
                 case "symbollists.get":
                     result = await RunSafe(() => new { data = _host.GetExternalSymbolLists() });
                     break;
                 case "symbollists.symbols":
-                    result = await RunSafe(() => SymbolListSymbolsCore(listKey));
+                    result = await RunSafe(() => ExternalListSymbolsCore(listKey));
                     break;
                 case "library.get":
                     result = await RunSafe(() => LoadLibrary());
@@ -437,10 +432,10 @@ public sealed partial class ChartWorkspaceBridge
                             : RequireConfigurable(() => WorkspaceProviderConfig.GetProviderConfig());
                     break;
                 case "providers.set":
-                    result = await RunSafe(() => ConfigureProviders(dataJson));
+                    result = await RunSafe(() => SetProvidersCore(defaultProvider, asciiFolder, asciiFirstRowIsHeader));
                     break;
                 case "providers.alpacaSet":
-                    result = await RunSafe(() => WorkspaceProviderConfig.SaveAlpaca(alpacaKeyId, alpacaSecret, remember));
+                    result = await RunSafe(() => WorkspaceProviderConfig.SetAlpacaKeys(alpacaKeyId, alpacaSecret));
                     break;
                 case "providers.alpacaClear":
                     result = await RunSafe(() => WorkspaceProviderConfig.ClearAlpacaKeys());
@@ -449,7 +444,7 @@ public sealed partial class ChartWorkspaceBridge
                     result = await RunSafe(() => WorkspaceProviderConfig.TestAlpaca());
                     break;
                 case "providers.schwabSet":
-                    result = await RunSafe(() => WorkspaceProviderConfig.SaveSchwab(schwabAppKey, schwabAppSecret));
+                    result = await RunSafe(() => WorkspaceProviderConfig.SetSchwabKeys(schwabAppKey, schwabAppSecret));
                     break;
                 case "providers.schwabClear":
                     result = await RunSafe(() => WorkspaceProviderConfig.ClearSchwab());
@@ -458,20 +453,20 @@ public sealed partial class ChartWorkspaceBridge
                     result = await RunSafe(() => WorkspaceProviderConfig.TestSchwab());
                     break;
                 case "providers.setLiveSource":
-                    result = await RunSafe(() => WorkspaceProviderConfig.SetLiveSource(liveSource));
+                    result = await RunSafe(() => SetLiveSourceCore(liveSource));
                     break;
                 case "providers.schwabConnect":
                     // Schwab connect is awaited directly, without RunSafe.
                     result = await SchwabConnectCore();
                     break;
                 case "providers.setIntradaySource":
-                    result = await RunSafe(() => SetIntradaySource(intradaySource));
+                    result = await RunSafe(() => SetIntradaySourceCore(intradaySource, remember));
                     break;
                 case "providers.csvInspect":
-                    result = await RunSafe(() => CsvInspectCore(asciiFolder, asciiFirstRowIsHeader));
+                    result = await RunSafe(() => WorkspaceProviderConfig.InspectCsvFolder(asciiFolder));
                     break;
                 case "shell.dismissPrompt":
-                    result = await RunSafe(() => _host.DismissPrompt(promptKey));
+                    result = await RunSafe(() => DismissPromptCore(promptKey));
                     break;
                 case "shell.resetPrompts":
                     result = await RunSafe(() => ResetPromptsCore());
@@ -479,7 +474,7 @@ public sealed partial class ChartWorkspaceBridge
                 case "providers.browseFolder":
                     // Dialog, clipboard and file commands go through OffCallbackStack instead of
                     // running inside this message callback.
-                    result = await OffCallbackStack(() => BrowseFolder());
+                    result = await OffCallbackStack(() => BrowseCsvFolderCore(asciiFolder));
                     break;
                 case "providers.alpacaSignup":
                     // Opening vendor pages is synchronous. The key string chooses which page
@@ -499,22 +494,22 @@ public sealed partial class ChartWorkspaceBridge
                     result = await JalveVel.Core.ChartShareClient.EnabledAsync();
                     break;
                 case "getScriptSource":
-                    result = await RunSafe(() => GetScriptSourceCore(name));
+                    result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.GetScriptSource(name));
                     break;
                 case "getScriptClosure":
-                    result = await RunSafe(() => GetScriptClosureCore(name));
+                    result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.GetScriptSourceClosure(name, promote));
                     break;
                 case "shared.inspect":
-                    result = await RunSafe(() => InspectSharedCore(inspectScripts));
+                    result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.InspectSharedScripts(inspectScripts));
                     break;
                 case "shared.compileScripts":
-                    result = await RunSafe(() => CompileScriptsCore(sharedScripts));
+                    result = await RunSafe(() => CompileSharedScriptsCore(sharedScripts));
                     break;
                 case "shared.releaseScripts":
                     result = await RunSafe(() => ReleaseSharedScriptsCore());
                     break;
                 case "shared.saveScript":
-                    result = await RunSafe(() => SaveSharedScriptCore(name, scriptSource, description, overwrite));
+                    result = await RunSafe(() => SaveSharedScriptCore(name, scriptSource, origin, overwrite, sharing, authorCode, author, token));
                     break;
                 case "shared.listImported":
                     result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.ListImportedScripts());
@@ -523,22 +518,22 @@ public sealed partial class ChartWorkspaceBridge
                     result = await RunSafe(() => RemoveImportedScriptsCore());
                     break;
                 case "editor.get":
-                    result = await RunSafe(() => GetDraftCore());
+                    result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.GetScriptForEdit(script));
                     break;
                 case "editor.save":
-                    result = await RunSafe(() => SaveDraftCore(scriptSource, name));
+                    result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.SaveMyScript(name, scriptSource, description, overwrite));
                     break;
                 case "editor.validate":
-                    result = await RunSafe(() => ValidateDraftCore(scriptSource, name));
+                    result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.ValidateScript(name, scriptSource));
                     break;
                 case "editor.draftApply":
-                    result = await RunSafe(() => ApplyDraftToTabCore(scriptSource, name));
+                    result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.CompileDraftScript(name, scriptSource));
                     break;
                 case "editor.draftRelease":
                     result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.ReleaseDraftScript());
                     break;
                 case "editor.delete":
-                    result = await RunSafe(() => DeleteDraftCore(name));
+                    result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.DeleteMyScript(name));
                     break;
                 case "editor.functions":
                     result = await RunSafe(() => JalveVel.Tasks.LocalApiEngine.GetFunctionCatalog());
@@ -580,7 +575,7 @@ public sealed partial class ChartWorkspaceBridge
                     result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.BookmarksListAsync());
                     break;
                 case "share.get":
-                    result = await Paywalled("sharing", () => GetSharedCore(token));
+                    result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.GetAsync(token));
                     break;
                 case "share.image":
                     result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.ImageAsync(token));
@@ -630,19 +625,19 @@ public sealed partial class ChartWorkspaceBridge
                     result = await OffCallbackStack(() => SaveImageCore(pngBase64, name));
                     break;
                 case "library.exportFile":
-                    result = await OffCallbackStack(() => ExportLibraryFileCore(payloadJson));
+                    result = await OffCallbackStack(() => ExportLibraryFileCore(payloadJson, name));
                     break;
                 case "library.importFile":
                     result = await OffCallbackStack(ImportLibraryFileCore);
                     break;
                 case "proLayouts.scan":
-                    result = await RunSafe(() => JalveVel.Business.ChartLayoutLibrary.ScanUserLayouts());
+                    result = await RunSafe(() => JalveVel.Business.ChartLayoutLibrary.ScanLayoutXmlCandidates());
                     break;
                 case "proLayouts.scanScripts":
                     result = await RunSafe(() => JalveVel.Business.ChartLayoutLibrary.ScanUserTemplateScripts());
                     break;
                 case "proLayouts.importScripts":
-                    result = await RunSafe(() => JalveVel.Business.ChartLayoutLibrary.ImportTemplateScripts(templateScripts));
+                    result = await RunSafe(() => ImportTemplateScriptsCore(templateScripts));
                     break;
                 case "data.update":
                     result = await DataUpdateCore();
@@ -702,16 +697,16 @@ public sealed partial class ChartWorkspaceBridge
                 // Saving and updating alerts was already paywall-checked before the switch. List,
                 // delete and ack are not gated.
                 case "alerts.save":
-                    result = await RunSafe(() => SaveAlertCore(alertJson));
+                    result = await RunSafe(() => AlertEvaluator.SaveFromPage(alertJson));
                     break;
                 case "alerts.update":
-                    result = await RunSafe(() => UpdateAlertCore(alertId, alertPatchJson));
+                    result = await RunSafe(() => ChartAlertStore.UpdatePatch(alertId, alertPatchJson));
                     break;
                 case "alerts.delete":
                     result = await RunSafe(() => ChartAlertStore.Delete(alertId));
                     break;
                 case "alerts.ack":
-                    result = await RunSafe(() => AckAlertsCore(ids));
+                    result = await RunSafe(() => ChartAlertStore.Ack(ids));
                     break;
                 case "drawings.load":
                     result = await RunSafe(() => LoadDrawings(scope));

@@ -97,7 +97,7 @@ namespace JalveVel.UI
         {
             _core = core ?? throw new ArgumentNullException(nameof(core));
             _sync = SynchronizationContext.Current;
-            core.WebMessageReceived += OnWebMessageReceived;
+            core.WebMessageReceived += HandleMessage;
             // Each flag keeps a repeated Attach from subscribing a handler twice.
             if (_host.AlertsEnabled && !_alertsHooked)
             {

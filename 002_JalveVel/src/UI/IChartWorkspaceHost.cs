@@ -72,48 +72,51 @@ public interface IChartWorkspaceHost
 
     // --- the page's live preferences ----------------------------------------------------
     /// <summary>The page's Data menu reports the live-bar preference after every toggle.</summary>
-    public void LiveBarPreferenceChanged(bool enabled) { }
+    public void LiveBarPreferenceChanged(bool enabled);
 
     // --- the page's UI settings ---------------------------------------------------------
     /// <summary>Whether data updates run — false is "preview mode".</summary>
-    public bool DataUpdatesEnabled => false;
+    public bool DataUpdatesEnabled { get; }
 
     /// <summary>Whether Account &amp; Membership is offered.</summary>
-    public bool AccountEnabled => false;
+    public bool AccountEnabled { get; }
 
     /// <summary>The host's startup sequence; the forms must not run while this is pending.
     /// Already finished by default.</summary>
-    public Task IdentitySettled => Task.CompletedTask;
+    public Task IdentitySettled { get; }
 
     /// <summary>Show the research nav entry.</summary>
-    public bool ResearchNavEnabled => false;
+    public bool ResearchNavEnabled { get; }
 
     /// <summary>Open (or focus) the research tab, optionally with the chart's question.
     /// No-op on hosts without a research surface.</summary>
-    public void OpenResearch(string? prompt) { }
+    public void OpenResearch(string? prompt);
 
     /// <summary>Theme changed.</summary>
-    public void ThemeChanged(string theme) { }
+    public void ThemeChanged(string theme);
 
     /// <summary>The prompt keys this user has dismissed.</summary>
-    public IReadOnlyList<string> DismissedPrompts => Array.Empty<string>();
+    public IReadOnlyList<string> DismissedPrompts { get; }
 
     /// <summary>Record a dismissal.</summary>
-    public void DismissPrompt(string key) { }
+    public void DismissPrompt(string key);
 
     /// <summary>Forget all dismissals — every "don't show again" prompt returns.</summary>
-    public void ResetPrompts() { }
+    public void ResetPrompts();
 
     /// <summary>The release version to announce to the page; null when there is none.</summary>
-    public string? UpdateAnnouncedVersion => null;
+    public string? UpdateAnnouncedVersion { get; }
 
     // --- external symbol list invalidation --------------------------------------------
     /// <summary>Subscribe to the host's symbol-list-changed notification, so the page can
     /// rebuild its dropdown.</summary>
-    public void SubscribeExternalSymbolListsChanged(Action handler) { }
+    public void SubscribeExternalSymbolListsChanged(Action handler);
 
     /// <summary>Tell the host the list/symbol set may have changed on disk.</summary>
-    public void ExternalSymbolListsMayHaveChanged() { }
+    public void ExternalSymbolListsMayHaveChanged();
+
+    /// <summary>A page command has run for 10 s and still runs (called on a thread-pool thread).</summary>
+    void BeginBusy();
 }
 
 /// <summary>Composite identity + display metadata for one symbol list, as named in the workspace

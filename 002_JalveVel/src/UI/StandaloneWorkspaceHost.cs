@@ -65,6 +65,14 @@ public sealed class StandaloneWorkspaceHost : IChartWorkspaceHost
     public bool ExternalSymbolListsEnabled => true;
     public bool AccountEnabled => true;
 
+    // No research surface; the page's theme is its own. (Once the interface's default bodies.)
+    public bool ResearchNavEnabled => false;
+    public void OpenResearch(string? prompt) { }
+    public void ThemeChanged(string theme) { }
+
+    /// <summary>No busy indicator in this host: a slow page command is logged.</summary>
+    public void BeginBusy() => Log.Information("ChartCentral: a page command has been running for 10 s");
+
     // --- data updates -----------------------------------------------------------------
     public bool DataUpdatesEnabled => true;
     /// <summary>
