@@ -74,5 +74,7 @@ namespace JalveVel.Controls.BarChart
         // is absent.
         List.Remove(value);
     }
+
+    public new System.Collections.Generic.IEnumerator<FormulaProgram> GetEnumerator() => System.Linq.Enumerable.Cast<FormulaProgram>(InnerList).GetEnumerator();
   }
 }
