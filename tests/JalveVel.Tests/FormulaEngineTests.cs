@@ -69,8 +69,8 @@ public class FormulaEngineTests
         Assert.IsType<FML.ERROR>(error);
         Assert.Equal("Undefined chart script \"NoSuchScript\"", error.Run(Bars())[0].Name);
 
-        var shipped = FormulaSpace.Read(Path.Combine(AppContext.BaseDirectory, "Chart Scripts", "SystemIndicators.xml"));
-        Assert.True(shipped.Compile(Path.Combine(PathResolver.ChartScriptCompiledDir, "SystemIndicators_xml.dll")).Success);
+        // The build step for the shipped scripts, then the engine start's load of the compiled folder.
+        Assert.Equal(0, ShippedScriptCompiler.RunFromCommandLine(new[] { "--compile-scripts", Path.Combine(AppContext.BaseDirectory, "Chart Scripts"), PathResolver.ChartScriptCompiledDir }));
         PluginManager.Instance.Load(PathResolver.ChartScriptCompiledDir);
         Assert.Equal(Close, ChartScriptLibrary.GetFormulaByName("CLOSE").GetFormulaData(Bars(), "CLOSE").Data);
     }

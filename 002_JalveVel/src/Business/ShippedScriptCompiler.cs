@@ -19,7 +19,8 @@ internal static class ShippedScriptCompiler
     {
         // Attaches to the parent process's console so the Console output below reaches the shell
         // that launched the program.
-        AttachConsole(AttachParentProcess);
+        // kernel32 exists on Windows only (Mono elsewhere); the output then goes to stdout as is.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) AttachConsole(AttachParentProcess);
 
         int i = Array.IndexOf(args, "--compile-scripts");
         // At least two arguments must follow the flag. For example, with the flag at index 0, args
