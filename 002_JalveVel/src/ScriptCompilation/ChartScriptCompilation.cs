@@ -14,21 +14,19 @@ namespace JalveVel.ScriptCompilation;
 /// </summary>
 internal static class ChartScriptCompilation
 {
-    private static IReadOnlyList<MetadataReference> references;
-
-    // The engine and what it stands on: every loaded assembly with a file.
-    private static IReadOnlyList<MetadataReference> References()
+    // The engine and what it stands on: its references loaded, then every loaded assembly with a file.
+    private static readonly Lazy<List<MetadataReference>> References = new Lazy<List<MetadataReference>>(() =>
     {
-        typeof(FormulaBase).Assembly.GetReferencedAssemblies().ToList().ForEach(n => { try { AppDomain.CurrentDomain.Load(n); } catch (IOException) { } });
-        return references ??= AppDomain.CurrentDomain.GetAssemblies()
-            .Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location))
-            .GroupBy(a => a.GetName().Name).Select(g => MetadataReference.CreateFromFile(g.First().Location)).ToList();
-    }
+        foreach (var name in typeof(FormulaBase).Assembly.GetReferencedAssemblies())
+            try { AppDomain.CurrentDomain.Load(name); } catch (IOException) { }
+        return AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location))
+            .GroupBy(a => a.GetName().Name).Select(g => (MetadataReference)MetadataReference.CreateFromFile(g.First().Location)).ToList();
+    });
 
     public static CompilationResult CompileAssemblyFromSource(string source, string assemblyName)
     {
         SyntaxTree tree = CSharpSyntaxTree.ParseText(source, path: assemblyName + ".cs");
-        CSharpCompilation compilation = CSharpCompilation.Create(assemblyName, new[] { tree }, References(),
+        CSharpCompilation compilation = CSharpCompilation.Create(assemblyName, new[] { tree }, References.Value,
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, optimizationLevel: OptimizationLevel.Release));
         IReadOnlyList<string> violations = ChartScriptSecurityValidator.FindViolations(compilation, tree);
         using var image = new MemoryStream();
