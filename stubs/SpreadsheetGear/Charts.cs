@@ -1,7 +1,8 @@
 // Replacement for SpreadsheetGear written for this project (not the commercial engine): charts, shapes,
-// pictures and the data flags. ClosedXML keeps no charts: the charts of an opened workbook (their names
-// and series references) are read from its package and then live only in memory, where the code fills
-// them; a saved workbook has no charts. Pictures are ClosedXML's.
+// pictures and the data flags. ClosedXML keeps no chart objects: the charts of an opened workbook (their
+// names and series references) are read from its package and then live only in memory, where the code
+// fills them. A save writes the charts as the file had them, without the changes made here. Pictures
+// are ClosedXML's.
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -130,7 +131,8 @@ namespace SpreadsheetGear.Charts
                     foreach (var ser in cp.ChartSpace.Descendants().Where(e => e.LocalName == "ser"))
                     {
                         var s = (Series)chart.Add();
-                        s.Name = Part(ser, "tx")?.Descendants().FirstOrDefault(e => e.LocalName is "v" or "f")?.InnerText;
+                        var tx = Part(ser, "tx");
+                        s.Name = tx?.Descendants().FirstOrDefault(e => e.LocalName == "v")?.InnerText ?? (Ref(tx) is string f ? ws.EvaluateRange(f)?.Text : null);
                         s.XValues = Ref(Part(ser, "cat") ?? Part(ser, "xVal"));
                         s.Values = Ref(Part(ser, "val") ?? Part(ser, "yVal"));
                     }

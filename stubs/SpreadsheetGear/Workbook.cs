@@ -145,20 +145,25 @@ sealed class Workbook : IWorkbook, IWorksheets, ISheets, IWorkbookWindowInfo
 
     public void SaveAs(string filename, FileFormat fileFormat)
     {
-        using (var fs = new FileStream(filename, FileMode.Create, FileAccess.Write)) X.SaveAs(fs);
+        using (var fs = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite)) SaveToStream(fs, fileFormat);
         FullName = filename;
     }
-    public void SaveToStream(Stream stream, FileFormat fileFormat) => X.SaveAs(stream);
+    // Formula results are computed and stored with the formulas.
+    public void SaveToStream(Stream stream, FileFormat fileFormat) => X.SaveAs(stream, new SaveOptions { EvaluateFormulasBeforeSaving = true });
     public void Close() { Set.Open.Remove(this); X.Dispose(); }
 
-    // One table from the reference: the first row gives the column names unless NoColumnHeaders.
+    // One table from the reference: the first row gives the column names unless NoColumnHeaders
+    // (ColumnN where a name is blank or taken).
     public DataSet GetDataSet(string reference, GetDataFlags flags)
     {
         var range = (Range)ActiveWorksheet.EvaluateRange(reference);
         var table = new DataTable(range.Sheet.Name);
         bool headers = (flags & GetDataFlags.NoColumnHeaders) == 0, text = (flags & GetDataFlags.FormattedText) != 0;
         for (int c = 0; c < range.ColumnCount; c++)
-            table.Columns.Add(headers ? range[0, c].Text : "Column" + (c + 1), text ? typeof(string) : typeof(object));
+        {
+            string h = headers ? range[0, c].Text : "";
+            table.Columns.Add(h.Length > 0 && !table.Columns.Contains(h) ? h : "Column" + (c + 1), text ? typeof(string) : typeof(object));
+        }
         for (int r = headers ? 1 : 0; r < range.RowCount; r++)
             table.Rows.Add(Enumerable.Range(0, range.ColumnCount).Select(c => text ? range[r, c].Text : range[r, c].Value ?? DBNull.Value).ToArray());
         var set = new DataSet();
