@@ -37,7 +37,7 @@ public sealed class SortKey
 public static class Factory
 {
     // Records the key; this replacement has no licensing of its own and checks nothing.
-    public static string SignedLicense { get; private set; }
+    internal static string SignedLicense { get; private set; }
     public static void SetSignedLicense(string signedLicense) => SignedLicense = signedLicense;
     public static IWorkbookSet GetWorkbookSet() => new WorkbookSet();
     public static IWorkbook GetWorkbook(string filename)

@@ -82,7 +82,7 @@ namespace SpreadsheetGear
         public IRange EvaluateRange(string reference)
         {
             reference = reference.Trim().TrimStart('=');
-            var name = Names[reference] ?? Book.Names[reference];
+            var name = Names[reference];
             if (name != null) return name.RefersToRange;
             var areas = new List<Area>();
             Worksheet ws = this;
