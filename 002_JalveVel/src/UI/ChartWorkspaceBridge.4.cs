@@ -153,6 +153,12 @@ public sealed partial class ChartWorkspaceBridge {
 		public bool System { get; set; }
 	}
 
+	/// <summary>Posts one reply to the page that sent the request: its id and command, the payload as data.</summary>
+	private static Task SendAsync(CoreWebView2 webView, ChartBridgeRequest? request, object payload) {
+		webView.PostWebMessageAsJson(JsonSerializer.Serialize(new { id = request?.Id, cmd = request?.Cmd, data = payload }, ResponseJsonOptions));
+		return Task.CompletedTask;
+	}
+
 	public async void OnBridgeMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e) {
 		if (sender is not CoreWebView2 sourceWebView) return;
 		var rawMessage = e.TryGetWebMessageAsString();
