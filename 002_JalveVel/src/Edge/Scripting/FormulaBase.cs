@@ -85,7 +85,7 @@ namespace JalveVel.Edge.Scripting
         private static FormulaData Aligned(double[] result, int length, int beg, int n)
         {
             var r = new FormulaData(Enumerable.Repeat(double.NaN, length).ToArray());
-            Array.Copy(result, 0, r.Data, beg, n);
+            if (n > 0) Array.Copy(result, 0, r.Data, beg, n);
             return r;
         }
 
