@@ -9,6 +9,10 @@ using JalveVel.Edge.Scripting.DataProvider;
 using JalveVel.Tasks;
 using Xunit;
 
+// Tests that set environment variables (FoundationsTests) race with the profile paths read here:
+// on Mono setenv/getenv are not thread-safe, so test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace JalveVel.Tests;
 
 public class FormulaEngineTests
