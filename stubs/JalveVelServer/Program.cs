@@ -1,6 +1,7 @@
-// Stand-in for the JalveVel server on 127.0.0.1 (HttpListener). For now it carries only the
-// account and licence endpoints, as a stand-in that always refuses: no sign-in, session,
-// serial key or channel change is ever granted. Start: JalveVelServer.exe <port>
+// Replacement for the JalveVel data server on 127.0.0.1 (HttpListener): data updates, symbol lists,
+// chart sharing, feedback, usage and breadth from a data folder (DataServer.cs, Community.cs). The
+// account and licence endpoints are a stand-in that always refuses: no sign-in, session, serial key
+// or channel change is ever granted. Start: JalveVelServer.exe <port> [data folder]
 using System.Net;
 using System.Text;
 
@@ -18,8 +19,9 @@ public static class Server
         ["api/license/validate"] = "{\"result\":\"InvalidKey\"}",
     };
 
-    public static HttpListener Start(int port)
+    public static HttpListener Start(int port, string dataDir = null)
     {
+        DataServer.DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "jalvevel-server");
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -40,9 +42,11 @@ public static class Server
     private static void Reply(HttpListenerContext context)
     {
         using var response = context.Response;
-        using (var reader = new StreamReader(context.Request.InputStream)) reader.ReadToEnd();
+        string request;
+        using (var reader = new StreamReader(context.Request.InputStream)) request = reader.ReadToEnd();
         string route = context.Request.Url.AbsolutePath.Trim('/');
         bool known = Refusals.TryGetValue(route, out string body) && context.Request.HttpMethod == "POST";
+        if (!known && DataServer.Handle(context, route, request)) return;
         response.StatusCode = known ? 200 : 404;
         if (!known) return;
         byte[] bytes = Encoding.UTF8.GetBytes(body);
@@ -57,7 +61,7 @@ public static class Server
             Console.Error.WriteLine("usage: JalveVelServer <port>");
             return;
         }
-        using var listener = Start(port);
+        using var listener = Start(port, args.Length > 1 ? args[1] : null);
         Console.WriteLine($"JalveVel server stand-in on http://127.0.0.1:{port}/");
         Thread.Sleep(Timeout.Infinite);
     }
