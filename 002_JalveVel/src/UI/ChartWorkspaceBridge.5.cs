@@ -555,8 +555,7 @@ public sealed partial class ChartWorkspaceBridge
                     // comment go through the "sharing" paywall. Feed, collections, delete, update,
                     // deleteComment and profile do not.
                     result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.PostAsync(
-                        title, comment, scope, pngBase64, thumbBase64, drawingsJson, specJson, sharing,
-                        origin, _host.Mode, name, symbol, timeframeKey, authorCode));
+                        title, comment, specJson, pngBase64, thumbBase64, symbol, timeframeKey));
                     break;
                 case "share.feed":
                     result = await JalveVel.Core.ChartShareClient.FeedAsync(author, symbol, tag, page, pageSize);
@@ -568,8 +567,7 @@ public sealed partial class ChartWorkspaceBridge
                     result = await JalveVel.Core.ChartShareClient.CollectionsGetAsync(slug);
                     break;
                 case "share.bookmark":
-                    result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.BookmarksSetAsync(
-                        token, true, description, name, symbol, timeframeKey));
+                    result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.BookmarkToggleAsync(token));
                     break;
                 case "share.bookmarks":
                     result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.BookmarksListAsync());
@@ -587,7 +585,7 @@ public sealed partial class ChartWorkspaceBridge
                     result = await JalveVel.Core.ChartShareClient.UpdateAsync(token, title, comment);
                     break;
                 case "share.like":
-                    result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.LikeAsync(symbol, token));
+                    result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.LikeAsync(token));
                     break;
                 case "share.comments":
                     result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.CommentsAsync(token));
