@@ -1,3 +1,4 @@
+// Stand-ins for the chart control's skin and area (the chart page draws; no chart control is rebuilt).
 namespace JalveVel.Controls.BarChart
 {
     /// <summary>

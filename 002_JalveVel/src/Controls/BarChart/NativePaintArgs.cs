@@ -1,3 +1,4 @@
+// Stand-in for the chart control's native paint event data (no renderer is rebuilt).
 using System;
 
 namespace JalveVel.ChartServices.Rendering
