@@ -80,7 +80,7 @@ namespace JalveVel.Edge.DataProviders
                     // The value is converted with ToString, so a non-string registry value still
                     // gives a path; the file check below decides whether it is used.
                     dataDir = dataPathValue.ToString();
-                    string testFile = Path.Combine(dataDir, "Data\\HGSStocks.db3");
+                    string testFile = Path.Combine(dataDir, "Data", "HGSStocks.db3");
                     if(File.Exists(testFile))
                     {
                         stockDbFilename = testFile;
