@@ -490,7 +490,7 @@ namespace JalveVel.Reports
 							order.orderType = OrderExecution.Stop;
 
 							double componentPrice = series.GetComponent(simulationSettings.ConditionComponent)[0];
-							if (simulationSettings.EntryConditionRelativePrice == EntryConditionRelativePrice.PercentAbove)
+							if (simulationSettings.EntryConditionRelativePrice == RelativePrice.Higher)
 							{
 								// Trigger example: a component of 50 with ConditionPct 2 gives 51
 								// with PercentAbove and 49 otherwise.
@@ -512,7 +512,7 @@ namespace JalveVel.Reports
 
 		private void createMOOExitEventOrders(DateTime date, EventDateCollection exitEvents)
 		{
-			if (simulationSettings.ExitType == TradeExitCondition.ExitEvent && simulationSettings.ExitBarAndPrice == TradeBar.NextBarOpen)
+			if (simulationSettings.ExitType == TradeExitCondition.ExitEvents && simulationSettings.ExitBarAndPrice == TradeBar.NextBarOpen)
 			{
 				if (exitEvents.Contains(date))
 				{
@@ -562,7 +562,7 @@ namespace JalveVel.Reports
 				for (int i = 0; i < existingOrders.Count; i++)
 				{
 					Order order = existingOrders[i];
-					if (order.orderType == OrderExecution.MarketOnOpen && order.orderAction == OrderAction.Entry)
+					if (order.orderType == OrderExecution.MarketOnOpen && order.orderAction == OrderAction.Enter)
 					{
 						BarSeries series = _dataManager.GetBarSeries(order.Symbol);
 						if (series != null && series.Contains(date))
@@ -587,7 +587,7 @@ namespace JalveVel.Reports
 				for (int i = 0; i < existingOrders.Count; i++)
 				{
 					Order order = existingOrders[i];
-					if (order.orderType == OrderExecution.Stop && order.orderAction == OrderAction.Entry)
+					if (order.orderType == OrderExecution.Stop && order.orderAction == OrderAction.Enter)
 					{
 						BarSeries series = _dataManager.GetBarSeries(order.Symbol);
 						if (series != null && series.Contains(date))
@@ -624,7 +624,7 @@ namespace JalveVel.Reports
 							ExitReason exitReason = ExitReason.HoldPeriod;
 							string exitReasonText = "Hold Period";
 
-							if (simulationSettings.ExitType == TradeExitCondition.ExitEvent)
+							if (simulationSettings.ExitType == TradeExitCondition.ExitEvents)
 							{
 								exitReason = ExitReason.ExitEvent;
 								exitReasonText = "Exit Event";
@@ -682,9 +682,9 @@ namespace JalveVel.Reports
 		private void processMOCExitEvents(EventDateCollection exitEvents, DateTime date)
 		{
 			// Process open positions
-			if (simulationSettings.ExitBarAndPrice == TradeBar.CurrentBarClose)
+			if (simulationSettings.ExitBarAndPrice == TradeBar.ThisBarClose)
 			{
-				if (simulationSettings.ExitType == TradeExitCondition.ExitEvent)
+				if (simulationSettings.ExitType == TradeExitCondition.ExitEvents)
 				{
 					if (exitEvents.Contains(date))
 					{
@@ -714,7 +714,7 @@ namespace JalveVel.Reports
 
 		private void processMOCHoldPeriodExits(DateTime date)
 		{
-			if (simulationSettings.ExitBarAndPrice == TradeBar.CurrentBarClose)
+			if (simulationSettings.ExitBarAndPrice == TradeBar.ThisBarClose)
 			{
 				if (simulationSettings.ExitType == TradeExitCondition.FixedHoldPeriod)
 				{
@@ -742,7 +742,7 @@ namespace JalveVel.Reports
 
 		private void processMOCEntryEvents(DateTime date, EventDateCollection entryEvents)
 		{
-			if (simulationSettings.EntryBarAndPrice == TradeBar.CurrentBarClose)
+			if (simulationSettings.EntryBarAndPrice == TradeBar.ThisBarClose)
 			{
 				if (entryEvents.ContainsKey(date))
 				{
@@ -1026,7 +1026,7 @@ namespace JalveVel.Reports
 			trade.LowestLow = Math.Min(trade.LowestLow, trade.ExitPrice);
 
 			// Calculate actual profit/loss in dollars
-			if (trade.Side == ReportSide.Long)
+			if (trade.Side == Side.Long)
 				trade.PL = trade.NumShares * (trade.ExitPrice - trade.EntryPrice);
 			else
 				trade.PL = trade.NumShares * (trade.EntryPrice - trade.ExitPrice);
@@ -1075,7 +1075,7 @@ namespace JalveVel.Reports
 			// reported PL, not accountCash.
 			double positionValue = trade.NumShares * trade.EntryPrice;
 
-			if (trade.Side == ReportSide.Long)
+			if (trade.Side == Side.Long)
 				positionValue += trade.NumShares * (trade.ExitPrice - trade.EntryPrice);
 			else
 				positionValue += trade.NumShares * (trade.EntryPrice - trade.ExitPrice);

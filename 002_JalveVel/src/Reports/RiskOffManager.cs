@@ -124,7 +124,7 @@ internal class RiskOffManager
     {
         // Only ReenterScript keeps pending positions. In other modes the list stays empty and
         // GetReentryPositions returns nothing.
-        if (Settings.ReentryMode != RiskOffReentryMode.ReenterScript)
+        if (Settings.ReentryMode != RiskOffReentryMode.ReenterExitedPositions)
             return;
 
         foreach (var trade in exitedTrades)
@@ -152,7 +152,7 @@ internal class RiskOffManager
     /// </summary>
     public void UpdatePendingPositions(DateTime date, EventDateCollection? exitEvents, int barsElapsedSinceTrigger)
     {
-        if (Settings.ReentryMode != RiskOffReentryMode.ReenterScript)
+        if (Settings.ReentryMode != RiskOffReentryMode.ReenterExitedPositions)
             return;
 
         // Positions already marked are skipped, so the first reason recorded is kept.
@@ -162,7 +162,7 @@ internal class RiskOffManager
                 continue;
 
             // Check if exit event fired during the outage
-            if (_simulationSettings.ExitType == TradeExitCondition.EventDriven && exitEvents != null)
+            if (_simulationSettings.ExitType == TradeExitCondition.ExitEvents && exitEvents != null)
             {
                 // Only events on this date are checked, so the whole outage is covered only if
                 // this is called for each day of it.
@@ -197,7 +197,7 @@ internal class RiskOffManager
     {
         var result = new List<RiskOffReentryInfo>();
 
-        if (Settings.ReentryMode != RiskOffReentryMode.ReenterScript)
+        if (Settings.ReentryMode != RiskOffReentryMode.ReenterExitedPositions)
             return result;
 
         foreach (var pending in _pendingPositions)

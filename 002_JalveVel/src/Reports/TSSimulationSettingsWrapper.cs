@@ -77,7 +77,7 @@ namespace JalveVel.Reports {
             var fixedHoldPeriod = getSettingBool("UseFixedHoldPeriod", configCol);
             // A false or missing UseFixedHoldPeriod selects Calculated; no third exit type is read
             // from the sheet.
-            settings.ExitType = fixedHoldPeriod ? TradeExitCondition.FixedHoldPeriod : TradeExitCondition.Calculated;
+            settings.ExitType = fixedHoldPeriod ? TradeExitCondition.FixedHoldPeriod : TradeExitCondition.ExitEvents;
             settings.HoldPeriod = getSettingInt("HoldPeriod", configCol); // tick
             settings.ExitOnLastBar = getSettingBool("ExitOnLastBar", configCol); //tick
             settings.ExitBarAndPrice = getSettingEnum<TradeBar>("ExitBar", configCol); //tick
