@@ -85,7 +85,7 @@ namespace JalveVel.Business
 
                 // Starts at the first bar with a positive close, so the base value of 100 never
                 // divides by zero.
-                var indexStartBar = firstSeries.First(b => b.Date >= indexStartDate && b.Close > 0);
+                var indexStartBar = ((IEnumerable<Bar>)firstSeries).First(b => b.Date >= indexStartDate && b.Close > 0);
 
                 indexStartDate = indexStartBar.Date;
 

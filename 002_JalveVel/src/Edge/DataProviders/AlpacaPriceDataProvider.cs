@@ -1278,7 +1278,7 @@ namespace JalveVel.Edge.DataProviders
 
 					// A rate-limited page ends paging. The caller gets the earlier pages as a
 					// partial result.
-					if (response.StatusCode == HttpStatusCode.TooManyRequests)
+					if (response.StatusCode == (HttpStatusCode)429)
 					{
 						// Rate-limited. Whatever pages arrived before this one are a
 						// valid partial result.

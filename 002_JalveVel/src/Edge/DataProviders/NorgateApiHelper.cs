@@ -33,7 +33,7 @@ namespace JalveVel.Edge.DataProviders
             {
                 // An unparsable name leaves the current setting unchanged rather than throwing.
                 // Enum.TryParse here is case-sensitive and also accepts numeric strings.
-                if (System.Enum.TryParse(typeof(AdjustmentTypeAlias), value, out object paddingTypeAlias))
+                if (System.Enum.TryParse(value, out AdjustmentTypeAlias paddingTypeAlias))
                 {
                     adjustmentSetting = (AdjustmentTypeAlias)paddingTypeAlias;
                 }
@@ -97,7 +97,7 @@ namespace JalveVel.Edge.DataProviders
             set
             {
                 // An unknown padding name is ignored and the previous setting kept.
-                if (System.Enum.TryParse(typeof(PaddingTypeAlias), value, out object paddingTypeAlias))
+                if (System.Enum.TryParse(value, out PaddingTypeAlias paddingTypeAlias))
                 {
                     paddingSetting = (PaddingTypeAlias)paddingTypeAlias;
                 }

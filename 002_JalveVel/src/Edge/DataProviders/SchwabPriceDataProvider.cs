@@ -774,7 +774,7 @@ namespace JalveVel.Edge.DataProviders
                             // On a 429 nothing is retried. The caller gets the candles collected
                             // so far, which is always none here, and the cache rules above keep
                             // older data.
-                            if (resp.StatusCode == HttpStatusCode.TooManyRequests)
+                            if (resp.StatusCode == (HttpStatusCode)429)
                             {
                                 Log.Warning("Schwab: rate limited (429) fetching {Symbol} {FrequencyType}{Frequency}; serving partial data",
                                     schwabSymbol, frequencyType, frequency);
