@@ -11,7 +11,6 @@ using Xunit;
 
 // Tests that set environment variables (FoundationsTests) race with the profile paths read here:
 // on Mono setenv/getenv are not thread-safe, so test classes run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace JalveVel.Tests;
 

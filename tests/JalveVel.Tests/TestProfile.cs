@@ -1,13 +1,24 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// Tests share the process environment and static engine state (script library, ServerBase): they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace JalveVel.Tests;
 
-/// <summary>Every test run gets a fresh, empty user profile: the program's data, settings and documents folders.</summary>
+/// <summary>
+/// Every test run gets a fresh, empty user profile (the program's data, settings and documents
+/// folders), and the data-server clients point at one JalveVelServer on a free loopback port.
+/// </summary>
 internal static class TestProfile
 {
     internal static readonly string Root = Path.Combine(Path.GetTempPath(), "jalvevel-tests-" + Guid.NewGuid().ToString("N"));
+    internal static readonly int ServerPort = FreePort();
+    private static readonly Lazy<HttpListener> Server = new(() => JalveVelServer.Server.Start(ServerPort, Path.Combine(Root, "server")));
 
     [ModuleInitializer]
     internal static void Init()
@@ -15,5 +26,25 @@ internal static class TestProfile
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("JALVEVEL_USERDOCS", Path.Combine(Root, "docs"));
+        string address = $"http://127.0.0.1:{ServerPort}/";
+        Environment.SetEnvironmentVariable("JALVEVEL_DEV_SERVER", address);
+        Environment.SetEnvironmentVariable("ERCHARTSHARE_BASEURL", address);
+        Environment.SetEnvironmentVariable("ERLOCALAPI_BREADTH_BASEURL", address);
+    }
+
+    /// <summary>Starts the shared server once; returns its data folder.</summary>
+    internal static string StartServer()
+    {
+        _ = Server.Value;
+        return Path.Combine(Root, "server");
+    }
+
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 }
