@@ -146,6 +146,21 @@ namespace JalveVel.Business
 
             try { Log.Information("Deploying Upgrade/Delete files"); UpgradeDelete(); }
             catch (Exception loadEx) { Log.Error(loadEx, "Error Upgrading/Deleting files"); }
+
+            try { Log.Information("Deploying shipped starter files"); DeployShippedStarterFiles(); }
+            catch (Exception loadEx) { Log.Error(loadEx, "Error deploying shipped starter files"); }
+        }
+
+        /// <summary>
+        /// Copies the starter files shipped beside the program ("Starter Files\AppData" and
+        /// "Starter Files\UserDocs", laid out as the deployment zips) to the AppData and user
+        /// documents roots: the trade summary and system Excel templates.
+        /// </summary>
+        public static void DeployShippedStarterFiles()
+        {
+            string shipped = Path.Combine(AppContext.BaseDirectory, "Starter Files");
+            foreach ((string folder, string dest) in new[] { ("AppData", PathResolver.AppDataRoot), ("UserDocs", PathResolver.UserDocumentsRoot) })
+                if (Directory.Exists(Path.Combine(shipped, folder))) CopyFolder(Path.Combine(shipped, folder), dest);
         }
 
         public static void UpgradeDelete()
