@@ -214,7 +214,7 @@ namespace JalveVel.Edge.Scripting.DataProvider
                 SpreadsheetGear.SortOrder.Descending,
                 SpreadsheetGear.SortDataOption.TextAsNumbers);
 
-            dataRange.Sort(SpreadsheetGear.SortOrientation.Columns, false, new SpreadsheetGear.SortKey[]
+            dataRange.Sort(SpreadsheetGear.SortOrientation.Rows, false, new SpreadsheetGear.SortKey[]
             { sortKey });
 
             for (int i = dataRange.Row; i < dataRange.Row + dataRange.RowCount; i++)

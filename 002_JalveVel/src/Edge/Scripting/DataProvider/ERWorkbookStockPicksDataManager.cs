@@ -72,7 +72,7 @@ namespace JalveVel.Edge.Scripting.DataProvider
 
                 // Sorts the data in memory by symbol, then date, both ascending. A symbol's rows
                 // then sit together, oldest first, which the walk below relies on.
-                dataRange.Sort(SpreadsheetGear.SortOrientation.Columns, false, new SpreadsheetGear.SortKey[]
+                dataRange.Sort(SpreadsheetGear.SortOrientation.Rows, false, new SpreadsheetGear.SortKey[]
                 { symbolSortKey, dateSortKey });
 
                 // Whole-value match ignoring case; the first hit is the symbol's earliest row
