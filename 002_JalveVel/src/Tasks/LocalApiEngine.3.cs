@@ -315,10 +315,10 @@ namespace JalveVel.Tasks
                 {
                     result.Summary = ReadTradeSummarySheet(resultsWorkbook);
                     result.EffectiveSettings = ReadSimulationSettingsSheet(resultsWorkbook);
-                    result.AnnualPerformance = ReadPeriodPerformanceSheet(resultsWorkbook, "Annual Performance", requireTotalsRow: true);
+                    result.AnnualPerformance = ReadPeriodPerformanceSheet(resultsWorkbook, "Annual Performance", annual: true);
                     // The monthly data is always read because the artifacts need it. Only the
                     // response omits it unless IncludeMonthly is set.
-                    var monthly = ReadPeriodPerformanceSheet(resultsWorkbook, "Monthly Performance", requireTotalsRow: false);
+                    var monthly = ReadPeriodPerformanceSheet(resultsWorkbook, "Monthly Performance", annual: false);
                     if (spec.IncludeMonthly)
                         result.MonthlyPerformance = monthly;
 
