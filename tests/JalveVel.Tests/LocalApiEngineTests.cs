@@ -99,6 +99,20 @@ public class LocalApiEngineTests
     }
 
     [Fact]
+    public void LibraryCatalogAndSourceClosureFollowTheScripts()
+    {
+        Assert.True(LocalApiEngine.SaveMyScript("Base", "#PARAM N, 3, 1, 9\r\n@PANE('MAIN')\r\nB: MA(C, N)", "", true).Saved);
+        Assert.True(LocalApiEngine.SaveMyScript("Uses", "U: FML('My.Base') + FML('My.Gone')", "", true).Saved);
+        Assert.Contains(LocalApiEngine.GetScriptSources(), s => s.File == "MyScripts.xml" && s.ScriptCount >= 2);
+        var entry = LocalApiEngine.GetScriptCatalog("MyScripts.xml").Single(e => e.FullName == "My.Base");
+        Assert.Equal(("My.Base(3)", "MAIN"), (entry.DefaultRef, entry.Pane));
+        Assert.Throws<ArgumentException>(() => LocalApiEngine.GetScriptCatalog("../MyScripts.xml"));
+        var closure = LocalApiEngine.GetScriptSourceClosure("My.Uses", false);
+        Assert.Equal(new[] { "Uses", "Base" }, closure.Scripts.Select(s => s.Name));
+        Assert.Equal(new[] { "My.Gone" }, closure.Unavailable);
+    }
+
+    [Fact]
     public void FunctionCatalogListsBuiltInsWithCategories()
     {
         var ma = LocalApiEngine.GetFunctionCatalog().Single(f => f.Name == "MA");
