@@ -9,8 +9,6 @@ using JalveVel.Edge.Scripting;
 using JalveVel.Tasks;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace JalveVel.Tests;
 
 public class LocalApiEngineTests
@@ -33,6 +31,7 @@ public class LocalApiEngineTests
             .Select(i => $"{new DateTime(2024, 1, 1).AddDays(i):yyyy-MM-dd},{10 + i},{11 + i},{9 + i},{10 + i},100")));
         var csv = new ASCIIFilesPriceDataProvider { RootFolder = dir };
         csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(dir));
+        csv.Initialize();
         return csv;
     }
 
