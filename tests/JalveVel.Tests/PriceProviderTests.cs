@@ -32,10 +32,11 @@ public sealed class MarketDataServerFixture
         // Two bars a page, so Alpaca's five daily bars come back over three responses.
         new Thread(() => MarketDataServer.Program.Main(new[] { port.ToString(), folder, "2" })) { IsBackground = true }.Start();
         string url = "http://127.0.0.1:" + port;
-        foreach (var name in new[] { "YAHOO_HOST_URL", "APCA_HOST_URL", "NASDAQ_DATA_LINK_HOST_URL" }) Environment.SetEnvironmentVariable(name, url);
+        foreach (var name in new[] { "YAHOO_HOST_URL", "APCA_HOST_URL", "SCHWAB_HOST_URL", "NASDAQ_DATA_LINK_HOST_URL" }) Environment.SetEnvironmentVariable(name, url);
+        SchwabAuth.SetCredentials("app", "secret", "refresh", DateTime.UtcNow);
         Environment.SetEnvironmentVariable("APCA_API_KEY_ID", "key");
         Environment.SetEnvironmentVariable("APCA_API_SECRET_KEY", "secret");
-        Providers.Instance.LoadFromConfiguration(); // Alpaca joins the providers once it has keys
+        Providers.Instance.LoadFromConfiguration(); // Alpaca and Schwab join the providers once they have keys
         for (int i = 0; i < 50; i++)
         {
             try { using var c = new TcpClient("127.0.0.1", port); break; } catch (SocketException) { Thread.Sleep(100); }
@@ -51,6 +52,8 @@ public class PriceProviderTests : IClassFixture<MarketDataServerFixture>
     [Theory]
     [InlineData("Yahoo")]
     [InlineData("Alpaca")] // paged: three responses of at most two bars
+    [InlineData("Schwab")]
+    [InlineData("NDL")]
     public void DailyBarsThroughProvidersComeBackAsWritten(string provider)
     {
         var bars = Providers.GetDataProviderByGlobalName(provider).GetPrices("AAA", new DateTime(2024, 3, 1), new DateTime(2024, 3, 31), -1);
@@ -78,6 +81,9 @@ public class PriceProviderTests : IClassFixture<MarketDataServerFixture>
         var yahoo = new YahooPriceDataProvider();
         Assert.Empty(yahoo.GetPrices("ZZZ", default, default, -1));
         Assert.Contains("No data found", yahoo.DescribeLastFailure("ZZZ"));
+
+        // No thinkorswim here: the TOS provider answers nothing.
+        Assert.Null(new IntradayTOSDataProvider().GetData("AAA", "CLOSE"));
 
         // No Norgate Data Updater registered: no API, no bars, and the provider says what is missing.
         Assert.False(NorgateApiAssemblyResolve.IsNorgateDataApiAvailable);
