@@ -102,6 +102,7 @@ public static class DataServer
     {
         byte[] bytes = Encoding.UTF8.GetBytes(value as string ?? JsonSerializer.Serialize(value));
         response.ContentType = "application/json";
+        response.ContentLength64 = bytes.Length;
         response.OutputStream.Write(bytes, 0, bytes.Length);
         return true;
     }

@@ -42,6 +42,8 @@ public static class Server
     private static void Reply(HttpListenerContext context)
     {
         using var response = context.Response;
+        // One request per connection: Mono's HttpListener mishandles reused connections.
+        response.KeepAlive = false;
         string request;
         using (var reader = new StreamReader(context.Request.InputStream)) request = reader.ReadToEnd();
         string route = context.Request.Url.AbsolutePath.Trim('/');
