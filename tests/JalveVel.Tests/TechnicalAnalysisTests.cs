@@ -1,0 +1,83 @@
+using System;
+using System.Linq;
+using JalveVel.Edge;
+using JalveVel.Edge.Scripting.DataProvider;
+using JalveVel.Edge.TechnicalAnalysis;
+using Xunit;
+
+namespace JalveVel.Tests
+{
+    public class TechnicalAnalysisTests
+    {
+        // Bars as the engine builds them: a provider's columns turned into a BarSeries.
+        static BarSeries Bars(params (double o, double h, double l, double c)[] b)
+        {
+            var cdp = CommonDataProvider.Empty;
+            cdp.LoadBinary(new[] { b.Select(x => x.o).ToArray(), b.Select(x => x.h).ToArray(), b.Select(x => x.l).ToArray(), b.Select(x => x.c).ToArray(),
+                new double[b.Length], b.Select((x, i) => new DateTime(2024, 1, 1).AddDays(i).ToOADate()).ToArray() });
+            return new BarSeries(cdp);
+        }
+        static BarSeries Closes(params double[] c) => Bars(c.Select(v => (v, v, v, v)).ToArray());
+        // Quiet background candles (white body 0.5, range 1) with the given candles from index at on.
+        static BarSeries Candles(int at, params (double o, double h, double l, double c)[] b) => Bars(Enumerable.Repeat((10.0, 10.75, 9.75, 10.5), at).Concat(b).ToArray());
+        static DataSeries Run(Func<DataSeries, DataSeries, DataSeries, DataSeries, DataSeries> f, BarSeries b) => f(b.Open, b.High, b.Low, b.Close);
+        static void Eq(double[] want, params double[] got) => Assert.Equal(want.Select(v => Math.Round(v, 9)), got.Select(v => Math.Round(v, 9)));
+        static int[] Hits(DataSeries r, int n) => Enumerable.Range(0, n).Where(i => r[i] != 0 && !double.IsNaN(r[i])).ToArray();
+
+        [Fact]
+        public void Sma_and_Rsi_give_the_hand_computed_values()
+        {
+            var c = Closes(1, 2, 3, 2, 4).Close;
+            var sma = Functions.Sma(c, 3);
+            Eq(new[] { 2, 7 / 3.0, 3 }, sma[2], sma[3], sma[4]);
+            // changes +1 +1 -1 +2; Wilder averages of gains/losses over 2: (1, 0), (0.5, 0.5), (1.25, 0.25)
+            var rsi = Functions.Rsi(c, 2);
+            Eq(new[] { 100, 50, 100 * 1.25 / 1.5 }, rsi[2], rsi[3], rsi[4]);
+        }
+
+        [Fact]
+        public void Results_start_at_the_lookback_follow_the_average_type_and_fail_on_a_bad_period()
+        {
+            var c = Closes(1, 2, 3, 4, 5, 9).Close;
+            var ema = Functions.Ema(c, 3);
+            Assert.Equal(2, Functions.EmaLookback(3));
+            Assert.True(double.IsNaN(ema[1]));
+            Eq(new[] { 2, 3, 4, 6.5 }, ema[2], ema[3], ema[4], ema[5]);   // seeded by the average of 1, 2, 3
+
+            Assert.Equal(6, Functions.MovingAverage(c, 3, MovingAverageType.SMA)[5], 9);
+            Assert.Equal(41 / 6.0, Functions.MovingAverage(c, 3, MovingAverageType.WMA)[5], 9);
+
+            var bb = Functions.Bbands(c, 3, 2, 1, MovingAverageType.SMA);   // 4, 5, 9: mean 6, population sd sqrt(14/3)
+            double sd = Math.Sqrt(14 / 3.0);
+            Eq(new[] { 6 + 2 * sd, 6, 6 - sd }, bb.UpperBand[5], bb.MiddleBand[5], bb.LowerBand[5]);
+
+            Assert.True(Enumerable.Range(0, 6).All(i => double.IsNaN(Functions.Sma(c, 1)[i])));   // period below 2: no values
+            Assert.Equal(9, Functions.MovingAverage(c, 1, MovingAverageType.SMA)[5]);
+        }
+
+        [Fact]
+        public void Engulfing_is_found_on_its_bar_only()
+        {
+            var b = Candles(6, (11, 11.1, 10.5, 10.6), (10.5, 11.3, 10.4, 11.2), (10, 10.75, 9.75, 10.5), (11, 11.1, 10.5, 10.6));
+            var r = Run(CandleFunctions.Engulfing, b);
+            Assert.Equal(new[] { 7 }, Hits(r, b.Count));
+            Assert.Equal(100, r[7]);
+        }
+
+        [Fact]
+        public void Doji_and_morning_star_follow_the_candle_settings()
+        {
+            // bar 11 doji; bars 12-14: long black, short body gapping down, long white closing well into the first
+            var b = Candles(11, (10.2, 10.75, 9.75, 10.25), (11, 11.1, 9.4, 9.5), (9.15, 9.4, 9.1, 9.35), (9.6, 10.9, 9.5, 10.8));
+            Assert.Equal(new[] { 11 }, Hits(Run(CandleFunctions.Doji, b), b.Count));
+            Assert.Equal(new[] { 14 }, Hits(CandleFunctions.MorningStar(b.Open, b.High, b.Low, b.Close, 0.3), b.Count));
+            try
+            {
+                new CandlePatternOptions { BodyDojiOption = new CandlePatternOption(CandlePatternOption.RangeType.HighLow, 10, 0.01) }.toTALib();
+                var fresh = Candles(11, (10.2, 10.75, 9.75, 10.25));
+                Assert.Empty(Hits(Run(CandleFunctions.Doji, fresh), fresh.Count));
+            }
+            finally { new CandlePatternOptions().toTALib(); }
+        }
+    }
+}
