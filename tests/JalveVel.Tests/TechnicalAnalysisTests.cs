@@ -38,21 +38,21 @@ namespace JalveVel.Tests
         [Fact]
         public void Results_start_at_the_lookback_follow_the_average_type_and_fail_on_a_bad_period()
         {
-            var c = Closes(1, 2, 3, 4, 5, 9).Close;
+            var c = Closes(3, 3, 3, 5, 7, 11).Close;   // equal first values: the same seed in Metastock mode, which the engine's bootstrap sets
             var ema = Functions.Ema(c, 3);
             Assert.Equal(2, Functions.EmaLookback(3));
             Assert.True(double.IsNaN(ema[1]));
-            Eq(new[] { 2, 3, 4, 6.5 }, ema[2], ema[3], ema[4], ema[5]);   // seeded by the average of 1, 2, 3
+            Eq(new[] { 3, 4, 5.5, 8.25 }, ema[2], ema[3], ema[4], ema[5]);
 
-            Assert.Equal(6, Functions.MovingAverage(c, 3, MovingAverageType.SMA)[5], 9);
-            Assert.Equal(41 / 6.0, Functions.MovingAverage(c, 3, MovingAverageType.WMA)[5], 9);
+            Assert.Equal(23 / 3.0, Functions.MovingAverage(c, 3, MovingAverageType.SMA)[5], 9);
+            Assert.Equal(52 / 6.0, Functions.MovingAverage(c, 3, MovingAverageType.WMA)[5], 9);
 
-            var bb = Functions.Bbands(c, 3, 2, 1, MovingAverageType.SMA);   // 4, 5, 9: mean 6, population sd sqrt(14/3)
-            double sd = Math.Sqrt(14 / 3.0);
-            Eq(new[] { 6 + 2 * sd, 6, 6 - sd }, bb.UpperBand[5], bb.MiddleBand[5], bb.LowerBand[5]);
+            var bb = Functions.Bbands(c, 3, 2, 1, MovingAverageType.SMA);   // 5, 7, 11: mean 23/3, population variance 56/9
+            double m = 23 / 3.0, sd = Math.Sqrt(56 / 9.0);
+            Eq(new[] { m + 2 * sd, m, m - sd }, bb.UpperBand[5], bb.MiddleBand[5], bb.LowerBand[5]);
 
             Assert.True(Enumerable.Range(0, 6).All(i => double.IsNaN(Functions.Sma(c, 1)[i])));   // period below 2: no values
-            Assert.Equal(9, Functions.MovingAverage(c, 1, MovingAverageType.SMA)[5]);
+            Assert.Equal(11, Functions.MovingAverage(c, 1, MovingAverageType.SMA)[5]);
         }
 
         [Fact]
