@@ -619,7 +619,7 @@ namespace JalveVel.Business
                     int colon = line.IndexOf(':');
                     string rhs = colon >= 0 ? line.Substring(colon + 1) : line;
                     if (NonOverlayRhsRegex.IsMatch(rhs)) continue;
-                    if (IdentifierTokenRegex.Matches(rhs).Any(t => flagVarNames.Contains(t.Value))) continue;
+                    if (IdentifierTokenRegex.Matches(rhs).Cast<Match>().Any(t => flagVarNames.Contains(t.Value))) continue;
 
                     string item = $"Template.{scriptName}[{outputName}]";
                     if (!seen.Contains(item))

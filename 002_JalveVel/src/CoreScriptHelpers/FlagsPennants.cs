@@ -33,7 +33,7 @@ namespace JalveVel.CoreScriptHelpers
       }
 
       float poleHeight = pending.BaseY - data[tipIndex];
-      float flagHeight = data[tipIndex..(i + 1)].Max() - data[tipIndex];
+      float flagHeight = data.Skip(tipIndex).Take(i + 1 - tipIndex).ToArray().Max() - data[tipIndex];
 
       if (flagHeight > poleHeight * 0.5)
       {
@@ -41,7 +41,7 @@ namespace JalveVel.CoreScriptHelpers
       }
 
       // Five PIPs over tip..i: indices 0 and 4 are the ends, 1 and 3 the upper line, 2 the lower.
-      var (pipTime, pipPrice) = FindPips(data[tipIndex..(i + 1)], 5, 3);
+      var (pipTime, pipPrice) = FindPips(data.Skip(tipIndex).Take(i + 1 - tipIndex).ToArray(), 5, 3);
 
       if (!(pipPrice[2] < pipPrice[1] && pipPrice[2] < pipPrice[3]))
       {
