@@ -67,8 +67,10 @@ internal static class Program {
             EngineHost.IsNorgateAPIAvailable = true;
         }
         Serilog.Log.Information("Norgate Data API available: {Available}", EngineHost.IsNorgateAPIAvailable);
-        // The SpreadsheetGear license must be set before any workbook is created.
-        SpreadsheetGear.Factory.SetSignedLicense(JalveVel.Core.TaskPS.getps()["sgk"]);
+        // The SpreadsheetGear license must be set before any workbook is created. Without its
+        // resource the start logs the failure and goes on.
+        try { SpreadsheetGear.Factory.SetSignedLicense(JalveVel.Core.TaskPS.getps()["sgk"]); }
+        catch (Exception ex) { Serilog.Log.Warning(ex, "SpreadsheetGear license not set"); }
         EstablishStartupLicense();
 
         ApplicationConfiguration.Initialize();
@@ -161,7 +163,7 @@ internal static class Program {
                 try {
                     var result = JalveVel.Licensing.SubscriberSession.TryResume(out var outcome);
                     if (result == JalveVel.Licensing.SubscriberSession.ResumeResult.Resumed ||
-                        result == JalveVel.Licensing.SubscriberSession.ResumeResult.OfflineResumed) {
+                        result == JalveVel.Licensing.SubscriberSession.ResumeResult.ResumedFromCache) {
                         Serilog.Log.Information("Subscriber session resumed ({Result})", result);
                         // Charts opened before this completed ran against the free
                         // baseline — tell them the identity changed.
