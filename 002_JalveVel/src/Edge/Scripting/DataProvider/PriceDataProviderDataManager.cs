@@ -24,7 +24,7 @@ namespace JalveVel.Edge.Scripting.DataProvider
         {
             if (!provider.IsInitialized) provider.Initialize();
             DateTime to = UseReplayMode && ReplayModeDate < EndTime ? ReplayModeDate : EndTime;
-            var prices = provider.GetPrices(Code, StartTime, to == DateTime.MaxValue ? default : to, Limit > 0 ? Limit : -1);
+            var prices = provider.GetPrices(Code, StartTime, to == DateTime.MaxValue ? default : to, Limit > 0 ? Limit : -1) ?? new PriceDataCollection();
             var bars = prices.Where(p => p.Date >= StartTime && p.Date <= to).OrderBy(p => p.Date).ToList();
             if (Limit > 0 && bars.Count > Limit) bars = bars.Skip(bars.Count - Limit).ToList();
             var result = new CommonDataProvider(this) { FutureBars = FutureBars };
