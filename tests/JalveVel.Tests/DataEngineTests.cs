@@ -1,17 +1,103 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalveVel.Edge;
 using JalveVel.Edge.Scripting.DataProvider;
 using Xunit;
 
 namespace JalveVel.Tests;
 
-public class DataEngineTests
+public class DataEngineTests : IDisposable
 {
+    readonly Func<string> previousCsvRoot = CsvFolderSymbolListProvider.RootFolder;
+
+    public void Dispose() => CsvFolderSymbolListProvider.RootFolder = previousCsvRoot;
+
     static CommonDataProvider Bars(params (int Day, double Close)[] bars)
     {
         var cdp = new CommonDataProvider(null);
         foreach (var (day, close) in bars)
             cdp.Merge(new DataPacket { Date = new DateTime(2024, 1, day), Open = close, High = close, Low = close, Close = close, Volume = 100 });
         return cdp;
+    }
+
+    static string CsvFolder(params (string File, string Text)[] files)
+    {
+        string root = Path.Combine(TestProfile.Root, "csv-" + Guid.NewGuid().ToString("N"), "Prices");
+        foreach (var (file, text) in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
+            File.WriteAllText(Path.Combine(root, file), text);
+        }
+        CsvFolderSymbolListProvider.RootFolder = () => root;
+        return root;
+    }
+
+    [Fact]
+    public void CsvFolderBarsReachABarSeriesThroughTheListsDataManager()
+    {
+        CsvFolder(("AAPL.csv", "Date,Open,High,Low,Close,Volume\n2024-01-02,10,12,9,11,1000\n2024-01-03,11,13,10,12.5,2000\n2024-01-04,12.5,14,12,13.25,3000\n"),
+                  ("Tech/MSFT.csv", "Date,Open,High,Low,Close,Volume\n2024-01-02,20,21,19,20.5,500\n"));
+        var list = CsvFolderSymbolListProvider.TryResolve("Prices", new HashSet<string>());
+        var dm = list.GetDataManager();
+        dm.StartTime = new DateTime(2024, 1, 3);
+        var bars = dm.GetBarSeries("AAPL");
+        Assert.Equal(new[] { new DateTime(2024, 1, 3), new DateTime(2024, 1, 4) }, bars.Date);
+        Assert.Equal(new[] { 11, 12.5 }, bars.Open.Data);
+        Assert.Equal(new[] { 12.5, 13.25 }, bars.Close.Data);
+        Assert.Equal(new[] { 2000.0, 3000 }, bars.Volume.Data);
+        dm.Limit = 1;
+        Assert.Equal(new[] { 13.25 }, dm.GetBarSeries("AAPL").Close.Data);
+    }
+
+    [Fact]
+    public void SymbolListsSelectEachSymbolOnce()
+    {
+        string root = CsvFolder(("A.csv", "2024-01-02,1,1,1,1,1\n"), ("Tech/MSFT#Microsoft.csv", "2024-01-02,1,1,1,1,1\n"), ("Tech/names.txt", "MSFT Microsoft\n"), ("Tech/IBM.txt", "2024-01-02,1,1,1,1,1\n"));
+        var lists = CsvFolderSymbolListProvider.GetLists(new HashSet<string> { "CSV Files:Prices/Tech" }).ToList();
+        Assert.Equal(new[] { "CSV Files:Prices", "CSV Files:Prices/Tech" }, lists.Select(l => l.NormalizedCompositeKey));
+        Assert.Equal(new[] { false, true }, lists.Select(l => l.IsFavorite));
+        Assert.Equal(new[] { "IBM", "MSFT" }, lists[1].GetSelectedSymbols().OrderBy(s => s));
+        Assert.Equal("Microsoft", lists[1].GetSymbolName("msft"));
+        Assert.Null(CsvFolderSymbolListProvider.TryResolve("Prices/../..", new HashSet<string>()));
+        string file = Path.Combine(root, "list.txt");
+        File.WriteAllText(file, "Symbol,Name\n# comment\nAAPL,Apple Inc\n\nmsft\nAAPL,Apple again\n");
+        var fileList = new FileSystemSymbolList("ASCII Files", file, useGlobalConfig: true);
+        Assert.Equal(new[] { "AAPL", "msft" }, fileList.GetSelectedSymbolInfos().Select(s => s.Symbol));
+        Assert.Equal("Apple Inc", fileList.GetSymbolName("AAPL"));
+        Assert.Equal(new[] { "AAPL", "MSFT" }, fileList.GetRuntimeSymbols().RunList.Select(s => s.ToUpperInvariant()).OrderBy(s => s));
+    }
+
+    static byte[] Mbf(double v)
+    {
+        if (v == 0) return new byte[4];
+        int e = (int)Math.Floor(Math.Log(v, 2)) + 129;
+        int m = (int)Math.Round((v / Math.Pow(2, e - 129) - 1) * 8388608);
+        return new[] { (byte)m, (byte)(m >> 8), (byte)((m >> 16) & 0x7F), (byte)e };
+    }
+
+    [Fact]
+    public void MetaStockFolderBarsComeBackThroughTheProvider()
+    {
+        string dir = Path.Combine(TestProfile.Root, "ms-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var master = new List<byte>(new byte[] { 1, 0, 2, 0 }.Concat(new byte[49]));
+        master.AddRange(new byte[] { 1, 0x65, 0, 28, 7, 0, 0 }.Concat(System.Text.Encoding.ASCII.GetBytes("APPLE INC".PadRight(16)))
+            .Concat(new byte[2]).Concat(Mbf(1240102)).Concat(Mbf(1240103)).Concat(new byte[] { (byte)'D', 0, 0 })
+            .Concat(System.Text.Encoding.ASCII.GetBytes("AAPL".PadRight(14))).Concat(new byte[3]));
+        File.WriteAllBytes(Path.Combine(dir, "MASTER"), master.ToArray());
+        var dat = new List<byte>(new byte[28]);
+        foreach (var row in new[] { new double[] { 1240102, 10, 12, 9, 11.5, 1000, 0 }, new double[] { 1240103, 11.5, 13, 11, 12.25, 2000, 0 } })
+            foreach (double v in row) dat.AddRange(Mbf(v));
+        File.WriteAllBytes(Path.Combine(dir, "F1.DAT"), dat.ToArray());
+        var provider = new JalveVel.Edge.DataProviders.MetaStockPriceDataProvider { RootFolder = dir };
+        Assert.Equal(new[] { "AAPL" }, provider.GetAllSymbols().Select(s => s.Symbol));
+        var prices = provider.GetPrices("AAPL", new DateTime(2024, 1, 1), new DateTime(2024, 12, 31), -1);
+        Assert.Equal(new[] { new DateTime(2024, 1, 2), new DateTime(2024, 1, 3) }, prices.Select(p => p.Date));
+        Assert.Equal(new[] { 11.5, 12.25 }, prices.Select(p => p.Close));
+        Assert.Equal(new[] { 12.0, 13 }, prices.Select(p => p.High));
+        Assert.Equal(new[] { 1000.0, 2000 }, prices.Select(p => p.Vol));
     }
 
     [Theory]
