@@ -135,7 +135,7 @@ namespace JalveVel.Reports {
             // Empty or blank text leaves ExcludedSymbols as it was initialised. For example, "
             // SPY, ,QQQ " becomes [SPY, QQQ].
             if (!string.IsNullOrWhiteSpace(excludedSymbols))
-                settings.RiskOffSettings.ExcludedSymbols = excludedSymbols.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+                settings.RiskOffSettings.ExcludedSymbols = excludedSymbols.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
             settings.RiskOffSettings.ReentryMode = getSettingEnum<RiskOffReentryMode>("MarketTimingReentryMode", configCol);
             // Enabled always mirrors UseMarketTimingModel; the sheet has no separate row for it.
             settings.RiskOffSettings.Enabled = settings.UseRiskOffRule;
