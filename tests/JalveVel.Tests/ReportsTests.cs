@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalveVel.Business;
+using JalveVel.Controls.BarChart;
+using JalveVel.Core;
+using JalveVel.Edge;
+using JalveVel.Edge.DataProviders;
+using JalveVel.Edge.Scripting;
+using JalveVel.Reports;
+using Xunit;
+
+namespace JalveVel.Tests;
+
+public class ReportsTests
+{
+    // Weekday closes from 2 Jan 2024. Entry when the close crosses above 9.5, exit when it falls:
+    // in at 10 on 4 Jan, out at 12 on 9 Jan (+2 x 1000 shares); in at 10 on 12 Jan, out at 9 on
+    // 15 Jan (-1 x 1000 shares).
+    static readonly double[] Aaa = { 8, 9, 10, 11, 12.5, 12, 9, 8, 10, 9, 9.2 };
+    static readonly string Folder = Path.Combine(Path.GetTempPath(), "ReportsTests" + Guid.NewGuid().ToString("N"));
+
+    static ReportsTests()
+    {
+        if (!File.Exists(PathResolver.MyScriptsXml))
+        {
+            Directory.CreateDirectory(PathResolver.UserChartScriptsDir);
+            var root = new FormulaSpace { Name = "FML" };
+            root.AddFormulaSpace(new FormulaSpace("My"));
+            root.Write(PathResolver.MyScriptsXml);
+        }
+        foreach (var (name, source) in new[] { ("RtEntry", "EVENT: CROSS(C, 9.5);"), ("RtExit", "EVENT: C < REF(C, 1);") })
+            Assert.Null(AdHocScriptCompiler.SaveToMyScripts(ScriptTextParser.Parse(name, source, false)));
+        PluginManager.LoadNow(PathResolver.MyScriptsDll);
+        Directory.CreateDirectory(Folder);
+        WriteBars("AAA", Aaa);
+        WriteBars("BBB", Aaa.Select(_ => 20.0).ToArray());
+        DeploymentHelper.DeployShippedStarterFiles();
+    }
+
+    static void WriteBars(string symbol, double[] closes)
+    {
+        var day = new DateTime(2024, 1, 2);
+        var lines = new List<string> { "Date,Open,High,Low,Close,Volume" };
+        foreach (double c in closes)
+        {
+            lines.Add($"{day:yyyy-MM-dd},{c},{c},{c},{c},1000");
+            day = day.AddDays(day.DayOfWeek == DayOfWeek.Friday ? 3 : 1);
+        }
+        File.WriteAllLines(Path.Combine(Folder, symbol + ".csv"), lines);
+    }
+
+    static SymbolList Symbols()
+    {
+        var csv = new ASCIIFilesPriceDataProvider { RootFolder = Folder };
+        csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(Folder));
+        csv.Initialize();
+        return new InMemorySymbolList(new List<SymbolInfo> { new SymbolInfo("AAA"), new SymbolInfo("BBB") }, csv);
+    }
+
+    static TradeSimulationSettings Settings() => new TradeSimulationSettings
+    {
+        EntryScript = "My.RtEntry", ExitScript = "My.RtExit", ExitType = TradeExitCondition.ExitEvents,
+        UseSimulationDates = true, SimulationStartDate = new DateTime(2024, 1, 2), SimulationEndDate = new DateTime(2024, 1, 16),
+    };
+
+    [Fact]
+    public void BacktestSummaryMatchesTheHandWorkedTrades()
+    {
+        var task = new TaskTradeSimulation(Settings()) { SymbolList = Symbols(), SaveToFile = false };
+        task.TaskStart(null);
+        var summary = new TSSummaryWrapper(task.ReportWorkbook.Worksheets["Trade Summary"]);
+        Assert.Equal(2.0, summary.TradeCountAll.Value);
+        Assert.Equal(1000.0, (double)summary.NetProfit.Value, 6);
+        Assert.Equal(0.5, (double)summary.TradePctWin.Value, 6);
+    }
+}
