@@ -9,6 +9,7 @@ using JalveVel.Edge;
 using JalveVel.Edge.DataProviders;
 using JalveVel.Edge.Scripting;
 using JalveVel.Reports;
+using JalveVel.Tasks;
 using Xunit;
 
 namespace JalveVel.Tests;
@@ -74,5 +75,28 @@ public class ReportsTests
         Assert.Equal(2.0, summary.TradeCountAll.Value);
         Assert.Equal(1000.0, (double)summary.NetProfit.Value, 6);
         Assert.Equal(0.5, (double)summary.TradePctWin.Value, 6);
+    }
+
+    // The board's template run (RunTemplateValues): script column from the CLOSE script, then the
+    // template's own formula column filled down and calculated.
+    [Fact]
+    public void BoardTemplateRunComputesTheCalculatedColumn()
+    {
+        // The engine start: shipped scripts compiled and loaded.
+        Assert.Equal(0, ShippedScriptCompiler.RunFromCommandLine(new[] { "--compile-scripts", Path.Combine(AppContext.BaseDirectory, "Chart Scripts"), PathResolver.ChartScriptCompiledDir }));
+        PluginManager.Instance.Load(PathResolver.ChartScriptCompiledDir);
+        var workbook = ExcelReportsHelper.GetReadOnlyWorkbook(Path.Combine(PathResolver.SystemExcelTemplatesDir, "StarterLastBarTemplate.xlsx"));
+        Assert.Contains(ExcelReportsHelper.GetTemplateType(workbook), LocalApiEngine.LastBarEventsFamily);
+        var symbols = Symbols();
+        var task = new ExcelLastBarEventsTask(workbook) { SymbolList = symbols, InputInclusionSymbols = symbols.GetSelectedSymbols(), SaveReportFile = false };
+        task.TaskStart(null);
+        workbook.WorkbookSet.Calculate();
+        var sheet = ValuesSheetReader.Read(ValuesSheetReader.FindDataSheet(workbook));
+        var aaa = sheet.Rows.Single(r => r.Symbol == "AAA");
+        Assert.Equal(new DateTime(2024, 1, 16), aaa.Date);
+        Assert.Equal(9.2, (double)aaa.Values["Close"], 6);
+        Assert.Equal(18.4, (double)aaa.Values["Close x 2"], 6);
+        Assert.Equal(40.0, (double)sheet.Rows.Single(r => r.Symbol == "BBB").Values["Close x 2"], 6);
+        Assert.True(sheet.Columns.Single(c => c.Header == "Close x 2").IsCalculated);
     }
 }
