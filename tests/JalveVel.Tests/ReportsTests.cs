@@ -99,4 +99,51 @@ public class ReportsTests
         Assert.Equal(40.0, (double)sheet.Rows.Single(r => r.Symbol == "BBB").Values["Close x 2"], 6);
         Assert.True(sheet.Columns.Single(c => c.Header == "Close x 2").IsCalculated);
     }
+
+    static SpreadsheetGear.IWorkbook Simulate(Action<TradeSimulationSettings> change)
+    {
+        var settings = Settings();
+        change(settings);
+        var task = new TaskTradeSimulation(settings) { SymbolList = Symbols(), SaveToFile = false };
+        task.TaskStart(null);
+        return task.ReportWorkbook;
+    }
+
+    // Without the exit script (hold 100 bars), the first trade (in at 10 on 4 Jan, high 12.5 on
+    // 8 Jan) leaves on the bar its stop is crossed.
+    [Theory]
+    [InlineData("percent", 11)]   // 15% under the entry: 8.5, crossed by the close of 8
+    [InlineData("trailing", 10)]  // 20% under the highest high: 10, crossed by the close of 9
+    [InlineData("profit", 8)]     // 20% over the entry: 12, reached by 12.5
+    public void StopsExitOnTheBarTheyAreCrossed(string stop, int exitDay)
+    {
+        var workbook = Simulate(s =>
+        {
+            s.ExitType = TradeExitCondition.FixedHoldPeriod; s.HoldPeriod = 100; s.ExitScript = "";
+            s.UsePercentageStopLoss = stop == "percent"; s.PercentageStop = 15;
+            s.UseTrailingHighStopLoss = stop == "trailing"; s.TrailingHighPercentage = 20;
+            s.UseProfitPercentageStop = stop == "profit"; s.ProfitPercentageStop = 20;
+        });
+        var list = workbook.Worksheets["Trade List"];
+        var data = ExcelReportsHelper.GetWorksheetDataRange(list);
+        double exit = (double)list.Cells[data.Row, ExcelReportsHelper.GetColNumReferredToByName(list, "TL_HDR_EXITDATE")].Value;
+        Assert.Equal(new DateTime(2024, 1, exitDay), workbook.NumberToDateTime(exit));
+    }
+
+    [Theory]
+    [InlineData("shares", 2, 100.0)]      // 100 shares a trade: +2 and -1 a share
+    [InlineData("cash", 0, 0.0)]          // 10000 a trade does not fit in 5000 of available equity
+    [InlineData("positions", 2, 1000.0)]  // one position at a time is enough for these trades
+    public void PositionSizingAndLimits(string rule, int trades, double netProfit)
+    {
+        var workbook = Simulate(s =>
+        {
+            if (rule == "shares") { s.UseDollarsPerTrade = false; s.UseSharesPerTrade = true; s.SharesPerTrade = 100; }
+            if (rule == "cash") { s.StartingEquity = 5000; s.UseOnlyAvailableEquity = true; }
+            if (rule == "positions") { s.UseMaxOpenPostions = true; s.MaxPositions = 1; }
+        });
+        var summary = new TSSummaryWrapper(workbook.Worksheets["Trade Summary"]);
+        Assert.Equal((double)trades, summary.TradeCountAll.Value);
+        Assert.Equal(netProfit, (double)summary.NetProfit.Value, 6);
+    }
 }
