@@ -31,12 +31,13 @@ public class ReportsTests
             root.AddFormulaSpace(new FormulaSpace("My"));
             root.Write(PathResolver.MyScriptsXml);
         }
-        foreach (var (name, source) in new[] { ("RtEntry", "EVENT: CROSS(C, 9.5);"), ("RtExit", "EVENT: C < REF(C, 1);") })
+        foreach (var (name, source) in new[] { ("RtEntry", "EVENT: CROSS(C, 9.5);"), ("RtExit", "EVENT: C < REF(C, 1);"), ("RtMarketOk", "OK: C > 0;") })
             Assert.Null(AdHocScriptCompiler.SaveToMyScripts(ScriptTextParser.Parse(name, source, false)));
         PluginManager.LoadNow(PathResolver.MyScriptsDll);
         Directory.CreateDirectory(Folder);
         WriteBars("AAA", Aaa);
         WriteBars("BBB", Aaa.Select(_ => 20.0).ToArray());
+        WriteBars("CCC", new double[] { 1, 1, 1, 1, 0, 0, 1, 1, 1, 1, 1 });   // the market is not OK on 8 and 9 Jan
         DeploymentHelper.DeployShippedStarterFiles();
     }
 
@@ -145,5 +146,27 @@ public class ReportsTests
         var summary = new TSSummaryWrapper(workbook.Worksheets["Trade Summary"]);
         Assert.Equal((double)trades, summary.TradeCountAll.Value);
         Assert.Equal(netProfit, (double)summary.NetProfit.Value, 6);
+    }
+
+    // Held to the last bar (16 Jan, 9.2): in at 10 on 4 Jan, out at 12.5 when the market turns
+    // not OK on 8 Jan; re-entered with the 12500 exited at 9 (1388 shares) on 10 Jan when it is
+    // OK again, or not; the 12 Jan entry at 10 is taken either way.
+    [Theory]
+    [InlineData(RiskOffReentryMode.ReenterExitedPositions, 3, 2500 + 1388 * 0.2 - 800)]
+    [InlineData(RiskOffReentryMode.WaitForNewEntry, 2, 2500 - 800.0)]
+    public void RiskOffExitsAndReenters(RiskOffReentryMode mode, int trades, double netProfit)
+    {
+        var workbook = Simulate(s =>
+        {
+            s.ExitType = TradeExitCondition.FixedHoldPeriod; s.HoldPeriod = 100; s.ExitScript = "";
+            s.UseRiskOffRule = true;
+            s.RiskOffSettings = new RiskOffSettings { Enabled = true, ScriptName = "My.RtMarketOk", TriggerSymbol = "CCC", ReentryMode = mode };
+        });
+        var summary = new TSSummaryWrapper(workbook.Worksheets["Trade Summary"]);
+        var list = workbook.Worksheets["Trade List"];
+        var data = ExcelReportsHelper.GetWorksheetDataRange(list);
+        Assert.Equal((double)trades, summary.TradeCountAll.Value);
+        Assert.Equal(netProfit, (double)summary.NetProfit.Value, 6);
+        Assert.Equal("Market Timing Exit", list.Cells[data.Row, ExcelReportsHelper.GetColNumReferredToByName(list, "TL_HDR_EXITREASON")].Text);
     }
 }
