@@ -76,6 +76,7 @@ public class ReportsTests
         Assert.Equal(2.0, summary.TradeCountAll.Value);
         Assert.Equal(1000.0, (double)summary.NetProfit.Value, 6);
         Assert.Equal(0.5, (double)summary.TradePctWin.Value, 6);
+        Assert.Equal(101000.0, (double)summary.EquityEndRange.Value, 6);   // daily equity: starting 100000 plus the trades
     }
 
     // The board's template run (RunTemplateValues): script column from the CLOSE script, then the
