@@ -79,6 +79,19 @@ public class ReportsTests
         Assert.Equal(101000.0, (double)summary.EquityEndRange.Value, 6);   // daily equity: starting 100000 plus the trades
     }
 
+    // The trades' returns are +20% and -10%.
+    [Fact]
+    public void MonteCarloResamplesTheSavedTradeList()
+    {
+        var task = new TaskTradeSimulation(Settings()) { SymbolList = Symbols(), InputReportFolder = Folder };
+        task.TaskStart(null);
+        var mc = LocalApiEngine.RunMonteCarlo(new LocalApiEngine.MonteCarloSpec { TradeSimFile = task.ReportFilename, NumSimulations = 100 });
+        Assert.Equal(2, mc.TradeCount);
+        Assert.Equal(5.0, mc.SourceAvgReturnPct, 6);
+        Assert.Equal(50.0, mc.SourceWinRatePct, 6);
+        Assert.InRange(mc.Fractions.Single().ProbLossPct, 1, 99);
+    }
+
     // The board's template run (RunTemplateValues): script column from the CLOSE script, then the
     // template's own formula column filled down and calculated.
     [Fact]
