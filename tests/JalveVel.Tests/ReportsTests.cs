@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalveVel.Business;
+using JalveVel.Controls.BarChart;
+using JalveVel.Core;
+using JalveVel.Edge;
+using JalveVel.Edge.DataProviders;
+using JalveVel.Edge.Scripting;
+using JalveVel.Reports;
+using JalveVel.Tasks;
+using Xunit;
+
+namespace JalveVel.Tests;
+
+public class ReportsTests
+{
+    // Weekday closes from 2 Jan 2024. Entry when the close crosses above 9.5, exit when it falls:
+    // in at 10 on 4 Jan, out at 12 on 9 Jan (+2 x 1000 shares); in at 10 on 12 Jan, out at 9 on
+    // 15 Jan (-1 x 1000 shares).
+    static readonly double[] Aaa = { 8, 9, 10, 11, 12.5, 12, 9, 8, 10, 9, 9.2 };
+    static readonly string Folder = Path.Combine(Path.GetTempPath(), "ReportsTests" + Guid.NewGuid().ToString("N"));
+
+    static ReportsTests()
+    {
+        if (!File.Exists(PathResolver.MyScriptsXml))
+        {
+            Directory.CreateDirectory(PathResolver.UserChartScriptsDir);
+            var root = new FormulaSpace { Name = "FML" };
+            root.AddFormulaSpace(new FormulaSpace("My"));
+            root.Write(PathResolver.MyScriptsXml);
+        }
+        foreach (var (name, source) in new[] { ("RtEntry", "EVENT: CROSS(C, 9.5);"), ("RtExit", "EVENT: C < REF(C, 1);"), ("RtMarketOk", "OK: C > 0;") })
+            Assert.Null(AdHocScriptCompiler.SaveToMyScripts(ScriptTextParser.Parse(name, source, false)));
+        PluginManager.LoadNow(PathResolver.MyScriptsDll);
+        Directory.CreateDirectory(Folder);
+        WriteBars("AAA", Aaa);
+        WriteBars("BBB", Aaa.Select(_ => 20.0).ToArray());
+        WriteBars("CCC", new double[] { 1, 1, 1, 1, 0, 0, 1, 1, 1, 1, 1 });   // the market is not OK on 8 and 9 Jan
+        DeploymentHelper.DeployShippedStarterFiles();
+    }
+
+    static void WriteBars(string symbol, double[] closes)
+    {
+        var day = new DateTime(2024, 1, 2);
+        var lines = new List<string> { "Date,Open,High,Low,Close,Volume" };
+        foreach (double c in closes)
+        {
+            lines.Add($"{day:yyyy-MM-dd},{c},{c},{c},{c},1000");
+            day = day.AddDays(day.DayOfWeek == DayOfWeek.Friday ? 3 : 1);
+        }
+        File.WriteAllLines(Path.Combine(Folder, symbol + ".csv"), lines);
+    }
+
+    static SymbolList Symbols()
+    {
+        var csv = new ASCIIFilesPriceDataProvider { RootFolder = Folder };
+        csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(Folder));
+        csv.Initialize();
+        return new InMemorySymbolList(new List<SymbolInfo> { new SymbolInfo("AAA"), new SymbolInfo("BBB") }, csv);
+    }
+
+    static TradeSimulationSettings Settings() => new TradeSimulationSettings
+    {
+        EntryScript = "My.RtEntry", ExitScript = "My.RtExit", ExitType = TradeExitCondition.ExitEvents,
+        UseSimulationDates = true, SimulationStartDate = new DateTime(2024, 1, 2), SimulationEndDate = new DateTime(2024, 1, 16),
+    };
+
+    [Fact]
+    public void BacktestSummaryMatchesTheHandWorkedTrades()
+    {
+        var task = new TaskTradeSimulation(Settings()) { SymbolList = Symbols(), SaveToFile = false };
+        task.TaskStart(null);
+        var summary = new TSSummaryWrapper(task.ReportWorkbook.Worksheets["Trade Summary"]);
+        Assert.Equal(2.0, summary.TradeCountAll.Value);
+        Assert.Equal(1000.0, (double)summary.NetProfit.Value, 6);
+        Assert.Equal(0.5, (double)summary.TradePctWin.Value, 6);
+        Assert.Equal(101000.0, (double)summary.EquityEndRange.Value, 6);   // daily equity: starting 100000 plus the trades
+    }
+
+    // The trades' returns are +20% and -10%.
+    [Fact]
+    public void MonteCarloResamplesTheSavedTradeList()
+    {
+        var task = new TaskTradeSimulation(Settings()) { SymbolList = Symbols(), InputReportFolder = Folder };
+        task.TaskStart(null);
+        var mc = LocalApiEngine.RunMonteCarlo(new LocalApiEngine.MonteCarloSpec { TradeSimFile = task.ReportFilename, NumSimulations = 100 });
+        Assert.Equal(2, mc.TradeCount);
+        Assert.Equal(5.0, mc.SourceAvgReturnPct, 6);
+        Assert.Equal(50.0, mc.SourceWinRatePct, 6);
+        Assert.InRange(mc.Fractions.Single().ProbLossPct, 1, 99);
+    }
+
+    // The board's template run (RunTemplateValues): script column from the CLOSE script, then the
+    // template's own formula column filled down and calculated.
+    [Fact]
+    public void BoardTemplateRunComputesTheCalculatedColumn()
+    {
+        // The engine start: shipped scripts compiled and loaded.
+        Assert.Equal(0, ShippedScriptCompiler.RunFromCommandLine(new[] { "--compile-scripts", Path.Combine(AppContext.BaseDirectory, "Chart Scripts"), PathResolver.ChartScriptCompiledDir }));
+        PluginManager.Instance.Load(PathResolver.ChartScriptCompiledDir);
+        var workbook = ExcelReportsHelper.GetReadOnlyWorkbook(Path.Combine(PathResolver.SystemExcelTemplatesDir, "StarterLastBarTemplate.xlsx"));
+        Assert.Contains(ExcelReportsHelper.GetTemplateType(workbook), LocalApiEngine.LastBarEventsFamily);
+        var symbols = Symbols();
+        var task = new ExcelLastBarEventsTask(workbook) { SymbolList = symbols, InputInclusionSymbols = symbols.GetSelectedSymbols(), SaveReportFile = false };
+        task.TaskStart(null);
+        workbook.WorkbookSet.Calculate();
+        var sheet = ValuesSheetReader.Read(ValuesSheetReader.FindDataSheet(workbook));
+        var aaa = sheet.Rows.Single(r => r.Symbol == "AAA");
+        Assert.Equal(new DateTime(2024, 1, 16), aaa.Date);
+        Assert.Equal(9.2, (double)aaa.Values["Close"], 6);
+        Assert.Equal(18.4, (double)aaa.Values["Close x 2"], 6);
+        Assert.Equal(40.0, (double)sheet.Rows.Single(r => r.Symbol == "BBB").Values["Close x 2"], 6);
+        Assert.True(sheet.Columns.Single(c => c.Header == "Close x 2").IsCalculated);
+    }
+
+    static SpreadsheetGear.IWorkbook Simulate(Action<TradeSimulationSettings> change)
+    {
+        var settings = Settings();
+        change(settings);
+        var task = new TaskTradeSimulation(settings) { SymbolList = Symbols(), SaveToFile = false };
+        task.TaskStart(null);
+        return task.ReportWorkbook;
+    }
+
+    // Without the exit script (hold 100 bars), the first trade (in at 10 on 4 Jan, high 12.5 on
+    // 8 Jan) leaves on the bar its stop is crossed.
+    [Theory]
+    [InlineData("percent", 11)]   // 15% under the entry: 8.5, crossed by the close of 8
+    [InlineData("trailing", 10)]  // 20% under the highest high: 10, crossed by the close of 9
+    [InlineData("profit", 8)]     // 20% over the entry: 12, reached by 12.5
+    public void StopsExitOnTheBarTheyAreCrossed(string stop, int exitDay)
+    {
+        var workbook = Simulate(s =>
+        {
+            s.ExitType = TradeExitCondition.FixedHoldPeriod; s.HoldPeriod = 100; s.ExitScript = "";
+            s.UsePercentageStopLoss = stop == "percent"; s.PercentageStop = 15;
+            s.UseTrailingHighStopLoss = stop == "trailing"; s.TrailingHighPercentage = 20;
+            s.UseProfitPercentageStop = stop == "profit"; s.ProfitPercentageStop = 20;
+        });
+        var list = workbook.Worksheets["Trade List"];
+        var data = ExcelReportsHelper.GetWorksheetDataRange(list);
+        double exit = (double)list.Cells[data.Row, ExcelReportsHelper.GetColNumReferredToByName(list, "TL_HDR_EXITDATE")].Value;
+        Assert.Equal(new DateTime(2024, 1, exitDay), workbook.NumberToDateTime(exit));
+    }
+
+    [Theory]
+    [InlineData("shares", 2, 100.0)]      // 100 shares a trade: +2 and -1 a share
+    [InlineData("cash", 0, 0.0)]          // 10000 a trade does not fit in 5000 of available equity
+    [InlineData("positions", 2, 1000.0)]  // one position at a time is enough for these trades
+    public void PositionSizingAndLimits(string rule, int trades, double netProfit)
+    {
+        var workbook = Simulate(s =>
+        {
+            if (rule == "shares") { s.UseDollarsPerTrade = false; s.UseSharesPerTrade = true; s.SharesPerTrade = 100; }
+            if (rule == "cash") { s.StartingEquity = 5000; s.UseOnlyAvailableEquity = true; }
+            if (rule == "positions") { s.UseMaxOpenPostions = true; s.MaxPositions = 1; }
+        });
+        var summary = new TSSummaryWrapper(workbook.Worksheets["Trade Summary"]);
+        Assert.Equal((double)trades, summary.TradeCountAll.Value);
+        Assert.Equal(netProfit, (double)summary.NetProfit.Value, 6);
+    }
+
+    // Held to the last bar (16 Jan, 9.2): in at 10 on 4 Jan, out at 12.5 when the market turns
+    // not OK on 8 Jan; re-entered with the 12500 exited at 9 (1388 shares) on 10 Jan when it is
+    // OK again, or not; the 12 Jan entry at 10 is taken either way.
+    [Theory]
+    [InlineData(RiskOffReentryMode.ReenterExitedPositions, 3, 2500 + 1388 * 0.2 - 800)]
+    [InlineData(RiskOffReentryMode.WaitForNewEntry, 2, 2500 - 800.0)]
+    public void RiskOffExitsAndReenters(RiskOffReentryMode mode, int trades, double netProfit)
+    {
+        var workbook = Simulate(s =>
+        {
+            s.ExitType = TradeExitCondition.FixedHoldPeriod; s.HoldPeriod = 100; s.ExitScript = "";
+            s.UseRiskOffRule = true;
+            s.RiskOffSettings = new RiskOffSettings { Enabled = true, ScriptName = "My.RtMarketOk", TriggerSymbol = "CCC", ReentryMode = mode };
+        });
+        var summary = new TSSummaryWrapper(workbook.Worksheets["Trade Summary"]);
+        var list = workbook.Worksheets["Trade List"];
+        var data = ExcelReportsHelper.GetWorksheetDataRange(list);
+        Assert.Equal((double)trades, summary.TradeCountAll.Value);
+        Assert.Equal(netProfit, (double)summary.NetProfit.Value, 6);
+        Assert.Equal("Market Timing Exit", list.Cells[data.Row, ExcelReportsHelper.GetColNumReferredToByName(list, "TL_HDR_EXITREASON")].Text);
+    }
+}
