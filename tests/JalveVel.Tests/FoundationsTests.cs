@@ -1,85 +1,107 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using FileDB;
+using JalveVel.Business;
 using JalveVel.Core;
+using JalveVel.Edge;
+using JalveVel.Edge.DataProviders;
 using Xunit;
 
 namespace JalveVel.Tests;
 
 public class FoundationsTests
 {
-    static readonly DateTime D0 = new DateTime(2024, 1, 2);
+    static readonly DateTime D0 = new DateTime(2024, 1, 1);
 
-    // A data file framed the way TaskCreateSnapshot (full records) and DataUpdatePkgManager (single points) write it.
-    static string WriteSnapshot(StockDataRecordType type, params (string Symbol, int Bars)[] symbols)
+    static string Bar(int day, double close, int volume) => $"{D0.AddDays(day):yyyy-MM-dd},{close - 1},{close + 1},{close - 2},{close},{volume}";
+
+    // Creates a snapshot the way the program does: a definition over a CSV folder, through SnapshotCreationManager.
+    static string CreateSnapshot(string name, Dictionary<string, string[]> rows)
     {
-        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".erd");
-        using var bw = new BinaryWriter(File.Create(file));
-        new DataMetadata(D0, "T", "D", type).WriteMetadata(bw);
-        bool single = type == StockDataRecordType.DataPoint_1Way;
-        foreach (var (symbol, bars) in symbols)
-        {
-            FileTokens.WriteBeginHeader(bw); new StockHeaderRecord(symbol, symbol + " Inc").WriteHeader(bw); FileTokens.WriteEndHeader(bw);
-            FileTokens.WriteBeginStock(bw);
-            for (int i = 0; i < bars; i++)
-                if (single) new StockDataRecordSingleDataPoint(D0.AddDays(i), 11 + i).WriteData(bw);
-                else new StockDataRecord(D0.AddDays(i), 10 + i, 12 + i, 9 + i, 11 + i, (uint)(100 * i)).WriteData(bw);
-            if (single) StockDataRecordSingleDataPoint.WriteEndRecord(bw); else StockDataRecord.WriteEndRecord(bw);
-            FileTokens.WriteEndStock(bw);
-        }
-        return file;
+        var dir = Path.Combine(TestProfile.Root, "foundations-" + name);
+        Directory.CreateDirectory(dir);
+        foreach (var r in rows) File.WriteAllLines(Path.Combine(dir, r.Key + ".csv"), new[] { "Date,Open,High,Low,Close,Volume" }.Concat(r.Value));
+        var csv = new ASCIIFilesPriceDataProvider { RootFolder = dir };
+        csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(dir));
+        csv.Initialize();
+        var sd = new SnapshotDefinition { SnapshotName = name, SnapshotDescription = "d", SnapshotUserFilename = name, UseAllHistory = true };
+        sd.SetDataProvider(csv);
+        sd.SymbolInfos = rows.Keys.Select(s => new SymbolInfo(s)).ToList();
+        return SnapshotCreationManager.Instance.CreateSnapshotFromSnapshotDefinition(sd, null);
     }
 
-    // Indexes the file with TaskCreateIndex, as SnapshotCreationManager does, and reads the .eri back.
-    static (IndexMetadata, Dictionary<string, IndexRecord>) Index(string erd)
+    static readonly Dictionary<string, string[]> BaseRows = new()
     {
-        new TaskCreateIndex(erd).TaskStart(null);
-        using var br = new BinaryReader(File.OpenRead(Path.ChangeExtension(erd, "eri")));
-        var md = default(IndexMetadata);
-        Assert.True(md.ReadIndexMetadata(br));
-        var records = new Dictionary<string, IndexRecord>();
-        while (br.BaseStream.Position < br.BaseStream.Length) { var r = default(IndexRecord); r.ReadIndexData(br); records.Add(r.symbol, r); }
-        return (md, records);
+        ["AAA"] = Enumerable.Range(0, 10).Select(i => Bar(i, 10 + i, 100 * i)).ToArray(),
+        ["BBB"] = Enumerable.Range(0, 3).Select(i => Bar(i, 50 + i, 7)).ToArray(),
+    };
+
+    static void AssertBar(Bar bar, int day, double close, double volume) =>
+        Assert.Equal((D0.AddDays(day), close - 1, close + 1, close - 2, close, volume), (bar.Date, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume));
+
+    [Fact]
+    public void SnapshotFromADefinitionReadsBackTheSameBars()
+    {
+        using var snap = new SnapshotInfoProxy(CreateSnapshot("base", BaseRows));
+        Assert.Equal(("base", D0, D0.AddDays(9)), (snap.Title, snap.EarliestDate, snap.LatestDate));
+        var aaa = snap.GetBarsFromFile("AAA");
+        Assert.Equal(10, aaa.Count);
+        for (int i = 0; i < 10; i++) AssertBar(aaa[i], i, 10 + i, 100 * i);
+        // Range with a limit keeps the newest bars; "to date" counts back from the last bar on or before it.
+        Assert.Equal(new[] { 15.0, 16.0 }, snap.GetBars("AAA", D0.AddDays(3), D0.AddDays(6), 2).Select(b => b.Close));
+        Assert.Equal(new[] { 12.0, 13.0, 14.0 }, snap.GetBarsToDate("AAA", D0.AddDays(4).AddHours(12), 3).Select(b => b.Close));
+        Assert.Equal(new[] { 50.0, 51.0, 52.0 }, snap.GetBarSeries("BBB").Close.Data);
     }
 
     [Fact]
-    public void IndexedSnapshotGivesBackEachSymbolsBars()
+    public void PartialUpdatesSinglePointCopiesAndBadHeaders()
     {
-        var erd = WriteSnapshot(StockDataRecordType.DataPoint_5Way, ("AAA", 3), ("BBB", 2));
-        var (md, index) = Index(erd);
-        Assert.Equal(StockDataRecordType.Normal, md.StockDataRecordType);
-        Assert.Equal(("T", "D", new FileInfo(erd).Length), (md.Title, md.Description, md.FileSize));
-        using var br = new BinaryReader(File.OpenRead(erd));
-        foreach (var (symbol, bars) in new[] { ("AAA", 3), ("BBB", 2) })
+        // A partial snapshot replaces the bar of its first day and appends the next; symbols it lacks are left out.
+        string base_ = CreateSnapshot("base2", BaseRows);
+        var partial = CreateSnapshot("partial", new() { ["AAA"] = new[] { Bar(9, 30, 5), Bar(10, 31, 6) } });
+        var apply = new TaskApplyPartialSnapshot { InputBaseSnapshotFilename = base_, InputPartialSnapshotFilename = partial };
+        apply.TaskStart(null);
+        using (var merged = new SnapshotInfoProxy(apply.OutputSnapshotFilename))
         {
-            var r = index[symbol];
-            Assert.Equal((symbol + " Inc", D0, D0.AddDays(bars - 1)), (r.name, r.from, r.to));
-            // SnapshotInfoProxy's count: the span holds the bars and one end record.
-            Assert.Equal(bars, (int)(r.stop - r.start) / md.SizeOfDataRecord - 1);
-            br.BaseStream.Seek(r.start, SeekOrigin.Begin);
-            var rec = new StockDataRecord();
-            for (int i = 0; i < bars; i++)
+            var aaa = merged.GetBarsFromFile("AAA");
+            Assert.Equal(11, aaa.Count);
+            AssertBar(aaa[8], 8, 18, 800);
+            AssertBar(aaa[9], 9, 30, 5);
+            AssertBar(aaa[10], 10, 31, 6);
+            Assert.False(merged.ContainsSymbol("BBB"));
+        }
+
+        // Single-point records (as DataUpdatePkgManager writes them), copied by TaskUpdateSnapshotMetadata.
+        var source = Path.Combine(TestProfile.Root, "points.erd");
+        using (var bw = new BinaryWriter(File.Create(source)))
+        {
+            new DataMetadata(D0, "points", "", StockDataRecordType.DataPoint_1Way).WriteMetadata(bw);
+            foreach (var (symbol, n) in new[] { ("AAA", 3), ("NONE", 0) })
             {
-                rec.ReadData(br);
-                Assert.Equal((D0.AddDays(i), 10.0 + i, 12.0 + i, 9.0 + i, 11.0 + i, (uint)(100 * i)), (rec.Date, rec.open, rec.high, rec.low, rec.close, rec.volume));
+                FileTokens.WriteBeginHeader(bw); new StockHeaderRecord(symbol, "").WriteHeader(bw); FileTokens.WriteEndHeader(bw);
+                FileTokens.WriteBeginStock(bw);
+                for (int i = 0; i < n; i++) new StockDataRecordSingleDataPoint(D0.AddDays(i), 5 + i).WriteData(bw);
+                StockDataRecordSingleDataPoint.WriteEndRecord(bw);
+                FileTokens.WriteEndStock(bw);
             }
-            rec.ReadData(br);
-            Assert.True(rec.IsEndRecord());
         }
-    }
+        new TaskCreateIndex(source).TaskStart(null);
+        var target = Path.Combine(TestProfile.Root, "points-copy.erd");
+        new TaskUpdateSnapshotMetadata { SourceSnapshotFilename = source, TargetSnapshotFilename = target, Metadata = new SnapshotJSONMetadata { SnapshotID = "x" } }.TaskStart(null);
+        new TaskCreateIndex(target).TaskStart(null);
+        using (var copy = new SnapshotInfoProxy(target))
+        {
+            Assert.Equal((StockDataRecordType.DataPoint_1Way, "x"), (copy.Metadata.StockDataRecordType, copy.DescriptionMetadata.SnapshotID));
+            Assert.Equal(new[] { (5.0, 5.0, 0.0), (6.0, 6.0, 0.0), (7.0, 7.0, 0.0) }, copy.GetBarsFromFile("AAA").Select(b => (b.Open, b.Close, b.Volume)));
+            // A symbol with only its end record is indexed, with no bars.
+            Assert.True(copy.ContainsSymbol("NONE"));
+            Assert.Empty(copy.GetBars("NONE"));
+        }
 
-    [Fact]
-    public void SinglePointRecordsEndRecordsAndBadHeaders()
-    {
-        var (md, index) = Index(WriteSnapshot(StockDataRecordType.DataPoint_1Way, ("AAA", 2), ("NONE", 0)));
-        Assert.Equal(16, md.SizeOfDataRecord);
-        Assert.Equal((D0, D0.AddDays(1), 2), (index["AAA"].from, index["AAA"].to, (int)(index["AAA"].stop - index["AAA"].start) / 16 - 1));
-        // A symbol with only its end record has no bars and the 0001-02-03 placeholder dates.
-        var none = index["NONE"];
-        Assert.Equal((new DateTime(1, 2, 3), new DateTime(1, 2, 3), 0), (none.from, none.to, (int)(none.stop - none.start) / 16 - 1));
-
-        var bad = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".erd");
+        // Unreadable metadata: no index is left behind.
+        var bad = Path.Combine(TestProfile.Root, "bad.erd");
         File.WriteAllBytes(bad, new byte[64]);
         Assert.True(new TaskCreateIndex(bad).CreateIndex());
         Assert.False(File.Exists(Path.ChangeExtension(bad, "eri")));
