@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using JalveVel.Core;
+using JalveVel.Controls.BarChart;
 using JalveVel.Edge.Scripting;
 using JalveVel.Licensing;
 using JalveVel.Tasks;
@@ -84,5 +85,105 @@ public class BridgeTests
         var bars = await Ok(page, """{"cmd":"getBars","symbol":"AAPL","period":"DAY1"}""");
         Assert.Equal("ASCII Files", bars.GetProperty("provider").GetString());
         Assert.Equal(new[] { 10.5, 11.5, 12 }, bars.GetProperty("bars").EnumerateArray().Select(b => b.GetProperty("c").GetDouble()));
+    }
+
+    [Fact]
+    public async Task ASavedScriptRunsOnTheChartsSymbol()
+    {
+        if (!File.Exists(PathResolver.MyScriptsXml))
+        {
+            Directory.CreateDirectory(PathResolver.UserChartScriptsDir);
+            var root = new FormulaSpace { Name = "FML" };
+            root.AddFormulaSpace(new FormulaSpace("My"));
+            root.Write(PathResolver.MyScriptsXml);
+        }
+        Assert.True(LocalApiEngine.SaveMyScript("BrMa", "S: MA(C, 2)", "", true).Saved);
+        var page = Page();
+        await CsvProvider(page);
+        var run = await Ok(page, """{"cmd":"runScript","script":"My.BrMa","symbol":"AAPL","cycle":"Daily"}""");
+        // The page gets each line as runs of defined values: MA(C, 2) starts at the second bar.
+        var seg = run.GetProperty("lines")[0].GetProperty("segs")[0];
+        Assert.Equal(1, seg.GetProperty("s").GetInt32());
+        Assert.Equal(new[] { 11, 11.75 }, seg.GetProperty("v").EnumerateArray().Select(v => v.GetDouble()));
+    }
+
+    [Fact]
+    public async Task DrawingsLayoutsAndWatchlistsAreSavedAndReloaded()
+    {
+        var page = Page();
+        await Ok(page, """{"cmd":"drawings.save","scope":{"storageKey":"main","symbol":"AAPL"},"drawings":[{"type":"hline","price":11}]}""");
+        await Ok(page, """{"cmd":"library.save","items":[{"name":"Two panes"}]}""");
+        await Ok(page, """{"cmd":"watchlists.save","data":{"lists":[{"name":"Tech","symbols":["AAPL"]}]}}""");
+        page = Page();
+        Assert.Equal(11, (await Ok(page, """{"cmd":"drawings.load","scope":{"storageKey":"main","symbol":"AAPL"}}"""))[0].GetProperty("price").GetInt32());
+        Assert.Equal(0, (await Ok(page, """{"cmd":"drawings.load","scope":{"storageKey":"main","symbol":"MSFT"}}""")).GetArrayLength());
+        Assert.Equal("Two panes", (await Ok(page, """{"cmd":"library.get"}"""))[0].GetProperty("name").GetString());
+        Assert.Equal("Tech", (await Ok(page, """{"cmd":"watchlists.get"}""")).GetProperty("lists")[0].GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task SymbolListsAndNamesComeFromTheCsvFolder()
+    {
+        var page = Page();
+        await CsvProvider(page);
+        var lists = (await Ok(page, """{"cmd":"symbollists.get"}""")).GetProperty("data");
+        var key = lists[0].GetProperty("key").GetString();
+        var symbols = await Ok(page, "{\"cmd\":\"symbollists.symbols\",\"key\":" + JsonSerializer.Serialize(key) + "}");
+        Assert.Contains(symbols.GetProperty("entries").EnumerateArray(), e => e.GetProperty("symbol").GetString() == "AAPL");
+        Assert.True((await Ok(page, """{"cmd":"symbols.names","symbols":["AAPL"]}""")).GetProperty("data").TryGetProperty("names", out _));
+    }
+
+    [Fact]
+    public async Task AlertsAreListedAndAckedAndSavingMeetsThePaywallOnTheFreeLicence()
+    {
+        Licenser.License = new LicenseFree();
+        var page = Page();
+        Assert.Equal("paywall:alerts", await Error(page, """{"cmd":"alerts.save","alert":{"symbol":"AAPL"}}"""));
+        Assert.Equal(0, (await Ok(page, """{"cmd":"alerts.list"}""")).GetProperty("data").GetArrayLength());
+        Assert.Equal(0, (await Ok(page, """{"cmd":"alerts.ack","ids":["a1"]}""")).GetProperty("acked").GetInt32());
+    }
+
+    [Fact]
+    public async Task AccountLoginIsRefusedByTheServer()
+    {
+        TestProfile.StartServer();
+        var login = await Ok(Page(), """{"cmd":"account.login","username":"someone","password":"secret"}""");
+        Assert.False(login.GetProperty("ok").GetBoolean());
+        Assert.Equal("missing-credentials", (await Ok(Page(), """{"cmd":"account.login","username":"someone"}""")).GetProperty("reason").GetString());
+    }
+
+    [Fact]
+    public async Task HostInfoReportsTheStandaloneHostsCapabilities()
+    {
+        Licenser.License = new LicenseFree();
+        var info = await Ok(Page(), """{"cmd":"host.info"}""");
+        Assert.Equal("standalone", info.GetProperty("mode").GetString());
+        Assert.True(info.GetProperty("editor").GetBoolean() && info.GetProperty("account").GetBoolean() && info.GetProperty("alerts").GetBoolean());
+        Assert.False(info.GetProperty("researchNav").GetBoolean() || info.GetProperty("resubscribe").GetBoolean() || info.GetProperty("premium").GetBoolean());
+    }
+
+    [Fact]
+    public async Task DispatcherRefusesUnknownCommandsAndCapabilitiesTheHostLacks()
+    {
+        var page = Page();
+        Assert.Equal("Unknown bridge command 'nope'", await Error(page, """{"cmd":"nope"}"""));
+        Assert.Equal("Research navigation is not available in this app.", await Error(page, """{"cmd":"host.openResearch","prompt":"x"}"""));
+        Assert.Equal("This host cannot open additional windows.", await Error(page, """{"cmd":"host.newWindow"}"""));
+        Assert.Equal("Unknown theme 'pink'.", await Error(page, """{"cmd":"host.theme","theme":"pink"}"""));
+    }
+
+    [Fact]
+    public async Task PremiumCommandsWaitForIdentityThenMeetThePaywall()
+    {
+        Licenser.License = new LicenseFree();
+        var identity = new TaskCompletionSource<bool>();
+        var page = Page(identity.Task);
+        var reply = Send(page, """{"cmd":"editor.save","name":"X","source":"X: C"}""");
+        await Task.Delay(300);
+        Assert.False(reply.IsCompleted);
+        identity.SetResult(true);
+        Assert.Equal("paywall:script-editing", (await reply).GetProperty("error").GetString());
+        Assert.Equal("paywall:sharing", await Error(page, """{"cmd":"share.post","title":"t"}"""));
+        Assert.Equal("paywall:boards", await Error(page, """{"cmd":"board.run","template":"t"}"""));
     }
 }

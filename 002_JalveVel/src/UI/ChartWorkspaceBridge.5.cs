@@ -419,7 +419,7 @@ public sealed partial class ChartWorkspaceBridge
                     result = await RunSafe(() => LoadLibrary());
                     break;
                 case "library.save":
-                    result = await RunSafe(() => SaveLibrary(dataJson));
+                    result = await RunSafe(() => SaveLibrary(itemsJson));
                     break;
                 // When providers cannot be configured but the host forces a default provider, only
                 // that single provider's config is returned. Otherwise RequireConfigurable decides
