@@ -5,6 +5,8 @@ using System.Text.Json;
 using JalveVel.UI;
 using Microsoft.Web.WebView2.Core;
 
+// Every run starts on the free licence, as Program does: premium commands answer with the paywall.
+JalveVel.Licensing.Licenser.License = new JalveVel.Licensing.LicenseFree();
 // The stand-in's CoreWebView2 is made directly: no control, so no window and no UI thread.
 var core = new CoreWebView2();
 var replied = new System.Collections.Concurrent.BlockingCollection<long>();

@@ -81,6 +81,8 @@ public class BridgeTests
         var csv = config.GetProperty("providers").EnumerateArray().Single(p => p.GetProperty("name").GetString() == "ASCII Files");
         Assert.Equal(dir, csv.GetProperty("folder").GetString());
         Assert.True(csv.GetProperty("available").GetBoolean());
+        var inspected = await Ok(page, "{\"cmd\":\"providers.csvInspect\",\"asciiFolder\":" + JsonSerializer.Serialize(dir) + "}");
+        Assert.Equal("yyyy-MM-dd", inspected.GetProperty("dateFormat").GetString());
 
         var bars = await Ok(page, """{"cmd":"getBars","symbol":"AAPL","period":"DAY1"}""");
         Assert.Equal("ASCII Files", bars.GetProperty("provider").GetString());
@@ -100,6 +102,7 @@ public class BridgeTests
         Assert.True(LocalApiEngine.SaveMyScript("BrMa", "S: MA(C, 2)", "", true).Saved);
         var page = Page();
         await CsvProvider(page);
+        Assert.Equal("S: MA(C, 2)", (await Ok(page, """{"cmd":"getScriptSource","name":"My.BrMa"}""")).GetProperty("source").GetString());
         var run = await Ok(page, """{"cmd":"runScript","script":"My.BrMa","symbol":"AAPL","cycle":"Daily"}""");
         // The page gets each line as runs of defined values: MA(C, 2) starts at the second bar.
         var seg = run.GetProperty("lines")[0].GetProperty("segs")[0];
@@ -185,5 +188,30 @@ public class BridgeTests
         Assert.Equal("paywall:script-editing", (await reply).GetProperty("error").GetString());
         Assert.Equal("paywall:sharing", await Error(page, """{"cmd":"share.post","title":"t"}"""));
         Assert.Equal("paywall:boards", await Error(page, """{"cmd":"board.run","template":"t"}"""));
+    }
+
+    [Fact]
+    public async Task SharingFeedbackAssistAndLiveStopWhereTheFreeLicenceDoes()
+    {
+        TestProfile.StartServer();
+        Licenser.License = new LicenseFree();
+        var page = Page();
+        Assert.Equal(0, (await Ok(page, """{"cmd":"share.feed"}""")).GetProperty("total").GetInt32());
+        Assert.StartsWith("Sharing requires", await Error(page, """{"cmd":"share.delete","token":"x"}"""));
+        Assert.False((await Ok(page, """{"cmd":"feedback.status"}""")).GetProperty("available").GetBoolean());
+        Assert.StartsWith("Feedback requires", await Error(page, """{"cmd":"feedback.send","body":"hi"}"""));
+        Assert.Equal("The script assistant is not available in this app.", await Error(page, """{"cmd":"assist.send","messages":[]}"""));
+        Assert.False((await Ok(page, """{"cmd":"live.setSymbols","symbols":["AAPL"]}""")).GetProperty("live").GetBoolean());
+        Assert.Equal("paywall:live", await Error(page, """{"cmd":"live.setEnabled","on":true}"""));
+    }
+
+    [Fact]
+    public async Task HostAndAppCommandsAnswerThePage()
+    {
+        var page = Page();
+        Assert.True((await Ok(page, """{"cmd":"host.theme","theme":"dark"}""")).GetProperty("applied").GetBoolean());
+        Assert.Equal(1, (await Ok(page, """{"cmd":"telemetry.count","counters":{"ui.x":2}}""")).GetProperty("counted").GetInt32());
+        Assert.True((await Ok(page, """{"cmd":"context.update","symbol":"AAPL","timeframe":"D"}""")).GetProperty("ok").GetBoolean());
+        Assert.False((await Ok(page, """{"cmd":"data.status"}""")).GetProperty("hasData").GetBoolean());
     }
 }
