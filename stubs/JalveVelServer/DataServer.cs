@@ -1,8 +1,8 @@
 // Replacement for the JalveVel data server's data routes, written for this project: update lists
 // and zip downloads of the packages in the data folder, AI-template usage counts and usage
-// reports. Data folder layout: <family>/<type>-<version>/ holds one package's files, where family
+// reports, breadth cards. Data folder layout: <family>/<type>-<version>/ holds one package's files, where family
 // is eod, pkg-a, pkg-b, pkg-ge or symbollists and type is full, partial or base; the download zips
-// that folder.
+// that folder; breadth/<INDEX>.csv holds Date,Advancers,Decliners,PctAbove50,PctAbove200 a line.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -46,6 +46,9 @@ public static class DataServer
                     .RootElement.GetProperty("machineSID").GetString();
                 // Counted under the id the usage query sends: the encoded machine SID.
                 return Json(context.Response, new { count = AiTemplateUses.AddOrUpdate(Convert.ToBase64String(Encoding.UTF8.GetBytes(id)), 1, (_, n) => n + 1), maxFreeUses = 3 });
+            case "api/marketanalysis/breadthcard":
+            case "api/marketanalysis/breadth":
+                return Breadth(context.Response, route.EndsWith("card", StringComparison.OrdinalIgnoreCase), JsonDocument.Parse(body).RootElement);
             case "api/usage/report":
                 UsageReports.Enqueue(DecodeUsage(JsonSerializer.Deserialize<string>(body)));
                 return Json(context.Response, new { ok = true });
@@ -64,6 +67,23 @@ public static class DataServer
             .OrderBy(p => p.Version)
             .Select(p => (object)new { p.Type, Version = p.Version.ToString(), DownloadUrl = $"download/{family}/{p.Dir.Name}.zip" })
             .ToList();
+    }
+
+    // A breadth card (the rows since "from") or its narrative (the last row in words).
+    private static bool Breadth(HttpListenerResponse response, bool card, JsonElement query)
+    {
+        string index = query.GetProperty("index").GetString();
+        string file = Path.Combine(DataDir, "breadth", index + ".csv");
+        if (index.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !File.Exists(file)) { response.StatusCode = 404; return true; }
+        DateTime from = query.TryGetProperty("from", out var f) && f.ValueKind == JsonValueKind.String ? DateTime.Parse(f.GetString()) : DateTime.MinValue;
+        var rows = File.ReadAllLines(file).Skip(1).Where(l => l.Trim().Length > 0).Select(l => l.Split(','))
+            .Select(c => new { date = DateTime.Parse(c[0]).ToString("yyyy-MM-dd"), advancers = int.Parse(c[1]), decliners = int.Parse(c[2]),
+                pctAbove50 = double.Parse(c[3], System.Globalization.CultureInfo.InvariantCulture), pctAbove200 = double.Parse(c[4], System.Globalization.CultureInfo.InvariantCulture) })
+            .Where(r => DateTime.Parse(r.date) >= from).ToList();
+        if (card) return Json(response, new { index, rows });
+        var last = rows.LastOrDefault();
+        return Json(response, new { index, narrative = last == null ? "No breadth data." :
+            $"{index} on {last.date}: {last.advancers} advancers, {last.decliners} decliners; {last.pctAbove50:0.#}% above the 50-day and {last.pctAbove200:0.#}% above the 200-day average." });
     }
 
     private static bool Download(HttpListenerResponse response, string path)
