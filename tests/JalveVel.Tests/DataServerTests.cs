@@ -62,6 +62,34 @@ public class DataServerTests
     }
 
     [Fact]
+    public async Task AnUnreachableServerDegradesTheCheckAndLeavesTheDatabase()
+    {
+        string master = PathResolver.LocalAppMasterUsaEodSnapshotFilename;
+        byte[] before = File.Exists(master) ? File.ReadAllBytes(master) : null;
+        string address = Environment.GetEnvironmentVariable(ServerBase.DevServerEnvVar);
+        Environment.SetEnvironmentVariable(ServerBase.DevServerEnvVar, $"http://127.0.0.1:{TestProfile.FreePort()}/");
+        typeof(ServerBase).TypeInitializer.Invoke(null, null);
+        var m = DataUpdateStatusManager.Instance;
+        DataUpdateStatusEventArgs seen = null;
+        EventHandler<DataUpdateStatusEventArgs> onStatus = (_, e) => seen = e;
+        m.OnDataStatusUpdate += onStatus;
+        try
+        {
+            await m.DoUpdateCheck();
+            Assert.True(seen.IsUpdateCheckDegraded);
+            Assert.Equal(new[] { "eod", "pkg_a", "pkg_b" }, seen.FailedChecks);
+            await Assert.ThrowsAnyAsync<System.Net.Http.HttpRequestException>(() => m.DownloadRequiredEODUpdates(null));
+            Assert.Equal(before, File.Exists(master) ? File.ReadAllBytes(master) : null);
+        }
+        finally
+        {
+            m.OnDataStatusUpdate -= onStatus;
+            Environment.SetEnvironmentVariable(ServerBase.DevServerEnvVar, address);
+            typeof(ServerBase).TypeInitializer.Invoke(null, null);
+        }
+    }
+
+    [Fact]
     public async Task ChartPostIsPostedListedAndLikedOnlyWithAnIdentity()
     {
         TestProfile.StartServer();
