@@ -7,6 +7,7 @@ using JalveVel.Business;
 using JalveVel.Core;
 using JalveVel.Edge;
 using JalveVel.Edge.DataProviders;
+using JalveVel.Licensing;
 using Xunit;
 
 namespace JalveVel.Tests;
@@ -105,6 +106,23 @@ public class FoundationsTests
         File.WriteAllBytes(bad, new byte[64]);
         Assert.True(new TaskCreateIndex(bad).CreateIndex());
         Assert.False(File.Exists(Path.ChangeExtension(bad, "eri")));
+    }
+
+    [Fact]
+    public void BetaChannelOfTheLicenceOpensTheByoLiveSourceGate()
+    {
+        var old = Licenser.License;
+        try
+        {
+            Licenser.License = new LicenseFreeAccount();
+            LiveBarCache.Preference = "Alpaca";
+            UserServerProperties.Instance.UpdateChannel = "stable";
+            Assert.Null(LiveBarCache.Preference); // kept, but reads as automatic while the gate is off
+            UserServerProperties.Instance.UpdateChannel = "beta";
+            Assert.True(FeatureGates.BetaChannel());
+            Assert.Equal("Alpaca", LiveBarCache.Preference);
+        }
+        finally { Licenser.License = old; UserServerProperties.Instance.UpdateChannel = null; LiveBarCache.Preference = null; }
     }
 
     [Fact]
