@@ -67,16 +67,24 @@ public class ReportsTests
         UseSimulationDates = true, SimulationStartDate = new DateTime(2024, 1, 2), SimulationEndDate = new DateTime(2024, 1, 16),
     };
 
+    // LocalApiEngine.RunBacktest over the CSV folder as the "ASCII Files" provider: the summary is
+    // read back from the trade summary workbook. Equity peaks at 102500 on 8 Jan and ends at 101000.
     [Fact]
     public void BacktestSummaryMatchesTheHandWorkedTrades()
     {
-        var task = new TaskTradeSimulation(Settings()) { SymbolList = Symbols(), SaveToFile = false };
-        task.TaskStart(null);
-        var summary = new TSSummaryWrapper(task.ReportWorkbook.Worksheets["Trade Summary"]);
-        Assert.Equal(2.0, summary.TradeCountAll.Value);
-        Assert.Equal(1000.0, (double)summary.NetProfit.Value, 6);
-        Assert.Equal(0.5, (double)summary.TradePctWin.Value, 6);
-        Assert.Equal(101000.0, (double)summary.EquityEndRange.Value, 6);   // daily equity: starting 100000 plus the trades
+        var csv = (ASCIIFilesPriceDataProvider)Providers.GetDataProviderByGlobalName("ASCII Files");
+        csv.RootFolder = Folder;
+        csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(Folder));
+        csv.Initialize();
+        var result = LocalApiEngine.RunBacktest(new LocalApiEngine.BacktestSpec { EntryScript = "My.RtEntry", ExitScript = "My.RtExit",
+            Symbols = new List<string> { "AAA", "BBB" }, From = new DateTime(2024, 1, 2), To = new DateTime(2024, 1, 16), Provider = "ASCII Files" });
+        Assert.Equal(2.0, result.Summary["tradeCount"]);
+        Assert.Equal(1000.0, result.Summary["netProfit"]);
+        Assert.Equal(50.0, result.Summary["winRatePct"]);
+        Assert.Equal(101000.0, result.Summary["equityEnd"]);
+        Assert.Equal(1500.0, result.Summary["maxDrawdownDollars"]);
+        Assert.Equal(-1.4634, result.Summary["maxDrawdownPct"]);
+        Assert.Equal("My.RtExit", result.EffectiveSettings["ExitScript"]);
     }
 
     // The trades' returns are +20% and -10%.
