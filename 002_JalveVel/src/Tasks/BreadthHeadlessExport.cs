@@ -72,6 +72,9 @@ public static class BreadthHeadlessExport
             Log.Information("Bootstrap: Norgate unavailable — engine will serve the host's configured providers only");
         }
 
+        // 0b. The starter files (Excel templates) the reports and boards open.
+        DeploymentHelper.DeployUserStarterFiles();
+
         // 1. TA-Lib compatibility.
         TicTacTec.TA.Library.Core.SetCompatibility(TicTacTec.TA.Library.Core.Compatibility.Metastock);
 
