@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalveVel.Business;
+using JalveVel.Edge;
+using JalveVel.Edge.DataProviders;
+using JalveVel.Edge.Selectors;
+using JalveVel.Edge.TechnicalAnalysis;
+using Xunit;
+
+namespace JalveVel.Tests;
+
+public class ScanTests
+{
+    // Weekday closes from Tue 2 Jan 2024. Close crossing above its 3-bar SMA: AAA, BBB and CCC on
+    // 8 Jan (from 9 to 12, 11 and 10: +33%, +22%, +11%), DDD on 10 Jan (9 to 12).
+    static readonly Dictionary<string, double[]> Closes = new()
+    {
+        ["AAA"] = new double[] { 10, 10, 10, 9, 12, 12, 12 },
+        ["BBB"] = new double[] { 10, 10, 10, 9, 11, 11, 11 },
+        ["CCC"] = new double[] { 10, 10, 10, 9, 10, 10, 10 },
+        ["DDD"] = new double[] { 10, 10, 10, 10, 10, 9, 12 },
+    };
+
+    // The scan as ExcelReportsHelper.GetEvents runs it: series selector, then TopN(2) by 1-bar % gain.
+    [Fact]
+    public void MovingAverageCrossThenTopNPicksTheHandWorkedSymbols()
+    {
+        string folder = Path.Combine(TestProfile.Root, "scan-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        foreach (var kv in Closes)
+        {
+            var day = new DateTime(2024, 1, 2);
+            var lines = new List<string> { "Date,Open,High,Low,Close,Volume" };
+            foreach (double c in kv.Value)
+            {
+                lines.Add($"{day:yyyy-MM-dd},{c},{c},{c},{c},1000");
+                day = day.AddDays(day.DayOfWeek == DayOfWeek.Friday ? 3 : 1);
+            }
+            File.WriteAllLines(Path.Combine(folder, kv.Key + ".csv"), lines);
+        }
+        var csv = new ASCIIFilesPriceDataProvider { RootFolder = folder };
+        csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(folder));
+        csv.Initialize();
+        var list = new InMemorySymbolList(Closes.Keys.Select(s => new SymbolInfo(s)).ToList(), csv);
+
+        var settings = new SelectorSettings
+        {
+            RuntimeSymbols = new RuntimeSymbols { RunList = new HashSet<string>(Closes.Keys) },
+            DataManager = list.GetDataManager(),
+            BaseFilterPrototype = new MovingAverageCross { CrossDirection = MovingAverageCross.Cross.FromBelow, FastPeriod = 1, SlowPeriod = 3, MAType = MovingAverageType.SMA },
+            GroupFilterPrototype = new TopN { N = 2 },
+            PreSelectors = new List<SeriesSelector>(),
+            SimulationDates = new SimulationDateCollection(new DateTime(2024, 1, 2), new DateTime(2024, 1, 10)),
+        };
+        var processor = new TaskDesignProcessor { SelectorSettings = settings };
+        processor.TaskStart(null);
+
+        string Picks(EventDateCollection events) => string.Join("; ", events.Select(d => $"{d.Date:MM-dd}:" + string.Join(",", d.Select(e => e.Symbol))));
+        Assert.Equal("01-08:AAA,BBB,CCC; 01-10:DDD", Picks(processor.SeriesResults));
+        Assert.Equal("01-08:AAA,BBB; 01-10:DDD", Picks(processor.FinalResults));
+
+        // With no series selector the group stage ranks the events handed in with the settings.
+        settings.BaseFilterPrototype = null;
+        settings.EventDateCollection = processor.SeriesResults;
+        settings.GroupFilterPrototype = new BottomN { N = 1 };
+        var groupOnly = new TaskDesignProcessor { SelectorSettings = settings };
+        groupOnly.TaskStart(null);
+        Assert.Equal("01-08:CCC; 01-10:DDD", Picks(groupOnly.FinalResults));
+    }
+}
