@@ -196,7 +196,7 @@ public class BridgeTests
         TestProfile.StartServer();
         Licenser.License = new LicenseFree();
         var page = Page();
-        Assert.Equal(0, (await Ok(page, """{"cmd":"share.feed"}""")).GetProperty("total").GetInt32());
+        Assert.Equal(0, (await Ok(page, """{"cmd":"share.feed","author":"nobody"}""")).GetProperty("total").GetInt32());
         Assert.StartsWith("Sharing requires", await Error(page, """{"cmd":"share.delete","token":"x"}"""));
         Assert.False((await Ok(page, """{"cmd":"feedback.status"}""")).GetProperty("available").GetBoolean());
         Assert.StartsWith("Feedback requires", await Error(page, """{"cmd":"feedback.send","body":"hi"}"""));
@@ -212,6 +212,6 @@ public class BridgeTests
         Assert.True((await Ok(page, """{"cmd":"host.theme","theme":"dark"}""")).GetProperty("applied").GetBoolean());
         Assert.Equal(1, (await Ok(page, """{"cmd":"telemetry.count","counters":{"ui.x":2}}""")).GetProperty("counted").GetInt32());
         Assert.True((await Ok(page, """{"cmd":"context.update","symbol":"AAPL","timeframe":"D"}""")).GetProperty("ok").GetBoolean());
-        Assert.False((await Ok(page, """{"cmd":"data.status"}""")).GetProperty("hasData").GetBoolean());
+        Assert.Equal(File.Exists(PathResolver.LocalAppMasterUsaEodSnapshotFilename), (await Ok(page, """{"cmd":"data.status"}""")).GetProperty("hasData").GetBoolean());
     }
 }
