@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using JalveVel.Edge.DataProviders;
 using JalveVel.Edge.Scripting.DataProvider;
+using JalveVel.Tasks;
 using Xunit;
 
 namespace JalveVel.Tests;
@@ -85,10 +86,10 @@ public class PriceProviderTests : IClassFixture<MarketDataServerFixture>
         // No thinkorswim here: the TOS provider answers nothing.
         Assert.Null(new IntradayTOSDataProvider().GetData("AAA", "CLOSE"));
 
-        // No Norgate Data Updater registered: no API, no bars, and the provider says what is missing.
-        Assert.False(NorgateApiAssemblyResolve.IsNorgateDataApiAvailable);
+        // The Norgate Data Updater registered in the test profile, found at the engine start, has no ZZZ.
+        LocalApiEngine.EnsureBootstrapped();
         var norgate = new NorgatePriceDataProvider();
-        Assert.Empty(norgate.GetPrices("AAA"));
-        Assert.Contains("Norgate Data Updater", norgate.DescribeLastFailure("AAA"));
+        Assert.Empty(norgate.GetPrices("ZZZ"));
+        Assert.Equal("Norgate Data: Security ZZZ not found", norgate.DescribeLastFailure("ZZZ"));
     }
 }

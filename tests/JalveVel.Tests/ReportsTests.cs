@@ -31,7 +31,7 @@ public class ReportsTests
             root.AddFormulaSpace(new FormulaSpace("My"));
             root.Write(PathResolver.MyScriptsXml);
         }
-        foreach (var (name, source) in new[] { ("RtEntry", "EVENT: CROSS(C, 9.5);"), ("RtExit", "EVENT: C < REF(C, 1);"), ("RtMarketOk", "OK: C > 0;") })
+        foreach (var (name, source) in new[] { ("RtEntry", "EVENT: CROSS(C, 9.5);"), ("RtExit", "EVENT: C < REF(C, 1);"), ("RtMarketOk", "OK: C > 0;"), ("RtRank", "R: C;") })
             Assert.Null(AdHocScriptCompiler.SaveToMyScripts(ScriptTextParser.Parse(name, source, false)));
         PluginManager.LoadNow(PathResolver.MyScriptsDll);
         Directory.CreateDirectory(Folder);
@@ -41,7 +41,7 @@ public class ReportsTests
         DeploymentHelper.DeployShippedStarterFiles();
     }
 
-    static void WriteBars(string symbol, double[] closes)
+    static void WriteBars(string symbol, double[] closes, string folder = null)
     {
         var day = new DateTime(2024, 1, 2);
         var lines = new List<string> { "Date,Open,High,Low,Close,Volume" };
@@ -50,7 +50,8 @@ public class ReportsTests
             lines.Add($"{day:yyyy-MM-dd},{c},{c},{c},{c},1000");
             day = day.AddDays(day.DayOfWeek == DayOfWeek.Friday ? 3 : 1);
         }
-        File.WriteAllLines(Path.Combine(Folder, symbol + ".csv"), lines);
+        Directory.CreateDirectory(folder ??= Folder);
+        File.WriteAllLines(Path.Combine(folder, symbol + ".csv"), lines);
     }
 
     static SymbolList Symbols()
@@ -85,6 +86,22 @@ public class ReportsTests
         Assert.Equal(1500.0, result.Summary["maxDrawdownDollars"]);
         Assert.Equal(-1.4634, result.Summary["maxDrawdownPct"]);
         Assert.Equal("My.RtExit", result.EffectiveSettings["ExitScript"]);
+    }
+
+    // Ranked by close from Norgate's bars: AAA over BBB's 10.5 on 5, 8 and 9 Jan, so the top band
+    // (ranked the day before) holds AAA from 8 to 10 Jan: 100 x 12.5/11 x 12/12.5 x 9/12 = 100 x 9/11.
+    // The bottom band holds AAA on the other days: 100 x 11/8 x 9.2/9.
+    [Fact]
+    public void RankIndexRotatesMembersByTheirPriorDayRank()
+    {
+        string prices = Path.Combine(TestProfile.NorgateData, "prices");
+        WriteBars("AAA", Aaa, prices);
+        WriteBars("BBB", Aaa.Select(_ => 10.5).ToArray(), prices);
+        var result = LocalApiEngine.RunRankIndex(new LocalApiEngine.RankIndexSpec { RankScript = "My.RtRank",
+            Symbols = new List<string> { "AAA", "BBB" }, From = new DateTime(2024, 1, 2), To = new DateTime(2024, 1, 16) });
+        Assert.Equal("BBB", result.TopRanked[0].Symbol);
+        Assert.Equal(100.0 * 9 / 11, result.IndexEndValues["R80-100"], 4);   // read back to 4 places
+        Assert.Equal(100.0 * 11 / 8 * 9.2 / 9, result.IndexEndValues["R0-20"], 4);
     }
 
     // The trades' returns are +20% and -10%.

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Xunit;
 
@@ -18,6 +19,8 @@ internal static class TestProfile
 {
     internal static readonly string Root = Path.Combine(Path.GetTempPath(), "jalvevel-tests-" + Guid.NewGuid().ToString("N"));
     internal static readonly int ServerPort = FreePort();
+    /// <summary>A registered Norgate Data Updater (the stub) serving bars from NorgateData/prices/SYM.csv.</summary>
+    internal static readonly string NorgateData = Path.Combine(Root, "ndu", "data");
     private static readonly Lazy<HttpListener> Server = new(() => JalveVelServer.Server.Start(ServerPort, Path.Combine(Root, "server")));
 
     [ModuleInitializer]
@@ -30,6 +33,16 @@ internal static class TestProfile
         Environment.SetEnvironmentVariable("JALVEVEL_DEV_SERVER", address);
         Environment.SetEnvironmentVariable("ERCHARTSHARE_BASEURL", address);
         Environment.SetEnvironmentVariable("ERLOCALAPI_BREADTH_BASEURL", address);
+        // Mono reads HOME once at start, so its user registry is moved into the profile before first use.
+        var userStore = typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic);
+        if (userStore == null) return;
+        userStore.SetValue(null, Path.Combine(Root, "registry"));
+        string install = Path.Combine(Root, "ndu") + "/", bin = install + "bin\\";   // the code appends bin\ to installPath
+        Directory.CreateDirectory(bin);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "ndu", "NorgateData.DataAccess.API.dll"), bin + "NorgateData.DataAccess.API.dll");
+        using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\NDU\norgate");
+        key.SetValue("nduInstalled", 1);
+        key.SetValue("installPath", install);
     }
 
     /// <summary>Starts the shared server once; returns its data folder.</summary>
