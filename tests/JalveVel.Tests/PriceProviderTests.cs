@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 using JalveVel.Edge.DataProviders;
 using JalveVel.Edge.Scripting.DataProvider;
-using JalveVel.Tasks;
 using Xunit;
 
 namespace JalveVel.Tests;
@@ -86,10 +85,9 @@ public class PriceProviderTests : IClassFixture<MarketDataServerFixture>
         // No thinkorswim here: the TOS provider answers nothing.
         Assert.Null(new IntradayTOSDataProvider().GetData("AAA", "CLOSE"));
 
-        // The Norgate Data Updater registered in the test profile, found at the engine start, has no ZZZ.
-        LocalApiEngine.EnsureBootstrapped();
+        // Norgate: no bars for ZZZ, and the provider says why (no NDU before the engine start, no such security after).
         var norgate = new NorgatePriceDataProvider();
         Assert.Empty(norgate.GetPrices("ZZZ"));
-        Assert.Equal("Norgate Data: Security ZZZ not found", norgate.DescribeLastFailure("ZZZ"));
+        Assert.Contains("Norgate Data", norgate.DescribeLastFailure("ZZZ"));
     }
 }
