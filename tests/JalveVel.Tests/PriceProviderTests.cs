@@ -85,10 +85,9 @@ public class PriceProviderTests : IClassFixture<MarketDataServerFixture>
         // No thinkorswim here: the TOS provider answers nothing.
         Assert.Null(new IntradayTOSDataProvider().GetData("AAA", "CLOSE"));
 
-        // No Norgate Data Updater registered: no API, no bars, and the provider says what is missing.
-        Assert.False(NorgateApiAssemblyResolve.IsNorgateDataApiAvailable);
+        // Norgate: no bars for ZZZ, and the provider says why (no NDU before the engine start, no such security after).
         var norgate = new NorgatePriceDataProvider();
-        Assert.Empty(norgate.GetPrices("AAA"));
-        Assert.Contains("Norgate Data Updater", norgate.DescribeLastFailure("AAA"));
+        Assert.Empty(norgate.GetPrices("ZZZ"));
+        Assert.Contains("Norgate Data", norgate.DescribeLastFailure("ZZZ"));
     }
 }
