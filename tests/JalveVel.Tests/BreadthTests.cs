@@ -37,4 +37,23 @@ public class BreadthTests
         Assert.Throws<InvalidOperationException>(() => LocalApiEngine.GetBreadthCard("DJIA"));
         Assert.Throws<ArgumentException>(() => LocalApiEngine.GetBreadthCard("FTSE"));
     }
+
+    // The headless export over the stand-in: the watchlist's symbols, kept on each date only while in the index
+    // (ND.IS_INDEX_CONSTITUENT from the shipped NorgateDataScripts.xml, compiled by the shipped-scripts build step).
+    [Fact]
+    public void HeadlessExportWritesTheIndexMembersEventsPerDate()
+    {
+        string data = TestProfile.NorgateData;
+        foreach (var d in new[] { "watchlists", "prices", "indices" }) Directory.CreateDirectory(Path.Combine(data, d));
+        File.WriteAllLines(Path.Combine(data, "watchlists", "S&P 500 Current & Past.txt"), new[] { "AAA", "BBB" });
+        File.WriteAllLines(Path.Combine(data, "indices", "Breadth Index.txt"), new[] { "AAA" });
+        foreach (var s in new[] { "AAA", "BBB" })
+            File.WriteAllLines(Path.Combine(data, "prices", s + ".csv"), Enumerable.Range(0, 10).Select(i => $"{new DateTime(2024, 1, 1).AddDays(i):yyyy-MM-dd},1,2,1,{10 + i},100"));
+        Assert.Equal(0, JalveVel.Business.ShippedScriptCompiler.RunFromCommandLine(new[] { "--compile-scripts", Path.Combine(AppContext.BaseDirectory, "Chart Scripts"), JalveVel.Core.PathResolver.ChartScriptCompiledDir }));
+        JalveVel.Controls.BarChart.PluginManager.Instance.Load(JalveVel.Core.PathResolver.ChartScriptCompiledDir);
+
+        string csv = BreadthHeadlessExport.Run("Breadth Index", "S&P 500 Current & Past", new DateTime(2024, 1, 5), new DateTime(2024, 1, 8), "CLOSE", "None", Path.Combine(data, "breadth.csv"));
+        Assert.Equal(new[] { "Date,Symbol,CLOSE", "2024-01-05,AAA,14", "2024-01-06,AAA,15", "2024-01-07,AAA,16", "2024-01-08,AAA,17" }, File.ReadAllLines(csv));
+        Assert.Throws<InvalidOperationException>(() => BreadthHeadlessExport.Run("Breadth Index", "S&P 500 Current & Past", new DateTime(2024, 1, 5), new DateTime(2024, 1, 8), "NoSuchScript", "None", csv));
+    }
 }

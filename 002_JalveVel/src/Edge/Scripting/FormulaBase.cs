@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using JalveVel.Core;
+using JalveVel.Edge.DataProviders;
 using JalveVel.Edge.Scripting.DataProvider;
 using Ta = TicTacTec.TA.Library.Core;
 
@@ -171,6 +172,17 @@ namespace JalveVel.Edge.Scripting
 
         [Category("Reference"), Description("X on every bar, as a series")]
         public FormulaData SERIES(FormulaData X) => new FormulaData(Expand(X));
+
+        [Category("Norgate Data"), Description("1 on the bars where Norgate Data lists the symbol in index NAME, else 0")]
+        public FormulaData INDEXCONSTITUENT(string NAME)
+        {
+            double[] dates = DataProvider?["DATE"] ?? new double[0];
+            var member = new Dictionary<DateTime, double>();
+            if (dates.Length > 0 && Providers.GetDataProviderByGlobalName(NorgatePriceDataProvider.GlobalName) is NorgatePriceDataProvider norgate)
+                foreach (PriceData p in norgate.GetIndexConstituentTimeSeries(DataProvider.GetStringData("Code"), NAME, DateTime.FromOADate(dates[0]), DateTime.FromOADate(dates[dates.Length - 1])))
+                    member[p.Date.Date] = p.Close;
+            return new FormulaData(dates.Select(d => member.TryGetValue(DateTime.FromOADate(d).Date, out double v) ? v : 0).ToArray());
+        }
 
         [Category("Reference"), Description("The line of another chart script, e.g. FML('MA(20)') or FML('My.X[LINE]')")]
         public FormulaData FML(string NAME) => ChartScriptLibrary.GetFormulaByName(NAME).GetFormulaData(DataProvider, NAME);
