@@ -130,7 +130,7 @@ public class BridgeTests
         var page = Page();
         await CsvProvider(page);
         var lists = (await Ok(page, """{"cmd":"symbollists.get"}""")).GetProperty("data");
-        var key = lists[0].GetProperty("key").GetString();
+        var key = lists.EnumerateArray().First(l => l.GetProperty("category").GetString() == "CSV Files").GetProperty("key").GetString();
         var symbols = await Ok(page, "{\"cmd\":\"symbollists.symbols\",\"key\":" + JsonSerializer.Serialize(key) + "}");
         Assert.Contains(symbols.GetProperty("entries").EnumerateArray(), e => e.GetProperty("symbol").GetString() == "AAPL");
         Assert.True((await Ok(page, """{"cmd":"symbols.names","symbols":["AAPL"]}""")).GetProperty("data").TryGetProperty("names", out _));
