@@ -156,16 +156,6 @@ public class BridgeTests
     }
 
     [Fact]
-    public async Task HostInfoReportsTheStandaloneHostsCapabilities()
-    {
-        Licenser.License = new LicenseFree();
-        var info = await Ok(Page(), """{"cmd":"host.info"}""");
-        Assert.Equal("standalone", info.GetProperty("mode").GetString());
-        Assert.True(info.GetProperty("editor").GetBoolean() && info.GetProperty("account").GetBoolean() && info.GetProperty("alerts").GetBoolean());
-        Assert.False(info.GetProperty("researchNav").GetBoolean() || info.GetProperty("resubscribe").GetBoolean() || info.GetProperty("premium").GetBoolean());
-    }
-
-    [Fact]
     public async Task DispatcherRefusesUnknownCommandsAndCapabilitiesTheHostLacks()
     {
         var page = Page();

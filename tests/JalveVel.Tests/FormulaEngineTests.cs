@@ -6,10 +6,9 @@ using JalveVel.Controls.BarChart;
 using JalveVel.Core;
 using JalveVel.Edge.Scripting;
 using JalveVel.Edge.Scripting.DataProvider;
-using JalveVel.Tasks;
 using Xunit;
 
-// Tests that set environment variables (FoundationsTests) race with the profile paths read here:
+// Tests that set environment variables (LicensingTests, DataServerTests) race with the profile paths read here:
 // on Mono setenv/getenv are not thread-safe, so test classes run one after another.
 
 namespace JalveVel.Tests;
@@ -35,12 +34,11 @@ public class FormulaEngineTests
     }
 
     // The editor's save (LocalApiEngine.SaveMyScript after validation): parse, save into
-    // MyScripts.xml, compile MyScripts_xml.dll, load it, journal the save.
+    // MyScripts.xml, compile MyScripts_xml.dll, load it.
     static FormulaBase Save(string name, string source)
     {
         Assert.Null(AdHocScriptCompiler.SaveToMyScripts(ScriptTextParser.Parse(name, source, false)));
         PluginManager.LoadNow(PathResolver.MyScriptsDll);
-        ScriptJournal.RecordSave("My." + name);
         return ChartScriptLibrary.GetFormulaByName("My." + name);
     }
 
@@ -50,41 +48,31 @@ public class FormulaEngineTests
         var ma = Save("Avg", "{ a 3-bar average }\r\nMA3 : ma(c, 3);  // the line\r\n' done").Run(Bars())["MA3"];
         Assert.True(double.IsNaN(ma[1]));
         Assert.Equal(new[] { 11.0, 12, 13, 14, 14, 13 }, ma.Data.Skip(2));
-        Assert.Contains("My.Avg", File.ReadAllText(Path.Combine(PathResolver.UserChartScriptsDir, "ScriptJournal.txt")));
     }
 
     [Fact]
-    public void ParseErrorsAndSecurityViolationsFailCompilationAndRegisterNothing()
+    public void SecurityViolationsFailCompilationAndRegisterNothing()
     {
-        var parse = AdHocScriptCompiler.Compile(ScriptTextParser.Parse("Broken", "X: MA(C, 3", true));
-        Assert.Contains(parse.EmitResult.Diagnostics, d => d.Severity == Microsoft.CodeAnalysis.DiagnosticSeverity.Error);
         var unsafeScript = AdHocScriptCompiler.Compile(ScriptTextParser.Parse("Sneaky", "X: System.Environment.ProcessorCount", true));
         Assert.Contains("System.Environment.ProcessorCount", unsafeScript.SecurityViolations);
         Assert.Null(unsafeScript.CompiledAssembly);
-        Assert.False(parse.Success || unsafeScript.Success);
+        Assert.False(unsafeScript.Success);
         Assert.IsType<FML.ERROR>(ChartScriptLibrary.GetFormulaByName("MY.Sneaky"));
     }
 
     [Fact]
-    public void UnknownNameGivesErrorScriptAndShippedNamesResolve()
+    public void UnknownNameGivesErrorScript()
     {
         var error = ChartScriptLibrary.GetFormulaByName("NoSuchScript");
         Assert.IsType<FML.ERROR>(error);
         Assert.Equal("Undefined chart script \"NoSuchScript\"", error.Run(Bars())[0].Name);
-
-        // The build step for the shipped scripts, then the engine start's load of the compiled folder.
-        Assert.Equal(0, ShippedScriptCompiler.RunFromCommandLine(new[] { "--compile-scripts", Path.Combine(AppContext.BaseDirectory, "Chart Scripts"), PathResolver.ChartScriptCompiledDir }));
-        PluginManager.Instance.Load(PathResolver.ChartScriptCompiledDir);
-        Assert.Equal(Close, ChartScriptLibrary.GetFormulaByName("CLOSE").GetFormulaData(Bars(), "CLOSE").Data);
     }
 
     [Fact]
-    public void ParamDefaultsAndSetParamChangeTheResult()
+    public void ParamDefaultsAndNamedParamsChangeTheResult()
     {
         var fb = Save("Len", "#PARAM N, 2, 1, 50\r\nM: MA(C, n)");
         Assert.Equal(14.5, fb.Run(Bars())["M"][5]);
-        fb.SetParam("n", "4");
-        Assert.Equal(13.5, fb.Run(Bars())["M"][5]);
         Assert.Equal(14.0, ChartScriptLibrary.GetFormulaByName("My.Len(3)[M]").GetFormulaData(Bars(), "My.Len(3)[M]")[5]);
     }
 

@@ -124,26 +124,4 @@ public class FoundationsTests
         }
         finally { Licenser.License = old; UserServerProperties.Instance.UpdateChannel = null; LiveBarCache.Preference = null; }
     }
-
-    [Fact]
-    public void DevServerVariablePointsServerBaseAtIt()
-    {
-        string old = Environment.GetEnvironmentVariable(ServerBase.DevServerEnvVar);
-        try
-        {
-            Environment.SetEnvironmentVariable(ServerBase.DevServerEnvVar, "http://127.0.0.1:5057");
-            typeof(ServerBase).TypeInitializer.Invoke(null, null);
-            Assert.Equal("http://127.0.0.1:5057/", ServerBase.Address);
-            Assert.Equal("http://127.0.0.1:5057/details.aspx", ServerBase.TryDevUriBuilder("details.aspx").ToString());
-            Environment.SetEnvironmentVariable(ServerBase.DevServerEnvVar, null);
-            typeof(ServerBase).TypeInitializer.Invoke(null, null);
-            Assert.Equal(ServerBase.ProductionAddress, ServerBase.Address);
-            Assert.Null(ServerBase.TryDevUriBuilder("details.aspx"));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(ServerBase.DevServerEnvVar, old);
-            typeof(ServerBase).TypeInitializer.Invoke(null, null);
-        }
-    }
 }

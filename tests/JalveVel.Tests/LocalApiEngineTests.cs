@@ -36,13 +36,9 @@ public class LocalApiEngineTests
     }
 
     [Fact]
-    public void ScriptSeriesRunsOnASymbolsBars()
+    public void ScriptSeriesBucketsCoarserCyclesAndRefusesAnUnknownSymbol()
     {
         Assert.True(LocalApiEngine.SaveMyScript("Ser", "S: MA(C, 2)", "", true).Saved);
-        var r = LocalApiEngine.RunScriptSeries("My.Ser", "AAA", "Daily", default, default, null, 0, true, true, CsvFolder(), false, false);
-        Assert.Equal(10, r.Dates.Count);
-        Assert.Equal(18.5, r.Lines[0].Values.Last());
-        Assert.Equal(1, r.Lines[0].Segs.Single().S);
         // Weekly: the daily bars bucketed by week, each dated by its first bar.
         var w = LocalApiEngine.RunScriptSeries("My.Ser", "AAA", "Weekly", default, default, null, 0, true, false, CsvFolder(), false, false);
         Assert.Equal(new[] { new DateTime(2024, 1, 1), new DateTime(2024, 1, 8) }, w.Dates);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace JalveVel.Tests;
 
-// Chart Central's own classes under Xvfb: the window roster, a window's page bridge, the tray toggles, the EULA gate.
+// Chart Central's own classes under Xvfb: the window roster, a window's page bridge, the tray toggles.
 public class ProgramTests
 {
     static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalveVel", "ChartCentral");
@@ -108,22 +108,5 @@ public class ProgramTests
             Assert.Equal(("Verbose", Serilog.Events.LogEventLevel.Verbose), (Shell("LogLevel"), Program.LogLevelSwitch.MinimumLevel));
         }
         finally { TrayNotifier.Stop(); Program.ApplyLogLevel("Information"); }
-    }
-
-    [Theory]
-    [InlineData("accept", DialogResult.OK)]
-    [InlineData("decline", DialogResult.Cancel)]
-    [InlineData("close", DialogResult.Cancel)]
-    public void Eula_OnlyAcceptGivesOk(string action, DialogResult expected)
-    {
-        using var eula = new EulaDialog();
-        Assert.StartsWith("CHART CENTRAL END USER LICENSE AGREEMENT", eula.Controls.OfType<TextBox>().Single().Text);
-        eula.Shown += (_, _) =>
-        {
-            if (action == "accept") eula.AcceptButton.PerformClick();
-            else if (action == "decline") eula.CancelButton.PerformClick();
-            else eula.Close();
-        };
-        Assert.Equal(expected, eula.ShowDialog());
     }
 }

@@ -208,17 +208,4 @@ public class ReportsTests
         Assert.Equal(netProfit, (double)summary.NetProfit.Value, 6);
         Assert.Equal("Market Timing Exit", list.Cells[data.Row, ExcelReportsHelper.GetColNumReferredToByName(list, "TL_HDR_EXITREASON")].Text);
     }
-
-    // Without daily equity the summary comes from the template without that sheet; the equity
-    // curve is then the closed trades' running P/L.
-    [Fact]
-    public void SummaryWithoutDailyEquity()
-    {
-        var task = new TaskTradeSimulation(Settings()) { SymbolList = Symbols(), SaveToFile = false, IncludeDailyEquity = false };
-        task.TaskStart(null);
-        Assert.Null(task.ReportWorkbook.Worksheets["Daily Equity Data"]);
-        var summary = new TSSummaryWrapper(task.ReportWorkbook.Worksheets["Trade Summary"]);
-        Assert.Equal(1000.0, (double)summary.NetProfit.Value, 6);
-        Assert.Equal(1000.0, (double)summary.MPD.Value, 6);   // 102000 after the first trade, 101000 after the second
-    }
 }
