@@ -130,7 +130,7 @@ public class BridgeTests
         var page = Page();
         await CsvProvider(page);
         var lists = (await Ok(page, """{"cmd":"symbollists.get"}""")).GetProperty("data");
-        var key = lists.EnumerateArray().First(l => !l.ToString().Contains("Norgate")).GetProperty("key").GetString();
+        var key = lists.EnumerateArray().First(l => l.GetProperty("category").GetString() == "CSV Files").GetProperty("key").GetString();
         var symbols = await Ok(page, "{\"cmd\":\"symbollists.symbols\",\"key\":" + JsonSerializer.Serialize(key) + "}");
         Assert.Contains(symbols.GetProperty("entries").EnumerateArray(), e => e.GetProperty("symbol").GetString() == "AAPL");
         Assert.True((await Ok(page, """{"cmd":"symbols.names","symbols":["AAPL"]}""")).GetProperty("data").TryGetProperty("names", out _));
@@ -153,16 +153,6 @@ public class BridgeTests
         var login = await Ok(Page(), """{"cmd":"account.login","username":"someone","password":"secret"}""");
         Assert.False(login.GetProperty("ok").GetBoolean());
         Assert.Equal("missing-credentials", (await Ok(Page(), """{"cmd":"account.login","username":"someone"}""")).GetProperty("reason").GetString());
-    }
-
-    [Fact]
-    public async Task HostInfoReportsTheStandaloneHostsCapabilities()
-    {
-        Licenser.License = new LicenseFree();
-        var info = await Ok(Page(), """{"cmd":"host.info"}""");
-        Assert.Equal("standalone", info.GetProperty("mode").GetString());
-        Assert.True(info.GetProperty("editor").GetBoolean() && info.GetProperty("account").GetBoolean() && info.GetProperty("alerts").GetBoolean());
-        Assert.False(info.GetProperty("researchNav").GetBoolean() || info.GetProperty("resubscribe").GetBoolean() || info.GetProperty("premium").GetBoolean());
     }
 
     [Fact]

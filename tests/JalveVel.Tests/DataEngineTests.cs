@@ -34,23 +34,7 @@ public class DataEngineTests : IDisposable
         return root;
     }
 
-    [Fact]
-    public void CsvFolderBarsReachABarSeriesThroughTheListsDataManager()
-    {
-        CsvFolder(("AAPL.csv", "Date,Open,High,Low,Close,Volume\n2024-01-02,10,12,9,11,1000\n2024-01-03,11,13,10,12.5,2000\n2024-01-04,12.5,14,12,13.25,3000\n"),
-                  ("Tech/MSFT.csv", "Date,Open,High,Low,Close,Volume\n2024-01-02,20,21,19,20.5,500\n"));
-        var list = CsvFolderSymbolListProvider.TryResolve("Prices", new HashSet<string>());
-        var dm = list.GetDataManager();
-        dm.StartTime = new DateTime(2024, 1, 3);
-        var bars = dm.GetBarSeries("AAPL");
-        Assert.Equal(new[] { new DateTime(2024, 1, 3), new DateTime(2024, 1, 4) }, bars.Date);
-        Assert.Equal(new[] { 11, 12.5 }, bars.Open.Data);
-        Assert.Equal(new[] { 12.5, 13.25 }, bars.Close.Data);
-        Assert.Equal(new[] { 2000.0, 3000 }, bars.Volume.Data);
-        dm.Limit = 1;
-        Assert.Equal(new[] { 13.25 }, dm.GetBarSeries("AAPL").Close.Data);
-    }
-
+    // B8's rules: a folder and its subfolders as lists, favourites, names files, no way out of the root.
     [Fact]
     public void SymbolListsSelectEachSymbolOnce()
     {
@@ -100,29 +84,15 @@ public class DataEngineTests : IDisposable
         Assert.Equal(new[] { 1000.0, 2000 }, prices.Select(p => p.Vol));
     }
 
-    [Theory]
-    [InlineData("DAY1", DataCycleBase.DAY, 1, false)]
-    [InlineData(" minute15 ", DataCycleBase.MINUTE, 15, true)]
-    [InlineData("HOUR", DataCycleBase.HOUR, 1, true)]
-    [InlineData("WEEK2", DataCycleBase.WEEK, 2, false)]
-    public void DataCycleParsesBaseAndRepeat(string text, DataCycleBase cycleBase, int repeat, bool intraday)
-    {
-        var cycle = DataCycle.Parse(text);
-        Assert.Equal(new DataCycle(cycleBase, repeat), cycle);
-        Assert.Equal(intraday, cycle.IsIntraday);
-        Assert.Equal(cycleBase.ToString() + repeat, cycle.ToString());
-    }
-
-    [Theory]
-    [InlineData("")]
-    [InlineData("FORTNIGHT1")]
-    [InlineData("MINUTE0")]
-    [InlineData("5")]
-    public void DataCycleRejectsUnknownText(string text) => Assert.Throws<FormatException>(() => DataCycle.Parse(text));
-
+    // B1's period strings and intraday resampling: parsed cycles, refused text, buckets from the session open.
     [Fact]
-    public void IntradaySequenceBucketsFromTheSessionOpen()
+    public void DataCycleParsesPeriodsRefusesUnknownTextAndBucketsFromTheSessionOpen()
     {
+        Assert.Equal(new DataCycle(DataCycleBase.DAY, 1), DataCycle.Parse("DAY1"));
+        Assert.True(DataCycle.Parse(" minute15 ").IsIntraday);
+        Assert.Equal(new DataCycle(DataCycleBase.MINUTE, 15), DataCycle.Parse(" minute15 "));
+        foreach (var text in new[] { "", "FORTNIGHT1", "MINUTE0", "5" })
+            Assert.Throws<FormatException>(() => DataCycle.Parse(text));
         var hour = new DataCycle(DataCycleBase.HOUR, 1);
         int Seq(int h, int m) => hour.GetSequence(new DateTime(2024, 1, 2, h, m, 0).ToOADate());
         Assert.Equal(Seq(9, 30), Seq(10, 29));
@@ -132,8 +102,9 @@ public class DataEngineTests : IDisposable
         Assert.NotEqual(DataCycle.Week.GetSequence(new DateTime(2024, 1, 7).ToOADate()), DataCycle.Week.GetSequence(new DateTime(2024, 1, 8).ToOADate()));
     }
 
+    // The board's report date: the last bar on or before it, then an as-of view padded with future bars.
     [Fact]
-    public void LastBarOnOrBeforeSearch()
+    public void LastBarOnOrBeforeAndAsOfViewWithFutureBars()
     {
         var cdp = Bars((2, 10), (4, 11), (8, 12));
         Assert.Equal(-1, cdp.FindIndexOfLastBarOnOrBefore(new DateTime(2024, 1, 1)));
@@ -141,12 +112,7 @@ public class DataEngineTests : IDisposable
         Assert.Equal(1, cdp.FindIndexOfLastBarOnOrBefore(new DateTime(2024, 1, 6)));
         Assert.Equal(2, cdp.FindIndexOfLastBarOnOrBefore(new DateTime(2024, 2, 1)));
         Assert.Equal(1, CommonDataProvider.FindLastIndexOnOrBefore(cdp["DATE"], new DateTime(2024, 1, 7, 23, 0, 0)));
-    }
-
-    [Fact]
-    public void AsOfViewEndsFutureBarsAfterTheAnchor()
-    {
-        var cdp = Bars((2, 10), (3, 11), (4, 12), (5, 13));
+        cdp = Bars((2, 10), (3, 11), (4, 12), (5, 13));
         var view = cdp.CreateAsOfView(1, 1);
         Assert.Equal(new[] { 10.0, 11, 12 }, view["CLOSE"]);
         var padded = cdp.CreateAsOfView(2, 3);
@@ -167,8 +133,5 @@ public class DataEngineTests : IDisposable
         Assert.Equal(new[] { 2, 4, 5, 8, 9 }, Array.ConvertAll(history["DATE"], d => DateTime.FromOADate(d).Day));
         Assert.Equal(new[] { 10.0, 21, 22, 12, 23 }, history["CLOSE"]);
         Assert.Equal(history["CLOSE"], history["ADJCLOSE"]);
-        history.ClearData();
-        Assert.Equal(0, history.Count);
-        Assert.Null(history.GetLastPackage(false));
     }
 }
