@@ -19,7 +19,7 @@ public class BridgeTests
     static long _nextId;
 
     // The page: a bridge attached to the WebView2 stand-in as Attach does; Ask posts one message and awaits its reply.
-    static CoreWebView2 Page(Task identitySettled = null)
+    internal static CoreWebView2 Page(Task identitySettled = null)
     {
         var core = new CoreWebView2();
         new ChartWorkspaceBridge(new StandaloneWorkspaceHost(identitySettled: identitySettled)).Attach(core);
@@ -46,7 +46,7 @@ public class BridgeTests
         return reply.Result;
     }
 
-    static async Task<JsonElement> Ok(CoreWebView2 core, string message)
+    internal static async Task<JsonElement> Ok(CoreWebView2 core, string message)
     {
         var reply = await Ask(core, message);
         Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());

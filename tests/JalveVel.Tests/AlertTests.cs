@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using JalveVel.UI;
+using Xunit;
+
+namespace JalveVel.Tests;
+
+public class AlertTests
+{
+    [Fact]
+    public async Task ALineCrossedSinceTheBaselineFiresItsAlertAnUncrossedOneAdvancesAndAGoneDrawingCountsAFailure()
+    {
+        // The page: a CSV folder chosen in the providers dialog, and two lines drawn on ALRTX's chart.
+        var page = BridgeTests.Page();
+        var dir = Path.Combine(TestProfile.Root, "alert-csv");
+        Directory.CreateDirectory(dir);
+        File.WriteAllLines(Path.Combine(dir, "ALRTX.csv"), new[] { "Date,Open,High,Low,Close,Volume",
+            "2024-01-02,10,10.6,9.8,10.2,1000", "2024-01-03,10.2,10.8,10,10.5,1000",
+            "2024-01-04,10.5,12.2,10.4,12,1000", "2024-01-05,12,12.3,11.6,11.8,1000" });
+        await BridgeTests.Ok(page, "{\"cmd\":\"providers.set\",\"default\":\"ASCII Files\",\"asciiFolder\":" + JsonSerializer.Serialize(dir) + "}");
+        await BridgeTests.Ok(page, """{"cmd":"drawings.save","scope":{"storageKey":"main","symbol":"ALRTX"},"drawings":[{"id":"alrtx-up","type":"hline","price":11},{"id":"alrtx-far","type":"hray","a":{"price":20}}]}""");
+
+        // Saving through the bridge meets the paywall on the free licence, so the records go to the store directly.
+        ChartAlertRecord Alert(string id, string drawingId) => new() { Id = id, Symbol = "ALRTX", DrawingId = drawingId, Kind = "drawing",
+            Provider = "ASCII Files", Status = "armed", Condition = new ChartAlertCondition { Direction = "above" }, LastEvaluatedBar = "2024-01-03" };
+        ChartAlertStore.Insert(Alert("alrtx-1", "alrtx-up"));
+        ChartAlertStore.Insert(Alert("alrtx-2", "alrtx-far"));
+        ChartAlertStore.Insert(Alert("alrtx-3", "alrtx-gone"));
+        var fired = new List<ChartAlertRecord>();
+        Action<IReadOnlyList<ChartAlertRecord>> onFired = f => fired.AddRange(f);
+        AlertEvaluator.AlertsFired += onFired;
+        try
+        {
+            await AlertEvaluator.EvaluateAsync("test");
+            var saved = ChartAlertStore.Load().Where(a => a.Symbol == "ALRTX").ToDictionary(a => a.Id);
+
+            Assert.Equal(("triggered", "2024-01-04", 11.0, "above", "crossed above 11.00"), (saved["alrtx-1"].Status,
+                saved["alrtx-1"].Trigger.BarTime, saved["alrtx-1"].Trigger.Price, saved["alrtx-1"].Trigger.Direction, saved["alrtx-1"].Trigger.Detail));
+            Assert.Equal("alrtx-1", Assert.Single(fired).Id);
+            // The ray at 20 is never reached: still armed, its baseline moved to the last settled bar, its price synced from the drawing.
+            Assert.Equal(("armed", "2024-01-05", 20.0), (saved["alrtx-2"].Status, saved["alrtx-2"].LastEvaluatedBar, saved["alrtx-2"].DisplayPrice));
+            // A drawing that is gone counts a failure on a normal pass; the record stays armed until the third.
+            Assert.Equal(("armed", 1), (saved["alrtx-3"].Status, saved["alrtx-3"].FailCount));
+        }
+        finally
+        {
+            AlertEvaluator.AlertsFired -= onFired;
+            foreach (var id in new[] { "alrtx-1", "alrtx-2", "alrtx-3" })
+                await BridgeTests.Ok(page, "{\"cmd\":\"alerts.delete\",\"alertId\":\"" + id + "\"}");
+        }
+    }
+}
