@@ -112,8 +112,8 @@ internal static class Program {
         Serilog.Log.Information("Chart Central opening {Count} window(s): {Slots}",
             slots.Count, string.Join(", ", slots.Select(s => s.Id)));
         StartBackgroundUpdateCheck();
-        TrayNotifier.Start();
         StartChartAlerts();
+        TrayNotifier.Start();
         StartDataUpdateNotifications();
         // Poll for new end-of-day data announcements.
         _ = Task.Run(() => DataUpdateStatusManager.Instance.RunPollingLoopAsync());
