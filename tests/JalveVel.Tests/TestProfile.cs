@@ -29,6 +29,8 @@ internal static class TestProfile
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("JALVEVEL_USERDOCS", Path.Combine(Root, "docs"));
+        // Mono's file dialogs open on the Desktop and refuse to save while it is missing.
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateDirectory(Path.Combine(Root, "Desktop")).FullName);
         string address = $"http://127.0.0.1:{ServerPort}/";
         Environment.SetEnvironmentVariable("JALVEVEL_DEV_SERVER", address);
         Environment.SetEnvironmentVariable("ERCHARTSHARE_BASEURL", address);
