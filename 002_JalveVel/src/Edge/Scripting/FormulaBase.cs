@@ -176,7 +176,7 @@ namespace JalveVel.Edge.Scripting
         [Category("Norgate Data"), Description("1 on the bars where Norgate Data lists the symbol in index NAME, else 0")]
         public FormulaData INDEXCONSTITUENT(string NAME)
         {
-            double[] dates = DataProvider?["DATE"] ?? new double[0];
+            double[] dates = DATE.Data;
             var member = new Dictionary<DateTime, double>();
             if (dates.Length > 0 && Providers.GetDataProviderByGlobalName(NorgatePriceDataProvider.GlobalName) is NorgatePriceDataProvider norgate)
                 foreach (PriceData p in norgate.GetIndexConstituentTimeSeries(DataProvider.GetStringData("Code"), NAME, DateTime.FromOADate(dates[0]), DateTime.FromOADate(dates[dates.Length - 1])))
