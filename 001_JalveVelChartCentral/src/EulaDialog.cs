@@ -28,6 +28,7 @@ internal sealed class EulaDialog : Form {
         Controls.Add(buttons);
         AcceptButton = accept;
         CancelButton = decline;
+        ActiveControl = accept;
     }
 
     /// <summary>The agreement text, a plain text resource shipped inside the program.</summary>

@@ -23,7 +23,10 @@ public static class Community
 
     private static readonly List<Post> Posts = new();
     private static readonly Dictionary<string, HashSet<string>> Bookmarks = new();
-    private static readonly ConcurrentDictionary<string, List<object>> FeedbackThreads = new();
+    private sealed record FeedbackMessage(long id, string from, string body, bool hasImage, DateTime createdUtc);
+    private static readonly ConcurrentDictionary<string, List<FeedbackMessage>> FeedbackThreads = new();
+    // The replacement's daily budget of feedback sends per caller.
+    private const int FeedbackSendsPerDay = 5;
     private static long _nextId;
 
     // The clients' transport envelope: JSON as UTF-8, XORed with the transport key, Base64.
@@ -132,12 +135,14 @@ public static class Community
 
     private static object Feedback(string op, JsonElement f, string identity)
     {
-        if (op == "status") return new { enabled = true, signedIn = identity != null };
-        if (op != "thread" && op != "send") return null;
-        if (identity == null) return Error("Sign in to send feedback.");
-        var thread = FeedbackThreads.GetOrAdd(DisplayName(identity), _ => new List<object>());
+        if (op != "status" && op != "thread" && op != "send") return null;
+        if (identity == null) return op == "status" ? new { available = false, remainingToday = 0 } : Error("Sign in to send feedback.");
+        var thread = FeedbackThreads.GetOrAdd(DisplayName(identity), _ => new List<FeedbackMessage>());
+        int remainingToday = FeedbackSendsPerDay - thread.Count(m => m.createdUtc.Date == DateTime.UtcNow.Date);
+        if (op == "status") return new { available = true, remainingToday };
         if (op == "thread") return new { messages = thread.ToList() };
-        var message = new { id = Interlocked.Increment(ref _nextId), from = "you", body = Str(f, "Body"), hasImage = Str(f, "PngBase64") != null, createdUtc = DateTime.UtcNow };
+        if (remainingToday <= 0) return Error($"Daily feedback limit reached ({FeedbackSendsPerDay} messages).");
+        var message = new FeedbackMessage(Interlocked.Increment(ref _nextId), "you", Str(f, "Body"), Str(f, "PngBase64") != null, DateTime.UtcNow);
         thread.Add(message);
         return new { ok = true, message };
     }
@@ -146,7 +151,7 @@ public static class Community
     {
         token = p.Token, author = p.Author, title = p.Title, comment = p.Comment, symbol = p.Symbol, timeframeKey = p.TimeframeKey,
         thumbBase64 = p.ThumbBase64, createdUtc = p.CreatedUtc, likes = p.Likes.Count, liked = viewer != null && p.Likes.Contains(viewer),
-        comments = p.Comments.Count,
+        comments = p.Comments.Count, symbols = p.Symbols,
     };
 
     private static IEnumerable<JsonElement> Collections()

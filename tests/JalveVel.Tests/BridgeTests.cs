@@ -196,6 +196,26 @@ public class BridgeTests
     }
 
     [Fact]
+    public async Task ASharedChartKeepsAllThePagesSymbols()
+    {
+        TestProfile.StartServer();
+        var old = Licenser.License;
+        try
+        {
+            // The test's own setup: a paid subscription and a signed-in identity.
+            Licenser.License = new LicenseSubscriptionFull(DateTime.UtcNow.Date.AddDays(30), DateTime.UtcNow, false);
+            UserServerProperties.Instance.IdentityToken = "pair-trader";
+            var page = Page();
+            string token = (await Ok(page, """{"cmd":"share.post","title":"Pair","spec":{},"pngBase64":"cG5n","thumbBase64":"dGh1bWI=","symbol":"AAA","timeframeKey":"D","symbols":["AAA","BBB"]}"""))
+                .GetProperty("token").GetString();
+            var feed = await Ok(page, """{"cmd":"share.feed","author":"pair-trader"}""");
+            var post = feed.GetProperty("posts").EnumerateArray().Single(p => p.GetProperty("token").GetString() == token);
+            Assert.Equal(new[] { "AAA", "BBB" }, post.GetProperty("symbols").EnumerateArray().Select(x => x.GetString()));
+        }
+        finally { Licenser.License = old; UserServerProperties.Instance.IdentityToken = null; }
+    }
+
+    [Fact]
     public async Task HostAndAppCommandsAnswerThePage()
     {
         var page = Page();

@@ -555,7 +555,7 @@ public sealed partial class ChartWorkspaceBridge
                     // comment go through the "sharing" paywall. Feed, collections, delete, update,
                     // deleteComment and profile do not.
                     result = await Paywalled("sharing", () => JalveVel.Core.ChartShareClient.PostAsync(
-                        title, comment, specJson, pngBase64, thumbBase64, symbol, timeframeKey));
+                        title, comment, specJson, pngBase64, thumbBase64, symbol, timeframeKey, symbolsList));
                     break;
                 case "share.feed":
                     result = await JalveVel.Core.ChartShareClient.FeedAsync(author, symbol, tag, page, pageSize);
