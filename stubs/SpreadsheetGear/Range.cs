@@ -125,14 +125,15 @@ sealed class Range : IRange, IAreas, IFont, IInterior
         DateTime d => d, _ => Convert.ToDouble(o, CultureInfo.InvariantCulture)
     };
     // ClosedXML has no PERCENTRANK. For a value of the array (how the reports use it) it is the share of
-    // the other values that are smaller, truncated to three digits: written with functions ClosedXML has.
+    // the other values that are smaller, truncated to three digits: written with functions ClosedXML has,
+    // comparing the numbers themselves (r<>"" leaves out blank and text cells; r<x takes a blank as 0).
     static readonly Regex PercentRank = new(@"\bPERCENTRANK\(([^,()]+),([^,()]+)\)", RegexOptions.IgnoreCase);
     // "=..." is a formula in the given style; other text is entered as a number, logical or text.
     internal static void SetFormula(IXLCell c, string f, ReferenceStyle style)
     {
         if (f != null && f.Length > 1 && f[0] == '=')
         {
-            string formula = PercentRank.Replace(f.Substring(1), @"TRUNC(COUNTIF($1,""<""&$2)/(COUNT($1)-1),3)");
+            string formula = PercentRank.Replace(f.Substring(1), @"TRUNC(SUMPRODUCT(($1<$2)*($1<>""""))/(COUNT($1)-1),3)");
             if (style == ReferenceStyle.R1C1) c.FormulaR1C1 = formula; else c.FormulaA1 = formula;
         }
         else SetValue(c, string.IsNullOrEmpty(f) ? null : double.TryParse(f, NumberStyles.Float, CultureInfo.CurrentCulture, out var d) ? d : bool.TryParse(f, out var b) ? b : f);
