@@ -124,7 +124,7 @@ namespace SpreadsheetGear
         readonly XLCellValue v;
         internal Value(IXLCell cell) { this.cell = cell; v = SpreadsheetGear.Range.Val(cell); }
         public Advanced.Cells.ValueType Type => (Advanced.Cells.ValueType)SpreadsheetGear.Range.TypeOf(v);
-        public double Number => v.IsUnifiedNumber ? v.GetUnifiedNumber() : 0;
+        public double Number => v.IsUnifiedNumber ? v.GetUnifiedNumber() : double.NaN;
         public string Text => v.IsText ? v.GetText() : null;
         public bool Logical => v.IsBoolean && v.GetBoolean();
         public ValueError Error => (ValueError)SpreadsheetGear.Range.ToObject(v);
