@@ -31,7 +31,7 @@ public class ReportsTests
             root.AddFormulaSpace(new FormulaSpace("My"));
             root.Write(PathResolver.MyScriptsXml);
         }
-        foreach (var (name, source) in new[] { ("RtEntry", "EVENT: CROSS(C, 9.5);"), ("RtExit", "EVENT: C < REF(C, 1);"), ("RtMarketOk", "OK: C > 0;"), ("RtRank", "R: C;") })
+        foreach (var (name, source) in new[] { ("RtEntry", "EVENT: CROSS(C, 9.5);"), ("RtExit", "EVENT: C < REF(C, 1);"), ("RtMarketOk", "OK: C > 0;"), ("RtRank", "R: C / REF(C, 1) - 1;") })
             Assert.Null(AdHocScriptCompiler.SaveToMyScripts(ScriptTextParser.Parse(name, source, false)));
         PluginManager.LoadNow(PathResolver.MyScriptsDll);
         Directory.CreateDirectory(Folder);
@@ -88,20 +88,28 @@ public class ReportsTests
         Assert.Equal("My.RtExit", result.EffectiveSettings["ExitScript"]);
     }
 
-    // Ranked by close from Norgate's bars: AAA over BBB's 10.5 on 5, 8 and 9 Jan, so the top band
-    // (ranked the day before) holds AAA from 8 to 10 Jan: 100 x 12.5/11 x 12/12.5 x 9/12 = 100 x 9/11.
-    // The bottom band holds AAA on the other days: 100 x 11/8 x 9.2/9.
+    // Ranked by 1-day momentum from Norgate's bars (2 to 5 Jan); NONE has no bars and no rank. 2/3 and
+    // -1/3 as computed lie just under their 15-digit text. Percent rank = values below / (5 - 1):
+    //   3 Jan: AAA 5/3-1 = 2/3 > CCC .25 > EEE .1 > DDD -.1 > BBB 2/3-1 = -1/3  ->  1, .75, .5, .25, 0
+    //   4 Jan: BBB .5 > CCC .2 > DDD 0 > EEE -1/11 > AAA -.2                    ->  1, .75, .5, .25, 0
+    //   5 Jan: DDD 1/3 > AAA .25 > CCC 0 = EEE 0 > BBB -1/3                     ->  1, .75, .25, .25, 0
+    // From 100 on 3 Jan, each band holds the members of the day before: R80-100 AAA then BBB,
+    // 100 x .8 x 2/3; R0-20 BBB then AAA, 100 x 1.5 x 1.25.
     [Fact]
     public void RankIndexRotatesMembersByTheirPriorDayRank()
     {
         string prices = Path.Combine(TestProfile.NorgateData, "prices");
-        WriteBars("AAA", Aaa, prices);
-        WriteBars("BBB", Aaa.Select(_ => 10.5).ToArray(), prices);
+        WriteBars("AAA", new double[] { 3, 5, 4, 5 }, prices);
+        WriteBars("BBB", new double[] { 3, 2, 3, 2 }, prices);
+        WriteBars("CCC", new double[] { 4, 5, 6, 6 }, prices);
+        WriteBars("DDD", new double[] { 10, 9, 9, 12 }, prices);
+        WriteBars("EEE", new double[] { 10, 11, 10, 10 }, prices);
         var result = LocalApiEngine.RunRankIndex(new LocalApiEngine.RankIndexSpec { RankScript = "My.RtRank",
-            Symbols = new List<string> { "AAA", "BBB" }, From = new DateTime(2024, 1, 2), To = new DateTime(2024, 1, 16) });
-        Assert.Equal("BBB", result.TopRanked[0].Symbol);
-        Assert.Equal(100.0 * 9 / 11, result.IndexEndValues["R80-100"], 4);   // read back to 4 places
-        Assert.Equal(100.0 * 11 / 8 * 9.2 / 9, result.IndexEndValues["R0-20"], 4);
+            Symbols = new List<string> { "AAA", "BBB", "CCC", "DDD", "EEE", "NONE" }, From = new DateTime(2024, 1, 3), To = new DateTime(2024, 1, 5) });
+        Assert.Equal(new Dictionary<string, double?> { ["DDD"] = 1, ["AAA"] = .75, ["CCC"] = .25, ["EEE"] = .25, ["BBB"] = 0, ["NONE"] = null },
+            result.TopRanked.ToDictionary(r => r.Symbol, r => r.Rank));
+        Assert.Equal(100.0 * .8 * 2 / 3, result.IndexEndValues["R80-100"], 4);   // read back to 4 places
+        Assert.Equal(100.0 * 1.5 * 1.25, result.IndexEndValues["R0-20"], 4);
     }
 
     // The trades' returns are +20% and -10%.
