@@ -28,6 +28,7 @@ public static class BreadthHeadlessExport
     /// </summary>
     private static bool _bootstrapped;
     private static readonly object _bootstrapLock = new();
+    private const string NorgateUnavailable = "Norgate Data Updater (NDU) not available — install NDU and update its local DB on this host.";
 
     /// <summary>
     /// One-time engine bootstrap so the backtest path works inside a standalone process.
@@ -38,7 +39,13 @@ public static class BreadthHeadlessExport
         // Serialised — only the first caller actually runs the setup.
         lock (_bootstrapLock)
         {
-            if (_bootstrapped) return;
+            if (_bootstrapped)
+            {
+                // An earlier bootstrap that went without Norgate (the local API engine's) does not
+                // answer for a caller that requires it.
+                if (requireNorgate && !NorgateApiAssemblyResolve.IsNorgateDataApiAvailable) throw new InvalidOperationException(NorgateUnavailable);
+                return;
+            }
             var sw = System.Diagnostics.Stopwatch.StartNew();
             BootstrapCore(requireNorgate);
             // Warn if the cold start crosses 2s.
@@ -65,7 +72,7 @@ public static class BreadthHeadlessExport
         }
         else if (requireNorgate)
         {
-            throw new InvalidOperationException("Norgate Data Updater (NDU) not available — install NDU and update its local DB on this host.");
+            throw new InvalidOperationException(NorgateUnavailable);
         }
         else
         {
