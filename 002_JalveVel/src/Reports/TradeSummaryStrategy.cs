@@ -47,6 +47,11 @@ namespace JalveVel.Reports
                 new TSSimulationSettingsWrapper(workbook.Worksheets["Simulation Settings"]).ReportSettings(settings);
                 writeTradeList(workbook.Worksheets["Trade List"], trades);
                 List<double> equityCloses = equity != null ? writeDailyEquity(workbook.Worksheets["Daily Equity Data"], equity) : null;
+                if (equity != null)
+                {
+                    writePeriods(workbook.Worksheets["Annual Performance"], equity, equityCloses, settings.StartingEquity, d => d.Year);
+                    writePeriods(workbook.Worksheets["Monthly Performance"], equity, equityCloses, settings.StartingEquity, d => d.Year * 12 + d.Month);
+                }
                 writeSummary(new TSSummaryWrapper(workbook.Worksheets["Trade Summary"]), settings, trades, equity, equityCloses);
             }
             finally
@@ -105,6 +110,35 @@ namespace JalveVel.Reports
             }
             setDataRows(worksheet, equity.Rows.Count);
             return closes;
+        }
+
+        /// <summary>
+        /// Writes one row per period of the daily equity: the period's last date, its return over
+        /// the previous period's last close (the starting equity for the first period) and its
+        /// largest drawdown from a peak within the period (a negative fraction, the period's base
+        /// counting as its first peak). The run has no comparison series, so the comparison
+        /// columns stay empty. The sheet's COL_ names are then pointed at the rows written.
+        /// </summary>
+        private static void writePeriods(IWorksheet worksheet, DataTable equity, List<double> closes, double start, Func<DateTime, int> period)
+        {
+            int[] cols = new[] { "COL_PERIOD", "COL_TOTAL_RETURN", "COL_MAX_DD" }.Select(name => ExcelReportsHelper.GetColNumReferredToByName(worksheet, name)).ToArray();
+            int firstRow = worksheet.Names["COL_PERIOD"].RefersToRange.Row, row = firstRow;
+            double periodStart = start, peak = start, drawdown = 0;
+            for (int r = 0; r < closes.Count; r++)
+            {
+                DateTime date = (DateTime)equity.Rows[r]["Date"];
+                peak = Math.Max(peak, closes[r]);
+                drawdown = Math.Min(drawdown, ratio(closes[r] - peak, peak));
+                if (r + 1 < closes.Count && period((DateTime)equity.Rows[r + 1]["Date"]) == period(date)) continue;
+                object[] values = { worksheet.Workbook.DateTimeToNumber(date), ratio(closes[r] - periodStart, periodStart), drawdown };
+                for (int c = 0; c < cols.Length; c++) worksheet.Cells[row, cols[c]].Value = values[c];
+                row++;
+                periodStart = peak = closes[r];
+                drawdown = 0;
+            }
+            if (row == firstRow) return;
+            foreach (IName name in worksheet.Names)
+                name.RefersTo = "=" + name.RefersToRange[0, 0, row - firstRow - 1, 0].GetAddress(true, true, ReferenceStyle.A1, true);
         }
 
         private static void writeSummary(TSSummaryWrapper summary, TradeSimulationSettings settings, List<TradeListItem> trades, DataTable equity, List<double> equityCloses)
