@@ -41,9 +41,9 @@ public class ReportsTests
         DeploymentHelper.DeployShippedStarterFiles();
     }
 
-    static void WriteBars(string symbol, double[] closes, string folder = null)
+    static void WriteBars(string symbol, double[] closes, string folder = null, DateTime? start = null)
     {
-        var day = new DateTime(2024, 1, 2);
+        var day = start ?? new DateTime(2024, 1, 2);
         var lines = new List<string> { "Date,Open,High,Low,Close,Volume" };
         foreach (double c in closes)
         {
@@ -68,17 +68,25 @@ public class ReportsTests
         UseSimulationDates = true, SimulationStartDate = new DateTime(2024, 1, 2), SimulationEndDate = new DateTime(2024, 1, 16),
     };
 
-    // LocalApiEngine.RunBacktest over the CSV folder as the "ASCII Files" provider: the summary is
-    // read back from the trade summary workbook. Equity peaks at 102500 on 8 Jan and ends at 101000.
-    [Fact]
-    public void BacktestSummaryMatchesTheHandWorkedTrades()
+    // LocalApiEngine.RunBacktest of the RtEntry/RtExit scripts over the CSV folder as the "ASCII Files" provider.
+    static LocalApiEngine.BacktestResult Backtest(LocalApiEngine.BacktestSpec spec)
     {
         var csv = (ASCIIFilesPriceDataProvider)Providers.GetDataProviderByGlobalName("ASCII Files");
         csv.RootFolder = Folder;
         csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(Folder));
         csv.Initialize();
-        var result = LocalApiEngine.RunBacktest(new LocalApiEngine.BacktestSpec { EntryScript = "My.RtEntry", ExitScript = "My.RtExit",
-            Symbols = new List<string> { "AAA", "BBB" }, From = new DateTime(2024, 1, 2), To = new DateTime(2024, 1, 16), Provider = "ASCII Files" });
+        spec.EntryScript = "My.RtEntry";
+        spec.ExitScript = "My.RtExit";
+        spec.Provider = "ASCII Files";
+        return LocalApiEngine.RunBacktest(spec);
+    }
+
+    // LocalApiEngine.RunBacktest over the CSV folder as the "ASCII Files" provider: the summary is
+    // read back from the trade summary workbook. Equity peaks at 102500 on 8 Jan and ends at 101000.
+    [Fact]
+    public void BacktestSummaryMatchesTheHandWorkedTrades()
+    {
+        var result = Backtest(new LocalApiEngine.BacktestSpec { Symbols = new List<string> { "AAA", "BBB" }, From = new DateTime(2024, 1, 2), To = new DateTime(2024, 1, 16) });
         Assert.Equal(2.0, result.Summary["tradeCount"]);
         Assert.Equal(1000.0, result.Summary["netProfit"]);
         Assert.Equal(50.0, result.Summary["winRatePct"]);
@@ -86,6 +94,25 @@ public class ReportsTests
         Assert.Equal(1500.0, result.Summary["maxDrawdownDollars"]);
         Assert.Equal(-1.4634, result.Summary["maxDrawdownPct"]);
         Assert.Equal("My.RtExit", result.EffectiveSettings["ExitScript"]);
+    }
+
+    // Over a year end, weekday closes from 26 Dec 2023 (1000 shares a trade, equity 100000): in at
+    // 10 on 27 Dec, 12 on 28 Dec (102000), out at 11 on 29 Dec (101000); in at 10 on 2 Jan, 10.5 on
+    // 3 Jan (101500), out at 10.1 on 4 Jan (101100); in at 10 on 1 Feb, out at 9.5 on 2 Feb (100600).
+    [Fact]
+    public void BacktestPeriodPerformanceFollowsTheDailyEquity()
+    {
+        WriteBars("YYY", new[] { 9, 10, 12, 11, 9, 10, 10.5, 10.1 }.Concat(Enumerable.Repeat(9.0, 19)).Concat(new[] { 10, 9.5 }).ToArray(), start: new DateTime(2023, 12, 26));
+        var result = Backtest(new LocalApiEngine.BacktestSpec { Symbols = new List<string> { "YYY" }, From = new DateTime(2023, 12, 26), To = new DateTime(2024, 2, 2), IncludeMonthly = true });
+        Assert.Equal(new[] { "2023", "2024" }, result.AnnualPerformance.Select(p => p.Period));
+        Assert.Equal(new[] { 1, (100600 / 101000.0 - 1) * 100 }.Select(v => Math.Round(v, 4)), result.AnnualPerformance.Select(p => p.TotalReturnPct));
+        Assert.Equal(-900 / 101500.0 * 100, result.AnnualPerformance[1].MaxDrawdownPct, 4);   // 3 Jan's 101500 to 2 Feb's 100600
+        Assert.Equal(new[] { "2023-12", "2024-01", "2024-02" }, result.MonthlyPerformance.Select(p => p.Period));
+        Assert.Equal(new[] { 1, (101100 / 101000.0 - 1) * 100, (100600 / 101100.0 - 1) * 100 }.Select(v => Math.Round(v, 4)), result.MonthlyPerformance.Select(p => p.TotalReturnPct));
+        Assert.Equal(new[] { -1000 / 102000.0 * 100, -400 / 101500.0 * 100, -500 / 101100.0 * 100 }.Select(v => Math.Round(v, 4)), result.MonthlyPerformance.Select(p => p.MaxDrawdownPct));
+        var names = RunResultStore.GetManifest(result.RunId).Artifacts.Select(a => a.Name).ToList();
+        Assert.Contains("annualPerformance", names);
+        Assert.Contains("monthlyPerformance", names);
     }
 
     // Ranked by close from Norgate's bars: AAA over BBB's 10.5 on 5, 8 and 9 Jan, so the top band
