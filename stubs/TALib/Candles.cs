@@ -135,7 +135,7 @@ namespace TicTacTec.TA.Library
             doji = new Pat(0, (k, i, _) => k.Dj(i) ? 100 : 0, BodyDoji),
             dojiStar = new Pat(1, (k, i, _) => k.Lg(i - 1) && k.Dj(i) && k.Gap(i, i - 1, k.Col(i - 1)) ? -100 * k.Col(i - 1) : 0, BodyLong, BodyDoji),
             dragonflyDoji = new Pat(0, (k, i, _) => k.Dj(i) && k.Us(i) < k.A(ShadowVeryShort, i) && k.Ls(i) > k.A(ShadowVeryShort, i) ? 100 : 0, BodyDoji, ShadowVeryShort),
-            engulfing = new Pat(1, (k, i, _) => k.Col(i) == -k.Col(i - 1) && (k.Top(i) >= k.Top(i - 1) && k.Bot(i) < k.Bot(i - 1) || k.Top(i) > k.Top(i - 1) && k.Bot(i) <= k.Bot(i - 1))
+            engulfing = new Pat(2, (k, i, _) => k.Col(i) == -k.Col(i - 1) && k.Top(i) > k.Top(i - 1) && k.Bot(i) < k.Bot(i - 1)
                 ? 100 * k.Col(i) : 0),
             eveningDojiStar = new Pat(2, (k, i, pen) => Star(k, i, pen, -1, true), BodyLong, BodyDoji, BodyShort),
             eveningStar = new Pat(2, (k, i, pen) => Star(k, i, pen, -1, false), BodyLong, BodyShort),

@@ -58,10 +58,12 @@ namespace JalveVel.Tests
         [Fact]
         public void Engulfing_is_found_on_its_bar_only()
         {
-            var b = Candles(6, (11, 11.1, 10.5, 10.6), (10.5, 11.3, 10.4, 11.2), (10, 10.75, 9.75, 10.5), (11, 11.1, 10.5, 10.6));
+            // bar 10 opens at the previous close (10.6): its body does not strictly engulf bar 9's
+            var b = Candles(6, (11, 11.1, 10.5, 10.6), (10.5, 11.3, 10.4, 11.2), (10, 10.75, 9.75, 10.5), (11, 11.1, 10.5, 10.6), (10.6, 11.2, 10.5, 11.1));
             var r = Run(CandleFunctions.Engulfing, b);
             Assert.Equal(new[] { 7 }, Hits(r, b.Count));
             Assert.Equal(100, r[7]);
+            Assert.True(double.IsNaN(r[1]));   // TA-Lib's lookback is 2
         }
 
         [Fact]
