@@ -70,13 +70,13 @@ namespace TicTacTec.TA.Library
         }
 
         // Exponential average (k = 2/(p+1) unless given), seeded by the average of its first p values,
-        // or by the first value (first, or Metastock compatibility); valid from f + p - 1.
-        static double[] Ema(double[] x, int f, int p, double k = 0, bool first = false)
+        // or by the first value (as first says; unset: in Metastock compatibility); valid from f + p - 1.
+        static double[] Ema(double[] x, int f, int p, double k = 0, bool? first = null)
         {
             var r = Map(x.Length, x.Length, null); int v = f + p - 1, t = f; double m = 0;
             if (k == 0) k = 2.0 / (p + 1);
             if (v >= x.Length) return r;
-            if (first || compat == Compatibility.Metastock) m = x[t++]; else { for (; t <= v; t++) m += x[t]; m /= p; }
+            if (first ?? compat == Compatibility.Metastock) m = x[t++]; else { for (; t <= v; t++) m += x[t]; m /= p; }
             if (t > v) r[t - 1] = m;
             for (; t < x.Length; t++) { m += k * (x[t] - m); if (t >= v) r[t] = m; }
             return r;
@@ -110,20 +110,21 @@ namespace TicTacTec.TA.Library
         };
 
         // Moving average of type t over x from index f; valid from f + MaLb(p, t). Period 1 copies.
-        static double[] Ma(double[] x, int f, int p, MAType t)
+        // at0: the first exponential average (EMA, DEMA, TEMA) starts at index 0 instead of f.
+        static double[] Ma(double[] x, int f, int p, MAType t, bool at0 = false)
         {
             if (p <= 1) return Map(x.Length, f, i => x[i]);
             switch (t)
             {
                 case MAType.Sma: return Roll(x, f, p).Select(v => v / p).ToArray();
-                case MAType.Ema: return Ema(x, f, p);
+                case MAType.Ema: return Ema(x, at0 ? 0 : f, p);
                 case MAType.Wma: return Wtd(x, f, Enumerable.Range(1, p));
                 case MAType.Trima: return Wtd(x, f, Enumerable.Range(0, p).Select(j => Math.Min(j + 1, p - j)));
                 case MAType.Kama: return KamaA(x, f, p);
                 case MAType.Mama: return Ht(x, f, 0.5, 0.05).Mama;
                 case MAType.T3: return T3A(x, f, p, 0.7);
             }
-            var e1 = Ema(x, f, p); var e2 = Ema(e1, f + p - 1, p);
+            var e1 = Ema(x, at0 ? 0 : f, p); var e2 = Ema(e1, f + p - 1, p);
             if (t == MAType.Dema) return Z(e1, e2, (u, v) => 2 * u - v);
             var e3 = Ema(e2, f + 2 * (p - 1), p);
             return Map(x.Length, f, i => 3 * e1[i] - 3 * e2[i] + e3[i]);
@@ -143,11 +144,12 @@ namespace TicTacTec.TA.Library
             return r;
         }
 
-        // Tillson T3: six chained exponential averages combined with the volume factor v.
+        // Tillson T3: six chained exponential averages combined with the volume factor v; TA-Lib seeds them
+        // with simple averages in every compatibility mode.
         static double[] T3A(double[] x, int f, int p, double v)
         {
             var e = new double[7][]; e[0] = x;
-            for (int k = 1; k <= 6; k++) e[k] = Ema(e[k - 1], f + (k - 1) * (p - 1), p);
+            for (int k = 1; k <= 6; k++) e[k] = Ema(e[k - 1], f + (k - 1) * (p - 1), p, 0, false);
             double v2 = v * v, v3 = v2 * v, c1 = -v3, c2 = 3 * v2 + 3 * v3, c3 = -6 * v2 - 3 * v - 3 * v3, c4 = 1 + 3 * v + v3 + 3 * v2;
             return Map(x.Length, f, i => c1 * e[6][i] + c2 * e[5][i] + c3 * e[4][i] + c4 * e[3][i]);
         }

@@ -155,11 +155,16 @@ namespace TicTacTec.TA.Library
         public static RetCode RocR(int s, int e, double[] x, int p, out int b, out int n, double[] o) => Chg(s, e, x, D(p, 10), (v, w) => w != 0 ? v / w : 0, out b, out n, o);
         public static RetCode RocR100(int s, int e, double[] x, int p, out int b, out int n, double[] o) => Chg(s, e, x, D(p, 10), (v, w) => w != 0 ? v / w * 100 : 0, out b, out n, o);
 
-        // Wilder's gains and losses: RSI, CMO
-        static double[][] Gl(double[] x, int p) => new[] { 1, -1 }.Select(d => Wilder(Map(x.Length, 1, i => Math.Max(d * (x[i] - x[i - 1]), 0)), 1, p)).ToArray();
+        // Wilder's gains and losses: RSI, CMO. Metastock compatibility adds a first value on bar p-1 from the p-1 changes before it.
+        static double[][] Gl(double[] x, int p) => new[] { 1, -1 }.Select(d =>
+        {
+            var g = Map(x.Length, 1, i => Math.Max(d * (x[i] - x[i - 1]), 0)); var w = Wilder(g, 1, p);
+            if (compat == Compatibility.Metastock) w[p - 1] = Roll(g, 1, p - 1)[p - 1] / p;
+            return w;
+        }).ToArray();
         static double[] RsiA(double[] x, int p) { var w = Gl(x, p); return Z(w[0], w[1], (u, v) => u + v == 0 ? 0 : 100 * u / (u + v)); }
-        public static int RsiLookback(int p) => P(p = D(p, 14)) ? p : -1;
-        public static int CmoLookback(int p) => P(p = D(p, 14)) ? p : -1;
+        public static int RsiLookback(int p) => P(p = D(p, 14)) ? p - (compat == Compatibility.Metastock ? 1 : 0) : -1;
+        public static int CmoLookback(int p) => RsiLookback(p);
         public static RetCode Rsi(int s, int e, double[] x, int p, out int b, out int n, double[] o) => R(s, e, x, RsiLookback(p = D(p, 14)), a => RsiA(a, p), out b, out n, o);
         public static RetCode Cmo(int s, int e, double[] x, int p, out int b, out int n, double[] o)
             => R(s, e, x, CmoLookback(p = D(p, 14)), a => { var w = Gl(a, p); return Z(w[0], w[1], (u, v) => u + v == 0 ? 0 : 100 * (u - v) / (u + v)); }, out b, out n, o);
@@ -273,17 +278,18 @@ namespace TicTacTec.TA.Library
         public static RetCode StochRsi(int s, int e, double[] x, int p, int fk, int fd, MAType t, out int b, out int n, double[] fastK, double[] fastD)
             => Run(s, e, StochRsiLookback(p = D(p, 14), fk = D(fk, 5), fd = D(fd, 3), t), new[] { x }, (a, _) =>
             {
-                var r = RsiA(a[0], p); var k = FastK(new[] { r, r, r }, p, fk);
-                return new[] { k, Ma(k, p + fk - 1, fd, t) };
+                var r = RsiA(a[0], p); int f = RsiLookback(p); var k = FastK(new[] { r, r, r }, f, fk);
+                return new[] { k, Ma(k, f + fk - 1, fd, t) };
             }, out b, out n, fastK, fastD);
 
         // MACD family and price oscillators: the fast average starts so that both first values fall on the same bar.
+        // In Metastock compatibility TA-Lib seeds their (first) exponential averages with the input's value on bar 0.
         static double[][] MacdA(double[] x, int fp, MAType ft, int sp, MAType st, int gp, MAType gt, double kf = 0, double ks = 0)
         {
             if (sp < fp) { (fp, sp) = (sp, fp); (ft, st) = (st, ft); }
-            int lf = MaLb(fp, ft), ls = MaLb(sp, st), m0 = Math.Max(lf, ls);
-            var fast = kf != 0 ? Ema(x, m0 - lf, fp, kf) : Ma(x, m0 - lf, fp, ft);
-            var slow = ks != 0 ? Ema(x, m0 - ls, sp, ks) : Ma(x, m0 - ls, sp, st);
+            int lf = MaLb(fp, ft), ls = MaLb(sp, st), m0 = Math.Max(lf, ls); bool z = compat == Compatibility.Metastock;
+            var fast = kf != 0 ? Ema(x, z ? 0 : m0 - lf, fp, kf) : Ma(x, m0 - lf, fp, ft, z);
+            var slow = ks != 0 ? Ema(x, z ? 0 : m0 - ls, sp, ks) : Ma(x, m0 - ls, sp, st, z);
             var m = Z(fast, slow, (u, v) => u - v); var g = Ma(m, m0, gp, gt);
             return new[] { m, g, Z(m, g, (u, v) => u - v) };
         }
