@@ -67,6 +67,39 @@ namespace JalveVel.Tests
         }
 
         [Fact]
+        public void Metastock_mode_seeds_the_macd_family_on_bar_0_keeps_T3_on_simple_seeds_and_starts_Rsi_and_Cmo_a_bar_earlier()
+        {
+            var c = Closes(10, 12, 11, 13, 12, 14, 16, 15).Close;
+            TicTacTec.TA.Library.Core.SetCompatibility(TicTacTec.TA.Library.Core.Compatibility.Metastock);
+            try
+            {
+                // EMA2 (k 2/3) and EMA3 (k 1/2) both seeded with 10 on bar 0: fast 10, 34/3, 100/9, 334/27; slow 10, 11, 11, 12.
+                // MACD bar 2: 1/9, bar 3: 10/27; signal EMA2 seeded with 1/9 on bar 2: 1/9 + 2/3 (10/27 - 1/9) = 23/81.
+                var macd = Functions.Macd(c, 2, 3, 2);
+                Assert.True(double.IsNaN(macd.MACD[2]));
+                Eq(new[] { 10 / 27.0, 23 / 81.0, 7 / 81.0 }, macd.MACD[3], macd.MACDSignal[3], macd.MACDHist[3]);
+                // APO(2, 3, DEMA), lookback 4. Fast: EMA2 from bar 0 gives 334/27, 982/81 on bars 3-4; its EMA seeded on bar 3
+                // (4 - 1): 334/27, then 2966/243; DEMA 2 * 982/81 - 2966/243 = 2926/243. Slow: EMA3 from bar 0 gives 11, 12, 12
+                // on bars 2-4; its EMA seeded on bar 2: 11, 11.5, 11.75; DEMA 24 - 11.75 = 12.25. APO 2926/243 - 49/4 = -203/972.
+                var apo = Functions.Apo(c, 2, 3, MovingAverageType.DEMA);
+                Assert.True(double.IsNaN(apo[3]));
+                Eq(new[] { -203 / 972.0 }, apo[4]);
+                // T3(2, 0.5): c1..c4 = -1/8, 9/8, -27/8, 27/8; six EMA2 each seeded by the mean of its input's first two values:
+                // e1 11 (bar 1); e2 (11 + 11)/2 (bar 2); e3 (11 + 107/9)/2 (bar 3) ... On bar 6: e3 3349/243, e4 29029/2187,
+                // e5 84191/6561, e6 (8711/729 + 84191/6561)/2 = 81295/6561; T3 (27 e3 - 27 e4 + 9 e5 - e6)/8 = 95812/6561.
+                var t3 = Functions.T3(c, 2, 0.5);
+                Assert.True(double.IsNaN(t3[5]));
+                Eq(new[] { 95812 / 6561.0 }, t3[6]);
+                // RSI/CMO(3), lookback 2: changes +2 -1 on bars 1-2: 100 * 2/3, 100 * (2 - 1)/3; bar 3 as in default mode
+                // (Wilder seed over +2 -1 +2): 100 * (4/3) / (5/3) = 80, 100 * (3/3) / (5/3) = 60.
+                var rsi = Functions.Rsi(c, 3); var cmo = Functions.Cmo(c, 3);
+                Assert.True(double.IsNaN(rsi[1]) && double.IsNaN(cmo[1]));
+                Eq(new[] { 200 / 3.0, 80, 100 / 3.0, 60 }, rsi[2], rsi[3], cmo[2], cmo[3]);
+            }
+            finally { TicTacTec.TA.Library.Core.SetCompatibility(TicTacTec.TA.Library.Core.Compatibility.Default); }
+        }
+
+        [Fact]
         public void Doji_and_morning_star_follow_the_candle_settings()
         {
             // bar 11 doji; bars 12-14: long black, short body gapping down, long white closing well into the first
