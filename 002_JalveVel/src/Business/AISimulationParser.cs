@@ -55,7 +55,7 @@ namespace JalveVel.Business
                 throw new ArgumentException("Script is empty.");
 
             // ── SETTINGS section (required) ──
-            var settingsMatch = Regex.Match(text, @"===SETTINGS===\s*\n?([\s\S]*?)(?====\w)");
+            var settingsMatch = Regex.Match(text, @"===SETTINGS===\s*\n?([\s\S]*?)(?====\w|\z)");
             // A missing SETTINGS section is not rejected here despite being called required.
             // Settings then stays empty and the defaults apply.
             if (settingsMatch.Success)
@@ -147,16 +147,15 @@ namespace JalveVel.Business
                         if (bool.TryParse(kv.Value, out var usePctStop)) config.UsePercentageStopLoss = usePctStop;
                         break;
                     case "PercentageStop":
-                        // double.TryParse uses the current culture, so a value like "2.5" may fail
-                        // on a machine whose decimal separator is a comma. Dates, in contrast, use
-                        // the invariant culture.
-                        if (double.TryParse(kv.Value, out var pctStop)) config.PercentageStop = pctStop;
+                        // This value is parsed with the invariant culture, as the dates are, so a
+                        // value like "2.5" reads the same on every machine.
+                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var pctStop)) config.PercentageStop = pctStop;
                         break;
                     case "UseTrailingHighStopLoss":
                         if (bool.TryParse(kv.Value, out var useTrailHiStop)) config.UseTrailingHighStopLoss = useTrailHiStop;
                         break;
                     case "TrailingHighPercentage":
-                        if (double.TryParse(kv.Value, out var trailHiPct)) config.TrailingHighPercentage = trailHiPct;
+                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var trailHiPct)) config.TrailingHighPercentage = trailHiPct;
                         break;
                     case "UseFirstUnprofitableOpenStop":
                         if (bool.TryParse(kv.Value, out var useFOpenUnp)) config.UseFirstUnprofitableOpenStop = useFOpenUnp;
@@ -186,7 +185,7 @@ namespace JalveVel.Business
                         if (bool.TryParse(kv.Value, out var usePPctStop)) config.UseProfitPercentageStop = usePPctStop;
                         break;
                     case "ProfitPercentageStop":
-                        if (double.TryParse(kv.Value, out var pPctStop)) config.ProfitPercentageStop = pPctStop;
+                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var pPctStop)) config.ProfitPercentageStop = pPctStop;
                         break;
                     case "UseFirstProfitableOpenStop":
                         if (bool.TryParse(kv.Value, out var useFOpenProf)) config.UseFirstProfitableOpenStop = useFOpenProf;
@@ -198,13 +197,13 @@ namespace JalveVel.Business
                         if (bool.TryParse(kv.Value, out var useDPT)) config.UseDollarsPerTrade = useDPT;
                         break;
                     case "DollarsPerTrade":
-                        if (double.TryParse(kv.Value, out var dpt)) config.DollarsPerTrade = dpt;
+                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var dpt)) config.DollarsPerTrade = dpt;
                         break;
                     case "UsePctEquityPerTrade":
                         if (bool.TryParse(kv.Value, out var usePct)) config.UsePctEquityPerTrade = usePct;
                         break;
                     case "PctEquityPerTrade":
-                        if (double.TryParse(kv.Value, out var pctEq)) config.PctEquityPerTrade = pctEq;
+                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var pctEq)) config.PctEquityPerTrade = pctEq;
                         break;
                     case "UseEventWeight":
                         if (bool.TryParse(kv.Value, out var useWeight)) config.UseEventWeight = useWeight;
