@@ -507,6 +507,8 @@ namespace JalveVel.Business
                     if (isTemplateFile(fi))
                     {
                         ExcelTemplateLibraryItem item = ExcelReportsHelper.GetLibraryItemSettings(fi.FullName);
+                        if (item == null)
+                            continue;
                         item.IsSystemTemplate = false;
                         templates.Add(item);
                     }
@@ -740,12 +742,14 @@ namespace JalveVel.Business
                     if (String.Compare(Path.GetDirectoryName(categoryFilename), PathResolver.SystemExcelTemplatesDir) == 0)
                         isSystemCat = true;
 
-                    // Favorites are looked up under the Favorites category with the same IsSystem
-                    // flag as the requested category, and each one is turned into a full path that
+                    // Favorites are looked up under the Favorites category with the IsSystem flag
+                    // of the Favorites category itself, and each one is turned into a full path that
                     // IsFavorite is checked against.
+                    bool isSystemFav;
+                    getAttributesForConfigFile(PathResolver.SystemCategoryFavoritesFilename, out isSystemFav);
                     var favTemps = from favTemp in cats.Elements("Category").Elements("Template")
                                    where String.Compare(favTemp.Parent.Attribute("Filename").Value, Path.GetFileName(PathResolver.SystemCategoryFavoritesFilename), true) == 0
-                                   && Convert.ToBoolean(favTemp.Parent.Attribute("IsSystem").Value) == isSystemCat
+                                   && Convert.ToBoolean(favTemp.Parent.Attribute("IsSystem").Value) == isSystemFav
                                    select favTemp;
 
                     HashSet<string> favs = new HashSet<string>();
@@ -980,6 +984,8 @@ namespace JalveVel.Business
                 ti = row["LibraryItem"] as ExcelTemplateLibraryItem;
 
             // ti is still null when the template has no row in the table.
+            if (ti == null)
+                return;
             ti.IsFavorite = true;
 
             // add it to the category
@@ -1001,7 +1007,8 @@ namespace JalveVel.Business
                 ti = row["LibraryItem"] as ExcelTemplateLibraryItem;
 
             // ti is still null when the template has no row in the table.
-            ti.IsFavorite = false;
+            if (ti != null)
+                ti.IsFavorite = false;
 
             SaveTemplatesInCategory(templates, PathResolver.SystemCategoryFavoritesFilename);
         }
