@@ -31,7 +31,7 @@ internal static class ImportedScriptStore
     /// letter or underscore, then up to 63 more letters, digits or underscores, so 64 characters at
     /// most.
     /// </summary>
-    private static readonly Regex IdentifierPattern = new("^[A-Za-z_][A-Za-z0-9_]{0,63}$");
+    private static readonly Regex IdentifierPattern = new(@"^[A-Za-z_][A-Za-z0-9_]{0,63}\z");
 
     /// <summary>One provenance record, keyed by <c>Origin.Name</c>
     /// (case-insensitive).</summary>
