@@ -809,7 +809,7 @@ namespace JalveVel.Business
             foreach (var item in items)
             {
                 int bracket = item.IndexOf('[');
-                if (bracket >= 0)
+                if (bracket >= 0 && scriptPublicOutputs.ContainsKey(item.Substring(0, bracket)))
                 {
                     string script = item.Substring(0, bracket);
                     int endBracket = item.IndexOf(']', bracket);
