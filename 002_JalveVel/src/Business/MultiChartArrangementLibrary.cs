@@ -131,6 +131,11 @@ namespace JalveVel.Business
                 myArrangementsRootElement.Add((object)chartArrangementElem);
             }
 
+            if (!Directory.Exists(PathResolver.UserChartLayoutsConfigDir))
+            {
+                Directory.CreateDirectory(PathResolver.UserChartLayoutsConfigDir);
+            }
+
             myArrangementsRootElement.Save(PathResolver.MyChartArrangementsXml);
         }
 
