@@ -161,6 +161,7 @@ namespace JalveVel.Business
                 catch (Exception ex)
                 {
                     Log.Debug(ex, "Error copying snapshot");
+                    copyFailed = true;
                 }
 
                 var sourceIndex = Path.ChangeExtension(sourceFilename, "eri");
@@ -178,6 +179,7 @@ namespace JalveVel.Business
                 catch (Exception ex)
                 {
                     Log.Debug(ex, "Error copying Index");
+                    copyFailed = true;
                 }
             }
             finally
@@ -187,8 +189,8 @@ namespace JalveVel.Business
         }
 
         /// <summary>
-        /// Moves the pair by deleting the destination, copying, then deleting the source. Because
-        /// the copy swallows its errors, a failed copy still deletes the source.
+        /// Moves the pair by deleting the destination, copying, then deleting the source. A failed
+        /// copy leaves the source in place and throws an IOException.
         /// </summary>
         public void MoveSnapshot(string sourceFilename, string destFilename)
         {
@@ -200,7 +202,12 @@ namespace JalveVel.Business
                 Instance.DeleteSnapshot(destFilename);
 
                 //Copy from source to dest
+                copyFailed = false;
                 Instance.CopySnapshot(sourceFilename, destFilename);
+                if (copyFailed)
+                {
+                    throw new IOException("Could not copy snapshot to: " + Path.GetFileName(destFilename));
+                }
 
                 //Delete source Snapshot
                 Instance.DeleteSnapshot(sourceFilename);
@@ -420,6 +427,7 @@ namespace JalveVel.Business
         private ManualResetEvent manualEvent;
         private bool isCreatingSnapshot = false;
         private SnapshotInfoProxy snapshot = null;
+        private bool copyFailed = false;
 
         #endregion Private Members
     }
