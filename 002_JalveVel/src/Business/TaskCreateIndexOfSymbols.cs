@@ -71,9 +71,14 @@ namespace JalveVel.Business
             {
                 Double initValue = 100.0000;
 
-                // First throws if no symbol covers the full range. This reference symbol need not
+                // Null if no symbol covers the full range. This reference symbol need not
                 // be one of the chosen symbols.
-                var firstSymbol = snapshot.SymbolInfos.First(ssi => ssi.StartDate <= indexStartDate && ssi.EndDate >= indexEndDate);
+                var firstSymbol = snapshot.SymbolInfos.FirstOrDefault(ssi => ssi.StartDate <= indexStartDate && ssi.EndDate >= indexEndDate);
+
+                if (firstSymbol == null)
+                {
+                    return null;
+                }
 
                 var firstSeries = snapshot.GetBarSeries(firstSymbol.Symbol);
 
