@@ -76,6 +76,9 @@ namespace JalveVel.Business
 
                 seriesScanResults = null;
                 groupScanResults = null;
+                finalResults = null;
+                entryEvents = null;
+                exitEvents = null;
                 ExecuteStateMachine();
             }
             catch (Exception e)
