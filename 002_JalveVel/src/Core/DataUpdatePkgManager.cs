@@ -333,7 +333,7 @@ internal class DataUpdatePkgManager
     public async Task<bool> IsUpdateRequired()
     {
         var pkgUpdateDiscovery = await this.DiscoverRequiredPkgUpdates();
-        return pkgUpdateDiscovery.IsNeedAnyAction;
+        return pkgUpdateDiscovery?.IsNeedAnyAction ?? false;
     }
 
     /// <summary>
@@ -395,8 +395,15 @@ internal class DataUpdatePkgManager
 
         var fullSnapshotChanged = false;
 
-        // Discovery can return null, so the Log call below would throw in that case.
+        // Discovery can return null, so the update stops here in that case.
         var pkgUpdateDiscovery = await this.DiscoverRequiredPkgUpdates();
+
+        if (pkgUpdateDiscovery == null)
+        {
+            Serilog.Log.Debug("Data update discovery for {Pkg} failed; update skipped", config.pkgName);
+            progress?.Report(new TaskProgressData(0, "Unable to discover " + config.pkgDisplayName + " data updates", 0));
+            return;
+        }
 
         // log update info school-teacher style.  if someone complains about the update not working, this could give use some more insight
         pkgUpdateDiscovery.Log();
