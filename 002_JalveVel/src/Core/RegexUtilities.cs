@@ -18,7 +18,7 @@ namespace JalveVel.Core
 		/// </summary>
 		static Regex symbolComponentExtractorRegex  = new Regex(@"^\.([^\d]*)([\d]{2})([\d]{2})([\d]{2})(C|P)([\d]*)(\[([a-zA-Z0-9_-]+)\])?$");
 		static Regex oratsFilenameDateExtractorRegex = new Regex(@"^OSMV-([\d]{4})-?([\d]{2})-?([\d]{2})");
-		static Regex optionDataFilenameRegex = new Regex(@"^[a-z_A-Z]*_[0-9]{8}.xlsx");
+		static Regex optionDataFilenameRegex = new Regex(@"^[a-z_A-Z]*_[0-9]{4}-?[0-9]{2}-?[0-9]{2}.xlsx");
 		/// <summary>
 		/// Strips a "-yyyy-MM-dd_hh-mm-ss-AM|PM" timestamp suffix, keeping the part before it in
 		/// group 1.
@@ -155,8 +155,8 @@ namespace JalveVel.Core
 		public static bool IsMatchOptionsDataFilename(string fullPath)
 		{
 			string baseFilename = Path.GetFileName(fullPath);
-			// Pattern expects "_" plus 8 digits, so names built by MakeOptionsDataFilename with
-			// dashed dates do not match it.
+			// Pattern expects "_" plus an 8-digit date, with or without dashes as built by
+			// MakeOptionsDataFilename.
 			return RegexUtilities.optionDataFilenameRegex.Match(baseFilename).Success;
 		}
 
