@@ -164,10 +164,10 @@ namespace JalveVel.Core
                     low = diffSeries[diffIndex].Low;
                     close = diffSeries[diffIndex].Close;
                     volume = diffSeries[diffIndex].Volume;
-                    // Also advances the base index, so each partial bar replaces one base bar.
-                    // This keeps dates aligned only when both series hold the same dates from that
-                    // point on.
-                    baseIndex++;
+                    // Also advances the base index when the base bar has the same date, so the
+                    // partial bar replaces that base bar.
+                    if (baseIndex < baseSeries.Count && baseSeries[baseIndex].Date == diffSeries[diffIndex].Date)
+                        baseIndex++;
                     diffIndex++;
                 }
 
