@@ -7,14 +7,14 @@ namespace JalveVel.Core
         internal static bool EqualsImpl(object obj1, object obj2)
         {
             // A null first argument is never equal, even to null; a null second argument with a
-            // non-null first throws at GetType.
+            // non-null first is not equal.
             if (obj1 == null) return false;
             else
             {
                 Type objectType = obj1.GetType();
                 // Objects must be of exactly the same runtime type; a subclass instance compares
                 // unequal.
-                if (obj2.GetType() != objectType) return false;
+                if (obj2 == null || obj2.GetType() != objectType) return false;
 
                 // Only fields declared on the runtime type are returned; private fields of base
                 // classes are not compared.
