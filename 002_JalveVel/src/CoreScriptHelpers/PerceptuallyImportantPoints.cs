@@ -36,8 +36,8 @@ namespace JalveVel.CoreScriptHelpers
         int maxDistIndex = -1;
         int insertIndex = -1;
 
-        // With i PIPs there are i - 1 segments to search.
-        for (int j = 0; j < i - 1; j++)
+        // With n PIPs there are n - 1 segments to search.
+        for (int j = 0; j < pips.Count - 1; j++)
         {
           int startIndex = j;
           int endIndex = j + 1;
