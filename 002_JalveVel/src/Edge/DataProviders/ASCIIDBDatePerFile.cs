@@ -86,11 +86,11 @@ namespace JalveVel.Edge.DataProviders
                                         if (String.CompareOrdinal(splitted[colIdxSymbol!], symbol) == 0)    // Ensure symbol is the expected
                                         {
                                             PriceData pd = new PriceData();
-                                            pd.Close = colIdxClose == -1 ? 0 : Convert.ToDouble(splitted[colIdxClose]);
-                                            pd.Open = colIdxOpen == -1 ? pd.Close : Convert.ToDouble(splitted[colIdxOpen]);
-                                            pd.High = colIdxHigh == -1 ? pd.Close : Convert.ToDouble(splitted[colIdxHigh]);
-                                            pd.Low = colIdxLow == -1 ? pd.Close : Convert.ToDouble(splitted[colIdxLow]);
-                                            pd.Vol = colIdxVolume == -1 ? 0 : Convert.ToDouble(splitted[colIdxVolume]);
+                                            pd.Close = colIdxClose == -1 ? 0 : Convert.ToDouble(splitted[colIdxClose], CultureInfo.InvariantCulture);
+                                            pd.Open = colIdxOpen == -1 ? pd.Close : Convert.ToDouble(splitted[colIdxOpen], CultureInfo.InvariantCulture);
+                                            pd.High = colIdxHigh == -1 ? pd.Close : Convert.ToDouble(splitted[colIdxHigh], CultureInfo.InvariantCulture);
+                                            pd.Low = colIdxLow == -1 ? pd.Close : Convert.ToDouble(splitted[colIdxLow], CultureInfo.InvariantCulture);
+                                            pd.Vol = colIdxVolume == -1 ? 0 : Convert.ToDouble(splitted[colIdxVolume], CultureInfo.InvariantCulture);
                                             // The bar takes the loop date, not the row's own date
                                             // column.
                                             pd.Date = dt;
@@ -207,9 +207,9 @@ namespace JalveVel.Edge.DataProviders
                                     string currSymbol = splitted[colIdxSymbol!];
                                     string currName = colIdxName == -1 ? null! : splitted[colIdxName];
 
-                                    // Add throws on a duplicate symbol within one file, which
-                                    // aborts the constructor.
-                                    symbol2Record.Add(currSymbol, i);
+                                    // Only the first row of a symbol within one file is kept,
+                                    // matching the date the file is filed under.
+                                    symbol2Record.TryAdd(currSymbol, i);
 
                                     // Create a list of symbols - this part creates an internal structure to store all symbols in this ASCII DB
                                     if (!temp.ContainsKey(currSymbol))
