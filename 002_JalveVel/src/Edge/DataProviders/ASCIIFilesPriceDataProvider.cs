@@ -406,7 +406,7 @@ namespace JalveVel.Edge.DataProviders
             base.Initialize();
             Log.Debug("ASCII provider: Initializing. Root Folder: " + RootFolder);
             // With no usable folder, providerImpl stays null and IsInitialized stays false.
-            // GetAllSymbols and the parameterless GetPrices do not check for this.
+            // GetAllSymbols and GetPrices then return empty results.
             if (RootFolder == null || RootFolder == "" || !Directory.Exists(RootFolder))
                 return;
             Log.Debug("ASCII provider: Root folder exists: " + RootFolder);
@@ -454,9 +454,11 @@ namespace JalveVel.Edge.DataProviders
         {
             // The static cache is read once into a local, so a concurrent write cannot change
             // which format is both checked and returned. The cache is shared by all instances, so
-            // the format found in one folder is tried first in the next.
+            // the format found in one folder is tried first in the next, but a format earlier in
+            // the list that also matches still wins.
             var lastDateFormat = _lastDateFormat;
-            if (lastDateFormat != null && isDateFormatCorrect(dateString, lastDateFormat))
+            if (lastDateFormat != null && isDateFormatCorrect(dateString, lastDateFormat)
+                && !DateFormats.TakeWhile(f => f != lastDateFormat).Any(f => isDateFormatCorrect(dateString, f)))
             {
                 dateFormatString = lastDateFormat;
                 return true;
@@ -486,7 +488,7 @@ namespace JalveVel.Edge.DataProviders
 
         public override List<SymbolInfo> GetAllSymbols()
         {
-            return providerImpl.GetAllSymbols();
+            return providerImpl?.GetAllSymbols() ?? new List<SymbolInfo>();
         }
 
         public bool HasSymbol(string symbol)
@@ -578,7 +580,7 @@ namespace JalveVel.Edge.DataProviders
 
         public override PriceDataCollection GetPrices(string symbol)
         {
-            return providerImpl.GetPrices(symbol, DateTime.MinValue, DateTime.MaxValue);
+            return providerImpl?.GetPrices(symbol, DateTime.MinValue, DateTime.MaxValue) ?? new PriceDataCollection();
         }
 
         public override DateTime? GetLastDate()
