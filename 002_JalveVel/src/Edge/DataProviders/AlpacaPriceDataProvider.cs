@@ -848,7 +848,7 @@ namespace JalveVel.Edge.DataProviders
 					if (_intradayWindowCache.TryGetValue(windowKey, out CachedSeries cached)
 						&& (DateTime.UtcNow - cached.FetchedAtUtc) < IntradayWindowExpiry)
 					{
-						return ClipToBound(TrimToLimit(CopyOf(cached.Data)));
+						return TrimToLimit(ClipToBound(CopyOf(cached.Data)));
 					}
 				}
 			}
@@ -885,7 +885,6 @@ namespace JalveVel.Edge.DataProviders
 				return TrimToLimit(data);
 			}
 
-			TrimToLimit(data);
 			// Live requests are not cached; their last bar moves with every fetch.
 			if (!liveRequest)
 			{
@@ -901,7 +900,7 @@ namespace JalveVel.Edge.DataProviders
 
 			// Clipping happens after the window is cached, so the cached entry still holds bars
 			// past this request's time of day.
-			return ClipToBound(data);
+			return TrimToLimit(ClipToBound(data));
 
 			PriceDataCollection TrimToLimit(PriceDataCollection bars)
 			{
@@ -1236,8 +1235,8 @@ namespace JalveVel.Edge.DataProviders
 
 			string url = Host("https://data.alpaca.markets") + $"/v2/stocks/{HttpUtility.UrlEncode(alpacaSymbol)}/bars" +
 						$"?timeframe={timeframe}&feed={feed}&adjustment={adjustment}&sort=asc&limit=10000" +
-						$"&start={Uri.EscapeDataString(fromUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"))}" +
-						$"&end={Uri.EscapeDataString(toUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"))}";
+						$"&start={Uri.EscapeDataString(fromUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture))}" +
+						$"&end={Uri.EscapeDataString(toUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture))}";
 
 			// Alpaca caps each response and signals the rest with next_page_token.
 			// Page through until the token runs out.
