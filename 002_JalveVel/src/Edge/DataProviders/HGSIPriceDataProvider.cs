@@ -436,7 +436,6 @@ namespace JalveVel.Edge.DataProviders
         FROM tbl_splits 
         WHERE fld_symbol = @Symbol 
           AND fld_date >= @From 
-          AND fld_date < (@To + 1.0)
         ORDER BY fld_date DESC";
 
             if (limit > -1)
