@@ -2,6 +2,7 @@ namespace JalveVel.Edge.DataProviders
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using JalveVel.Core;
 
     public sealed class PriceData
@@ -21,10 +22,10 @@ namespace JalveVel.Edge.DataProviders
 
         public string GetAsCsv()
         {
-            // The date uses the current culture's short format, and the numbers use the current
-            // culture's decimal separator, which may clash with comma separators.
-            string s = string.Format("{0},{1},{2},{3},{4}",
-                Date.ToShortDateString(),
+            // The date uses the invariant culture's short format, and the numbers use the invariant
+            // culture's decimal separator, so they do not clash with comma separators.
+            string s = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4}",
+                Date.ToString("d", CultureInfo.InvariantCulture),
                 Math.Round(Open, 2),
                 Math.Round(High, 2),
                 Math.Round(Low, 2),
