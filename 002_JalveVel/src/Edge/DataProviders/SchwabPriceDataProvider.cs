@@ -568,7 +568,7 @@ namespace JalveVel.Edge.DataProviders
                 {
                     if (_intradayWindowCache.TryGetValue(windowKey, out var hit) &&
                         DateTime.UtcNow - hit.FetchedAtUtc < IntradayWindowExpiry)
-                        return ApplyMinuteBound(ApplyLimit(CopyOf(hit.Data)));
+                        return ApplyLimit(ApplyMinuteBound(CopyOf(hit.Data)));
                 }
             }
 
@@ -593,15 +593,14 @@ namespace JalveVel.Edge.DataProviders
                 return ApplyLimit(collection);
             }
 
-            // The limit is applied before caching. That is why limit is part of windowKey.
-            ApplyLimit(collection);
+            // The window is cached whole; the minute bound and then the limit are applied on return.
             if (!startsRecent)
             {
                 lock (_cacheLock)
                     _intradayWindowCache[windowKey] = new CachedSeries { Data = CopyOf(collection), FetchedAtUtc = DateTime.UtcNow };
             }
 
-            return ApplyMinuteBound(collection);
+            return ApplyLimit(ApplyMinuteBound(collection));
         }
 
         /// <summary>
