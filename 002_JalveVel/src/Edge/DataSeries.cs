@@ -136,13 +136,13 @@ namespace JalveVel.Edge
         }
 
         /// <summary>
-        /// IndexOf(DateTime) is inherited and is not offset-adjusted here; the result indexes raw
-        /// storage directly.
+        /// IndexOf(DateTime) is inherited and returns a bar index, which is shifted by Offset
+        /// before indexing storage; a date before Offset reads NaN, as in the indexer.
         /// </summary>
         public double GetValue(DateTime date)
         {
-            int idx = IndexOf(date);
-            return data[idx];
+            int idx = IndexOf(date) - Offset;
+            return idx < 0 ? double.NaN : data[idx];
         }
 
         public double[] ToArray()
