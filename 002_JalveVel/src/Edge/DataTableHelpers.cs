@@ -22,7 +22,7 @@ namespace JalveVel.Edge
                 foreach (PropertyInfo info in typeof(T).GetProperties())
                 {
                     // A null property value needs conversion to DBNull for the row assignment.
-                    row[info.Name] = info.GetValue(t, null);
+                    row[info.Name] = info.GetValue(t, null) ?? System.DBNull.Value;
                 }
                 dt.Rows.Add(row);
             }
