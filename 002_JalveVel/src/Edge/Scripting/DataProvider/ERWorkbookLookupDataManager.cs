@@ -43,8 +43,8 @@ namespace JalveVel.Edge.Scripting.DataProvider
 
             var iValues = worksheetSubject as SpreadsheetGear.Advanced.Cells.IValues;
 
-            // Rows are indexed from zero up to the used row count.
-            for (int i = 0; i < rng.RowCount; i++)
+            // Rows are indexed from the used range's first row through its last row.
+            for (int i = rng.Row; i < rng.Row + rng.RowCount; i++)
             {
                 var val = iValues[i,LookupCol];
                 if (val != null && String.Compare(val.Text, LookupName, true) == 0)
