@@ -142,7 +142,7 @@ namespace JalveVel.Edge
 				if (year == firstDate.Year && slice.IsForDate(firstDate) && (firstDate - slice.BeginDate).Days > 4)
 					continue;
 
-				if (year == lastDate.Year && slice.IsForDate(lastDate) && (slice.EndDate - lastDate).Days > 4)
+				if (slice.IsForDate(lastDate) && (slice.EndDate - lastDate).Days > 4)
 					continue;
 
 				slices.Add(slice);
