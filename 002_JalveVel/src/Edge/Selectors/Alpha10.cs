@@ -95,7 +95,7 @@ namespace JalveVel.Edge.Selectors
 			get
 			{
 				// Close[10] is read, which needs 11 bars.
-				return 9;
+				return 10;
 			}
 		}
 
