@@ -95,7 +95,7 @@ namespace JalveVel.Edge.Selectors
 			get
 			{
 				// Close[21] is read, which needs 22 bars.
-				return 20;
+				return 21;
 			}
 		}
 
