@@ -44,8 +44,8 @@ namespace JalveVel.Edge.Selectors
 
         public override int Lookback
         {
-            // This covers only the slow EMA. The 22-period close EMA is not part of the lookback.
-            get { return Functions.EmaLookback(slowPeriod); }
+            // This covers both the slow EMA and the 22-period close EMA.
+            get { return Math.Max(Functions.EmaLookback(slowPeriod), Functions.EmaLookback(22)); }
         }
     }
 }
