@@ -45,7 +45,7 @@ namespace JalveVel.Edge.Selectors
         public override int Lookback
         {
             // The history must cover both the MA warm-up and the 15-bar look back.
-            get { return Math.Max(15, Functions.MovingAverageLookback(timePeriod, MAType)); }
+            get { return 15 + Functions.MovingAverageLookback(timePeriod, MAType); }
         }
     }
 }
