@@ -171,14 +171,14 @@ namespace JalveVel.Edge.TechnicalAnalysis
                 // .NET randomizes string.GetHashCode per process. The key is stable only within
                 // one run and must never be saved or compared across runs.
                 int hashCode = "CdlMatHold".GetHashCode();
-                // The cast to long truncates toward zero before any bits are taken. This step
-                // mixes the name hash and folds in the upper 32 bits of that long. Example:
-                // penetration 3.7 becomes 3, whose upper 32 bits are 0, so here only the name hash
-                // is mixed.
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                // This step folds in the low 32 bits of the truncated penetration. For 3.7 those
-                // bits are 3, so the final XOR adds 3 to the mixed name hash.
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                // The penetration's bit pattern is taken as a long, so fractional values stay
+                // distinct. This step mixes the name hash and folds in the upper 32 bits of that
+                // long. Example: penetrations 0.5 and 0.3 have different bit patterns, so they
+                // give different keys.
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                // This step folds in the low 32 bits of that bit pattern, and the final XOR adds
+                // them to the mixed name hash.
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                 // A hit returns at once. If the entry under this key is not a DataSeries, the
                 // method returns null rather than recomputing.
                 if (((ICacheableResultHost)openSeries).TryGetStudyResult(hashCode, out ICacheableResult result) == true)
@@ -190,8 +190,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             // The end index comes from the open series alone, so high, low and close must each
-            // hold at least Count bars. Penetration reaches the library as given; only the cache
-            // key sees the truncated value.
+            // hold at least Count bars. Penetration reaches the library as given; the cache key
+            // uses its bit pattern.
             var retCode = TicTacTec.TA.Library.Core.CdlMatHold(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), penetration, out beginIndex, out count, output);
             // The series takes its timeline from openSeries and places the count signals from bar
             // beginIndex onward. The name is the same text the key is built from.
@@ -204,8 +204,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
                 unchecked
                 {
                     int hashCode = "CdlMatHold".GetHashCode();
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
@@ -224,8 +224,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
             unchecked
             {
                 int hashCode = "CdlMorningDojiStar".GetHashCode();
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                 if (((ICacheableResultHost)openSeries).TryGetStudyResult(hashCode, out ICacheableResult result) == true)
                     return result as DataSeries;
             }
@@ -242,8 +242,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     // Must match the lookup formula above, or the stored result is never found
                     // again.
                     int hashCode = "CdlMorningDojiStar".GetHashCode();
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
@@ -258,8 +258,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
             unchecked
             {
                 int hashCode = "CdlMorningStar".GetHashCode();
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                 if (((ICacheableResultHost)openSeries).TryGetStudyResult(hashCode, out ICacheableResult result) == true)
                     return result as DataSeries;
             }
@@ -275,8 +275,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     // Must match the lookup formula above, or the stored result is never found
                     // again.
                     int hashCode = "CdlMorningStar".GetHashCode();
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
@@ -585,8 +585,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
             unchecked
             {
                 int hashCode = "CdlAbandonedBaby".GetHashCode();
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                 if (((ICacheableResultHost)openSeries).TryGetStudyResult(hashCode, out ICacheableResult result) == true)
                     return result as DataSeries;
             }
@@ -602,8 +602,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     // Must match the lookup formula above, or the stored result is never found
                     // again.
                     int hashCode = "CdlAbandonedBaby".GetHashCode();
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
@@ -711,8 +711,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
             unchecked
             {
                 int hashCode = "CdlDarkCloudCover".GetHashCode();
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                 if (((ICacheableResultHost)openSeries).TryGetStudyResult(hashCode, out ICacheableResult result) == true)
                     return result as DataSeries;
             }
@@ -728,8 +728,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     // Must match the lookup formula above, or the stored result is never found
                     // again.
                     int hashCode = "CdlDarkCloudCover".GetHashCode();
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
@@ -806,8 +806,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
             unchecked
             {
                 int hashCode = "CdlEveningDojiStar".GetHashCode();
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                 if (((ICacheableResultHost)openSeries).TryGetStudyResult(hashCode, out ICacheableResult result) == true)
                     return result as DataSeries;
             }
@@ -823,8 +823,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     // Must match the lookup formula above, or the stored result is never found
                     // again.
                     int hashCode = "CdlEveningDojiStar".GetHashCode();
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
@@ -839,8 +839,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
             unchecked
             {
                 int hashCode = "CdlEveningStar".GetHashCode();
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                 if (((ICacheableResultHost)openSeries).TryGetStudyResult(hashCode, out ICacheableResult result) == true)
                     return result as DataSeries;
             }
@@ -856,8 +856,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     // Must match the lookup formula above, or the stored result is never found
                     // again.
                     int hashCode = "CdlEveningStar".GetHashCode();
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(((long)(penetration)) >> 32));
-                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((long)(penetration)));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)((System.BitConverter.DoubleToInt64Bits(penetration)) >> 32));
+                    hashCode = (hashCode << 5) ^ (hashCode >> 27) ^ ((int)(System.BitConverter.DoubleToInt64Bits(penetration)));
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
