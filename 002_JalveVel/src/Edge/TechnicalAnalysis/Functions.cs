@@ -643,6 +643,14 @@ namespace JalveVel.Edge.TechnicalAnalysis
 		}
 		
 		/// <summary>
+		/// The study results of one first series with each second series it was paired with.
+		/// Series have no Equals override, so they are compared by reference.
+		/// </summary>
+		class ResultsBySeries : System.Collections.Generic.Dictionary<DataSeries, ICacheableResult>, ICacheableResult
+		{
+		}
+		
+		/// <summary>
 		/// Calculates the Subtract for two supplied data series.
 		/// </summary>
 		/// <param name="dataSeries0">
@@ -656,12 +664,15 @@ namespace JalveVel.Edge.TechnicalAnalysis
 		/// </returns>
 		public static DataSeries Sub(DataSeries dataSeries0, DataSeries dataSeries1)
 		{
-			// The first operand hosts the cache, and the key is the name alone because there are
-			// no numeric parameters.
+			// The first operand hosts the cache under the name alone, and that entry keeps one
+			// result per second operand, told apart by reference.
 			ICacheableResultHost host = dataSeries0;
 			int hash = "Sub".GetHashCode();
 			ICacheableResult cacheableResult;
 			if (!host.TryGetStudyResult(hash, out cacheableResult))
+				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
+			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
 				int numResults;
@@ -683,7 +694,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 				
 				// The result takes its time axis from the first operand.
 				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Sub", currentArray, numResults, beginIndex);
-				host.SetStudyResult(hash, result);
+				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
 			return cacheableResult as DataSeries;
@@ -2506,10 +2517,14 @@ namespace JalveVel.Edge.TechnicalAnalysis
 		public static DataSeries Mult(DataSeries dataSeries0, DataSeries dataSeries1)
 		{
 			ICacheableResultHost host = dataSeries0;
-			// The first operand hosts the cache, and there are no parameters to mix in.
+			// The first operand hosts the cache, and there are no parameters to mix in; that entry
+			// keeps one result per second operand, told apart by reference.
 			int hash = "Mult".GetHashCode();
 			ICacheableResult cacheableResult;
 			if (!host.TryGetStudyResult(hash, out cacheableResult))
+				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
+			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
 				int numResults;
@@ -2529,7 +2544,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						currentArray);
 				
 				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Mult", currentArray, numResults, beginIndex);
-				host.SetStudyResult(hash, result);
+				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
 			return cacheableResult as DataSeries;
@@ -3584,7 +3599,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
 		public static DataSeries Correl(DataSeries dataSeries0, DataSeries dataSeries1, int timePeriod)
 		{
 			ICacheableResultHost host = dataSeries0;
-			// The first series hosts the cache, with only timePeriod mixed into the key.
+			// The first series hosts the cache, with only timePeriod mixed into the key, and that
+			// entry keeps one result per second series, told apart by reference.
 			int hash = "Correl".GetHashCode();
 			unchecked
 			{
@@ -3592,6 +3608,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
 			}
 			ICacheableResult cacheableResult;
 			if (!host.TryGetStudyResult(hash, out cacheableResult))
+				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
+			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
 				int numResults;
@@ -3612,7 +3631,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						currentArray);
 				
 				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Correl", currentArray, numResults, beginIndex);
-				host.SetStudyResult(hash, result);
+				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
 			return cacheableResult as DataSeries;
@@ -3806,10 +3825,14 @@ namespace JalveVel.Edge.TechnicalAnalysis
 		public static DataSeries Div(DataSeries dataSeries0, DataSeries dataSeries1)
 		{
 			ICacheableResultHost host = dataSeries0;
-			// The first operand hosts the cache, and the key is the name alone.
+			// The first operand hosts the cache under the name alone, and that entry keeps one
+			// result per second operand, told apart by reference.
 			int hash = "Div".GetHashCode();
 			ICacheableResult cacheableResult;
 			if (!host.TryGetStudyResult(hash, out cacheableResult))
+				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
+			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
 				int numResults;
@@ -3829,7 +3852,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						currentArray);
 				
 				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Div", currentArray, numResults, beginIndex);
-				host.SetStudyResult(hash, result);
+				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
 			return cacheableResult as DataSeries;
@@ -5314,10 +5337,14 @@ namespace JalveVel.Edge.TechnicalAnalysis
 		public static DataSeries Add(DataSeries dataSeries0, DataSeries dataSeries1)
 		{
 			ICacheableResultHost host = dataSeries0;
-			// The first operand hosts the cache, and the key is the name alone.
+			// The first operand hosts the cache under the name alone, and that entry keeps one
+			// result per second operand, told apart by reference.
 			int hash = "Add".GetHashCode();
 			ICacheableResult cacheableResult;
 			if (!host.TryGetStudyResult(hash, out cacheableResult))
+				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
+			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
 				int numResults;
@@ -5335,7 +5362,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						currentArray);
 				
 				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Add", currentArray, numResults, beginIndex);
-				host.SetStudyResult(hash, result);
+				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
 			return cacheableResult as DataSeries;
@@ -6128,7 +6155,8 @@ namespace JalveVel.Edge.TechnicalAnalysis
 		public static DataSeries Beta(DataSeries dataSeries0, DataSeries dataSeries1, int timePeriod)
 		{
 			ICacheableResultHost host = dataSeries0;
-			// The first series hosts the cache, with only timePeriod in the key.
+			// The first series hosts the cache, with only timePeriod in the key, and that entry
+			// keeps one result per second series, told apart by reference.
 			int hash = "Beta".GetHashCode();
 			unchecked
 			{
@@ -6136,6 +6164,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
 			}
 			ICacheableResult cacheableResult;
 			if (!host.TryGetStudyResult(hash, out cacheableResult))
+				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
+			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
 				int numResults;
@@ -6155,7 +6186,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						currentArray);
 				
 				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Beta", currentArray, numResults, beginIndex);
-				host.SetStudyResult(hash, result);
+				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
 			return cacheableResult as DataSeries;
