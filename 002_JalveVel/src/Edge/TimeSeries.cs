@@ -97,7 +97,7 @@ namespace JalveVel.Edge {
                 System.DateTime d = timeContext.Date;
                 // Throws KeyNotFoundException if the context date's Date part is not in the
                 // series; the key must match a stored day exactly.
-                absIndex = dateToIndex[d] - relativeIndex;
+                absIndex = dateToIndex[d.Date] - relativeIndex;
             }
             return absIndex;
         }
@@ -276,12 +276,15 @@ namespace JalveVel.Edge {
         }
 
         /// <summary>
-        /// Indexes of later dates in dateToIndex are not shifted down after the removal.
+        /// Indexes of later dates in dateToIndex are shifted down by one after the removal.
         /// </summary>
         public void RemoveAt(int index) {
             System.DateTime d = date[index];
             date.RemoveAt(index);
             dateToIndex.Remove(d.Date);
+            for (int i = index; i < date.Count; i++) {
+                dateToIndex[date[i].Date]--;
+            }
         }
 
         public System.DateTime this[int index] {
