@@ -77,8 +77,8 @@ namespace JalveVel.Reports
 
 
         /// <summary>
-        /// Profit-only path: cash and equity accumulate realized P/L from zero, and stock value is
-        /// always zero.
+        /// Profit-only path: equity accumulates realized P/L from the starting equity, and stock
+        /// value is always zero.
         /// </summary>
         private void CalculateDailyEquityClosedTradesOnly(List<TradeListItem> allTrades)
         {
@@ -94,7 +94,7 @@ namespace JalveVel.Reports
             List<TradeListItem> closedTrades = new List<TradeListItem>();
             int tradeListIndex = 0;
             double cash = 0d;
-            double equityClose = 0d;
+            double equityClose = StartingEquity;
             double tradeCountOpen = 0d;
             double tradeCountClose = 0d;
             int maxOpenTrades = 0;
@@ -132,6 +132,7 @@ namespace JalveVel.Reports
 
                 // Cash Close holds only this day's realized profit, not a running balance.
                 cash = dailyProfit;
+                double equityOpen = equityClose;
                 equityClose += cash;
                 tradeCountClose = openTrades.Count;
 
@@ -142,13 +143,11 @@ namespace JalveVel.Reports
                     r["Cash Close"] = cash;
                     r["Stock Open"] = 0d;
                     r["Stock Close"] = 0d;
-                    r["Equity Open"] = equityClose;
+                    r["Equity Open"] = equityOpen;
                     r["Equity Close"] = equityClose;
                     r["Trade Count Open"] = tradeCountOpen;
                     r["Trade Count Close"] = tradeCountClose;
                     r["Max Open Trades"] = maxOpenTrades;
-                    // Equity here starts at zero, so with StartingEquity 1000 and 50 of profit the
-                    // figure is (50-1000)/1000*100 = -95%.
                     double cumulativeReturnPct = (StartingEquity > 0) ? ((equityClose - StartingEquity) / StartingEquity) * 100 : 0;
                     r["Cumulative Return %"] = cumulativeReturnPct;
                     Results.Rows.Add(r);
