@@ -415,11 +415,9 @@ namespace JalveVel.Reports
                                             // let this go (and print nothing in the cell, rather than failing)
                                             System.Type colType = column.DataType;
                                             // The column type's default value fills the cell
-                                            // instead; note that for reference types such as
-                                            // string Activator.CreateInstance fails without a
-                                            // parameterless constructor, so the rethrow escapes
-                                            // this handler.
-                                            dataRow[ExcelReportsHelper.ExcelCol2TableCol(output.Column, dataValuesFillRange.Column)] = Activator.CreateInstance(colType);
+                                            // instead; reference types such as string get an
+                                            // empty value.
+                                            dataRow[ExcelReportsHelper.ExcelCol2TableCol(output.Column, dataValuesFillRange.Column)] = colType.IsValueType ? Activator.CreateInstance(colType) : DBNull.Value;
                                             continue;
                                         }
                                     }
@@ -677,9 +675,12 @@ namespace JalveVel.Reports
                                 System.Text.RegularExpressions.Match subMatch = formatRegex.Match(result.Text);
                                 if (subMatch.Success)
                                 {
-                                    // The captured text must parse as a number; a FormatException
-                                    // here is not caught by the ArgumentException handler below.
-                                    double valToFormat = Convert.ToDouble(numericValue);
+                                    // Captured text that does not parse as a number leaves the
+                                    // rule without a replacement value.
+                                    if (!double.TryParse(numericValue, out double valToFormat))
+                                    {
+                                        continue;
+                                    }
                                     string formatString = subMatch.Groups[ 1 ].Value;
                                     string formattedVal = valToFormat.ToString(formatString);
 
