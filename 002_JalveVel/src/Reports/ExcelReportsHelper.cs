@@ -45,6 +45,7 @@ namespace JalveVel.Reports
 
 			ms = new System.IO.MemoryStream();
 			template.SaveToStream(ms, FileFormat.Excel8);
+			ms.Position = 0;
 
 			// load from Memory Stream
 			userConfigWorkbook = Factory.GetWorkbookSet().Workbooks.OpenFromStream(ms);
@@ -3512,8 +3513,8 @@ namespace JalveVel.Reports
                 repeatCols.Copy(destRange, PasteType.All, PasteOperation.None, false, false);
 
 
-                // ER_DATA is made one row tall here, and each pass widens it by one group.
-                IRange newDataRange = dataRange[0, 0, 0, dataRange.ColumnCount + repeatCols.ColumnCount - 1];
+                // ER_DATA keeps its rows here, and each pass widens it by one group.
+                IRange newDataRange = dataRange[0, 0, dataRange.RowCount - 1, dataRange.ColumnCount + repeatCols.ColumnCount - 1];
                 worksheet.Names.Add("ER_DATA", "=" + newDataRange.GetAddress(true, true, ReferenceStyle.A1, true));
 
                 // Reset the AutoFilterRange
