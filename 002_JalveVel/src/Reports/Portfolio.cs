@@ -277,10 +277,13 @@ namespace JalveVel.Reports
 						else
 						{
 							// When the final date has no bar, the trade exits at the prior bar's
-							// close but stays in openTrades. It is not removed here.
+							// close and is removed from openTrades.
 							DateTime newDate = series.DateBefore(date);
 							if (newDate != DateTime.MinValue)
 							{
+								openTrades.RemoveAt(i);
+								i--;
+
 								Bar bar = series.GetBar(newDate);
 								setExitDetails(trade, ExitReason.LastBar, "Last Bar", newDate, bar.Close);
 								addToClosedTrades(trade);
@@ -922,9 +925,10 @@ namespace JalveVel.Reports
 							duplicateItem.Commission += simulationSettings.CommissionPerSide;
 							// The merged fill is not returned as a new trade, so addToOpenTrades
 							// never runs for it; cash is therefore deducted directly below.
-							// EquityValue of the merged item is left until the next updateHHLLEV.
+							// EquityValue of the merged item grows by the added cost until the next updateHHLLEV.
 							result = false;
 							accountCash -= equityRequired; //Remove cash from the portfolio to account for the additional trades
+							duplicateItem.EquityValue += equityRequired;
 						}
 					}
 					else
