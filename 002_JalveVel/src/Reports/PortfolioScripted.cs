@@ -400,6 +400,7 @@ namespace JalveVel.Reports
                                             openTrades.RemoveAt(i);
                                             i--;
                                             addToClosedTrades(tli);
+                                            break;
                                         }
                                     }
                                 }
@@ -421,6 +422,7 @@ namespace JalveVel.Reports
                                             openTrades.RemoveAt(i);
                                             i--;
                                             addToClosedTrades(tli);
+                                            break;
                                         }
                                     }
                                 }
@@ -461,6 +463,9 @@ namespace JalveVel.Reports
                             DateTime lastDate = series.DateBefore(date);
                             if (lastDate != DateTime.MinValue)
                             {
+                                openTrades.RemoveAt(i);
+                                i--;
+
                                 JalveVel.Edge.Bar bar = series.GetBar(lastDate);
                                 setExitDetails(tli, JalveVel.Edge.ExitReason.LastBar, "Last Bar", lastDate, bar.Close);
                                 addToClosedTrades(tli);
@@ -634,7 +639,7 @@ namespace JalveVel.Reports
                         reportItem.NumShares = sharesPerTrade * percentage / 100;
                     else if (simulationSettings.UsePctEquityPerTrade)
                         reportItem.NumShares =
-                            (prevDayClosingEquity * simulationSettings.PctEquityPerTrade) / 100 /
+                            (prevDayClosingEquity * simulationSettings.PctEquityPerTrade) / 100 * percentage / 100 /
                             reportItem.EntryPrice;
                     else if (simulationSettings.UseEventWeight)
                         // Size the trade by the entry event's SIM_WEIGHT value, scaled by the
