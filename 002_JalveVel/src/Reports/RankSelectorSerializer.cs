@@ -60,7 +60,7 @@ namespace JalveVel.Reports
                             // Empty or whitespace strings are left out, because ConvertValue would
                             // turn them into null and skip them anyway.
                             if (!string.IsNullOrWhiteSpace(strValue))
-                                valueString = strValue;
+                                valueString = strValue.Contains(',') ? "\"" + strValue + "\"" : strValue;
                         }
                         else if (value is bool boolValue)
                         {
@@ -78,8 +78,8 @@ namespace JalveVel.Reports
 
                         if (valueString != null)
                         {
-                            // Values are written without quotes, so a string containing a comma
-                            // would be split into separate pairs when read back.
+                            // Strings containing a comma are written in double quotes, so they
+                            // stay one pair when read back.
                             properties.Add($"{prop.Name}={valueString}");
                         }
                     }
