@@ -99,10 +99,10 @@ namespace JalveVel.Reports
                 // Set Script Name (String type in Excel)
                 worksheet.Cells[currentRow, ColScriptName].Value = scripts[i].Name;
 
-                // Join the trimmed source lines with "\n".
+                // Join the source lines, with trailing whitespace trimmed, using "\n".
                 string codeWithEnvNewlines = string.Join("\n",
                     scripts[i].Source.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None)
-                    .Select(line => line.Trim()));
+                    .Select(line => line.TrimEnd()));
 
                 // Set the source code cell to the code string.
                 worksheet.Cells[currentRow, ColScriptSource].Value = codeWithEnvNewlines;
