@@ -109,9 +109,9 @@ namespace JalveVel.Reports {
             settings.UseSharesPerTrade = getSettingBool("UseSharesPerTrade", configCol); //tick
             settings.SharesPerTrade = getSettingInt("SharesPerTrade", configCol); //tick
             settings.UsePctEquityPerTrade = getSettingBool("UsePctEquityPerTrade", configCol); //tick
-            // The cast truncates after scaling, so 0.125 becomes 12.5 and then 12. ReportSettings
+            // The value is rounded after scaling, so 0.125 becomes 12.5 and then 12. ReportSettings
             // writes 12 back as 0.12, and the fraction is lost on the round trip.
-            settings.PctEquityPerTrade = (int)(getSettingNumber("PctEquityPerTrade", configCol) * 100); //tick
+            settings.PctEquityPerTrade = (int)Math.Round(getSettingNumber("PctEquityPerTrade", configCol) * 100); //tick
             settings.UseEventWeight = getSettingBool("UseEventWeight", configCol);
             settings.StartingEquity = getSettingNumber("InitialEquity", configCol); //tick
             settings.CommissionPerSide = getSettingNumber("CommissionPerSide", configCol); //tick
@@ -119,11 +119,11 @@ namespace JalveVel.Reports {
             settings.MaxPositions = getSettingInt("MaxOpenPositions", configCol); //tick
             settings.AllowDuplicates = getSettingBool("AllowDuplicates", configCol); //tick
             settings.ScaleInDuplicates = getSettingBool("ScaleInDuplicates", configCol); //tick
-            settings.ScaleInPercentage1 = (int)(getSettingNumber("ScaleInPercentage1", configCol) * 100); //tick
-            settings.ScaleInPercentage2 = (int)(getSettingNumber("ScaleInPercentage2", configCol) * 100); //tick
-            settings.ScaleInPercentage3 = (int)(getSettingNumber("ScaleInPercentage3", configCol) * 100); //tick
-            settings.ScaleInPercentage4 = (int)(getSettingNumber("ScaleInPercentage4", configCol) * 100); //tick
-            settings.ScaleInPercentage5 = (int)(getSettingNumber("ScaleInPercentage5", configCol) * 100); //tick
+            settings.ScaleInPercentage1 = (int)Math.Round(getSettingNumber("ScaleInPercentage1", configCol) * 100); //tick
+            settings.ScaleInPercentage2 = (int)Math.Round(getSettingNumber("ScaleInPercentage2", configCol) * 100); //tick
+            settings.ScaleInPercentage3 = (int)Math.Round(getSettingNumber("ScaleInPercentage3", configCol) * 100); //tick
+            settings.ScaleInPercentage4 = (int)Math.Round(getSettingNumber("ScaleInPercentage4", configCol) * 100); //tick
+            settings.ScaleInPercentage5 = (int)Math.Round(getSettingNumber("ScaleInPercentage5", configCol) * 100); //tick
             settings.RiskFreeRateOfReturn = getSettingNumber("RiskFreeRate", configCol) * 100; //tick
             settings.EntryRankSelector = getSettingText("EntryRankSelector", configCol);
             settings.ExitRankSelector = getSettingText("ExitRankSelector", configCol);
@@ -294,10 +294,9 @@ namespace JalveVel.Reports {
         private IRange getSettingValueCell(string headerName) {
             IRange settingRange = null;
             
-            // Find returns the first cell in the header range that matches the name, so a setting
-            // name that also appears inside a longer name or another cell can resolve to the wrong
-            // row.
-            IRange headerR = settingsHeaderRange.Find(headerName);
+            // findHeader returns the first cell in the header range whose whole text matches the
+            // name.
+            IRange headerR = findHeader(headerName);
             // The offset is relative to the header cell: [0,1] is the same row, one column to the
             // right.
             if (headerR != null) settingRange = headerR[0,1];
@@ -309,11 +308,15 @@ namespace JalveVel.Reports {
         private IRange getSettingOverrideCell(string headerName) {
             IRange overrideRange = null;
 
-            IRange headerR = settingsHeaderRange.Find(headerName);
+            IRange headerR = findHeader(headerName);
             // [0,2] is the same row, two columns to the right of the header cell.
             if (headerR != null)  overrideRange = headerR[0,2];
 
             return overrideRange;
+        }
+
+        private IRange findHeader(string headerName) {
+            return settingsHeaderRange.Find(headerName, null, FindLookIn.Values, LookAt.Whole, SearchOrder.ByRows, SearchDirection.Next, false);
         }
 
         //-----  public interface. Reads user chosen inputs
@@ -340,13 +343,13 @@ namespace JalveVel.Reports {
 
         private string getSettingText(string settingName, int configCol) {
             try {
-                var headerCell = settingsHeaderRange.Find(settingName);
+                var headerCell = findHeader(settingName);
                 if (headerCell != null) {
-                    // Cells is zero-based, so configCol 2 addresses the third sheet column, which
-                    // is the column that getSettingOverrideCell also resolves to. Unlike the
-                    // value-cell lookups, this uses an absolute column rather than an offset from
-                    // the header.
-                    var cell = worksheet.Cells[headerCell.Row, configCol];
+                    // Cells is zero-based and configCol one-based, so configCol 2 addresses the
+                    // second sheet column, which is the column that getSettingValueCell also
+                    // resolves to. Unlike the value-cell lookups, this uses an absolute column
+                    // rather than an offset from the header.
+                    var cell = worksheet.Cells[headerCell.Row, configCol - 1];
                     return cell.Text ?? string.Empty;
                 }
             }
@@ -356,9 +359,9 @@ namespace JalveVel.Reports {
 
         private bool getSettingBool(string settingName, int configCol) {
             try {
-                var headerCell = settingsHeaderRange.Find(settingName);
+                var headerCell = findHeader(settingName);
                 if (headerCell != null) {
-                    var cell = worksheet.Cells[headerCell.Row, configCol];
+                    var cell = worksheet.Cells[headerCell.Row, configCol - 1];
                     // Accepts true logical cells, and also text TRUE, YES or 1 in any case; any
                     // other value reads as false.
                     if (cell.ValueType == SpreadsheetGear.ValueType.Logical)
@@ -373,9 +376,9 @@ namespace JalveVel.Reports {
 
         private double getSettingNumber(string settingName, int configCol) {
             try {
-                var headerCell = settingsHeaderRange.Find(settingName);
+                var headerCell = findHeader(settingName);
                 if (headerCell != null) {
-                    var cell = worksheet.Cells[headerCell.Row, configCol];
+                    var cell = worksheet.Cells[headerCell.Row, configCol - 1];
                     // Only numeric cells count; text such as "5%" yields 0.
                     if (cell.ValueType == SpreadsheetGear.ValueType.Number)
                         return Convert.ToDouble(cell.Value);
@@ -393,9 +396,9 @@ namespace JalveVel.Reports {
 
         private DateTime getSettingDate(string settingName, int configCol) {
             try {
-                var headerCell = settingsHeaderRange.Find(settingName);
+                var headerCell = findHeader(settingName);
                 if (headerCell != null) {
-                    var cell = worksheet.Cells[headerCell.Row, configCol];
+                    var cell = worksheet.Cells[headerCell.Row, configCol - 1];
                     if (cell.ValueType == SpreadsheetGear.ValueType.Number)
                         return worksheet.Workbook.NumberToDateTime(Convert.ToDouble(cell.Value));
                 }
