@@ -377,8 +377,7 @@ namespace JalveVel.Reports
         }
 
         /// <summary>
-        /// Copy constructor. ProfitPriceStop and ProfitPercentageStop are not copied, so the copy
-        /// keeps their defaults of zero.
+        /// Copy constructor.
         /// </summary>
         public TradeSimulationSettings(TradeSimulationSettings sourceSetting)
         {
@@ -418,7 +417,9 @@ namespace JalveVel.Reports
             UseStopScript = sourceSetting.UseStopScript;
             StopScript = sourceSetting.StopScript;
             UseProfitPriceStop = sourceSetting.UseProfitPriceStop;
+            ProfitPriceStop = sourceSetting.ProfitPriceStop;
             UseProfitPercentageStop = sourceSetting.UseProfitPercentageStop;
+            ProfitPercentageStop = sourceSetting.ProfitPercentageStop;
             UseFirstProfitableOpenStop = sourceSetting.UseFirstProfitableOpenStop;
             UseFirstProfitableCloseStop = sourceSetting.UseFirstProfitableCloseStop;
             UseTargetScript = sourceSetting.UseTargetScript;
