@@ -18,12 +18,17 @@ namespace JalveVel.Reports
         {  
             BarSeries barSeries = dataManager.GetBarSeries(trade.Symbol);
             double _stopPrice = 0;
-            // Only a long-side loss stop trails the highest high; every other side and direction
-            // uses a fixed band above the entry price. With Percentage 5 and HighestHigh 100, the
+            // Only a long-side loss stop trails the highest high; a short-side profit stop uses a
+            // fixed band below the entry price, and every other side and direction uses a fixed
+            // band above the entry price. With Percentage 5 and HighestHigh 100, the
             // stop is 95.
             if (stopSide == StopSide.Loss && trade.Side == Core.TradeDirection.Long)
             {
                 _stopPrice = trade.HighestHigh * ((100 - Percentage) / 100);
+            }
+            else if (stopSide != StopSide.Loss && trade.Side != Core.TradeDirection.Long)
+            {
+                _stopPrice = trade.EntryPrice * ((100 - Percentage) / 100);
             }
             else
             {
