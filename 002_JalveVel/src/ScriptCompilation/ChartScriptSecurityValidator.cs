@@ -9,7 +9,7 @@ namespace JalveVel.ScriptCompilation;
 /// <summary>
 /// Validates script binding safety against the pinned scaffold type allowlist.
 ///
-/// Every named type or namespace that a name in the script's Run methods
+/// Every named type or namespace that a name in the script's member declarations
 /// resolves to must be one of:
 ///
 ///   - A pinned scaffold type: JalveVel.Edge.Scripting.FormulaData,
@@ -111,11 +111,11 @@ internal static class ChartScriptSecurityValidator
             }
         }
 
-        // 3b. Declared identifiers in the source tree. Used to skip names
-        //     that are script-local declarations (classes, fields, properties,
-        //     methods, parameters) so they are not semantically resolved.
+        // 3b. Declared identifiers in the source tree. Names shared with
+        //     script-local declarations (classes, fields, properties,
+        //     methods, parameters) are semantically resolved, not skipped.
         HashSet<string> declaredIdentifiers = new();
-        List<BlockSyntax> runBodies = new();
+        List<SyntaxNode> runBodies = new();
         foreach (SyntaxNode node in root.DescendantNodes())
         {
             switch (node)
@@ -134,22 +134,24 @@ internal static class ChartScriptSecurityValidator
                     break;
                 case MethodDeclarationSyntax m:
                     declaredIdentifiers.Add(m.Identifier.ValueText);
-                    if (m.Identifier.ValueText == "Run" && m.Body != null)
-                    {
-                        runBodies.Add(m.Body);
-                    }
                     break;
+            }
+
+            if (node is MemberDeclarationSyntax and not BaseTypeDeclarationSyntax and not BaseNamespaceDeclarationSyntax)
+            {
+                runBodies.Add(node);
             }
         }
 
-        // 4. Walk SimpleName expressions inside the script's own Run method
-        //    bodies; we only police what the user wrote.
+        // 4. Walk SimpleName expressions inside the script's own member
+        //    declarations; we only police what the user wrote.
         //
         //    Names that are not skipped by the sets above are resolved
         //    semantically and their symbols checked against the allowlist.
-        //    Names that fail resolution are not reported here.
+        //    Names that fail resolution are not reported here unless they
+        //    bind late.
         SemanticModel? semanticModel = null;
-        foreach (BlockSyntax runBody in runBodies)
+        foreach (SyntaxNode runBody in runBodies)
         {
             List<SimpleNameSyntax>? unresolved = null;
             foreach (SimpleNameSyntax node in runBody.DescendantNodes().OfType<SimpleNameSyntax>())
@@ -160,11 +162,11 @@ internal static class ChartScriptSecurityValidator
                     (node.Parent as QualifiedNameSyntax)?.Right == node;
 
                 // On the right side of a member access only scaffold member
-                // names are skipped; elsewhere script-local declarations are
-                // skipped as well.
+                // names are skipped; elsewhere they are skipped only when no
+                // script-local declaration shares the name.
                 bool isAllowed = isMemberAccessRightSide
                     ? allowedMemberNames.Contains(name)
-                    : allowedMemberNames.Contains(name) || declaredIdentifiers.Contains(name);
+                    : allowedMemberNames.Contains(name) && !declaredIdentifiers.Contains(name);
                 if (isAllowed)
                 {
                     continue;
@@ -181,9 +183,14 @@ internal static class ChartScriptSecurityValidator
             semanticModel ??= compilation.GetSemanticModel(tree);
             foreach (SimpleNameSyntax node in unresolved)
             {
-                ISymbol? symbol = semanticModel.GetSymbolInfo(node).Symbol;
+                SymbolInfo info = semanticModel.GetSymbolInfo(node);
+                ISymbol? symbol = info.Symbol;
                 if (symbol == null)
                 {
+                    if (info.CandidateReason == CandidateReason.LateBound)
+                    {
+                        Report(reported, violations, $"dynamic {node.Identifier.ValueText}");
+                    }
                     continue;
                 }
 
