@@ -77,6 +77,8 @@ namespace JalveVel.Tasks
                 ?? throw new InvalidOperationException(
                     $"Template {RankIndexTemplateFile} not found in {PathResolver.SystemExcelTemplatesDir} or the repo store.");
             var workbook = ExcelReportsHelper.GetReadOnlyWorkbook(templatePath);
+            try
+            {
             workbook.WorkbookSet.GetLock();
             try
             {
@@ -173,6 +175,11 @@ namespace JalveVel.Tasks
             }
 
             return result;
+            }
+            finally
+            {
+                try { workbook.Close(); } catch { }
+            }
         }
 
         /// <summary>Removes a trailing bracketed output-line suffix from a script.</summary>
