@@ -614,7 +614,10 @@ namespace JalveVel.Tasks
                     : null;
                 return latest ?? throw new ArgumentException("No TradeSimulation*.xlsx reports found in " + userDir + ".");
             }
-            return System.IO.File.Exists(fileSpec) ? fileSpec
+            if (System.IO.File.Exists(fileSpec))
+                return fileSpec;
+            var inUserDir = System.IO.Path.Combine(JalveVel.Core.PathResolver.UserReportsDir, fileSpec);
+            return System.IO.File.Exists(inUserDir) ? inUserDir
                 : throw new ArgumentException("Trade-sim file not found: " + fileSpec);
         }
 
