@@ -78,8 +78,10 @@ public static class AlertEvaluator {
             {
                 // A line that cannot be resolved counts as a failure on normal passes. On
                 // gcOrphans passes its record is removed instead.
-                if (!TryFindDrawingLevel(symbol, a.DrawingId, out var level))
+                if (!TryFindDrawingLevel(symbol, a.DrawingId, out var level, out var unreadable))
                 {
+                    // A drawings file that could not be read does not make the line an orphan.
+                    if (unreadable && gcOrphans) continue;
                     if (gcOrphans)
                     {
                         Log.Information("AlertEvaluator: GC orphaned alert {Id} ({Symbol}) — drawing {DrawingId} no longer exists",
@@ -736,8 +738,13 @@ public static class AlertEvaluator {
     /// drawing, or one whose type has no single level, returns false.
     /// </summary>
     internal static bool TryFindDrawingLevel(string symbol, string drawingId, out double level)
+        => TryFindDrawingLevel(symbol, drawingId, out level, out _);
+
+    /// <summary>As above; <paramref name="unreadable"/> is set when a matching drawings file could not be read.</summary>
+    private static bool TryFindDrawingLevel(string symbol, string drawingId, out double level, out bool unreadable)
     {
         level = double.NaN;
+        unreadable = false;
         if (string.IsNullOrEmpty(symbol) || string.IsNullOrEmpty(drawingId)) return false;
         var dir = ChartCentralPaths.DrawingsDir;
         if (!Directory.Exists(dir)) return false;
@@ -772,7 +779,7 @@ public static class AlertEvaluator {
                     return false; // found it, but its type has no single level
                 }
             }
-            catch (Exception ex) { Log.Debug(ex, "AlertEvaluator: drawings file unreadable: {File}", file); }
+            catch (Exception ex) { unreadable = true; Log.Debug(ex, "AlertEvaluator: drawings file unreadable: {File}", file); }
         }
 
         return false;
