@@ -94,6 +94,14 @@ public class ReportsTests
         Assert.Equal(1500.0, result.Summary["maxDrawdownDollars"]);
         Assert.Equal(-1.4634, result.Summary["maxDrawdownPct"]);
         Assert.Equal("My.RtExit", result.EffectiveSettings["ExitScript"]);
+
+        // Settings read the same under a comma-decimal culture: with no exit events, a 7.5% stop (9.25)
+        // takes both AAA trades out at 9, on 10 and 15 Jan (-1 x 1000 shares each).
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { result = Backtest(new LocalApiEngine.BacktestSpec { Symbols = new List<string> { "AAA" }, From = new DateTime(2024, 1, 2), To = new DateTime(2024, 1, 16), Settings = "ExitType=FixedHoldPeriod\nHoldPeriod=20\nUsePercentageStopLoss=True\nPercentageStop=7.5" }); }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        Assert.Equal(-2000.0, result.Summary["netProfit"]);
     }
 
     // Over a year end, weekday closes from 26 Dec 2023 (1000 shares a trade, equity 100000): in at
