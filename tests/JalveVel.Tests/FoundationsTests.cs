@@ -74,6 +74,14 @@ public class FoundationsTests
             Assert.False(merged.ContainsSymbol("BBB"));
         }
 
+        // A partial day the base lacks is inserted before the next base bar, which is kept.
+        var gapBase = CreateSnapshot("base-gap", new() { ["AAA"] = new[] { Bar(0, 10, 1), Bar(2, 12, 3), Bar(3, 13, 4) } });
+        var gapPartial = CreateSnapshot("partial-gap", new() { ["AAA"] = new[] { Bar(1, 21, 2), Bar(3, 23, 4), Bar(4, 24, 5) } });
+        var gapApply = new TaskApplyPartialSnapshot { InputBaseSnapshotFilename = gapBase, InputPartialSnapshotFilename = gapPartial };
+        gapApply.TaskStart(null);
+        using (var merged = new SnapshotInfoProxy(gapApply.OutputSnapshotFilename))
+            Assert.Equal(new[] { 10.0, 21, 12, 23, 24 }, merged.GetBarsFromFile("AAA").Select(b => b.Close));
+
         // Single-point records (as DataUpdatePkgManager writes them), copied by TaskUpdateSnapshotMetadata.
         var source = Path.Combine(TestProfile.Root, "points.erd");
         using (var bw = new BinaryWriter(File.Create(source)))
