@@ -79,6 +79,8 @@ public class DataServerTests
             Assert.True(seen.IsUpdateCheckDegraded);
             Assert.Equal(new[] { "eod", "pkg_a", "pkg_b" }, seen.FailedChecks);
             await Assert.ThrowsAnyAsync<System.Net.Http.HttpRequestException>(() => m.DownloadRequiredEODUpdates(null));
+            // A forced package update whose discovery fails stops without throwing.
+            await m.DoPkgUpdates(null, true);
             Assert.Equal(before, File.Exists(master) ? File.ReadAllBytes(master) : null);
         }
         finally
