@@ -72,6 +72,16 @@ public class PriceProviderTests : IClassFixture<MarketDataServerFixture>
         Assert.Equal(219.0, bars[1].Close);
     }
 
+    [Theory]
+    [InlineData("Alpaca")]
+    [InlineData("Schwab")]
+    public void IntradayLimitCountsBackFromAMiddayEnd(string provider)
+    {
+        // The last three 5-minute bars up to 10:00, not the day's last three clipped away.
+        var bars = Providers.GetDataProviderByGlobalName(provider).GetPrices("AAA", _server.Day, _server.Day.AddHours(10), 3, DataCycle.Parse("MINUTE5"));
+        Assert.Equal(new[] { 590, 595, 600 }.Select(m => _server.Day.AddMinutes(m)), bars.Select(b => b.Date));
+    }
+
     [Fact]
     public void UnknownSymbolOrMissingInstallGivesTheProvidersOwnFailure()
     {
