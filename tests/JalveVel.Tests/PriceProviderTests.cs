@@ -83,6 +83,29 @@ public class PriceProviderTests : IClassFixture<MarketDataServerFixture>
     }
 
     [Fact]
+    public void HgsiRangeBeforeASplitIsAdjustedForIt()
+    {
+        // A 2:1 split on 5 March halves the 4 March close even when the range ends before the split.
+        string dir = Path.Combine(Path.GetTempPath(), "hgsi-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "Data"));
+        using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(dir, "Data", "HGSStocks.db3")))
+        {
+            db.Open();
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = "CREATE TABLE tbl_price(fld_symbol, fld_date, fld_open, fld_high, fld_low, fld_close, fld_volume); CREATE TABLE tbl_splits(fld_symbol, fld_date, fld_splithi, fld_splitlo); CREATE TABLE tbl_symbols(fld_symbol, fld_name);"
+                + $"INSERT INTO tbl_price VALUES ('AAA', {new DateTime(2024, 3, 4).ToOADate()}.0, 20, 20, 20, 20, 100); INSERT INTO tbl_splits VALUES ('AAA', {new DateTime(2024, 3, 5).ToOADate()}.0, 2, 1);";
+            cmd.ExecuteNonQuery();
+        }
+        using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Industry Monitors\HGSv8")) key.SetValue("DataPath", dir);
+        try
+        {
+            var bars = new HGSIPriceDataProvider().GetPrices("AAA", new DateTime(2024, 3, 1), new DateTime(2024, 3, 4), -1);
+            Assert.Equal((10.0, 200.0), (bars.Single().Close, bars.Single().Vol));
+        }
+        finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Industry Monitors"); }
+    }
+
+    [Fact]
     public void UnknownSymbolOrMissingInstallGivesTheProvidersOwnFailure()
     {
         // 404 from the server: Nasdaq Data Link throws, Yahoo returns nothing and says why.
