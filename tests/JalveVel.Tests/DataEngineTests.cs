@@ -84,6 +84,20 @@ public class DataEngineTests : IDisposable
         Assert.Equal(new[] { 1000.0, 2000 }, prices.Select(p => p.Vol));
     }
 
+    [Fact]
+    public void CsvDatePerFileFolderWithADateChangeInAFileLoads()
+    {
+        // Files of many symbols, one per day; the first runs past midnight and repeats AAA.
+        string dir = Path.Combine(TestProfile.Root, "dpf-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "d1.csv"), "Date,Symbol,Open,High,Low,Close,Volume\n2024-01-02,AAA,1,2,1,2,10\n2024-01-02,BBB,5,5,5,5,10\n2024-01-03,AAA,9,9,9,9,10\n");
+        File.WriteAllText(Path.Combine(dir, "d2.csv"), "Date,Symbol,Open,High,Low,Close,Volume\n2024-01-03,AAA,3,4,3,4,10\n2024-01-03,BBB,6,6,6,6,10\n");
+        var csv = new JalveVel.Edge.DataProviders.ASCIIFilesPriceDataProvider { RootFolder = dir };
+        csv.ApplyLayout(JalveVel.Edge.DataProviders.ASCIIFilesPriceDataProvider.InspectFolder(dir));
+        csv.Initialize();
+        Assert.Equal(new[] { 2.0, 4.0 }, csv.GetPrices("AAA", new DateTime(2024, 1, 1), new DateTime(2024, 1, 31), -1).Select(p => p.Close));
+    }
+
     // B1's period strings and intraday resampling: parsed cycles, refused text, buckets from the session open.
     [Fact]
     public void DataCycleParsesPeriodsRefusesUnknownTextAndBucketsFromTheSessionOpen()
