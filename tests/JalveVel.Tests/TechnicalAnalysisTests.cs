@@ -33,6 +33,11 @@ namespace JalveVel.Tests
             // changes +1 +1 -1 +2; Wilder averages of gains/losses over 2: (1, 0), (0.5, 0.5), (1.25, 0.25)
             var rsi = Functions.Rsi(c, 2);
             Eq(new[] { 100, 50, 100 * 1.25 / 1.5 }, rsi[2], rsi[3], rsi[4]);
+            // Sub and Correl on one first series give each second series its own result, also
+            // after a collection has moved earlier operands.
+            for (int k = 1; k <= 40; k++, GC.Collect())
+                Assert.Equal(4 - k, Functions.Sub(c, Closes(k, k, k, k, k).Close)[4]);
+            Eq(new[] { 1.0, -1.0 }, Functions.Correl(c, Closes(2, 4, 6, 4, 8).Close, 3)[4], Functions.Correl(c, Closes(-1, -2, -3, -2, -4).Close, 3)[4]);
         }
 
         [Fact]
