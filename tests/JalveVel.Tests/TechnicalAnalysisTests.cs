@@ -111,6 +111,7 @@ namespace JalveVel.Tests
             var b = Candles(11, (10.2, 10.75, 9.75, 10.25), (11, 11.1, 9.4, 9.5), (9.15, 9.4, 9.1, 9.35), (9.6, 10.9, 9.5, 10.8));
             Assert.Equal(new[] { 11 }, Hits(Run(CandleFunctions.Doji, b), b.Count));
             Assert.Equal(new[] { 14 }, Hits(CandleFunctions.MorningStar(b.Open, b.High, b.Low, b.Close, 0.3), b.Count));
+            Assert.Empty(Hits(CandleFunctions.MorningStar(b.Open, b.High, b.Low, b.Close, 0.9), b.Count));   // 10.8 - 9.5 is below 0.9 of the 1.5 body
             try
             {
                 new CandlePatternOptions { BodyDojiOption = new CandlePatternOption(CandlePatternOption.RangeType.HighLow, 10, 0.01) }.toTALib();
