@@ -69,4 +69,31 @@ public class ScanTests
         groupOnly.TaskStart(null);
         Assert.Equal("01-08:CCC; 01-10:DDD", Picks(groupOnly.FinalResults));
     }
+
+    // Alpha10 reads Close[10], so on 17 Jan a symbol needs 10 earlier bars: AAA has 11, BBB 10, CCC 9.
+    [Fact]
+    public void Alpha10RanksOnlySymbolsWithTenEarlierBars()
+    {
+        string folder = Path.Combine(TestProfile.Root, "alpha-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var days = Enumerable.Range(0, 16).Select(i => new DateTime(2024, 1, 2).AddDays(i)).Where(d => d.DayOfWeek != DayOfWeek.Saturday && d.DayOfWeek != DayOfWeek.Sunday).ToList();
+        string[] symbols = { "AAA", "BBB", "CCC" };
+        for (int s = 0; s < 3; s++)
+            File.WriteAllLines(Path.Combine(folder, symbols[s] + ".csv"), new[] { "Date,Open,High,Low,Close,Volume" }.Concat(days.Skip(s).Select((d, i) => $"{d:yyyy-MM-dd},{10 + i},{10 + i},{10 + i},{10 + i},1000")));
+        var csv = new ASCIIFilesPriceDataProvider { RootFolder = folder };
+        csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(folder));
+        csv.Initialize();
+        var list = new InMemorySymbolList(symbols.Select(s => new SymbolInfo(s)).ToList(), csv);
+        var processor = new TaskDesignProcessor { SelectorSettings = new SelectorSettings
+        {
+            RuntimeSymbols = new RuntimeSymbols { RunList = new HashSet<string>(symbols) },
+            DataManager = list.GetDataManager(),
+            BaseFilterPrototype = new All(),
+            GroupFilterPrototype = new Alpha10(),
+            PreSelectors = new List<SeriesSelector>(),
+            SimulationDates = new SimulationDateCollection(days[11], days[11]),
+        } };
+        processor.TaskStart(null);
+        Assert.Equal(new[] { "AAA", "BBB" }, processor.FinalResults.Single().Select(e => e.Symbol).OrderBy(x => x));
+    }
 }
