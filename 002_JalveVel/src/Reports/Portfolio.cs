@@ -867,10 +867,9 @@ namespace JalveVel.Reports
 					}
 					else if (simulationSettings.UsePctEquityPerTrade)
 					{
-						// Percent-of-equity sizing uses the previous close's equity and ignores
-						// scalePercent. Example: 100000 equity at 5% with an entry of 40 gives 125
-						// shares.
-						item.NumShares = prevDayClosingEquity * simulationSettings.PctEquityPerTrade / 100.0 / item.EntryPrice;
+						// Percent-of-equity sizing uses the previous close's equity. Example: 100000
+						// equity at 5% with 100% scale-in and an entry of 40 gives 125 shares.
+						item.NumShares = prevDayClosingEquity * simulationSettings.PctEquityPerTrade / 100.0 * scalePercent / 100.0 / item.EntryPrice;
 					}
 					else if (simulationSettings.UseEventWeight)
 					{
