@@ -217,6 +217,7 @@ public class ReportsTests
     [InlineData("shares", 2, 100.0)]      // 100 shares a trade: +2 and -1 a share
     [InlineData("cash", 0, 0.0)]          // 10000 a trade does not fit in 5000 of available equity
     [InlineData("positions", 2, 1000.0)]  // one position at a time is enough for these trades
+    [InlineData("scale-in", 2, 495.0)]    // 10% of 100000, then of 101000, at 50% scale-in: 500 x 2 - 505 x 1
     public void PositionSizingAndLimits(string rule, int trades, double netProfit)
     {
         var workbook = Simulate(s =>
@@ -224,6 +225,7 @@ public class ReportsTests
             if (rule == "shares") { s.UseDollarsPerTrade = false; s.UseSharesPerTrade = true; s.SharesPerTrade = 100; }
             if (rule == "cash") { s.StartingEquity = 5000; s.UseOnlyAvailableEquity = true; }
             if (rule == "positions") { s.UseMaxOpenPostions = true; s.MaxPositions = 1; }
+            if (rule == "scale-in") { s.UseDollarsPerTrade = false; s.UsePctEquityPerTrade = true; s.PctEquityPerTrade = 10; s.ScaleInDuplicates = true; }
         });
         var summary = new TSSummaryWrapper(workbook.Worksheets["Trade Summary"]);
         Assert.Equal((double)trades, summary.TradeCountAll.Value);
