@@ -147,13 +147,16 @@ public class ReportsTests
         Assert.Equal(100.0 * 1.5 * 1.25, result.IndexEndValues["R0-20"], 4);
     }
 
-    // The trades' returns are +20% and -10%.
-    [Fact]
-    public void MonteCarloResamplesTheSavedTradeList()
+    // The trades' returns are +20% and -10%. A report saved in the user-reports folder can be
+    // named by its bare file name.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void MonteCarloResamplesTheSavedTradeList(bool bareName)
     {
-        var task = new TaskTradeSimulation(Settings()) { SymbolList = Symbols(), InputReportFolder = Folder };
+        var task = new TaskTradeSimulation(Settings()) { SymbolList = Symbols(), InputReportFolder = bareName ? null : Folder };
         task.TaskStart(null);
-        var mc = LocalApiEngine.RunMonteCarlo(new LocalApiEngine.MonteCarloSpec { TradeSimFile = task.ReportFilename, NumSimulations = 100 });
+        var mc = LocalApiEngine.RunMonteCarlo(new LocalApiEngine.MonteCarloSpec { TradeSimFile = bareName ? Path.GetFileName(task.ReportFilename) : task.ReportFilename, NumSimulations = 100 });
         Assert.Equal(2, mc.TradeCount);
         Assert.Equal(5.0, mc.SourceAvgReturnPct, 6);
         Assert.Equal(50.0, mc.SourceWinRatePct, 6);
