@@ -53,4 +53,25 @@ public class AlertTests
                 await BridgeTests.Ok(page, "{\"cmd\":\"alerts.delete\",\"alertId\":\"" + id + "\"}");
         }
     }
+
+    // The startup clean-up removes alerts whose drawing is gone, but not one whose drawings file
+    // cannot be read.
+    [Fact]
+    public async Task TheStartupCleanUpKeepsAnAlertWhoseDrawingsFileCannotBeRead()
+    {
+        Directory.CreateDirectory(ChartCentralPaths.DrawingsDir);
+        var file = Path.Combine(ChartCentralPaths.DrawingsDir, "main_ALRTY.json");
+        File.WriteAllText(file, "[{\"id\":\"alrty-up\",\"type\":\"hline\",\"pri");
+        ChartAlertStore.Insert(new ChartAlertRecord { Id = "alrty-1", Symbol = "ALRTY", DrawingId = "alrty-up", Kind = "drawing", Status = "armed" });
+        try
+        {
+            await AlertEvaluator.EvaluateAsync("startup", gcOrphans: true);
+            Assert.Contains(ChartAlertStore.Load(), a => a.Id == "alrty-1");
+        }
+        finally
+        {
+            ChartAlertStore.Delete("alrty-1");
+            File.Delete(file);
+        }
+    }
 }
