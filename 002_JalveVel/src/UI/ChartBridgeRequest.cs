@@ -1,14 +1,14 @@
 using System.Text.Json;
 using Serilog.Context;
 
-// The editor's draft commands are served by LocalApiEngine; ChartWorkspaceBridge.5.cs still imports
-// this namespace.
+// The editor's draft commands are served by LocalApiEngine; ChartWorkspaceBridge.HandleMessage.cs
+// still imports this namespace.
 namespace JalveVel.Editor { }
 
 namespace JalveVel.UI
 {
-    /// <summary>One page message as OnBridgeMessage (ChartWorkspaceBridge.4.cs, another version's
-    /// dispatcher) reads it: the command, its id and every field a command takes.</summary>
+    /// <summary>One page message as OnBridgeMessage (another version's dispatcher) reads it: the
+    /// command, its id and every field a command takes.</summary>
     internal sealed class ChartBridgeRequest
     {
         public long Id { get; set; }

@@ -2,8 +2,8 @@ using System.Text.RegularExpressions;
 
 namespace JalveVel.UI;
 
-// What OnBridgeMessage (ChartWorkspaceBridge.4.cs, another version's dispatcher) needs beside the
-// commands: the in-flight gate, its error replies and its per-command log line.
+// What OnBridgeMessage (another version's dispatcher) needs beside the commands: the in-flight
+// gate, its error replies and its per-command log line.
 public sealed partial class ChartWorkspaceBridge
 {
     private readonly SemaphoreSlim _webInFlightGate = new(4, 4);
