@@ -163,7 +163,7 @@ public sealed partial class ChartWorkspaceBridge {
 		if (sender is not CoreWebView2 sourceWebView) return;
 		var rawMessage = e.TryGetWebMessageAsString();
 
-		// σ154 — a bypass_wait:true command runs outside WorkspaceQueue; telemetry attributes bypass-lane lifetimes as their own class, never as wait time.
+		// A bypass_wait:true command runs outside WorkspaceQueue; telemetry attributes bypass-lane lifetimes as their own class, never as wait time.
 		var bypass = rawMessage.Contains("\"bypass_wait\":true", StringComparison.Ordinal);
 		// The bypass flag is set before parsing, so it comes from a plain substring test on the
 		// raw text. It matches only the exact compact form "bypass_wait":true; a space after the
@@ -237,7 +237,7 @@ public sealed partial class ChartWorkspaceBridge {
 					case "alerts.list":
 						data = await RunSafe(() => ChartAlertStore.ListResult());
 						break;
-					// σ159-4 — the panel's per-row ACTIVE toggle: apply one patch (only validated
+					// The panel's per-row ACTIVE toggle: apply one patch (only validated
 					// fields / only command types) and re-save via the same Save path the dialog
 					// uses, so a patch can never invent a command type.
 					case "alerts.update":
@@ -283,7 +283,7 @@ public sealed partial class ChartWorkspaceBridge {
 						data = await RunSafe(() => SaveLibrary(request.ItemsJson));
 						break;
 					case "providers.set":
-						// Also awaits the in-flight historical fetch (WorkspaceQueue) — σ40-3c-3.
+						// Also awaits the in-flight historical fetch (WorkspaceQueue).
 						data = await RunSafe(() => SetProvidersCore(request.DefaultProvider, request.AsciiFolder, request.AsciiFirstRowIsHeader));
 						break;
 					// ASCII folder discovery for the chart's data-provider preferences dialog.
@@ -327,13 +327,13 @@ public sealed partial class ChartWorkspaceBridge {
 					case "prompt.dismiss":
 						data = await RunSafe(() => DismissPromptCore(request.PromptKey));
 						break;
-					// σ163 — share bridge: scripts ship WITH a chart, so the POST is ONE call that
+					// Share bridge: scripts ship WITH a chart, so the POST is ONE call that
 					// inspects/compiles the bundle first (a bad script refuses the publish — never
 					// a half-empty share) then builds and posts spec+scripts together.
 					case "script.get":
 						data = await RunSafe(() => LocalApiEngine.GetScriptSource(request.Script));
 						break;
-					// σ165-5 — full import closure (depth-capped) for promote-on-install
+					// Full import closure (depth-capped) for promote-on-install
 					case "script.source.closure":
 						data = await RunSafe(() => LocalApiEngine.GetScriptSourceClosure(request.Script, request.Promote));
 						break;
@@ -349,7 +349,7 @@ public sealed partial class ChartWorkspaceBridge {
 						// rows — one bad script keeps its siblings' contracts.
 						data = await RunSafe(() => LocalApiEngine.InspectSharedScripts(request.InspectScripts));
 						break;
-					// σ170-9 — editor-save twin of share.post: bundle inspected together and the
+					// Editor-save twin of share.post: bundle inspected together and the
 					// OPEN script saved ATOMICALLY with its dependencies, same compile gate.
 					case "script.saveShared":
 						data = await RunSafe(() => SaveSharedScriptCore(request.Name, request.ScriptSource, request.Origin, request.Overwrite, request.Sharing, request.AuthorCode, request.Author, request.Token));
@@ -360,7 +360,7 @@ public sealed partial class ChartWorkspaceBridge {
 					case "scripts.removeImported":
 						data = await RunSafe(() => RemoveImportedScriptsCore());
 						break;
-					// σ169-13a — open a script in the editor: action:edit intent + ONE importable bundle copy.
+					// Open a script in the editor: action:edit intent + ONE importable bundle copy.
 					case "editor.get":
 						data = await RunSafe(() => LocalApiEngine.GetScriptForEdit(request.Script));
 						break;
@@ -378,7 +378,7 @@ public sealed partial class ChartWorkspaceBridge {
 					case "editor.save":
 						data = await RunSafe(() => LocalApiEngine.SaveMyScript(request.Name, request.ScriptSource, request.Description, request.Overwrite));
 						break;
-					// σ165-3 — delete the open script from My Scripts (confirmation is in JS)
+					// Delete the open script from My Scripts (confirmation is in JS)
 					case "script.delete":
 						data = await RunSafe(() => LocalApiEngine.DeleteMyScript(request.Name));
 						break;
@@ -388,7 +388,7 @@ public sealed partial class ChartWorkspaceBridge {
 					case "share.post":
 						data = await RunSafe(() => ChartShareClient.PostAsync(request.Title, request.Comment, request.SpecJson, request.PngBase64, request.ThumbBase64, request.Symbol, request.TimeframeKey, request.SymbolsList));
 						break;
-					// σ174-1b — the Bookmarks library: the list lives here; toggling rides
+					// The Bookmarks library: the list lives here; toggling rides
 					// share.bookmark and applying rides the existing share.get path.
 					case "bookmarks.list":
 						data = await RunSafe(() => ChartShareClient.BookmarksListAsync());
@@ -417,14 +417,14 @@ public sealed partial class ChartWorkspaceBridge {
 					case "image.save":
 						data = await RunSafe(() => SaveImageCore(request.PngBase64, request.Name));
 						break;
-					// σ170-4/5 — webview chart-template library port
+					// Webview chart-template library
 					case "library.templates":
 						data = await RunSafe(() => ChartLayoutLibrary.ScanUserTemplateScripts());
 						break;
 					case "library.exportFile":
 						data = await RunSafe(() => ExportLibraryFileCore(request.PayloadJson, request.Name));
 						break;
-					// Workspace pro tools slice A: templates/layouts.
+					// Templates and layouts.
 					case "library.importFile":
 						// Any source other than the two template kinds, including null, scans for
 						// layout XML files.
@@ -450,7 +450,7 @@ public sealed partial class ChartWorkspaceBridge {
 					// The timer is disposed before the timing is read, so a slow warning cannot
 					// fire after the command has already been reported.
 					warnTimer.Dispose();
-					// σ143 — one structured line per command for triage (cmd + how long +
+					// One structured line per command for triage (cmd + how long +
 					// status; never payloads).
 					guard.Stop();
 					// A result counts as failed only when it exposes a string "status" property
