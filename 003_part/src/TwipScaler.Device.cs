@@ -3,35 +3,35 @@
 internal partial class TwipScaler
 {
     // The attached device; null until Attach runs.
-    private __nb4d8d4e0f4d1841572c652df awa;
+    private DisplayDevice attachedDevice;
 }
 
 /// <summary>The owner that creates a TwipScaler.</summary>
-internal class 瘽
+internal class TwipScalerOwner
 {
 }
 
-/// <summary>Scaling mode; 筁 is the mode a new or reset scaler starts in.</summary>
-internal enum 췔
+/// <summary>Scaling mode; Default is the mode a new or reset scaler starts in.</summary>
+internal enum ScaleMode
 {
-    筁,
+    Default,
 }
 
 /// <summary>A device with its horizontal and vertical resolution in dots per inch.</summary>
-internal class __nb4d8d4e0f4d1841572c652df
+internal class DisplayDevice
 {
     private readonly double dpiX;
     private readonly double dpiY;
 
-    internal __nb4d8d4e0f4d1841572c652df(double dpiX, double dpiY)
+    internal DisplayDevice(double dpiX, double dpiY)
     {
         this.dpiX = dpiX;
         this.dpiY = dpiY;
     }
 
     /// <summary>Horizontal DPI.</summary>
-    internal double 葊() => dpiX;
+    internal double DpiX() => dpiX;
 
     /// <summary>Vertical DPI.</summary>
-    internal double 草() => dpiY;
+    internal double DpiY() => dpiY;
 }

@@ -1,43 +1,43 @@
 internal partial class TwipScaler
 {
-    private readonly 瘽 owner;
+    private readonly TwipScalerOwner owner;
 
-    private 췔 mode;
+    private ScaleMode mode;
 
     private double horizontalScale;
 
     private double verticalScale;
 
-    internal TwipScaler(瘽 owner)
+    internal TwipScaler(TwipScalerOwner owner)
     {
         this.owner = owner;
-        mode = 췔.筁;
+        mode = ScaleMode.Default;
     }
 
-    internal __nb4d8d4e0f4d1841572c652df Device
+    internal DisplayDevice Device
     {
-        get { return awa; }
+        get { return attachedDevice; }
     }
 
-    internal 췔 Mode
+    internal ScaleMode Mode
     {
         get { return mode; }
     }
 
     internal void Reset()
     {
-        awa = null;
-        mode = 췔.筁;
+        attachedDevice = null;
+        mode = ScaleMode.Default;
     }
 
-    internal void Attach(__nb4d8d4e0f4d1841572c652df device, 췔 newMode)
+    internal void Attach(DisplayDevice device, ScaleMode newMode)
     {
-        awa = device;
+        attachedDevice = device;
         mode = newMode;
         // Divides by 1440 twips per inch, so a result of 96 maps 720 twips to 48 units. Until
         // Attach runs, both factors are 0 and scaling returns 0.
-        horizontalScale = device.葊() / 1440d;
-        verticalScale = device.草() / 1440d;
+        horizontalScale = device.DpiX() / 1440d;
+        verticalScale = device.DpiY() / 1440d;
     }
 
     internal int ScaleX(int twips)
