@@ -1370,18 +1370,18 @@ namespace JalveVel.Edge.Selectors
 
             // Band width is normalized by the middle band. For example, upper 110, lower 90 and
             // middle 100 give 0.2.
-            double priorBandWidth = (bands.UpperBand[0] - bands.LowerBand[0]) / bands.MiddleBand[0];
-            double currentBandWidth = (bands.UpperBand[1] - bands.LowerBand[1]) / bands.MiddleBand[1];
+            double currentBandWidth = (bands.UpperBand[0] - bands.LowerBand[0]) / bands.MiddleBand[0];
+            double priorBandWidth = (bands.UpperBand[1] - bands.LowerBand[1]) / bands.MiddleBand[1];
 
             // A %B of 0 sits on the lower band and 1 on the upper band. For example, a close of
             // 105 with bands at 90 and 110 gives 0.75.
             double currentPB = (barSeries.Close[0] - bands.LowerBand[0]) / (bands.UpperBand[0] - bands.LowerBand[0]);
             double priorPB = (barSeries.Close[1] - bands.LowerBand[1]) / (bands.UpperBand[1] - bands.LowerBand[1]);
 
-            bool percentBCross = priorPB < currentBandWidth;
-            bool isVolatilityIncreasing = currentPB >= priorBandWidth;
+            bool percentBWasBelowBandWidth = priorPB < priorBandWidth;
+            bool percentBIsAtOrAboveBandWidth = currentPB >= currentBandWidth;
 
-            return percentBCross && isVolatilityIncreasing;
+            return percentBWasBelowBandWidth && percentBIsAtOrAboveBandWidth;
         }
 
         /// <summary>
