@@ -37,11 +37,11 @@ namespace JalveVel.Edge.TechnicalAnalysis
             var retCode = TicTacTec.TA.Library.Core.CdlInvertedHammer(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
             // The signals start at bar beginIndex, not at bar 0. The name is the same text as the
             // cache key.
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlInvertedHammer", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlInvertedHammer", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlInvertedHammer".GetHashCode(), tempResult);
             // The object returned here is the one just stored in the cache, so callers should
             // treat it as read-only.
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
 
         /// <summary>
@@ -55,9 +55,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlKicking(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlKicking", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlKicking", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlKicking".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
 
         /// <summary>
@@ -72,9 +72,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlKickingByLength(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlKickingByLength", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlKickingByLength", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlKickingByLength".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
 
         /// <summary>
@@ -88,9 +88,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlLadderBottom(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlLadderBottom", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlLadderBottom", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlLadderBottom".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
 
         /// <summary>
@@ -104,9 +104,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlLongLeggedDoji(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlLongLeggedDoji", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlLongLeggedDoji", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlLongLeggedDoji".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
 
         /// <summary>
@@ -120,9 +120,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlLongLine(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlLongLine", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlLongLine", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlLongLine".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Marubozu signals. Its key, "CdlMarubozu", is separate from the closing marubozu key
@@ -136,9 +136,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlMarubozu(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlMarubozu", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlMarubozu", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlMarubozu".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
 
         /// <summary>
@@ -152,9 +152,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlMatchingLow(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlMatchingLow", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlMatchingLow", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlMatchingLow".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Mat hold signals for a caller-chosen penetration. The penetration is part of the cache
@@ -195,7 +195,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
             var retCode = TicTacTec.TA.Library.Core.CdlMatHold(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), penetration, out beginIndex, out count, output);
             // The series takes its timeline from openSeries and places the count signals from bar
             // beginIndex onward. The name is the same text the key is built from.
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlMatHold", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlMatHold", output, count, beginIndex);
             // because this has parameters, it has to be hashed...
             {
                 // This formula must stay identical to the lookup at the top. If the two drift
@@ -211,7 +211,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
             }
             // The object returned here is the one just placed in the cache, so callers should
             // treat it as read-only.
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Morning doji star signals, cached per penetration with the same two-step key mix as
@@ -234,7 +234,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 
             // High, low and close must cover at least as many bars as the open series.
             var retCode = TicTacTec.TA.Library.Core.CdlMorningDojiStar(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), penetration, out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlMorningDojiStar", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlMorningDojiStar", output, count, beginIndex);
             // because this has parameters, it has to be hashed...
             {
                 unchecked
@@ -247,7 +247,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Morning star signals, cached per penetration with the same key mix as MatHold.
@@ -267,7 +267,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlMorningStar(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), penetration, out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlMorningStar", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlMorningStar", output, count, beginIndex);
             // because this has parameters, it has to be hashed...
             {
                 unchecked
@@ -280,7 +280,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// On-neck signals, cached on the open series under the pattern-name key.
@@ -293,9 +293,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlOnNeck(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlOnNeck", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlOnNeck", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlOnNeck".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Piercing signals, cached on the open series under the pattern-name key.
@@ -308,9 +308,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlPiercing(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlPiercing", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlPiercing", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlPiercing".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Rickshaw man signals, cached on the open series under the pattern-name key.
@@ -323,9 +323,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlRickshawMan(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlRickshawMan", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlRickshawMan", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlRickshawMan".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Rising/falling three methods signals. The key writes the number as a digit,
@@ -339,9 +339,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlRiseFall3Methods(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlRiseFall3Methods", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlRiseFall3Methods", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlRiseFall3Methods".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Signals for SeperatingLines. The key keeps the exact spelling of the library call, and
@@ -355,9 +355,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlSeperatingLines(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlSeperatingLines", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlSeperatingLines", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlSeperatingLines".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Shooting star signals, cached on the open series under the pattern-name key.
@@ -370,9 +370,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlShootingStar(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlShootingStar", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlShootingStar", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlShootingStar".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Short line signals, cached on the open series under the pattern-name key.
@@ -385,9 +385,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlShortLine(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlShortLine", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlShortLine", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlShortLine".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Spinning top signals, cached on the open series under the pattern-name key.
@@ -400,9 +400,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlSpinningTop(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlSpinningTop", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlSpinningTop", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlSpinningTop".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Stalled pattern signals, cached on the open series under the pattern-name key.
@@ -415,9 +415,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlStalledPattern(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlStalledPattern", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlStalledPattern", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlStalledPattern".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Signals for StickSandwhich. The key keeps the exact spelling of the library call, and
@@ -431,9 +431,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlStickSandwhich(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlStickSandwhich", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlStickSandwhich", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlStickSandwhich".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Takuri signals, cached on the open series under the pattern-name key.
@@ -446,9 +446,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlTakuri(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlTakuri", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlTakuri", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlTakuri".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Tasuki gap signals, cached on the open series under the pattern-name key.
@@ -461,9 +461,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlTasukiGap(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlTasukiGap", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlTasukiGap", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlTasukiGap".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Thrusting signals, cached on the open series under the pattern-name key.
@@ -476,9 +476,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlThrusting(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlThrusting", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlThrusting", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlThrusting".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Tristar signals, cached on the open series under the pattern-name key.
@@ -491,9 +491,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlTristar(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlTristar", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlTristar", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlTristar".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Unique three river signals. The key uses the digit form "CdlUnique3River", so a lookup
@@ -507,9 +507,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlUnique3River(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlUnique3River", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlUnique3River", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlUnique3River".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Upside gap two crows signals. The key uses the digit form "CdlUpsideGap2Crows", not the
@@ -523,9 +523,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlUpsideGap2Crows(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlUpsideGap2Crows", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlUpsideGap2Crows", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlUpsideGap2Crows".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Signals for XSideGapThreeMethods. The key uses the digit form "CdlXSideGap3Methods", not
@@ -539,9 +539,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlXSideGap3Methods(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlXSideGap3Methods", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlXSideGap3Methods", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlXSideGap3Methods".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Three stars in the south signals. The key uses the digit form "Cdl3StarsInSouth", not
@@ -555,9 +555,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.Cdl3StarsInSouth(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "Cdl3StarsInSouth", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "Cdl3StarsInSouth", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("Cdl3StarsInSouth".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Three white soldiers signals. The key uses the digit form "Cdl3WhiteSoldiers", not the
@@ -571,9 +571,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.Cdl3WhiteSoldiers(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "Cdl3WhiteSoldiers", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "Cdl3WhiteSoldiers", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("Cdl3WhiteSoldiers".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Abandoned baby signals, cached per penetration with the same key mix as MatHold.
@@ -594,7 +594,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlAbandonedBaby(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), penetration, out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlAbandonedBaby", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlAbandonedBaby", output, count, beginIndex);
             // because this has parameters, it has to be hashed...
             {
                 unchecked
@@ -607,7 +607,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Advance block signals, cached on the open series under the pattern-name key.
@@ -620,9 +620,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlAdvanceBlock(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlAdvanceBlock", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlAdvanceBlock", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlAdvanceBlock".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Belt hold signals, cached on the open series under the pattern-name key.
@@ -635,9 +635,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlBeltHold(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlBeltHold", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlBeltHold", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlBeltHold".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Breakaway signals, cached on the open series under the pattern-name key.
@@ -650,9 +650,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlBreakaway(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlBreakaway", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlBreakaway", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlBreakaway".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Closing marubozu signals. Its key must stay distinct from the plain marubozu key on the
@@ -666,9 +666,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlClosingMarubozu(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlClosingMarubozu", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlClosingMarubozu", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlClosingMarubozu".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Concealing baby swallow signals. They are cached under the library's own name,
@@ -682,9 +682,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlConcealBabysWall(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlConcealBabysWall", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlConcealBabysWall", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlConcealBabysWall".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Counterattack signals, cached on the open series under the pattern-name key.
@@ -697,9 +697,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlCounterAttack(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlCounterAttack", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlCounterAttack", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlCounterAttack".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Dark cloud cover signals, cached per penetration with the same key mix as MatHold.
@@ -720,7 +720,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlDarkCloudCover(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), penetration, out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlDarkCloudCover", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlDarkCloudCover", output, count, beginIndex);
             // because this has parameters, it has to be hashed...
             {
                 unchecked
@@ -733,7 +733,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Doji signals. The key "CdlDoji" is separate from the doji star, dragonfly and gravestone
@@ -747,9 +747,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlDoji(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlDoji", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlDoji", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlDoji".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Doji star signals, cached on the open series under the pattern-name key.
@@ -762,9 +762,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlDojiStar(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlDojiStar", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlDojiStar", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlDojiStar".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Dragonfly doji signals, cached on the open series under the pattern-name key.
@@ -777,9 +777,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlDragonflyDoji(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlDragonflyDoji", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlDragonflyDoji", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlDragonflyDoji".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Engulfing signals, cached on the open series under the pattern-name key.
@@ -792,9 +792,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlEngulfing(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlEngulfing", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlEngulfing", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlEngulfing".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Evening doji star signals, cached per penetration with the same key mix as MatHold.
@@ -815,7 +815,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlEveningDojiStar(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), penetration, out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlEveningDojiStar", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlEveningDojiStar", output, count, beginIndex);
             // because this has parameters, it has to be hashed...
             {
                 unchecked
@@ -828,7 +828,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Evening star signals, cached per penetration with the same key mix as MatHold.
@@ -848,7 +848,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlEveningStar(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), penetration, out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlEveningStar", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlEveningStar", output, count, beginIndex);
             // because this has parameters, it has to be hashed...
             {
                 unchecked
@@ -861,7 +861,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
                     ((ICacheableResultHost)openSeries).SetStudyResult(hashCode, tempResult);
                 }
             }
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Signals for GapSideSideWhite, cached on the open series under the pattern-name key.
@@ -874,9 +874,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlGapSideSideWhite(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlGapSideSideWhite", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlGapSideSideWhite", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlGapSideSideWhite".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Gravestone doji signals, cached on the open series under the pattern-name key.
@@ -889,9 +889,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlGravestoneDoji(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlGravestoneDoji", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlGravestoneDoji", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlGravestoneDoji".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Hammer signals. Their key is separate from the inverted hammer key at the top of the
@@ -905,9 +905,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlHammer(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlHammer", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlHammer", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlHammer".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Hanging man signals, cached on the open series under the pattern-name key.
@@ -920,9 +920,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlHangingMan(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlHangingMan", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlHangingMan", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlHangingMan".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Harami signals. Their key is separate from the harami cross key.
@@ -935,9 +935,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlHarami(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlHarami", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlHarami", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlHarami".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Harami cross signals, cached on the open series under the pattern-name key.
@@ -950,9 +950,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlHaramiCross(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlHaramiCross", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlHaramiCross", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlHaramiCross".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Hikkake signals. Their key is separate from the HikkakeMod key.
@@ -965,9 +965,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlHikkake(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlHikkake", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlHikkake", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlHikkake".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Signals for HikkakeMod, cached under "CdlHikkakeMod".
@@ -980,9 +980,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlHikkakeMod(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlHikkakeMod", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlHikkakeMod", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlHikkakeMod".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Homing pigeon signals, cached on the open series under the pattern-name key.
@@ -995,9 +995,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlHomingPigeon(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlHomingPigeon", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlHomingPigeon", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlHomingPigeon".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Identical three crows signals. The key uses the digit form "CdlIdentical3Crows", not the
@@ -1011,9 +1011,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlIdentical3Crows(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlIdentical3Crows", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlIdentical3Crows", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlIdentical3Crows".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// In-neck signals, cached on the open series under the pattern-name key.
@@ -1026,9 +1026,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.CdlInNeck(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "CdlInNeck", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "CdlInNeck", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("CdlInNeck".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Two crows signals. The key uses the digit form "Cdl2Crows", not the method name.
@@ -1041,9 +1041,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.Cdl2Crows(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "Cdl2Crows", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "Cdl2Crows", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("Cdl2Crows".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Three black crows signals. The key uses the digit form "Cdl3BlackCrows", not the method
@@ -1057,9 +1057,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.Cdl3BlackCrows(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "Cdl3BlackCrows", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "Cdl3BlackCrows", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("Cdl3BlackCrows".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Three inside signals. The key uses the digit form "Cdl3Inside", not the method name.
@@ -1072,9 +1072,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.Cdl3Inside(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "Cdl3Inside", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "Cdl3Inside", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("Cdl3Inside".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Three-line strike signals. The key uses the digit form "Cdl3LineStrike", not the method
@@ -1088,9 +1088,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.Cdl3LineStrike(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "Cdl3LineStrike", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "Cdl3LineStrike", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("Cdl3LineStrike".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Three outside signals. The key uses the digit form "Cdl3Outside", not the method name.
@@ -1103,9 +1103,9 @@ namespace JalveVel.Edge.TechnicalAnalysis
             int[] output = new int[openSeries.Count];
 
             var retCode = TicTacTec.TA.Library.Core.Cdl3Outside(0, openSeries.Count - 1, openSeries.ToArray(), highSeries.ToArray(), lowSeries.ToArray(), closeSeries.ToArray(), out beginIndex, out count, output);
-            DataSeries tempResult = new DataSeries((TimeSeries)openSeries, "Cdl3Outside", output, count, beginIndex);
+            DataSeries tempResult = new DataSeries(openSeries, "Cdl3Outside", output, count, beginIndex);
             ((ICacheableResultHost)openSeries).SetStudyResult("Cdl3Outside".GetHashCode(), tempResult);
-            return (object)tempResult as DataSeries;
+            return tempResult;
         }
         /// <summary>
         /// Bars InvertedHammer needs before its first signal. For a series of n bars, the signal

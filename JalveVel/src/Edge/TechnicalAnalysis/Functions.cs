@@ -56,7 +56,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 				// The first output belongs to input bar 1, which matches the lookback of 1
 				// reported by ForceIndexLookback.
 				beginIndex = 1;
-				result = new DataSeries((TimeSeries)dataSeries, "ForceIndex", currentArray, numResults, beginIndex);
+				result = new DataSeries(dataSeries, "ForceIndex", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -117,7 +117,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 				
 				// numResults and beginIndex go with the buffer so the result series can align slot
 				// 0 with input bar beginIndex rather than bar 0.
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Sinh", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Sinh", currentArray, numResults, beginIndex);
 				// Storing the result before returning means a later call with the same key skips
 				// the library call entirely.
 				host.SetStudyResult(hash, result);
@@ -188,7 +188,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 				
 				// The name given here only labels the series. The cache key comes from the hash
 				// above.
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Sma", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Sma", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -242,7 +242,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Sqrt", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Sqrt", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -315,7 +315,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "StdDev", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "StdDev", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -693,7 +693,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						currentArray);
 				
 				// The result takes its time axis from the first operand.
-				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Sub", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries0, "Sub", currentArray, numResults, beginIndex);
 				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
@@ -753,7 +753,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Sum", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Sum", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -825,7 +825,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "T3", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "T3", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -881,7 +881,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Tan", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Tan", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -930,7 +930,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Tanh", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Tanh", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -989,7 +989,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Tema", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Tema", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1054,7 +1054,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "TrueRange", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "TrueRange", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1114,7 +1114,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Trima", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Trima", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1176,7 +1176,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Trix", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Trix", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1237,7 +1237,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Tsf", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Tsf", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1299,7 +1299,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "TypPrice", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "TypPrice", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1379,7 +1379,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "UltOsc", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "UltOsc", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1457,7 +1457,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Variance", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Variance", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1522,7 +1522,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "WclPrice", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "WclPrice", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1590,7 +1590,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "WillR", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "WillR", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1651,7 +1651,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Wma", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Wma", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1712,7 +1712,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Max", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Max", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1775,7 +1775,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 				
 				// This DataSeries constructor takes an int array, so the positions are stored as
 				// the indicator values.
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "MaxIndex", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "MaxIndex", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1832,7 +1832,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "MedPrice", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "MedPrice", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1905,7 +1905,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "Mfi", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "Mfi", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -1966,7 +1966,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "MidPoint", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "MidPoint", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2031,7 +2031,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "MidPrice", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "MidPrice", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2092,7 +2092,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Min", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Min", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2154,7 +2154,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						currentArray);
 				
 				// The positions are stored through the int-array constructor, like MaxIndex.
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "MinIndex", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "MinIndex", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2352,7 +2352,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "MinusDI", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "MinusDI", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2418,7 +2418,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "MinusDM", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "MinusDM", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2480,7 +2480,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Mom", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Mom", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2543,7 +2543,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Mult", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries0, "Mult", currentArray, numResults, beginIndex);
 				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
@@ -2610,7 +2610,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "Natr", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "Natr", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2668,7 +2668,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Obv", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Obv", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2734,7 +2734,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "PlusDI", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "PlusDI", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2799,7 +2799,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "PlusDM", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "PlusDM", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2871,7 +2871,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Ppo", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Ppo", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -2940,7 +2940,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Roc", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Roc", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3002,7 +3002,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "RocP", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "RocP", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3063,7 +3063,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "RocR", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "RocR", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3124,7 +3124,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "RocR100", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "RocR100", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3186,7 +3186,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Rsi", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Rsi", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3260,7 +3260,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "Sar", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "Sar", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3377,7 +3377,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "SarExt", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "SarExt", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3451,7 +3451,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Sin", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Sin", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3501,7 +3501,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Ceil", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Ceil", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3560,7 +3560,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Cmo", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Cmo", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3630,7 +3630,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Correl", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries0, "Correl", currentArray, numResults, beginIndex);
 				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
@@ -3682,7 +3682,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Cos", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Cos", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3731,7 +3731,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Cosh", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Cosh", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3789,7 +3789,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Dema", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Dema", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3851,7 +3851,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Div", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries0, "Div", currentArray, numResults, beginIndex);
 				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
@@ -3917,7 +3917,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "Dx", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "Dx", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -3978,7 +3978,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Ema", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Ema", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4030,7 +4030,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Exp", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Exp", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4079,7 +4079,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Floor", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Floor", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4130,7 +4130,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "HtDcPeriod", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "HtDcPeriod", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4179,7 +4179,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "HtDcPhase", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "HtDcPhase", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4333,7 +4333,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "HtTrendline", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "HtTrendline", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4384,7 +4384,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						currentArray);
 				
 				// The int-array constructor stores the mode values as the indicator values.
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "HtTrendMode", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "HtTrendMode", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4443,7 +4443,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Kama", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Kama", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4504,7 +4504,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "LinearReg", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "LinearReg", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4565,7 +4565,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "LinearRegAngle", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "LinearRegAngle", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4625,7 +4625,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "LinearRegIntercept", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "LinearRegIntercept", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4685,7 +4685,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "LinearRegSlope", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "LinearRegSlope", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4737,7 +4737,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Ln", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Ln", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4786,7 +4786,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Log10", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Log10", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -4851,7 +4851,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "MovingAverage", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "MovingAverage", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5239,7 +5239,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Acos", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Acos", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5304,7 +5304,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "Ad", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "Ad", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5361,7 +5361,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Add", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries0, "Add", currentArray, numResults, beginIndex);
 				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
@@ -5436,7 +5436,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "AdOsc", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "AdOsc", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5508,7 +5508,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "Adx", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "Adx", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5578,7 +5578,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "Adxr", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "Adxr", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5649,7 +5649,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Apo", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Apo", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5789,7 +5789,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "AroonOsc", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "AroonOsc", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5841,7 +5841,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Asin", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Asin", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5890,7 +5890,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries, "Atan", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries, "Atan", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -5957,7 +5957,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "Atr", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "Atr", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -6024,7 +6024,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)openSeries, "AvgPrice", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(openSeries, "AvgPrice", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -6185,7 +6185,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)dataSeries0, "Beta", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(dataSeries0, "Beta", currentArray, numResults, beginIndex);
 				results.Add(dataSeries1, result);
 				cacheableResult = result;
 			}
@@ -6250,7 +6250,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)openSeries, "Bop", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(openSeries, "Bop", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
@@ -6316,7 +6316,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 						out numResults,
 						currentArray);
 				
-				DataSeries result = new DataSeries((TimeSeries)highSeries, "Cci", currentArray, numResults, beginIndex);
+				DataSeries result = new DataSeries(highSeries, "Cci", currentArray, numResults, beginIndex);
 				host.SetStudyResult(hash, result);
 				cacheableResult = result;
 			}
