@@ -16,12 +16,12 @@ namespace JalveVel.Business
     {
         public static IEnumerable<XElement> GetSystemArrangementsXMLQuery()
         {
-            return from XElement q in GetSystemArrangementsRootElement().Elements((XName)"ChartArrangement") select q;
+            return from XElement q in GetSystemArrangementsRootElement().Elements("ChartArrangement") select q;
         }
 
         public static IEnumerable<XElement> GetMyArrangementsXMLQuery()
         {
-            return from XElement q in GetMyArrangementsRootElement().Elements((XName)"ChartArrangement") select q;
+            return from XElement q in GetMyArrangementsRootElement().Elements("ChartArrangement") select q;
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace JalveVel.Business
                 rootElement = GetMyArrangementsRootElement();
             }
 
-            return rootElement.Elements((XName)"ChartArrangement").Where((XElement q) => string.Compare(q.Attribute((XName)"Name").Value, name, ignoreCase: true) == 0).FirstOrDefault();
+            return rootElement.Elements("ChartArrangement").Where((XElement q) => string.Compare(q.Attribute("Name").Value, name, ignoreCase: true) == 0).FirstOrDefault();
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace JalveVel.Business
         /// </summary>
         public static XElement GetMyArrangementsRootElement()
         {
-            XElement xElement = new XElement((XName)"ChartArrangements");
+            XElement xElement = new XElement("ChartArrangements");
             if (File.Exists(PathResolver.MyChartArrangementsXml))
             {
                 try
@@ -77,7 +77,7 @@ namespace JalveVel.Business
         /// </summary>
         public static XElement GetSystemArrangementsRootElement()
         {
-            XElement xElement = new XElement((XName)"ChartArrangements");
+            XElement xElement = new XElement("ChartArrangements");
             if (File.Exists(PathResolver.ApplicationChartArrangementsXmlFilename))
             {
                 try
@@ -102,10 +102,10 @@ namespace JalveVel.Business
         public static XElement NewMyArrangement(string name)
         {
             XElement myArrangementsRootElement = GetMyArrangementsRootElement();
-            XElement xElement = (XElement)new XElement((XName)"ChartArrangement");
-            xElement.SetAttributeValue((XName)"Name", (object)name);
-            xElement.SetAttributeValue((XName)"Category", (object)"My Chart Arrangements");
-            myArrangementsRootElement.Add((object)xElement);
+            XElement xElement = new XElement("ChartArrangement");
+            xElement.SetAttributeValue("Name", name);
+            xElement.SetAttributeValue("Category", "My Chart Arrangements");
+            myArrangementsRootElement.Add(xElement);
             return xElement;
         }
 
@@ -117,18 +117,18 @@ namespace JalveVel.Business
         public static void SaveMyArrangement(XElement chartArrangementElem)
         {
             XElement myArrangementsRootElement = GetMyArrangementsRootElement();
-            XElement xElement = myArrangementsRootElement.Elements((XName)"ChartArrangement")
+            XElement xElement = myArrangementsRootElement.Elements("ChartArrangement")
                                 .Where((XElement q) =>
-                                    string.Compare(q.Attribute((XName)"Name").Value, chartArrangementElem.Attribute((XName)"Name").Value, ignoreCase: true) == 0).FirstOrDefault();
+                                    string.Compare(q.Attribute("Name").Value, chartArrangementElem.Attribute("Name").Value, ignoreCase: true) == 0).FirstOrDefault();
 
             if (xElement != null)
             {
                 xElement.RemoveNodes();
-                xElement.Add((object)chartArrangementElem.Elements());
+                xElement.Add(chartArrangementElem.Elements());
             }
             else
             {
-                myArrangementsRootElement.Add((object)chartArrangementElem);
+                myArrangementsRootElement.Add(chartArrangementElem);
             }
 
             if (!Directory.Exists(PathResolver.UserChartLayoutsConfigDir))
@@ -172,8 +172,8 @@ namespace JalveVel.Business
         public static void DeleteFromMyArrangements(HashSet<string> names)
         {
             XElement myArrangementsRootElement = GetMyArrangementsRootElement();
-            IEnumerable<XElement> xelements = myArrangementsRootElement.Elements((XName)"ChartArrangement")
-                            .Where((XElement elem) => names.Contains(elem.Attribute((XName)"Name").Value)).ToList();
+            IEnumerable<XElement> xelements = myArrangementsRootElement.Elements("ChartArrangement")
+                            .Where((XElement elem) => names.Contains(elem.Attribute("Name").Value)).ToList();
 
             foreach (XElement xElement in xelements)
             {
@@ -189,8 +189,8 @@ namespace JalveVel.Business
         /// </summary>
         public static void SaveCurrentState(XElement treeElem)
         {
-            XElement xElement = new XElement((XName)"ChartArrangements");
-            xElement.Add((object)treeElem);
+            XElement xElement = new XElement("ChartArrangements");
+            xElement.Add(treeElem);
             xElement.Save(PathResolver.AppMultiChartDialogSaveStateXmlFilename);
         }
 
@@ -203,7 +203,7 @@ namespace JalveVel.Business
         public static XElement LoadSavedState()
         {
             XElement result = null;
-            XElement element = new XElement((XName)"ChartArrangements");
+            XElement element = new XElement("ChartArrangements");
 
             // A missing file returns before the marker check, so a leftover marker stays until the
             // next run that finds a saved state.
@@ -226,7 +226,7 @@ namespace JalveVel.Business
                 element = XElement.Load(PathResolver.AppMultiChartDialogSaveStateXmlFilename);
                 // Null when the file loads but has no ChartArrangement child; that case is not
                 // quarantined.
-                result = element.Element((XName)"ChartArrangement");
+                result = element.Element("ChartArrangement");
             }
             catch (Exception e)
             {
