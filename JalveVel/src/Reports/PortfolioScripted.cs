@@ -286,7 +286,7 @@ namespace JalveVel.Reports
             // example 1 makes it a close fill.
             double fill = edgeEvent.GetEventValue(fillName);
             if (!double.IsNaN(fill))
-                return fill == 0;
+                return fill == JalveVel.Edge.Selectors.ChartScriptSelector.FillAtOpen;
             // Fallback: a price equal to the open counts as an open fill, any other price as a
             // close fill.
             return price == series.Open[0];

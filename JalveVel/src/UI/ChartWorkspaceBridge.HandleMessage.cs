@@ -340,7 +340,7 @@ public sealed partial class ChartWorkspaceBridge
             // BeginBusy callback runs on a thread-pool thread.
             using var slowWatch = (cmd == "data.update" || cmd == "board.run") ? null
                 : new System.Threading.Timer(_ => _host.BeginBusy(),
-                    null, TimeSpan.FromSeconds(10), System.Threading.Timeout.InfiniteTimeSpan);
+                    null, TimeSpan.FromSeconds(SlowCallSeconds), System.Threading.Timeout.InfiniteTimeSpan);
             object result;
             switch (cmd)
             {
