@@ -764,8 +764,8 @@ namespace JalveVel.Reports
             // This is the header date above the leftmost date column, that is, the most recent
             // date on AverageRank.
             IRange sourceFirstDateCell = sourceFillRange.Intersect(sourceFillRange[0, dateStartCol].EntireColumn).EntireColumn.Intersect(sourceDateRange);
-            double num = Convert.ToDouble(sourceFirstDateCell.Value);
-            DateTime firstDate = sourceFillRange.Worksheet.Workbook.NumberToDateTime(num);
+            double firstDateSerial = Convert.ToDouble(sourceFirstDateCell.Value);
+            DateTime firstDate = sourceFillRange.Worksheet.Workbook.NumberToDateTime(firstDateSerial);
 
             EventDate thisRankEventDate = getRank(sourceSheet);
             thisRankEventDate.SortByEventValue("rank", SortDirection.Descending);
@@ -1389,8 +1389,8 @@ namespace JalveVel.Reports
             IRange sourceDateRange = ExcelReportsHelper.GetWorksheetDateRowRange(sourceSheet);
             IRange sourceFillRange = ExcelReportsHelper.GetDataFillRange(sourceSheet);
             IRange sourceFirstDateCell = sourceFillRange.Intersect(sourceFillRange[0, dateStartCol].EntireColumn).EntireColumn.Intersect(sourceDateRange);
-            double num = Convert.ToDouble(sourceFirstDateCell.Value);
-            EventDate returnDate = new EventDate(sourceFillRange.Worksheet.Workbook.NumberToDateTime(num));
+            double firstDateSerial = Convert.ToDouble(sourceFirstDateCell.Value);
+            EventDate returnDate = new EventDate(sourceFillRange.Worksheet.Workbook.NumberToDateTime(firstDateSerial));
             IValues srcValues = (IValues)sourceSheet;
             int scSymCol = sourceSymbolRange.Column;
             // Offset 2 from the fill start is the leftmost date column, which is the most recent
@@ -1419,8 +1419,8 @@ namespace JalveVel.Reports
             IRange sourceDateRange = ExcelReportsHelper.GetWorksheetDateRowRange(sourceSheet);
             IRange sourceFillRange = ExcelReportsHelper.GetDataFillRange(sourceSheet);
             IRange sourceFirstDateCell = sourceFillRange.Intersect(sourceFillRange[0, dateStartCol].EntireColumn).EntireColumn.Intersect(sourceDateRange);
-            double num = Convert.ToDouble(sourceFirstDateCell.Value);
-            EventDate returnDate = new EventDate(sourceFillRange.Worksheet.Workbook.NumberToDateTime(num));
+            double firstDateSerial = Convert.ToDouble(sourceFirstDateCell.Value);
+            EventDate returnDate = new EventDate(sourceFillRange.Worksheet.Workbook.NumberToDateTime(firstDateSerial));
             IValues srcValues = (IValues)sourceSheet;
             int scSymCol = sourceSymbolRange.Column;
 
@@ -1461,8 +1461,8 @@ namespace JalveVel.Reports
             IRange sourceDateRange = ExcelReportsHelper.GetWorksheetDateRowRange(sourceSheet);
             IRange sourceFillRange = ExcelReportsHelper.GetDataFillRange(sourceSheet);
             IRange sourceFirstDateCell = sourceFillRange.Intersect(sourceFillRange[0, dateStartCol].EntireColumn).EntireColumn.Intersect(sourceDateRange);
-            double num = Convert.ToDouble(sourceFirstDateCell.Value);
-            EventDate returnDate = new EventDate(sourceFillRange.Worksheet.Workbook.NumberToDateTime(num));
+            double firstDateSerial = Convert.ToDouble(sourceFirstDateCell.Value);
+            EventDate returnDate = new EventDate(sourceFillRange.Worksheet.Workbook.NumberToDateTime(firstDateSerial));
             IValues srcValues = (IValues)sourceSheet;
             int scSymCol = sourceSymbolRange.Column;
 

@@ -1667,8 +1667,8 @@ namespace JalveVel.Reports
                                 while (r < dates.Length)
                                 {
                                     DateTime date = DateTime.FromOADate(dates[r]);
-                                    double num = targetRange.Worksheet.Workbook.DateTimeToNumber(date);
-                                    val.SetNumber(row, targetRange.Column, num);
+                                    double dateSerial = targetRange.Worksheet.Workbook.DateTimeToNumber(date);
+                                    val.SetNumber(row, targetRange.Column, dateSerial);
                                     r++; row++;
                                 }
                             }

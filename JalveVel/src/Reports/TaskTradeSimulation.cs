@@ -220,10 +220,10 @@ namespace JalveVel.Reports
                         selectorSettings.GroupFilterPrototype = exitRankSelector;
                     }
                 }
-                TaskDesignProcessor task2 = new TaskDesignProcessor();
-                task2.SelectorSettings = selectorSettings;
-                task2.TaskStart(this.progress);
-                exitScanInfo.Events = task2.FinalResults ?? new EventDateCollection();
+                TaskDesignProcessor exitProcessor = new TaskDesignProcessor();
+                exitProcessor.SelectorSettings = selectorSettings;
+                exitProcessor.TaskStart(this.progress);
+                exitScanInfo.Events = exitProcessor.FinalResults ?? new EventDateCollection();
                 exitScanInfo.Settings = new SelectorSettings();
                 exitScanInfo.Settings.BaseFilterPrototype = exitSelector;
                 exitScanInfo.Settings.GroupFilterPrototype = selectorSettings.GroupFilterPrototype;

@@ -173,10 +173,10 @@ namespace JalveVel.Tasks
             if (tradeSettings.UseScriptedEntryAndExitScript)
             {
                 selectorSettings.BaseFilterPrototype = entryScript;
-                var taskProcessor0 = new TaskDesignProcessor { SelectorSettings = selectorSettings };
-                taskProcessor0.TaskStart(progress);
-                eventsResult.Events = taskProcessor0.FinalResults ?? new EventDateCollection();
-                exitEventsResult.Events = taskProcessor0.ExitEvents ?? new EventDateCollection();
+                var entryExitProcessor = new TaskDesignProcessor { SelectorSettings = selectorSettings };
+                entryExitProcessor.TaskStart(progress);
+                eventsResult.Events = entryExitProcessor.FinalResults ?? new EventDateCollection();
+                exitEventsResult.Events = entryExitProcessor.ExitEvents ?? new EventDateCollection();
             }
             else
             {

@@ -117,13 +117,13 @@ public sealed class QuandlPremiumPriceDataProvider : PriceDataProvider
 
         // The first line is the CSV header; a response with only a header yields an empty
         // collection.
-        string[] tmp = sr.ReadToEnd().Trim().Split('\n');
+        string[] lines = sr.ReadToEnd().Trim().Split('\n');
         //Data start from the second row 
         System.Collections.ArrayList rows = new System.Collections.ArrayList();
-        for (int i = 1; i < tmp.Length; i++)
+        for (int i = 1; i < lines.Length; i++)
         {
-            tmp[i] = tmp[i].Trim();
-            rows.Add(tmp[i]);
+            lines[i] = lines[i].Trim();
+            rows.Add(lines[i]);
         }
         int count = rows.Count;
         var fmt = System.Globalization.DateTimeFormatInfo.InvariantInfo;

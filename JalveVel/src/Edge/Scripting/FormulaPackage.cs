@@ -68,10 +68,10 @@ public class FormulaPackage : CollectionBase
 			stringBuilder.Append("=");
 			// A bar past the end is clamped to the series' last bar; an empty series leaves
 			// "name=" with no value.
-			int num = Math.Min(barIndex, formulaData.Length - 1);
-			if (num >= 0)
+			int valueIndex = Math.Min(barIndex, formulaData.Length - 1);
+			if (valueIndex >= 0)
 			{
-				stringBuilder.Append(formulaData[num]);
+				stringBuilder.Append(formulaData[valueIndex]);
 			}
 		}
 		return stringBuilder.ToString();

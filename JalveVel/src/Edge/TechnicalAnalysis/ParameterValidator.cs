@@ -43,29 +43,29 @@ namespace JalveVel.Edge.TechnicalAnalysis
 					string minString = functionNode.Attributes["Min"].Value;
 					string maxString = functionNode.Attributes["Max"].Value;
 
-					double min2 = double.NaN;
-					double max2 = double.NaN;
+					double min = double.NaN;
+					double max = double.NaN;
 
 					try 
 					{
-						min2 = Convert.ToDouble( minString );
-						max2 = Convert.ToDouble( maxString );
+						min = Convert.ToDouble( minString );
+						max = Convert.ToDouble( maxString );
 
 						double compare = Convert.ToDouble( Value ); 
 						// The bounds are inclusive. With Min 2 and Max 100, a value of 2 passes
 						// and 1 fails.
-						if ( compare < min2 || compare > max2 )
+						if ( compare < min || compare > max )
 						{
 							isValid = false;
 							string defaultString = functionNode.Attributes["Default"].Value;
-							info = string.Format( "Min: {0}, Max: {1}, Default: {2}", min2, max2, defaultString );
+							info = string.Format( "Min: {0}, Max: {1}, Default: {2}", min, max, defaultString );
 						}
 					}
 					catch ( System.FormatException )
 					{
 						isValid = false;
 						string defaultString = functionNode.Attributes["Default"].Value;
-						info = string.Format( "Min: {0}, Max: {1}, Default: {2}", min2, max2, defaultString );
+						info = string.Format( "Min: {0}, Max: {1}, Default: {2}", min, max, defaultString );
 					}
 				}
 			}

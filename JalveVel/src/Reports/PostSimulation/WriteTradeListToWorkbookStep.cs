@@ -72,10 +72,10 @@ namespace JalveVel.Reports.PostSimulation
                     + config.WorkbookPath + Environment.NewLine + Environment.NewLine + ex.Message);
             }
 
-            var mem2 = new MemoryStream(templateBytes);
+            var templateStream = new MemoryStream(templateBytes);
             // Each run gets a new workbook set, so its lock and recalculation stay separate from
             // other open workbooks.
-            var workbook = Factory.GetWorkbookSet().Workbooks.OpenFromStream(mem2);
+            var workbook = Factory.GetWorkbookSet().Workbooks.OpenFromStream(templateStream);
 
             // Run the whole operation under the workbook set's lock.
             workbook.WorkbookSet.GetLock();
