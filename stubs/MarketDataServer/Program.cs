@@ -21,10 +21,10 @@ public static class Program
     static string folder;
     static int pageSize = 10000;
     static readonly HashSet<string> tokens = new();
-    static readonly TimeZoneInfo Et = FindEt();
+    static readonly TimeZoneInfo Eastern = FindEastern();
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    static TimeZoneInfo FindEt()
+    static TimeZoneInfo FindEastern()
     {
         try { return TimeZoneInfo.FindSystemTimeZoneById("America/New_York"); }
         catch (TimeZoneNotFoundException) { return TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time"); }
@@ -61,7 +61,7 @@ public static class Program
     static (int, string, string) Route(HttpListenerRequest req, string path, System.Collections.Specialized.NameValueCollection q, string json)
     {
         string[] seg = Uri.UnescapeDataString(path).Split('/');
-        string Nf(string sym) => new JObject { ["message"] = "symbol not found: " + sym }.ToString();
+        string NotFound(string sym) => new JObject { ["message"] = "symbol not found: " + sym }.ToString();
         // Alpaca: data host (/v2/stocks/...) and paper-api host (/v2/clock, /v2/assets), keys required.
         if (path.StartsWith("/v2/"))
         {
@@ -77,12 +77,12 @@ public static class Program
                 return (200, snaps.ToString(), json);
             }
             if (seg.Length == 4 && seg[2] == "assets")
-                return Exists(seg[3]) ? (200, new JObject { ["symbol"] = seg[3], ["name"] = NameOf(seg[3]) }.ToString(), json) : (404, Nf(seg[3]), json);
+                return Exists(seg[3]) ? (200, new JObject { ["symbol"] = seg[3], ["name"] = NameOf(seg[3]) }.ToString(), json) : (404, NotFound(seg[3]), json);
             if (seg.Length == 5 && seg[2] == "stocks" && seg[4] == "bars")
             {
                 string sym = seg[3], tf = q["timeframe"];
                 var bars = Load(sym, tf.EndsWith("Day") ? 0 : int.Parse(tf.Substring(0, tf.Length - (tf.EndsWith("Min") ? 3 : 4))) * (tf.EndsWith("Hour") ? 60 : 1));
-                if (bars == null) return (404, Nf(sym), json);
+                if (bars == null) return (404, NotFound(sym), json);
                 DateTime start = Utc(q["start"]), end = Utc(q["end"]);
                 var inRange = bars.Where(b => ToUtc(b.T) >= start && ToUtc(b.T) <= end).ToList();
                 int offset = q["page_token"] == null ? 0 : int.Parse(q["page_token"]);
@@ -113,7 +113,7 @@ public static class Program
                     if (LastBars(SchwabToFile(sym)) is var (d, m) && d != null)
                     {
                         var last = m ?? new Bar { T = d.T.AddHours(16), C = d.C };
-                        long tt = Ms(last.T);
+                        long tt = ToUnixMs(last.T);
                         quotes[sym] = new JObject
                         {
                             ["quote"] = new JObject { ["lastPrice"] = last.C, ["openPrice"] = d.O, ["highPrice"] = d.H, ["lowPrice"] = d.L, ["totalVolume"] = d.V, ["tradeTime"] = tt },
@@ -127,11 +127,11 @@ public static class Program
             {
                 string sym = q["symbol"];
                 var bars = Load(SchwabToFile(sym), q["frequencyType"] == "daily" ? 0 : int.Parse(q["frequency"]));
-                if (bars == null) return (404, Nf(sym), json);
+                if (bars == null) return (404, NotFound(sym), json);
                 long from = long.Parse(q["startDate"]), to = long.Parse(q["endDate"]);
                 bool ext = q["needExtendedHoursData"] == "true" || q["frequencyType"] == "daily";
-                var candles = bars.Where(b => Ms(b.T) >= from && Ms(b.T) <= to && (ext || Regular(b.T)))
-                    .Select(b => new JObject { ["datetime"] = Ms(b.T), ["open"] = b.O, ["high"] = b.H, ["low"] = b.L, ["close"] = b.C, ["volume"] = b.V });
+                var candles = bars.Where(b => ToUnixMs(b.T) >= from && ToUnixMs(b.T) <= to && (ext || Regular(b.T)))
+                    .Select(b => new JObject { ["datetime"] = ToUnixMs(b.T), ["open"] = b.O, ["high"] = b.H, ["low"] = b.L, ["close"] = b.C, ["volume"] = b.V });
                 var arr = new JArray(candles);
                 return (200, new JObject { ["candles"] = arr, ["symbol"] = sym, ["empty"] = arr.Count == 0 }.ToString(), json);
             }
@@ -141,7 +141,7 @@ public static class Program
         {
             string sym = q["ticker"];
             var bars = Load(sym, 0);
-            if (bars == null) return (404, Nf(sym), json);
+            if (bars == null) return (404, NotFound(sym), json);
             DateTime gte = DateTime.Parse(q["date.gte"], Inv), lte = DateTime.Parse(q["date.lte"], Inv);
             var csv = new StringBuilder(q["qopts.columns"] + "\n");
             foreach (var b in bars.Where(b => b.T >= gte && b.T <= lte).Reverse())
@@ -186,7 +186,7 @@ public static class Program
         {
             var f = line.Split(',');
             if (f.Length < 6 || !DateTime.TryParse(f[0], Inv, DateTimeStyles.None, out var t)) continue;
-            raw.Add(new Bar { T = t, O = D(f[1]), H = D(f[2]), L = D(f[3]), C = D(f[4]), V = D(f[5]) });
+            raw.Add(new Bar { T = t, O = ParseDouble(f[1]), H = ParseDouble(f[2]), L = ParseDouble(f[3]), C = ParseDouble(f[4]), V = ParseDouble(f[5]) });
         }
         raw.Sort((a, b) => a.T.CompareTo(b.T));
         if (minutes <= 1) return raw;
@@ -205,11 +205,11 @@ public static class Program
     static bool Exists(string sym) => Load(sym, 0) != null || Load(sym, 1) != null;
     static string SchwabToFile(string sym) => sym.StartsWith("$") ? "^" + sym.Substring(1) : sym.Replace('/', '.');
     static bool Regular(DateTime et) => et.TimeOfDay >= new TimeSpan(9, 30, 0) && et.TimeOfDay < new TimeSpan(16, 0, 0);
-    static double D(string s) => double.Parse(s, Inv);
-    static DateTime ToUtc(DateTime et) => TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(et, DateTimeKind.Unspecified), Et);
+    static double ParseDouble(string text) => double.Parse(text, Inv);
+    static DateTime ToUtc(DateTime et) => TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(et, DateTimeKind.Unspecified), Eastern);
     static DateTime Utc(string iso) => DateTime.Parse(iso, Inv, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
     static string Iso(DateTime et) => ToUtc(et).ToString("yyyy-MM-ddTHH:mm:ssZ", Inv);
-    static long Ms(DateTime et) => new DateTimeOffset(ToUtc(et)).ToUnixTimeMilliseconds();
+    static long ToUnixMs(DateTime et) => new DateTimeOffset(ToUtc(et)).ToUnixTimeMilliseconds();
     static long Unix(Bar b, int minutes) => new DateTimeOffset(ToUtc(minutes == 0 ? b.T.Date.AddHours(9.5) : b.T)).ToUnixTimeSeconds();
     static JObject AlpacaBar(Bar b) => new() { ["t"] = Iso(b.T), ["o"] = b.O, ["h"] = b.H, ["l"] = b.L, ["c"] = b.C, ["v"] = b.V, ["n"] = 0, ["vw"] = (b.H + b.L + b.C) / 3 };
 
@@ -223,14 +223,14 @@ public static class Program
     /// <summary>Session state from the machine's clock: weekdays 09:30-16:00 US Eastern, holidays not known.</summary>
     static JObject Clock()
     {
-        var now = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, Et);
+        var now = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, Eastern);
         bool Weekday(DateTime d) => d.DayOfWeek != DayOfWeek.Saturday && d.DayOfWeek != DayOfWeek.Sunday;
         bool open = Weekday(now) && Regular(now);
         var nextOpen = now.Date.AddHours(9.5);
         while (nextOpen <= now || !Weekday(nextOpen)) nextOpen = nextOpen.AddDays(1);
         var nextClose = now.Date.AddHours(16);
         while (nextClose <= now || !Weekday(nextClose)) nextClose = nextClose.AddDays(1);
-        string Off(DateTime et) => new DateTimeOffset(et, Et.GetUtcOffset(et)).ToString("yyyy-MM-ddTHH:mm:sszzz", Inv);
+        string Off(DateTime et) => new DateTimeOffset(et, Eastern.GetUtcOffset(et)).ToString("yyyy-MM-ddTHH:mm:sszzz", Inv);
         return new JObject { ["timestamp"] = Off(now), ["is_open"] = open, ["next_open"] = Off(nextOpen), ["next_close"] = Off(nextClose) };
     }
 }
