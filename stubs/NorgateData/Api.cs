@@ -155,11 +155,11 @@ namespace NorgateData.DataAccess
             var bars = new List<PriceRecord>();
             foreach (var f in File.ReadAllLines(file).Select(l => l.Split(',')))
                 if (f.Length >= 6 && DateTime.TryParse(f[0], Inv, DateTimeStyles.None, out var d))
-                    bars.Add(new PriceRecord { Date = d.Date, Open = N(f[1]), High = N(f[2]), Low = N(f[3]), Close = N(f[4]), Volume = N(f[5]) });
+                    bars.Add(new PriceRecord { Date = d.Date, Open = ParseNumber(f[1]), High = ParseNumber(f[2]), Low = ParseNumber(f[3]), Close = ParseNumber(f[4]), Volume = ParseNumber(f[5]) });
             return bars.OrderBy(b => b.Date).ToList();
         }
 
-        static double N(string s) => double.Parse(s, Inv);
+        static double ParseNumber(string text) => double.Parse(text, Inv);
         static bool Same(string a, string b) => string.Equals(a.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
         static List<string> Lines(string file) => File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         static IEnumerable<string[]> Rows(string name) =>
