@@ -89,14 +89,14 @@ sealed class Range : IRange, IAreas, IFont, IInterior
     internal static Area AreaOf(IXLRangeAddress a) => new(a.FirstAddress.RowNumber - 1, a.FirstAddress.ColumnNumber - 1, a.LastAddress.RowNumber - 1, a.LastAddress.ColumnNumber - 1);
 
     Area A => List[0];
-    IXLWorksheet X => Sheet.X;
-    IXLCell TopLeft => X.Cell(A.R1 + 1, A.C1 + 1);
-    IXLRange XR(Area a) => X.Range(a.R1 + 1, a.C1 + 1, a.R2 + 1, a.C2 + 1);
-    IEnumerable<IXLCell> AllCells => List.Select(Used).SelectMany(a => Enumerable.Range(a.R1, a.Rows).SelectMany(r => Enumerable.Range(a.C1, a.Cols).Select(c => X.Cell(r + 1, c + 1))));
+    IXLWorksheet XlSheet => Sheet.X;
+    IXLCell TopLeft => XlSheet.Cell(A.R1 + 1, A.C1 + 1);
+    IXLRange ToXlRange(Area a) => XlSheet.Range(a.R1 + 1, a.C1 + 1, a.R2 + 1, a.C2 + 1);
+    IEnumerable<IXLCell> AllCells => List.Select(Used).SelectMany(a => Enumerable.Range(a.R1, a.Rows).SelectMany(r => Enumerable.Range(a.C1, a.Cols).Select(c => XlSheet.Cell(r + 1, c + 1))));
     // Whole rows or columns are cut to the used part of the sheet when walked cell by cell.
     Area Used(Area a)
     {
-        int lr = (X.LastRowUsed()?.RowNumber() ?? 1) - 1, lc = (X.LastColumnUsed()?.ColumnNumber() ?? 1) - 1;
+        int lr = (XlSheet.LastRowUsed()?.RowNumber() ?? 1) - 1, lc = (XlSheet.LastColumnUsed()?.ColumnNumber() ?? 1) - 1;
         return new Area(a.R1, a.C1, a.R2 == Area.MaxRow ? Math.Max(a.R1, lr) : a.R2, a.C2 == Area.MaxColumn ? Math.Max(a.C1, lc) : a.C2);
     }
 
@@ -106,7 +106,7 @@ sealed class Range : IRange, IAreas, IFont, IInterior
     IRange IAreas.this[int index] => new Range(Sheet, List[index]);
 
     // Cell values: numbers (dates as serials) as double, text as string, logicals as bool, errors as ValueError.
-    internal static XLCellValue Val(IXLCell c) { try { return c.Value; } catch (Exception) { return c.CachedValue; } }
+    internal static XLCellValue CellValue(IXLCell c) { try { return c.Value; } catch (Exception) { return c.CachedValue; } }
     static readonly XLError[] Errors = { XLError.NullValue, XLError.DivisionByZero, XLError.IncompatibleValue, XLError.CellReference, XLError.NameNotRecognized, XLError.NumberInvalid, XLError.NoValueAvailable };
     internal static XLError ToXL(ValueError e) => Errors[(int)e];
     internal static ValueType TypeOf(XLCellValue v) => v.Type switch
@@ -138,9 +138,9 @@ sealed class Range : IRange, IAreas, IFont, IInterior
         }
         else SetValue(c, string.IsNullOrEmpty(f) ? null : double.TryParse(f, NumberStyles.Float, CultureInfo.CurrentCulture, out var d) ? d : bool.TryParse(f, out var b) ? b : f);
     }
-    static string TextOf(IXLCell c) { try { return c.GetFormattedString(CultureInfo.CurrentCulture); } catch (Exception) { return Val(c).ToString(CultureInfo.CurrentCulture); } }
+    static string TextOf(IXLCell c) { try { return c.GetFormattedString(CultureInfo.CurrentCulture); } catch (Exception) { return CellValue(c).ToString(CultureInfo.CurrentCulture); } }
 
-    public object Value { get => ToObject(Val(TopLeft)); set { foreach (var c in AllCells) SetValue(c, value); } }
+    public object Value { get => ToObject(CellValue(TopLeft)); set { foreach (var c in AllCells) SetValue(c, value); } }
     public string Text => TextOf(TopLeft);
     public string Formula
     {
@@ -148,13 +148,13 @@ sealed class Range : IRange, IAreas, IFont, IInterior
         {
             var c = TopLeft;
             if (c.HasFormula) return "=" + (Sheet.Book.Set.ReferenceStyle == ReferenceStyle.R1C1 ? c.FormulaR1C1 : c.FormulaA1);
-            return Val(c).IsBlank ? "" : Val(c).ToString(CultureInfo.CurrentCulture);
+            return CellValue(c).IsBlank ? "" : CellValue(c).ToString(CultureInfo.CurrentCulture);
         }
         set { foreach (var c in AllCells) SetFormula(c, value, Sheet.Book.Set.ReferenceStyle); }
     }
     public string FormulaR1C1 { set { foreach (var c in AllCells) SetFormula(c, value, ReferenceStyle.R1C1); } }
     public bool HasFormula => TopLeft.HasFormula;
-    public ValueType ValueType => TypeOf(Val(TopLeft));
+    public ValueType ValueType => TypeOf(CellValue(TopLeft));
 
     public int Row => A.R1;
     public int Column => A.C1;
@@ -178,29 +178,29 @@ sealed class Range : IRange, IAreas, IFont, IInterior
         _ => List.SelectMany(a => Used(a) is var u ? Enumerable.Range(u.R1, u.Rows).SelectMany(r => Enumerable.Range(u.C1, u.Cols).Select(c => new Area(r, c, r, c))) : null)
     }).Select(a => (IRange)new Range(Sheet, a)).GetEnumerator();
 
-    public double ColumnWidth { get => X.Column(A.C1 + 1).Width; set { foreach (var a in List) X.Columns(a.C1 + 1, a.C2 + 1).Width = value; } }
+    public double ColumnWidth { get => XlSheet.Column(A.C1 + 1).Width; set { foreach (var a in List) XlSheet.Columns(a.C1 + 1, a.C2 + 1).Width = value; } }
     // Whole columns hide columns; anything else hides its rows.
     public bool Hidden
     {
         get => List.All(a => a.R1 == 0 && a.R2 == Area.MaxRow
-            ? Enumerable.Range(a.C1 + 1, a.Cols).All(c => X.Column(c).IsHidden)
-            : Enumerable.Range(a.R1 + 1, a.Rows).All(r => X.Row(r).IsHidden));
+            ? Enumerable.Range(a.C1 + 1, a.Cols).All(c => XlSheet.Column(c).IsHidden)
+            : Enumerable.Range(a.R1 + 1, a.Rows).All(r => XlSheet.Row(r).IsHidden));
         set
         {
             foreach (var a in List)
             {
-                if (a.R1 == 0 && a.R2 == Area.MaxRow) { var cols = X.Columns(a.C1 + 1, a.C2 + 1); if (value) cols.Hide(); else cols.Unhide(); }
-                else { var rows = X.Rows(a.R1 + 1, a.R2 + 1); if (value) rows.Hide(); else rows.Unhide(); }
+                if (a.R1 == 0 && a.R2 == Area.MaxRow) { var cols = XlSheet.Columns(a.C1 + 1, a.C2 + 1); if (value) cols.Hide(); else cols.Unhide(); }
+                else { var rows = XlSheet.Rows(a.R1 + 1, a.R2 + 1); if (value) rows.Hide(); else rows.Unhide(); }
             }
         }
     }
-    public bool WrapText { get => TopLeft.Style.Alignment.WrapText; set { foreach (var a in List) XR(a).Style.Alignment.WrapText = value; } }
+    public bool WrapText { get => TopLeft.Style.Alignment.WrapText; set { foreach (var a in List) ToXlRange(a).Style.Alignment.WrapText = value; } }
     public bool WrapTextDefined => AllCells.Select(c => c.Style.Alignment.WrapText).Distinct().Count() <= 1;
     public IFont Font => this;
     public IInterior Interior => this;
-    bool IFont.Bold { set { foreach (var a in List) XR(a).Style.Font.Bold = value; } }
-    Color IFont.Color { set { foreach (var a in List) XR(a).Style.Font.FontColor = XLColor.FromArgb(value.Argb); } }
-    Color IInterior.Color { set { foreach (var a in List) XR(a).Style.Fill.BackgroundColor = XLColor.FromArgb(value.Argb); } }
+    bool IFont.Bold { set { foreach (var a in List) ToXlRange(a).Style.Font.Bold = value; } }
+    Color IFont.Color { set { foreach (var a in List) ToXlRange(a).Style.Font.FontColor = XLColor.FromArgb(value.Argb); } }
+    Color IInterior.Color { set { foreach (var a in List) ToXlRange(a).Style.Fill.BackgroundColor = XLColor.FromArgb(value.Argb); } }
 
     public IRange Intersect(IRange range)
     {
@@ -238,7 +238,7 @@ sealed class Range : IRange, IAreas, IFont, IInterior
     // that is a whole multiple of it. Formulas keep their relative references (R1C1).
     sealed record Snap(string Formula, XLCellValue Value, IXLStyle Style);
     static Snap Take(IXLCell c, PasteType type) => new(c.HasFormula && type != PasteType.Values ? c.FormulaR1C1 : null,
-        c.HasFormula && type != PasteType.Values ? default : Val(c), c.Style);
+        c.HasFormula && type != PasteType.Values ? default : CellValue(c), c.Style);
     static void Put(IXLCell t, Snap s, PasteType type)
     {
         if (type != PasteType.Formats) { if (s.Formula != null) t.FormulaR1C1 = s.Formula; else t.Value = s.Value; }
@@ -251,7 +251,7 @@ sealed class Range : IRange, IAreas, IFont, IInterior
         Area s = Used(A), d = dest.A;
         var snaps = new Snap[s.Rows, s.Cols];
         for (int r = 0; r < s.Rows; r++)
-            for (int c = 0; c < s.Cols; c++) snaps[r, c] = Take(X.Cell(s.R1 + r + 1, s.C1 + c + 1), pasteType);
+            for (int c = 0; c < s.Cols; c++) snaps[r, c] = Take(XlSheet.Cell(s.R1 + r + 1, s.C1 + c + 1), pasteType);
         int br = transpose ? s.Cols : s.Rows, bc = transpose ? s.Rows : s.Cols;
         int rows = d.R2 < Area.MaxRow && d.Rows % br == 0 ? d.Rows : br, cols = d.C2 < Area.MaxColumn && d.Cols % bc == 0 ? d.Cols : bc;
         for (int r = 0; r < rows; r++)
@@ -259,7 +259,7 @@ sealed class Range : IRange, IAreas, IFont, IInterior
             {
                 var snap = transpose ? snaps[c % bc, r % br] : snaps[r % br, c % bc];
                 if (skipBlanks && snap.Formula == null && snap.Value.IsBlank) continue;
-                Put(dest.X.Cell(d.R1 + r + 1, d.C1 + c + 1), snap, pasteType);
+                Put(dest.XlSheet.Cell(d.R1 + r + 1, d.C1 + c + 1), snap, pasteType);
             }
     }
     public void FillDown() { if (RowCount > 1) this[0, 0, 0, ColumnCount - 1].Copy(this[1, 0, RowCount - 1, ColumnCount - 1]); }
@@ -277,7 +277,7 @@ sealed class Range : IRange, IAreas, IFont, IInterior
         for (int i = 1; i <= cells.Count; i++)
         {
             var (r, c) = cells[(start + i) % cells.Count];
-            var cell = X.Cell(r + 1, c + 1);
+            var cell = XlSheet.Cell(r + 1, c + 1);
             string text = lookIn == FindLookIn.Formulas && cell.HasFormula ? "=" + cell.FormulaA1 : TextOf(cell);
             if (lookAt == LookAt.Whole ? string.Equals(text, what, cmp) : text.IndexOf(what, cmp) >= 0) return new Range(Sheet, new Area(r, c, r, c));
         }
@@ -291,11 +291,11 @@ sealed class Range : IRange, IAreas, IFont, IInterior
         bool rows = orientation == SortOrientation.Rows;
         var a = Used(A);
         int n = rows ? a.Rows : a.Cols, m = rows ? a.Cols : a.Rows;
-        IXLCell At(int i, int j) => rows ? X.Cell(a.R1 + i + 1, a.C1 + j + 1) : X.Cell(a.R1 + j + 1, a.C1 + i + 1);
+        IXLCell At(int i, int j) => rows ? XlSheet.Cell(a.R1 + i + 1, a.C1 + j + 1) : XlSheet.Cell(a.R1 + j + 1, a.C1 + i + 1);
         var text = StringComparer.Create(CultureInfo.CurrentCulture, ignoreCase);
         var key = keys.Select(k => Enumerable.Range(0, n).Select(i =>
         {
-            object v = ToObject(Val(rows ? X.Cell(a.R1 + i + 1, k.Key + 1) : X.Cell(k.Key + 1, a.C1 + i + 1)));
+            object v = ToObject(CellValue(rows ? XlSheet.Cell(a.R1 + i + 1, k.Key + 1) : XlSheet.Cell(k.Key + 1, a.C1 + i + 1)));
             return k.Option == SortDataOption.TextAsNumbers && v is string s && double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out var d) ? d : v;
         }).ToArray()).ToArray();
         int Rank(object v) => v switch { double => 0, string => 1, bool => 2, ValueError => 3, _ => 4 };
@@ -319,29 +319,29 @@ sealed class Range : IRange, IAreas, IFont, IInterior
                 for (int j = 0; j < m; j++) Put(At(i, j), snaps[i][j], PasteType.All);
     }
 
-    public void Clear() { foreach (var a in List) XR(a).Clear(); }
-    public void ClearContents() { foreach (var a in List) XR(a).Clear(XLClearOptions.Contents); }
-    public void ClearFormats() { foreach (var a in List) XR(a).Clear(XLClearOptions.NormalFormats); }
+    public void Clear() { foreach (var a in List) ToXlRange(a).Clear(); }
+    public void ClearContents() { foreach (var a in List) ToXlRange(a).Clear(XLClearOptions.Contents); }
+    public void ClearFormats() { foreach (var a in List) ToXlRange(a).Clear(XLClearOptions.NormalFormats); }
     public void Delete() => Delete(DeleteShiftDirection.Up);
     // Whole rows and columns are removed; other cells shift up. Lower areas go first.
     public void Delete(DeleteShiftDirection shiftDirection)
     {
         foreach (var a in List.OrderByDescending(a => a.R1).ThenByDescending(a => a.C1))
         {
-            if (a.C1 == 0 && a.C2 == Area.MaxColumn) X.Rows(a.R1 + 1, a.R2 + 1).Delete();
-            else if (a.R1 == 0 && a.R2 == Area.MaxRow) X.Columns(a.C1 + 1, a.C2 + 1).Delete();
-            else XR(a).Delete(XLShiftDeletedCells.ShiftCellsUp);
+            if (a.C1 == 0 && a.C2 == Area.MaxColumn) XlSheet.Rows(a.R1 + 1, a.R2 + 1).Delete();
+            else if (a.R1 == 0 && a.R2 == Area.MaxRow) XlSheet.Columns(a.C1 + 1, a.C2 + 1).Delete();
+            else ToXlRange(a).Delete(XLShiftDeletedCells.ShiftCellsUp);
         }
     }
-    public void Insert(InsertShiftDirection shiftDirection) { foreach (var a in List) XR(a).InsertColumnsBefore(a.Cols); }
+    public void Insert(InsertShiftDirection shiftDirection) { foreach (var a in List) ToXlRange(a).InsertColumnsBefore(a.Cols); }
 
     // Turns the sheet's filter off, or on over this header and the used rows below it.
     public void AutoFilter()
     {
-        if (X.AutoFilter.IsEnabled) X.AutoFilter.Clear();
-        else XR(A with { R2 = Math.Max(A.R2, (X.LastRowUsed()?.RowNumber() ?? 1) - 1) }).SetAutoFilter();
+        if (XlSheet.AutoFilter.IsEnabled) XlSheet.AutoFilter.Clear();
+        else ToXlRange(A with { R2 = Math.Max(A.R2, (XlSheet.LastRowUsed()?.RowNumber() ?? 1) - 1) }).SetAutoFilter();
     }
-    public void AutoFit() { foreach (var a in List.Select(Used)) X.Columns(a.C1 + 1, a.C2 + 1).AdjustToContents(a.R1 + 1, a.R2 + 1); }
+    public void AutoFit() { foreach (var a in List.Select(Used)) XlSheet.Columns(a.C1 + 1, a.C2 + 1).AdjustToContents(a.R1 + 1, a.R2 + 1); }
     public void Select() { Sheet.Select(); TopLeft.SetActive(); }
 
     // The column names in the first row, then one row per table row.
@@ -349,8 +349,8 @@ sealed class Range : IRange, IAreas, IFont, IInterior
     {
         for (int c = 0; c < dataTable.Columns.Count; c++)
         {
-            SetValue(X.Cell(A.R1 + 1, A.C1 + c + 1), dataTable.Columns[c].ColumnName);
-            for (int r = 0; r < dataTable.Rows.Count; r++) SetValue(X.Cell(A.R1 + r + 2, A.C1 + c + 1), dataTable.Rows[r][c]);
+            SetValue(XlSheet.Cell(A.R1 + 1, A.C1 + c + 1), dataTable.Columns[c].ColumnName);
+            for (int r = 0; r < dataTable.Rows.Count; r++) SetValue(XlSheet.Cell(A.R1 + r + 2, A.C1 + c + 1), dataTable.Rows[r][c]);
         }
     }
 }

@@ -122,7 +122,7 @@ namespace SpreadsheetGear
     {
         readonly IXLCell cell;
         readonly XLCellValue v;
-        internal Value(IXLCell cell) { this.cell = cell; v = SpreadsheetGear.Range.Val(cell); }
+        internal Value(IXLCell cell) { this.cell = cell; v = SpreadsheetGear.Range.CellValue(cell); }
         public Advanced.Cells.ValueType Type => (Advanced.Cells.ValueType)SpreadsheetGear.Range.TypeOf(v);
         public double Number => v.IsUnifiedNumber ? v.GetUnifiedNumber() : double.NaN;
         public string Text => v.IsText ? v.GetText() : null;
