@@ -708,7 +708,7 @@ public static class AlertEvaluator {
             throw new ArgumentException("Unknown alert direction '" + a.Condition.Direction + "'");
 
         ChartAlertStore.Insert(a);
-        return new R<ChartAlertRecord>(a);
+        return new DataReply<ChartAlertRecord>(a);
     }
 
     /// <summary>Level at or above the last live close → "above", else "below". Falls back to the last daily

@@ -55,7 +55,7 @@ internal static class ChartAlertStore
 
     public static void Insert(ChartAlertRecord a) => Change(records => { records.Add(a); return a; });
 
-    public static object ListResult() => new R<List<ChartAlertRecord>>(Load());
+    public static object ListResult() => new DataReply<List<ChartAlertRecord>>(Load());
 
     /// <summary>Applies the page's patch to one alert: <c>status</c> "armed" (re-arm from now on) or
     /// "paused", and <c>condition.direction</c>. Other fields are refused.</summary>
@@ -83,7 +83,7 @@ internal static class ChartAlertStore
                     default:
                         throw new ArgumentException("Alert field '" + p.Name + "' cannot be set to " + p.Value.GetRawText());
                 }
-            return new R<ChartAlertRecord>(a);
+            return new DataReply<ChartAlertRecord>(a);
         });
     }
 
@@ -155,8 +155,8 @@ public sealed class ChartAlertTrigger
 }
 
 /// <summary>A bridge reply carrying one value as <c>data</c>.</summary>
-internal sealed class R<T>
+internal sealed class DataReply<T>
 {
-    public R(T data) => Data = data;
+    public DataReply(T data) => Data = data;
     public T Data { get; }
 }
