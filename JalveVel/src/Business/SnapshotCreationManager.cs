@@ -130,9 +130,11 @@ namespace JalveVel.Business
         /// </summary>
         /// <param name="sourceFilename"></param>
         /// <param name="destFilename"></param>
-        public void CopySnapshot(string sourceFilename, string destFilename)
+        /// <returns>False when either copy failed.</returns>
+        public bool CopySnapshot(string sourceFilename, string destFilename)
         {
             FileDB.Instance.Lock.EnterWriteLock();
+            bool copied = true;
 
             try
             {
@@ -161,7 +163,7 @@ namespace JalveVel.Business
                 catch (Exception ex)
                 {
                     Log.Debug(ex, "Error copying snapshot");
-                    copyFailed = true;
+                    copied = false;
                 }
 
                 var sourceIndex = Path.ChangeExtension(sourceFilename, "eri");
@@ -179,13 +181,14 @@ namespace JalveVel.Business
                 catch (Exception ex)
                 {
                     Log.Debug(ex, "Error copying Index");
-                    copyFailed = true;
+                    copied = false;
                 }
             }
             finally
             {
                 FileDB.Instance.Lock.ExitWriteLock();
             }
+            return copied;
         }
 
         /// <summary>
@@ -202,9 +205,7 @@ namespace JalveVel.Business
                 Instance.DeleteSnapshot(destFilename);
 
                 //Copy from source to dest
-                copyFailed = false;
-                Instance.CopySnapshot(sourceFilename, destFilename);
-                if (copyFailed)
+                if (!Instance.CopySnapshot(sourceFilename, destFilename))
                 {
                     throw new IOException("Could not copy snapshot to: " + Path.GetFileName(destFilename));
                 }
@@ -427,7 +428,6 @@ namespace JalveVel.Business
         private ManualResetEvent manualEvent;
         private bool isCreatingSnapshot = false;
         private SnapshotInfoProxy snapshot = null;
-        private bool copyFailed = false;
 
         #endregion Private Members
     }
