@@ -648,6 +648,13 @@ namespace JalveVel.Edge.TechnicalAnalysis
 		/// </summary>
 		class ResultsBySeries : System.Collections.Generic.Dictionary<DataSeries, ICacheableResult>, ICacheableResult
 		{
+			/// <summary>The entry that <paramref name="host"/> holds under <paramref name="hash"/>, stored there first when missing.</summary>
+			internal static ResultsBySeries On(ICacheableResultHost host, int hash)
+			{
+				if (!host.TryGetStudyResult(hash, out ICacheableResult entry))
+					host.SetStudyResult(hash, entry = new ResultsBySeries());
+				return (ResultsBySeries)entry;
+			}
 		}
 		
 		/// <summary>
@@ -669,9 +676,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 			ICacheableResultHost host = dataSeries0;
 			int hash = "Sub".GetHashCode();
 			ICacheableResult cacheableResult;
-			if (!host.TryGetStudyResult(hash, out cacheableResult))
-				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
-			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			ResultsBySeries results = ResultsBySeries.On(host, hash);
 			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
@@ -2521,9 +2526,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 			// keeps one result per second operand, told apart by reference.
 			int hash = "Mult".GetHashCode();
 			ICacheableResult cacheableResult;
-			if (!host.TryGetStudyResult(hash, out cacheableResult))
-				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
-			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			ResultsBySeries results = ResultsBySeries.On(host, hash);
 			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
@@ -3607,9 +3610,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 				hash = (hash << 5) ^ (hash >> 27) ^ timePeriod;
 			}
 			ICacheableResult cacheableResult;
-			if (!host.TryGetStudyResult(hash, out cacheableResult))
-				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
-			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			ResultsBySeries results = ResultsBySeries.On(host, hash);
 			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
@@ -3829,9 +3830,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 			// result per second operand, told apart by reference.
 			int hash = "Div".GetHashCode();
 			ICacheableResult cacheableResult;
-			if (!host.TryGetStudyResult(hash, out cacheableResult))
-				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
-			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			ResultsBySeries results = ResultsBySeries.On(host, hash);
 			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
@@ -5341,9 +5340,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 			// result per second operand, told apart by reference.
 			int hash = "Add".GetHashCode();
 			ICacheableResult cacheableResult;
-			if (!host.TryGetStudyResult(hash, out cacheableResult))
-				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
-			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			ResultsBySeries results = ResultsBySeries.On(host, hash);
 			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
@@ -6163,9 +6160,7 @@ namespace JalveVel.Edge.TechnicalAnalysis
 				hash = (hash << 5) ^ (hash >> 27) ^ timePeriod;
 			}
 			ICacheableResult cacheableResult;
-			if (!host.TryGetStudyResult(hash, out cacheableResult))
-				host.SetStudyResult(hash, cacheableResult = new ResultsBySeries());
-			ResultsBySeries results = (ResultsBySeries)cacheableResult;
+			ResultsBySeries results = ResultsBySeries.On(host, hash);
 			if (!results.TryGetValue(dataSeries1, out cacheableResult))
 			{
 				int beginIndex;
