@@ -147,15 +147,13 @@ namespace JalveVel.Business
                         if (bool.TryParse(kv.Value, out var usePctStop)) config.UsePercentageStopLoss = usePctStop;
                         break;
                     case "PercentageStop":
-                        // This value is parsed with the invariant culture, as the dates are, so a
-                        // value like "2.5" reads the same on every machine.
-                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var pctStop)) config.PercentageStop = pctStop;
+                        if (TryParseNumber(kv.Value, out var pctStop)) config.PercentageStop = pctStop;
                         break;
                     case "UseTrailingHighStopLoss":
                         if (bool.TryParse(kv.Value, out var useTrailHiStop)) config.UseTrailingHighStopLoss = useTrailHiStop;
                         break;
                     case "TrailingHighPercentage":
-                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var trailHiPct)) config.TrailingHighPercentage = trailHiPct;
+                        if (TryParseNumber(kv.Value, out var trailHiPct)) config.TrailingHighPercentage = trailHiPct;
                         break;
                     case "UseFirstUnprofitableOpenStop":
                         if (bool.TryParse(kv.Value, out var useFOpenUnp)) config.UseFirstUnprofitableOpenStop = useFOpenUnp;
@@ -185,7 +183,7 @@ namespace JalveVel.Business
                         if (bool.TryParse(kv.Value, out var usePPctStop)) config.UseProfitPercentageStop = usePPctStop;
                         break;
                     case "ProfitPercentageStop":
-                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var pPctStop)) config.ProfitPercentageStop = pPctStop;
+                        if (TryParseNumber(kv.Value, out var pPctStop)) config.ProfitPercentageStop = pPctStop;
                         break;
                     case "UseFirstProfitableOpenStop":
                         if (bool.TryParse(kv.Value, out var useFOpenProf)) config.UseFirstProfitableOpenStop = useFOpenProf;
@@ -197,13 +195,13 @@ namespace JalveVel.Business
                         if (bool.TryParse(kv.Value, out var useDPT)) config.UseDollarsPerTrade = useDPT;
                         break;
                     case "DollarsPerTrade":
-                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var dpt)) config.DollarsPerTrade = dpt;
+                        if (TryParseNumber(kv.Value, out var dpt)) config.DollarsPerTrade = dpt;
                         break;
                     case "UsePctEquityPerTrade":
                         if (bool.TryParse(kv.Value, out var usePct)) config.UsePctEquityPerTrade = usePct;
                         break;
                     case "PctEquityPerTrade":
-                        if (double.TryParse(kv.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var pctEq)) config.PctEquityPerTrade = pctEq;
+                        if (TryParseNumber(kv.Value, out var pctEq)) config.PctEquityPerTrade = pctEq;
                         break;
                     case "UseEventWeight":
                         if (bool.TryParse(kv.Value, out var useWeight)) config.UseEventWeight = useWeight;
@@ -250,6 +248,11 @@ namespace JalveVel.Business
 
             return config;
         }
+
+        /// <summary>Settings numbers are read with the invariant culture, as the dates are, so a value like
+        /// "2.5" reads the same on every machine; "," separates thousands.</summary>
+        private static bool TryParseNumber(string text, out double value) =>
+            double.TryParse(text, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value);
 
         /// <summary>
         /// Builds a summary string of applied settings for display.
