@@ -115,7 +115,7 @@ internal static class ChartScriptSecurityValidator
         //     script-local declarations (classes, fields, properties,
         //     methods, parameters) are semantically resolved, not skipped.
         HashSet<string> declaredIdentifiers = new();
-        List<SyntaxNode> runBodies = new();
+        List<SyntaxNode> memberDeclarations = new();
         foreach (SyntaxNode node in root.DescendantNodes())
         {
             switch (node)
@@ -139,7 +139,7 @@ internal static class ChartScriptSecurityValidator
 
             if (node is MemberDeclarationSyntax and not BaseTypeDeclarationSyntax and not BaseNamespaceDeclarationSyntax)
             {
-                runBodies.Add(node);
+                memberDeclarations.Add(node);
             }
         }
 
@@ -151,10 +151,10 @@ internal static class ChartScriptSecurityValidator
         //    Names that fail resolution are not reported here unless they
         //    bind late.
         SemanticModel? semanticModel = null;
-        foreach (SyntaxNode runBody in runBodies)
+        foreach (SyntaxNode memberDeclaration in memberDeclarations)
         {
             List<SimpleNameSyntax>? unresolved = null;
-            foreach (SimpleNameSyntax node in runBody.DescendantNodes().OfType<SimpleNameSyntax>())
+            foreach (SimpleNameSyntax node in memberDeclaration.DescendantNodes().OfType<SimpleNameSyntax>())
             {
                 string name = node.Identifier.ValueText;
                 bool isMemberAccessRightSide =
