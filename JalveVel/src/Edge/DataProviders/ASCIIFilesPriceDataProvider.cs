@@ -358,7 +358,6 @@ namespace JalveVel.Edge.DataProviders
         ASCIIDBBase providerImpl = null;
 
         bool isOneSymbolPerFile = false;
-        static private volatile string _lastDateFormat;
 
         public ASCIIFilesPriceDataProvider()
         {
@@ -452,26 +451,12 @@ namespace JalveVel.Edge.DataProviders
 
         static bool findDateFormatString(string dateString, out string dateFormatString)
         {
-            // The static cache is read once into a local, so a concurrent write cannot change
-            // which format is both checked and returned. The cache is shared by all instances, so
-            // the format found in one folder is tried first in the next, but a format earlier in
-            // the list that also matches still wins.
-            var lastDateFormat = _lastDateFormat;
-            if (lastDateFormat != null && isDateFormatCorrect(dateString, lastDateFormat)
-                && !DateFormats.TakeWhile(f => f != lastDateFormat).Any(f => isDateFormatCorrect(dateString, f)))
-            {
-                dateFormatString = lastDateFormat;
-                return true;
-            }
             // List order decides ambiguous dates. "4/5/2023" matches "M/d/yyyy" before "d/M/yyyy",
             // so it is read as April 5.
             foreach (var df in DateFormats)
             {
-                // The cached format has already been tested above, so it is skipped here.
-                if (df == lastDateFormat) continue;
                 if (isDateFormatCorrect(dateString, df))
                 {
-                    _lastDateFormat = df;
                     dateFormatString = df;
                     return true;
                 }
