@@ -840,7 +840,7 @@ namespace JalveVel.Edge.DataProviders
 			// keying on the exact time would give every call its own key. to is keyed by its date
 			// too, so requests with different end times on the same day share an entry. Each
 			// request is clipped to its own time on the way out.
-			string windowKey = $"{symbol}|{alpacaSpec.Timeframe}|{(clampedStart ? from.Date.Ticks : from.Ticks)}|{to.Date.Ticks}|{limit}|{(includePrePost ? "ext" : "rth")}";
+			string windowKey = $"{symbol}|{alpacaSpec.Timeframe}|{(clampedStart ? from.Date.Ticks : from.Ticks)}|{to.Date.Ticks}|{(includePrePost ? "ext" : "rth")}";
 			if (!liveRequest && !openEnded)
 			{
 				lock (_cacheLock)

@@ -561,7 +561,7 @@ namespace JalveVel.Edge.DataProviders
 
             // When from was clamped, only its date enters the key. Otherwise the sliding
             // "earliest" bound, which moves every tick, would give each call a new key.
-            var windowKey = $"{symbol}|{spec.frequency}|{spec.aggregateTo}|{(clamped ? from.Date.Ticks : from.Ticks)}|{to.Date.Ticks}|{limit}|{(includePrePost ? "ext" : "rth")}";
+            var windowKey = $"{symbol}|{spec.frequency}|{spec.aggregateTo}|{(clamped ? from.Date.Ticks : from.Ticks)}|{to.Date.Ticks}|{(includePrePost ? "ext" : "rth")}";
             if (!startsRecent && !unbounded)
             {
                 lock (_cacheLock)
