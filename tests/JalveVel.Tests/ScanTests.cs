@@ -13,6 +13,21 @@ namespace JalveVel.Tests;
 
 public class ScanTests
 {
+    // Scan settings over a folder of per-symbol CSV files, read by the ASCII provider.
+    static SelectorSettings ScanSettings(string folder, ICollection<string> symbols)
+    {
+        var csv = new ASCIIFilesPriceDataProvider { RootFolder = folder };
+        csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(folder));
+        csv.Initialize();
+        var list = new InMemorySymbolList(symbols.Select(s => new SymbolInfo(s)).ToList(), csv);
+        return new SelectorSettings
+        {
+            RuntimeSymbols = new RuntimeSymbols { RunList = new HashSet<string>(symbols) },
+            DataManager = list.GetDataManager(),
+            PreSelectors = new List<SeriesSelector>(),
+        };
+    }
+
     // Weekday closes from Tue 2 Jan 2024. Close crossing above its 3-bar SMA: AAA, BBB and CCC on
     // 8 Jan (from 9 to 12, 11 and 10: +33%, +22%, +11%), DDD on 10 Jan (9 to 12).
     static readonly Dictionary<string, double[]> Closes = new()
@@ -40,20 +55,10 @@ public class ScanTests
             }
             File.WriteAllLines(Path.Combine(folder, kv.Key + ".csv"), lines);
         }
-        var csv = new ASCIIFilesPriceDataProvider { RootFolder = folder };
-        csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(folder));
-        csv.Initialize();
-        var list = new InMemorySymbolList(Closes.Keys.Select(s => new SymbolInfo(s)).ToList(), csv);
-
-        var settings = new SelectorSettings
-        {
-            RuntimeSymbols = new RuntimeSymbols { RunList = new HashSet<string>(Closes.Keys) },
-            DataManager = list.GetDataManager(),
-            BaseFilterPrototype = new MovingAverageCross { CrossDirection = MovingAverageCross.Cross.FromBelow, FastPeriod = 1, SlowPeriod = 3, MAType = MovingAverageType.SMA },
-            GroupFilterPrototype = new TopN { N = 2 },
-            PreSelectors = new List<SeriesSelector>(),
-            SimulationDates = new SimulationDateCollection(new DateTime(2024, 1, 2), new DateTime(2024, 1, 10)),
-        };
+        var settings = ScanSettings(folder, Closes.Keys);
+        settings.BaseFilterPrototype = new MovingAverageCross { CrossDirection = MovingAverageCross.Cross.FromBelow, FastPeriod = 1, SlowPeriod = 3, MAType = MovingAverageType.SMA };
+        settings.GroupFilterPrototype = new TopN { N = 2 };
+        settings.SimulationDates = new SimulationDateCollection(new DateTime(2024, 1, 2), new DateTime(2024, 1, 10));
         var processor = new TaskDesignProcessor { SelectorSettings = settings };
         processor.TaskStart(null);
 
@@ -80,19 +85,11 @@ public class ScanTests
         string[] symbols = { "AAA", "BBB", "CCC" };
         for (int s = 0; s < 3; s++)
             File.WriteAllLines(Path.Combine(folder, symbols[s] + ".csv"), new[] { "Date,Open,High,Low,Close,Volume" }.Concat(days.Skip(s).Select((d, i) => $"{d:yyyy-MM-dd},{10 + i},{10 + i},{10 + i},{10 + i},1000")));
-        var csv = new ASCIIFilesPriceDataProvider { RootFolder = folder };
-        csv.ApplyLayout(ASCIIFilesPriceDataProvider.InspectFolder(folder));
-        csv.Initialize();
-        var list = new InMemorySymbolList(symbols.Select(s => new SymbolInfo(s)).ToList(), csv);
-        var processor = new TaskDesignProcessor { SelectorSettings = new SelectorSettings
-        {
-            RuntimeSymbols = new RuntimeSymbols { RunList = new HashSet<string>(symbols) },
-            DataManager = list.GetDataManager(),
-            BaseFilterPrototype = new All(),
-            GroupFilterPrototype = new Alpha10(),
-            PreSelectors = new List<SeriesSelector>(),
-            SimulationDates = new SimulationDateCollection(days[11], days[11]),
-        } };
+        var settings = ScanSettings(folder, symbols);
+        settings.BaseFilterPrototype = new All();
+        settings.GroupFilterPrototype = new Alpha10();
+        settings.SimulationDates = new SimulationDateCollection(days[11], days[11]);
+        var processor = new TaskDesignProcessor { SelectorSettings = settings };
         processor.TaskStart(null);
         Assert.Equal(new[] { "AAA", "BBB" }, processor.FinalResults.Single().Select(e => e.Symbol).OrderBy(x => x));
     }
