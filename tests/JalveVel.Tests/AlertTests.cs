@@ -74,4 +74,38 @@ public class AlertTests
             File.Delete(file);
         }
     }
+
+    // An alert saved while a pass is between its load and its save stays. The pass is held on
+    // reading ALRTW's drawings file, a pipe that the test writes once the user's alert is saved.
+    [Fact]
+    public async Task AnAlertSavedDuringAPassIsKeptByItsSave()
+    {
+        Directory.CreateDirectory(ChartCentralPaths.DrawingsDir);
+        var file = Path.Combine(ChartCentralPaths.DrawingsDir, "main_ALRTW.json");
+        System.Diagnostics.Process.Start("mkfifo", "\"" + file + "\"").WaitForExit();
+        ChartAlertRecord Alert(string id) => new() { Id = id, Symbol = "ALRTW", DrawingId = "alrtw-up", Kind = "drawing", Provider = "ASCII Files", Status = "armed" };
+        ChartAlertStore.Insert(Alert("alrtw-1"));
+        try
+        {
+            var pass = AlertEvaluator.EvaluateAsync("test");
+            // The writer says "open" once the pass, past its load, opens the pipe to read it.
+            var writer = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sh", "-c 'exec 3>\"$0\"; echo open; cat >&3' \"" + file + "\"")
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            var open = writer.StandardOutput.ReadLineAsync();
+            Assert.Same(open, await Task.WhenAny(open, Task.Delay(30000)));
+            ChartAlertStore.Insert(Alert("alrtw-2"));
+            writer.StandardInput.Write("[{\"id\":\"alrtw-up\",\"type\":\"hline\",\"price\":5}]");
+            writer.StandardInput.Close();
+            await pass;
+            // The pass found no prices for ALRTW and counted a failure on the alert it loaded.
+            Assert.Equal(1, ChartAlertStore.Load().Single(a => a.Id == "alrtw-1").FailCount);
+            Assert.Contains(ChartAlertStore.Load(), a => a.Id == "alrtw-2");
+        }
+        finally
+        {
+            ChartAlertStore.Delete("alrtw-1");
+            ChartAlertStore.Delete("alrtw-2");
+            File.Delete(file);
+        }
+    }
 }

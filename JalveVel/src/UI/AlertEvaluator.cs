@@ -54,6 +54,8 @@ public static class AlertEvaluator {
         // symbols in any case.
         var filter = symbolFilter == null ? null : new HashSet<string>(symbolFilter, StringComparer.OrdinalIgnoreCase);
         var records = ChartAlertStore.Load();
+        // Each record as loaded, so that the save writes back only what this pass changed.
+        var loaded = records.ToDictionary(r => r, r => JsonSerializer.Serialize(r, ChartAlertStore.Json));
         // "error" records are included so that a later successful fetch can return them to "armed"
         // (see the reset before each evaluation). The live watch takes only "armed" records.
         var armed = records.Where(a => (a.Status == "armed" || a.Status == "error")
@@ -220,7 +222,7 @@ public static class AlertEvaluator {
         // watch dirty, through the handler wired in StartLiveWatch.
         if (changed)
         {
-            ChartAlertStore.Save(records);
+            ChartAlertStore.SaveChanges(records, loaded);
             ChartAlertStore.RaiseChanged();
         }
 
@@ -513,6 +515,7 @@ public static class AlertEvaluator {
     private static void EvaluateIntradayCore(string symbol, List<PriceData> bars)
     {
         var records = ChartAlertStore.Load();
+        var loaded = records.ToDictionary(r => r, r => JsonSerializer.Serialize(r, ChartAlertStore.Json));
         var armed = records.Where(a => a.Status == "armed"
                                         && (a.Kind == "level" || a.Kind == "drawing")
                                         && string.Equals((a.Symbol ?? "").Trim(), symbol, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -542,7 +545,7 @@ public static class AlertEvaluator {
         }
 
         if (!changed) return;
-        ChartAlertStore.Save(records);
+        ChartAlertStore.SaveChanges(records, loaded);
         ChartAlertStore.RaiseChanged();
         AlertsFired?.Invoke(fired);
     }

@@ -53,6 +53,27 @@ internal static class ChartAlertStore
         }
     }
 
+    /// <summary>
+    /// Saves an evaluation pass over the file as it is now: each record the pass loaded and the
+    /// file still holds unchanged is replaced by the pass's version, or removed when the pass
+    /// removed it. Records added, edited or deleted meanwhile stay as the user left them.
+    /// </summary>
+    public static void SaveChanges(List<ChartAlertRecord> records, Dictionary<ChartAlertRecord, string> loaded)
+    {
+        lock (_lock)
+        {
+            var current = Load();
+            foreach (var pair in loaded)
+            {
+                var i = current.FindIndex(r => r.Id == pair.Key.Id && JsonSerializer.Serialize(r, Json) == pair.Value);
+                if (i < 0) continue;
+                if (records.Contains(pair.Key)) current[i] = pair.Key;
+                else current.RemoveAt(i);
+            }
+            Save(current);
+        }
+    }
+
     public static void Insert(ChartAlertRecord a) => Change(records => { records.Add(a); return a; });
 
     public static object ListResult() => new DataReply<List<ChartAlertRecord>>(Load());
