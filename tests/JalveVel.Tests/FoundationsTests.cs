@@ -114,6 +114,8 @@ public class FoundationsTests
         File.WriteAllBytes(bad, new byte[64]);
         Assert.True(new TaskCreateIndex(bad).CreateIndex());
         Assert.False(File.Exists(Path.ChangeExtension(bad, "eri")));
+        // The task run that snapshot creation and updates make reports it.
+        Assert.Throws<InvalidDataException>(() => new TaskCreateIndex(bad).TaskStart(null));
     }
 
     [Fact]

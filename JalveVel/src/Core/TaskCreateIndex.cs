@@ -20,7 +20,11 @@ namespace JalveVel.Core
         }
         protected override bool DoTask()
         {
-            return (CreateIndex());
+            // TaskStart reports a failure only by an exception, and CreateIndex returns true for
+            // a snapshot whose metadata cannot be read.
+            if (CreateIndex())
+                throw new InvalidDataException("Snapshot metadata cannot be read: " + filenameSnapshot);
+            return false;
         }
 
         protected override string DisplayName
