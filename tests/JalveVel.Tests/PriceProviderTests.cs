@@ -11,10 +11,11 @@ public sealed class MarketDataServerFixture
 {
     public static readonly double[] Closes = { 10.5, 11.5, 12.5, 11, 13 };
     public DateTime Day;
+    public string Folder;
 
     public MarketDataServerFixture()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "mds-" + Guid.NewGuid().ToString("N"));
+        string folder = Folder = Path.Combine(Path.GetTempPath(), "mds-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(folder, "daily"));
         Directory.CreateDirectory(Path.Combine(folder, "minute"));
         File.WriteAllLines(Path.Combine(folder, "daily", "AAA.csv"), new[] { "Date,Open,High,Low,Close,Volume" }
@@ -80,6 +81,17 @@ public class PriceProviderTests : IClassFixture<MarketDataServerFixture>
         // The last three 5-minute bars up to 10:00, not the day's last three clipped away.
         var bars = Providers.GetDataProviderByGlobalName(provider).GetPrices("AAA", _server.Day, _server.Day.AddHours(10), 3, DataCycle.Parse("MINUTE5"));
         Assert.Equal(new[] { 590, 595, 600 }.Select(m => _server.Day.AddMinutes(m)), bars.Select(b => b.Date));
+    }
+
+    // BBB's minute bars reach the server only after a first request failed on them: a window
+    // inside the failed one is fetched again, not served as covered and empty.
+    [Fact]
+    public void AFailedSipFetchIsFetchedAgainByTheNextRequest()
+    {
+        var alpaca = new AlpacaPriceDataProvider();
+        Assert.Empty(alpaca.GetPrices("BBB", _server.Day.AddDays(-1), _server.Day, -1, DataCycle.Parse("MINUTE5")));
+        File.Copy(Path.Combine(_server.Folder, "minute", "AAA.csv"), Path.Combine(_server.Folder, "minute", "BBB.csv"));
+        Assert.Equal(24, alpaca.GetPrices("BBB", _server.Day, _server.Day, -1, DataCycle.Parse("MINUTE5")).Count);
     }
 
     [Fact]

@@ -1000,10 +1000,19 @@ namespace JalveVel.Edge.DataProviders
 
 				if (!covered)
 				{
-					List<AlpacaBar> sipRaw = FetchBarsPaged(alpacaSymbol, spec.Timeframe, "sip", fromUtc, sipEnd, "split");
+					List<AlpacaBar> sipRaw = FetchBarsPaged(alpacaSymbol, spec.Timeframe, "sip", fromUtc, sipEnd, "split", out bool sipComplete);
 					if (sipRaw == null)
 					{
 						Log.Warning("Alpaca: SIP refused a window ending {End:o}; serving it from IEX", sipEnd);
+					}
+					else if (!sipComplete)
+					{
+						// A fetch that failed or was cut short serves this request only; the window
+						// is not counted as covered, so the next request fetches it again.
+						foreach (AlpacaBar bar in sipRaw)
+						{
+							stitched[bar.t] = bar;
+						}
 					}
 					else
 					{
@@ -1222,11 +1231,19 @@ namespace JalveVel.Edge.DataProviders
 		private List<AlpacaBar> FetchBarsPaged(
 			string alpacaSymbol, string timeframe, string feed, DateTime fromUtc, DateTime toUtc,
 			string adjustment = "raw")
+			=> FetchBarsPaged(alpacaSymbol, timeframe, feed, fromUtc, toUtc, adjustment, out _);
+
+		/// <summary>As above; <paramref name="complete"/> is set only when every page of the window arrived.</summary>
+		private List<AlpacaBar> FetchBarsPaged(
+			string alpacaSymbol, string timeframe, string feed, DateTime fromUtc, DateTime toUtc,
+			string adjustment, out bool complete)
 		{
 			var results = new List<AlpacaBar>();
+			complete = true;
 			// An empty symbol or a window with no length returns an empty list, never null, so
 			// callers don't read it as a SIP refusal.
 			if (String.IsNullOrEmpty(alpacaSymbol) || toUtc <= fromUtc) return results;
+			complete = false;
 			if (!HasCredentials)
 			{
 				Log.Warning("Alpaca: fetch attempted with no credentials configured");
@@ -1307,7 +1324,8 @@ namespace JalveVel.Edge.DataProviders
 					// Paging stops on the first page without a token. A page that has a token but
 					// no bars is still followed.
 					pageToken = body?.next_page_token;
-					if (String.IsNullOrEmpty(pageToken)) return results;
+					complete = String.IsNullOrEmpty(pageToken);
+					if (complete) return results;
 				}
 				catch (Exception ex)
 				{
