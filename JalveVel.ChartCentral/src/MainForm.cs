@@ -101,6 +101,7 @@ internal sealed class MainForm : Form {
 
     protected override void OnFormClosed(FormClosedEventArgs e) {
         base.OnFormClosed(e);
+        _bridge?.Detach();
         WindowRegistry.NoteClosed();
         if (Application.OpenForms.OfType<MainForm>().Any(f => f != this && !f.IsDisposed)) return;
         // The last window: its bounds are written now, then the app either stays in the tray or exits.

@@ -71,6 +71,26 @@ public class BridgeTests
         return dir;
     }
 
+    // A closed window's bridge lets go of the shared events: a change to the alerts reaches the
+    // open page only.
+    [Fact]
+    public async Task AClosedPageGetsNoMoreEvents()
+    {
+        var closed = new CoreWebView2();
+        var bridge = new ChartWorkspaceBridge(new StandaloneWorkspaceHost());
+        bridge.Attach(closed);
+        bridge.Detach();
+        var toClosed = new List<string>();
+        closed.PostedToPage += toClosed.Add;
+        var open = Page();
+        var toOpen = new TaskCompletionSource<bool>();
+        open.PostedToPage += json => { if (json.Contains("alerts.changed")) toOpen.TrySetResult(true); };
+
+        ChartAlertStore.RaiseChanged();
+        Assert.Same(toOpen.Task, await Task.WhenAny(toOpen.Task, Task.Delay(30000)));
+        Assert.Empty(toClosed);
+    }
+
     [Fact]
     public async Task BarsComeFromTheCsvFolderTheProvidersDialogChose()
     {

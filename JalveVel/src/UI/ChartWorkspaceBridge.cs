@@ -131,8 +131,7 @@ namespace JalveVel.UI
             }
             if (!_symbolListsHooked)
             {
-                _host.SubscribeExternalSymbolListsChanged(
-                    () => PostEvents(new List<object> { new { @event = "symbollists.changed" } }));
+                _host.SubscribeExternalSymbolListsChanged(OnExternalSymbolListsChanged);
                 _symbolListsHooked = true;
             }
             if (_host.AccountEnabled && !_identityHooked)
@@ -140,6 +139,27 @@ namespace JalveVel.UI
             if (_host.DataUpdatesEnabled && !_dataStatusHooked)
             { JalveVel.Core.DataUpdateStatusManager.Instance.OnDataStatusUpdate += OnDataStatusChanged; _dataStatusHooked = true; }
         }
+
+        /// <summary>
+        /// Undoes <see cref="Attach"/> when the page's window closes, so the shared events no longer
+        /// hold this bridge or post to its page.
+        /// </summary>
+        public void Detach()
+        {
+            ChartAlertStore.Changed -= OnAlertStoreChanged;
+            Edge.Scripting.ChartScriptLibrary.OnLibraryUpdated -= OnScriptLibraryUpdated;
+            FileDB.Instance.FileDBUpdated -= OnFileDbUpdated;
+            JalveVel.Edge.DataProviders.NorgateDatabaseWatcher.DatabaseUpdated -= OnNorgateDatabaseUpdated;
+            CsvFolderWatcher.Changed -= OnCsvFolderChanged;
+            _host.UnsubscribeExternalSymbolListsChanged(OnExternalSymbolListsChanged);
+            IdentityChanged -= OnIdentityChanged;
+            JalveVel.Core.DataUpdateStatusManager.Instance.OnDataStatusUpdate -= OnDataStatusChanged;
+            _alertsHooked = _scriptsHooked = _dataHooked = _norgateHooked = _csvHooked = _symbolListsHooked = _identityHooked = _dataStatusHooked = false;
+            TearDownLivePush();
+        }
+
+        private void OnExternalSymbolListsChanged() =>
+            PostEvents(new List<object> { new { @event = "symbollists.changed" } });
 
         private void OnDataStatusChanged(object sender, JalveVel.Core.DataUpdateStatusEventArgs e)
             => PostEvents(new List<object> { new { @event = "data.status" } });

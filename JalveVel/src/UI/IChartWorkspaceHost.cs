@@ -112,6 +112,10 @@ public interface IChartWorkspaceHost
     /// rebuild its dropdown.</summary>
     public void SubscribeExternalSymbolListsChanged(Action handler);
 
+    /// <summary>Drop a handler given to <see cref="SubscribeExternalSymbolListsChanged"/>, once its
+    /// page is closed.</summary>
+    public void UnsubscribeExternalSymbolListsChanged(Action handler);
+
     /// <summary>Tell the host the list/symbol set may have changed on disk.</summary>
     public void ExternalSymbolListsMayHaveChanged();
 

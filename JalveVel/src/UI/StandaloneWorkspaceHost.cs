@@ -116,6 +116,9 @@ public sealed class StandaloneWorkspaceHost : IChartWorkspaceHost
             ExternalSymbolListsChanged += handler;
     }
 
+    /// <summary>Unsubscribe from <see cref="ExternalSymbolListsChanged"/>.</summary>
+    public void UnsubscribeExternalSymbolListsChanged(Action handler) => ExternalSymbolListsChanged -= handler;
+
     /// <summary>The lists may have changed on disk: re-enumerate in the background,
     /// regardless of how fresh the current enumeration is.</summary>
     public void ExternalSymbolListsMayHaveChanged() => RefreshExternalSymbolListsInBackground(force: true);
