@@ -118,6 +118,21 @@ public class FoundationsTests
         Assert.Throws<InvalidDataException>(() => new TaskCreateIndex(bad).TaskStart(null));
     }
 
+    // An option symbol with a fractional strike, built in a comma-decimal culture, reads back.
+    [Fact]
+    public void AnOptionSymbolWithAFractionalStrikeReadsBack()
+    {
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var symbol = RegexUtilities.MakeOptionSymbol("SPY", new DateTime(2024, 3, 15), "P", 452.5);
+            Assert.True(RegexUtilities.ExtractSymbolComponents(symbol + "[mark]", out var root, out var expiration, out var type, out var strike, out var name));
+            Assert.Equal(("SPY", new DateTime(2024, 3, 15), JalveVel.OptionsModel.OptionType.Put, 452.5, "mark"), (root, expiration, type, strike, name));
+        }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+    }
+
     [Fact]
     public void BetaChannelOfTheLicenceOpensTheByoLiveSourceGate()
     {

@@ -14,9 +14,9 @@ namespace JalveVel.Core
 		static Regex compoundSymbolExtractorRegex = new Regex(@"^(.*)\[([a-zA-Z0-9_-]+)\]$");
 		/// <summary>
 		/// Option symbol shape ".ROOTyyMMddC|P&lt;strike&gt;" with an optional "[name]" suffix;
-		/// group 8 is that name without brackets.
+		/// the strike may have a decimal point; group 8 is that name without brackets.
 		/// </summary>
-		static Regex symbolComponentExtractorRegex  = new Regex(@"^\.([^\d]*)([\d]{2})([\d]{2})([\d]{2})(C|P)([\d]*)(\[([a-zA-Z0-9_-]+)\])?$");
+		static Regex symbolComponentExtractorRegex  = new Regex(@"^\.([^\d]*)([\d]{2})([\d]{2})([\d]{2})(C|P)([\d]*(?:\.[\d]+)?)(\[([a-zA-Z0-9_-]+)\])?$");
 		static Regex oratsFilenameDateExtractorRegex = new Regex(@"^OSMV-([\d]{4})-?([\d]{2})-?([\d]{2})");
 		static Regex optionDataFilenameRegex = new Regex(@"^[a-z_A-Z]*_[0-9]{4}-?[0-9]{2}-?[0-9]{2}.xlsx");
 		/// <summary>
@@ -83,7 +83,7 @@ namespace JalveVel.Core
 					optionType = OptionType.Put;
 				}
 
-				strike = System.Convert.ToDouble(symbolMatch.Groups[6].Value);
+				strike = System.Convert.ToDouble(symbolMatch.Groups[6].Value, System.Globalization.CultureInfo.InvariantCulture);
 
 				if (symbolMatch.Groups[8].Success)
 				{
@@ -104,9 +104,8 @@ namespace JalveVel.Core
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 			sb.Append(RegexUtilities.MakeOptionSymbol(root, expiration));
 			sb.Append(optionType);
-			// Strike uses the current culture's ToString, so a fractional strike may not
-			// round-trip through the parser's digit-only strike group.
-			sb.Append(strike.ToString());
+			// The invariant culture writes a fractional strike with the point the parser reads.
+			sb.Append(strike.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 			return sb.ToString();
 		}
