@@ -123,6 +123,22 @@ public class ReportsTests
         Assert.Contains("monthlyPerformance", names);
     }
 
+    // A trade list without high/low marks (HighestHigh 0) is summed from its closed trades: cash
+    // and equity run on from the starting equity, +50 on 9 Jan and +30 on 10 Jan.
+    [Fact]
+    public void ClosedTradesOnlyCashAndEquityRunOnFromTheStartingEquity()
+    {
+        var simulation = new TradeSimulationStrategy();
+        simulation.TradeSimulationSettings.StartingEquity = 1000;
+        var equity = new DailyEquityStrategy(simulation);
+        TradeListItem Trade(int entryDay, double pl) => new() { EntryDate = new DateTime(2024, 1, entryDay), ExitDate = new DateTime(2024, 1, entryDay + 1), PL = pl };
+        simulation.TradeList = new List<TradeListItem> { Trade(8, 50), Trade(9, 30) };
+        var rows = equity.Results.Rows.Cast<System.Data.DataRow>().ToList();
+        Assert.Equal(new[] { 1000.0, 1050, 1080 }, rows.Select(r => (double)r["Cash Close"]));
+        Assert.Equal(new[] { 1000.0, 1000, 1050 }, rows.Select(r => (double)r["Cash Open"]));
+        Assert.Equal(new[] { 1000.0, 1050, 1080 }, rows.Select(r => (double)r["Equity Close"]));
+    }
+
     // Ranked by 1-day momentum from Norgate's bars (2 to 5 Jan); NONE has no bars and no rank. 2/3 and
     // -1/3 as computed lie just under their 15-digit text. Percent rank = values below / (5 - 1):
     //   3 Jan: AAA 5/3-1 = 2/3 > CCC .25 > EEE .1 > DDD -.1 > BBB 2/3-1 = -1/3  ->  1, .75, .5, .25, 0

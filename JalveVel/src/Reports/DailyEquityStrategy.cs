@@ -77,8 +77,8 @@ namespace JalveVel.Reports
 
 
         /// <summary>
-        /// Profit-only path: equity accumulates realized P/L from the starting equity, and stock
-        /// value is always zero.
+        /// Profit-only path: cash and equity accumulate realized P/L from the starting equity, and
+        /// stock value is always zero.
         /// </summary>
         private void CalculateDailyEquityClosedTradesOnly(List<TradeListItem> allTrades)
         {
@@ -93,7 +93,7 @@ namespace JalveVel.Reports
             List<TradeListItem> openTrades = new List<TradeListItem>();
             List<TradeListItem> closedTrades = new List<TradeListItem>();
             int tradeListIndex = 0;
-            double cash = 0d;
+            double cash = StartingEquity;
             double equityClose = StartingEquity;
             double tradeCountOpen = 0d;
             double tradeCountClose = 0d;
@@ -130,16 +130,16 @@ namespace JalveVel.Reports
                 }
                 closedTrades.Clear();
 
-                // Cash Close holds only this day's realized profit, not a running balance.
-                cash = dailyProfit;
+                // Cash is the running balance; with no stock held it equals the equity.
+                cash += dailyProfit;
                 double equityOpen = equityClose;
-                equityClose += cash;
+                equityClose += dailyProfit;
                 tradeCountClose = openTrades.Count;
 
                 {
                     DataRow r = Results.NewRow();
                     r["Date"] = date;
-                    r["Cash Open"] = 0d;
+                    r["Cash Open"] = equityOpen;
                     r["Cash Close"] = cash;
                     r["Stock Open"] = 0d;
                     r["Stock Close"] = 0d;
