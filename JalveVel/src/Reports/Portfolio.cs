@@ -350,7 +350,8 @@ namespace JalveVel.Reports
 				item.LowestLow = exitPrice;
 				item.Commission = simulationSettings.CommissionPerSide;
 
-				// Bars elapsed while in the Warning period should not count toward max holding period
+				// Bars spent out of the market count toward the hold period, as they do when
+				// RiskOffManager.UpdatePendingPositions lets a hold period expire during the outage.
 				item.NumBarsInTrade = reentry.BarsInTradeAtExit + _barsElapsedSinceTrigger;
 
 				addToOpenTrades(item);
