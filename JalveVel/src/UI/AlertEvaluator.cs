@@ -54,13 +54,13 @@ public static class AlertEvaluator {
         // symbols in any case.
         var filter = symbolFilter == null ? null : new HashSet<string>(symbolFilter, StringComparer.OrdinalIgnoreCase);
         var records = ChartAlertStore.Load();
-        // Each record as loaded, so that the save writes back only what this pass changed.
-        var loaded = records.ToDictionary(r => r, r => JsonSerializer.Serialize(r, ChartAlertStore.Json));
         // "error" records are included so that a later successful fetch can return them to "armed"
         // (see the reset before each evaluation). The live watch takes only "armed" records.
         var armed = records.Where(a => (a.Status == "armed" || a.Status == "error")
                                        && (a.Kind == "level" || a.Kind == "drawing")).ToList();
         if (armed.Count == 0) return;
+        // Each record as loaded, so that the save writes back only what this pass changed.
+        var loaded = records.ToDictionary(r => r, r => JsonSerializer.Serialize(r, ChartAlertStore.Json));
 
         var changed = false;
         var fired = new List<ChartAlertRecord>();
@@ -515,11 +515,11 @@ public static class AlertEvaluator {
     private static void EvaluateIntradayCore(string symbol, List<PriceData> bars)
     {
         var records = ChartAlertStore.Load();
-        var loaded = records.ToDictionary(r => r, r => JsonSerializer.Serialize(r, ChartAlertStore.Json));
         var armed = records.Where(a => a.Status == "armed"
                                         && (a.Kind == "level" || a.Kind == "drawing")
                                         && string.Equals((a.Symbol ?? "").Trim(), symbol, StringComparison.OrdinalIgnoreCase)).ToList();
         if (armed.Count == 0) return;
+        var loaded = records.ToDictionary(r => r, r => JsonSerializer.Serialize(r, ChartAlertStore.Json));
 
         // The walk in EvaluateLevelIntraday assumes oldest-first order.
         bars.Sort((x, y) => x.Date.CompareTo(y.Date));
