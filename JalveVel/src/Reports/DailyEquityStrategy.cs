@@ -133,7 +133,7 @@ namespace JalveVel.Reports
                 // Cash is the running balance; with no stock held it equals the equity.
                 cash += dailyProfit;
                 double equityOpen = equityClose;
-                equityClose += dailyProfit;
+                equityClose = cash;
                 tradeCountClose = openTrades.Count;
 
                 {
